@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Abstract base with no members of its own.
+/// </summary>
+public abstract class ClickTarget : MonoBehaviour {
+
+}

@@ -1,0 +1,10 @@
+using UnityEngine;
+
+/// <summary>
+/// Country rank panel; it adds a flag texture.
+/// </summary>
+public class JamResultCountry : JamResultAnimation
+{
+    [SerializeField]
+    public UITexture flagTexture;
+}

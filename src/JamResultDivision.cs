@@ -1,0 +1,10 @@
+using UnityEngine;
+
+/// <summary>
+/// Division rank panel; it adds a label for the division name.
+/// </summary>
+public class JamResultDivision : JamResultAnimation
+{
+    [SerializeField]
+    public TurboLabel divisionLabel;
+}

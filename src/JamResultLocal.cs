@@ -1,0 +1,7 @@
+using UnityEngine;
+
+/// <summary>
+/// Adds nothing to JamResultAnimation.
+/// </summary>
+public class JamResultLocal : JamResultAnimation{
+}
