@@ -1,7 +1,7 @@
 using System.Collections;
 using System.IO;
 using com.adjust.sdk;
-using Drasania.ICSharpCode.SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 using UnityEngine;
 
 public class InstallAssets : MonoBehaviour {

@@ -31,7 +31,7 @@ public class OpponentDetails {
 		try {
 			this.stream = GameSystem.ReadReplayBlobFile(replayPath);
 		}
-		catch (Drasania.ICSharpCode.SharpZipLib.Zip.ZipException) {
+		catch (ICSharpCode.SharpZipLib.Zip.ZipException) {
 		}
 
 		// If the blob read fails, the raw file is checked. A valid file is kept as a path only and

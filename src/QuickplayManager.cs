@@ -1026,7 +1026,7 @@ public class QuickplayManager : MonoSingleton<QuickplayManager>
         using (FileStream fileStream = File.Create(replayPath))
         {
             byte[] buffer = new byte[4096];
-            Drasania.ICSharpCode.SharpZipLib.Core.StreamUtils.Copy(stream, fileStream, buffer);
+            ICSharpCode.SharpZipLib.Core.StreamUtils.Copy(stream, fileStream, buffer);
         }
 
         // The stream is rewound for whoever uses it after the copy.

@@ -1,6 +1,6 @@
 using System.Collections;
-using Drasania.ICSharpCode.SharpZipLib.Core;
-using Drasania.ICSharpCode.SharpZipLib.BZip2;
+using ICSharpCode.SharpZipLib.Core;
+using ICSharpCode.SharpZipLib.BZip2;
 using UnityEngine;
 
 public class RadicalRoutine{

@@ -1,6 +1,6 @@
 using UnityEngine;
 using System.IO;
-using Drasania.ICSharpCode.SharpZipLib.Core;
+using ICSharpCode.SharpZipLib.Core;
 using System.Text;
 
 public static class SecurityUtil

@@ -1,7 +1,7 @@
 using System.IO;
-using Drasania.ICSharpCode.SharpZipLib.Core;
+using ICSharpCode.SharpZipLib.Core;
 using UnityEngine;
-using Drasania.ICSharpCode.SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
-using Drasania.ICSharpCode.SharpZipLib.Core;
+using ICSharpCode.SharpZipLib.Core;
+using ICSharpCode.SharpZipLib.BZip2;
 
 namespace Drasania.ICSharpCode.SharpZipLib.BZip2
 {
