@@ -2,29 +2,29 @@ using UnityEngine;
 
 public static class GameObjectTools
 {
-	public static void AddChild(GameObject parent, GameObject child)
+	public static void AddChild(this GameObject parent, GameObject child)
 	{
 		AddChild(parent.transform, child.transform);
 	}
 
-	public static void AddChild(GameObject parent, Transform child)
+	public static void AddChild(this GameObject parent, Transform child)
 	{
 		AddChild(parent.transform, child);
 	}
 
-	public static void AddChild(Transform parent, GameObject child)
+	public static void AddChild(this Transform parent, GameObject child)
 	{
 		AddChild(parent, child.transform);
 	}
 
-	public static void AddChild(Transform parent, Transform child)
+	public static void AddChild(this Transform parent, Transform child)
 	{
 		// Passing false keeps the child's local position, rotation and scale, so it sits relative
 		// to the new parent.
 		child.SetParent(parent, false);
 	}
 
-	public static T Instantiate<T>(GameObject prefab) where T : Component
+	public static T Instantiate<T>(this GameObject prefab) where T : Component
 	{
 		GameObject newObj = GameObject.Instantiate(prefab);
 		// Returns null if the prefab lacks T; the new object is still created and is not
@@ -45,7 +45,7 @@ public static class GameObjectTools
 		}
 	}
 
-	public static void SetLayer(GameObject gameObject, int layer)
+	public static void SetLayer(this GameObject gameObject, int layer)
 	{
 		gameObject.layer = layer;
 

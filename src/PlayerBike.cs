@@ -699,7 +699,7 @@ public sealed class PlayerBike : Bike
 
     void Update()
     {
-        if (hasCrashed && Input.anyKeyDown)
+        if (hasCrashed && UnityEngine.Input.anyKeyDown)
             hasPressedAnyKeyAfterCrash = true;
 
         if (isPaused)
@@ -1000,7 +1000,7 @@ public sealed class PlayerBike : Bike
         switch (endAnimationState)
         {
             case EndAnimationState.SelfRighting:
-                if (Math.Abs(bmxBike.gyro.tilt) <= maxLeanBeforePowersliding && !animator.IsInTransition(0))
+                if (System.Math.Abs(bmxBike.gyro.tilt) <= maxLeanBeforePowersliding && !animator.IsInTransition(0))
                     endAnimationState = EndAnimationState.PreBraking;
                 break;
 
