@@ -207,7 +207,7 @@ public sealed class BikeNode : MonoBehaviour
     void Start() {
         ragdollRider.bikeHandleCollider = ragdollBike.bikeHandleCollider;
 
-        if (Config.instance.decorationQuality == DecorationQuality.Low) {
+        if (Config.instance.decorationQuality == Config.DecorationQuality.Low) {
             dustTrail.gameObject.SetActive(false);
         }
     }

@@ -264,7 +264,7 @@ public class BikeShopItem : MonoBehaviour
         SetBikeSkin(skin);
     }
 
-    public void OnBuyNewBike(VirtualBikeItem newBike, bool doAnimation)
+    public void OnBuyNewBike(VirtualBikeItem newBike, bool doAnimation = true)
     {
         // Keeps the current deferred-load setting and skips UpdateBike; the caller must refresh
         // afterwards.

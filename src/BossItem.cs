@@ -75,18 +75,18 @@ public class BossItem : MainMenuItem
 		}
 	}
 
-	public BossItem(string id, string bossFile, TrackDescriptor trackDesc, CareerOpponent opponent, RewardSet winRewards, RewardSet loseRewards, bool isProBoss, params string[] requirements)
+	public BossItem(string id, string picture, TrackDescriptor trackDescriptor, CareerOpponent opponent, RewardSet bossWinRewards, RewardSet loseRewards = null, bool isProBoss = false, params string[] requirements)
 		: base(id)
 	{
-		boss = GameResources.Load<Boss>(bossFile);
+		boss = GameResources.Load<Boss>(picture);
 		// The opponent and track must be set in the order below so the track points to this
 		// opponent, which carries the boss name key.
 		opponent.nameKey = boss.name;
 		title = Language.GetTranslatedText(boss.name);
-		this.trackDesc = trackDesc;
+		this.trackDesc = trackDescriptor;
 		this.opponent = opponent;
 		this.trackDesc.regularCareerOpponent = opponent;
-		rewards = winRewards;
+		rewards = bossWinRewards;
 		this.loseRewards = loseRewards;
 		this.isProBoss = isProBoss;
 		requirementIds = requirements;

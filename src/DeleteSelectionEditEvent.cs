@@ -154,9 +154,8 @@ public class DeleteSelectionEditEvent : EditEvent
         var level = trackEditor.level;
         var leftDeleted = leftIndex - tm.startExtent;
         var rightDeleted = rightIndex - tm.startExtent;
-        // This is one less than the number of deleted heights; moved and trimmed triggers use this
-        // value.
-        var deletedCount = rightIndex - leftIndex;
+        // Moved and trimmed triggers shift by the number of deleted heights.
+        var deletedCount = rightIndex - leftIndex + 1;
         var triggers = level.items.OfType<TriggerItem>();
 
         foreach (var trigger in triggers)

@@ -77,6 +77,14 @@ public static class DictionaryExtensions
             return defaultValue;
     }
 
+    /// <summary>
+    /// Reference types: a missing or null value gives null.
+    /// </summary>
+    public static T GetValue<T>( this IDictionary<string, object> dictionary, string key ) where T : class
+    {
+        return GetValue<T>( dictionary, key, null );
+    }
+
     public static T GetValue<T>( this IDictionary<string, object> dictionary, string key, T defaultValue )
     {
         object item = null;

@@ -20,15 +20,15 @@ public class DivisionItem : MainMenuItem
 		protected set;
 	}
 
-	public DivisionItem(string id, Division division, RewardSet rewards, RewardSet rewardsPerTrackWin, RewardSet rewardsPerTrackLose, params string[] requirements)
+	public DivisionItem(string id, Division division, RewardSet divisionWinRewards, RewardSet trackWinRewards, RewardSet trackLoseRewards = null, params string[] requirements)
 		: base(id)
 	{
 		this.division = division;
 		requirementIds = requirements;
 		title = division.title;
-		this.rewards = rewards;
-		this.rewardsPerTrackWin = rewardsPerTrackWin;
-		this.rewardsPerTrackLose = rewardsPerTrackLose;
+		this.rewards = divisionWinRewards;
+		this.rewardsPerTrackWin = trackWinRewards;
+		this.rewardsPerTrackLose = trackLoseRewards;
 		// A division already completed is marked complete when the item is built.
 		if (division.isCompleted)
 		{
@@ -37,10 +37,10 @@ public class DivisionItem : MainMenuItem
 		trackWinReward = new Dictionary<int, RewardSet>();
 	}
 
-	public void SetTrackWinReward(int trackIndex, RewardSet reward)
+	public void SetTrackWinReward(int index, RewardSet trackWinRewards)
 	{
 		// Dictionary.Add throws if a reward is already set for the same track index.
-		trackWinReward.Add(trackIndex, reward);
+		trackWinReward.Add(index, trackWinRewards);
 	}
 
 	public void Play()

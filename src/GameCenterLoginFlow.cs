@@ -92,7 +92,7 @@ public class GameCenterLoginFlow : IdProviderLoginFlow<GameCenterCredentials> {
 		}
 		else {
 			// Calls the base-class overload taking the user-facing message, not this method again.
-			LoginFailed("We couldn't log you in with " + GetProviderName() + ". Please try again.");
+			base.LoginFailed("We couldn't log you in with " + GetProviderName() + ". Please try again.");
 		}
 	}
 

@@ -451,8 +451,8 @@ public class GameProgress : MonoSingleton<GameProgress>, Synchronizable
 	/// <summary>
 	/// Only upload saves stamp the time and mark for sync; the file is written either way.
 	/// </summary>
-	public void Save (bool upload = true) {
-		if (upload) {
+	public void Save (bool synchronize = true) {
+		if (synchronize) {
 			this.progress.timestamp = TimeUtil.serverTimeIfAvailable;
 			this.needsUpload = true;
 		}

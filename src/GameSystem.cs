@@ -1142,7 +1142,7 @@ public class GameSystem : MonoSingleton<GameSystem>
 		ReplayBike fastestReplay = null;
 		if( replayBikes.Count > 0 ) {
 			foreach( ReplayBike replayBike in replayBikes ) {
-				if( fastestReplay == null || replayBike.finishTime > fastestReplay.finishTime ) {
+				if( fastestReplay == null || replayBike.finishTime < fastestReplay.finishTime ) {
 					fastestReplay = replayBike;
 				}
 			}
@@ -1284,7 +1284,7 @@ public class GameSystem : MonoSingleton<GameSystem>
 			if( noOpponents ) {
 				// Add opponent to list if it doesnt exist as we display the head to head boxes
 				// in the time trial screen using this list, probably a bad idea.
-				hud.startUi.AddRider( profile, 0, reposition: true );
+				hud.startUi.AddRider( profile, 0, isOpponent: true );
 			} else {
 				hud.startUi.SetRiderProfile( profile, 0 );
 			}
@@ -1771,7 +1771,7 @@ public class GameSystem : MonoSingleton<GameSystem>
 				}
 				List<string> boardIds = boardId.GetBoardIdList( nation, region );
 				List<string> boardNames = boardId.GetBoardNameList( trackDesc.name, nation, region );
-				RankedBoards rankedBoards = new RankedBoards( forBoardsNamed: false );
+				RankedBoards rankedBoards = new RankedBoards( rankAllBoards: false );
 				rankedBoards.SetBoardRanked( boardId.id, true );
 
 				turboNet.AddScore( boardIds

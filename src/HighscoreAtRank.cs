@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Drasania.Net;
-using Drasania.Net.Challenge;
+using static Drasania.Net.Challenge;
 
 public class HighscoreAtRank {
 	public Drasania.Net.Challenge.User user;

@@ -118,7 +118,7 @@ public class HumanOpponentDownloader {
             return;
 
         TrackDescriptor track = division.currentTrack;
-        TrackProgress trackProgress = division.GetTrackProgress(track);
+        GameProgress.TrackProgress trackProgress = division.GetTrackProgress(track);
         int attempts = trackProgress.careerAttempts;
 
         // Skip first time

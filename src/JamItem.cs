@@ -7,10 +7,10 @@ public class JamItem : MainMenuItem {
 	/// <summary>
 	/// requirements are the ids of items that must be completed before this one unlocks.
 	/// </summary>
-	public JamItem (string id, Rewards.RewardSet permanentRewards, params string[] requirements) : base(id) {
+	public JamItem (string id, Rewards.RewardSet winRewards, params string[] requirements) : base(id) {
 		requirementIds = requirements;
 		title = Language.GetTranslatedText("MENU_MAIN_JAMCARD_TITLE");
-		this.permanentRewards = permanentRewards;
+		this.permanentRewards = winRewards;
 	}
 
 	public override bool shouldNeverBeRemoved {

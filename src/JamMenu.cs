@@ -576,7 +576,7 @@ public class JamMenu : Menu
         // Filling the quest card counts as the player having seen the current quest.
         MonoSingleton<JamQuestManager>.instance.hasSeenCurrentQuest = true;
 
-        RewardSet rewards = quest.rewards;
+        Rewards.RewardSet rewards = quest.rewards;
         if (rewards!=null)
         {
             string payoutText = new Money(rewards.totalCashAmount, rewards.totalGoldAmount).turboLabelString;

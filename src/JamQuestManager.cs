@@ -339,7 +339,7 @@ public class JamQuestManager : MonoSingleton<JamQuestManager>, Synchronizable {
 
 			string reason = string.Format("completed {0}/{1} jam quests during round {2}", data.jamRoundProgress.questsCompletedInRound, data.jamRoundProgress.totalDaysInRound, data.jamRoundProgress.jamRoundNumber);
 
-			MonoSingleton<Wallet>.instance.GiveCurrencies(reason, new Money(cashReward, 0), showRewardNotification: true);
+			MonoSingleton<Wallet>.instance.GiveCurrencies(reason, new Money(cashReward, 0), saveNow: true);
 			TopBar.instance.topBarCurrency.UpdateBalance(Currency.Cash, MonoSingleton<Wallet>.instance.GetBalance(Currency.Cash));
 			
 		    return true;

@@ -133,8 +133,8 @@ public class JamStatsTrack : ClickTarget
 						track: track,
 						boardId: boardId,
 						opponents: opponents,
-						itemType: leaderboardItemType,
-						seed: null,
+						type: leaderboardItemType,
+						score: null,
 						settings: gameSystemSettings
 					);
 				},

@@ -9,7 +9,7 @@ using Drasania.Game.UI;
 using Drasania.Net;
 using Facebook.Unity;
 using Drasania;
-using Drasania.Net.LocalScores;
+using static Drasania.Net.LocalScores;
 
 public class LeaderboardPanel : MonoBehaviour {
 
@@ -703,7 +703,7 @@ public class LeaderboardPanel : MonoBehaviour {
 			gameObject.SetActive(true);
 			grid.Reposition();
 			if(!instant) {
-				animation			= MenuAnimation.PlayAnimations(gameObject, MenuAnimation.Direction.PushIn, beginDelay: 0, usedAnimationsDuration: out duration);
+				animation			= MenuAnimation.PlayAnimations(gameObject, MenuAnimation.Direction.PushIn, 0, out duration);
 			}
 			if(animation != null) {
 				// Menu input stays off until the push-in animation ends. When the change is
@@ -715,7 +715,7 @@ public class LeaderboardPanel : MonoBehaviour {
 			}
 		} else {
 			if(!instant) {
-				animation		= MenuAnimation.PlayAnimations(gameObject, MenuAnimation.Direction.PopOut, beginDelay: 0, usedAnimationsDuration: out duration);
+				animation		= MenuAnimation.PlayAnimations(gameObject, MenuAnimation.Direction.PopOut, 0, out duration);
 			}
 			if(animation != null) {
 				animation.onFinished.Add(new EventDelegate(() => {
@@ -768,7 +768,7 @@ public class LeaderboardPanel : MonoBehaviour {
 	}
 
 	public static void WatchOrPlay(ReplayDownloader replayDownloader, TrackDescriptor track, string boardId, List<ReplayDownloader.OpponentScore> opponents, LeaderboardItem.ItemType type, long? score, GameSystemSettings settings) {
-		var gameMode		= track.isJamTrack ? GameSystem.GameMode.Jam : GameSystem.GameMode.TimeTrial;
+		var gameMode		= track.isJamTrack ? GameSystem.GameMode.Jam : GameSystem.GameMode.ReplayAttack;
 		if(type == LeaderboardItem.ItemType.MYSELF) {
 			LocalScores localScores		= MonoSingleton<TurboNet>.instance.GetLocalScores();
 			Score localScore			= localScores.FindScore(boardId);
@@ -791,7 +791,7 @@ public class LeaderboardPanel : MonoBehaviour {
 					GameSystem.StartLevel(gameMode, track, settings, new OpponentDetails(opponents[0].profile, localScore.blobFilePath));
 				}
 			} else {
-				gameMode = track.isJamTrack ? GameSystem.GameMode.Jam : GameSystem.GameMode.Solo;
+				gameMode = track.isJamTrack ? GameSystem.GameMode.Jam : GameSystem.GameMode.ReplayAttack;
 				GameSystem.StartLevel(gameMode, track, settings);
 			}
 		} else {

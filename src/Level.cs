@@ -118,9 +118,9 @@ public class Level : MonoBehaviour {
 
 		DestroyItems();
 
-		// Props are never built for editable tracks, and are built only at Medium decoration
-		// quality or higher.
-		if (Config.instance.decorationQuality >= Config.DecorationQuality.Medium && !isEditableTrack) {
+		// Props are never built for editable tracks, and are built only at High decoration
+		// quality.
+		if (Config.instance.decorationQuality >= Config.DecorationQuality.High && !isEditableTrack) {
 			CreateProps(track, environmentInfo, seed);
 		}
 	}
@@ -872,7 +872,7 @@ public class Level : MonoBehaviour {
 		return result;
 	}
 
-	public Vector2 GetBikeFrontWheelStartPosition(PlayerBike playerBike) {
+	public Vector2 GetBikeFrontWheelStartPosition(PlayerBike playerBike = null) {
 		Vector2 currFrontWhePos = trackRamp.transform.position + trackRamp.frontWheel;
 		return currFrontWhePos;
 	}

@@ -190,6 +190,7 @@ public class LoginFlowNationAndName : Popup
             if(ValidateString(defaultUsername, validUsernameChars))
             {
                 usernameInput.value = defaultUsername;
+                storedUsername = defaultUsername;
                 OnSubmit();
             }
         }

@@ -82,7 +82,7 @@ public class MenuAnimation : MonoBehaviour
     /// onFinished runs immediately when nothing animates, so callers get their callback whether or
     /// not any clip played.
     /// </summary>
-    public static ActiveAnimation PlayAnimations(GameObject[] objectsToAnimate, Direction dir, float delay, EventDelegate onFinished = null)
+    public static ActiveAnimation PlayAnimations(GameObject[] objectsToAnimate, Direction dir, float delay = 0f, EventDelegate onFinished = null)
     {
         float length = 0f;
         ActiveAnimation anim = PlayAnimations(objectsToAnimate, dir, delay, out length);

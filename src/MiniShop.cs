@@ -333,7 +333,7 @@ public class MiniShop : Menu
 
             if (this.bikeSkinPage.bikeItem != vil.currentBike)
             {
-                this.bikeSkinPage.Init(skinBike, updateColliders: false, loadMesh: true);
+                this.bikeSkinPage.Init(skinBike, false, true);
                 this.LoadBikeSkinAsync(skinBike);
             }
             else

@@ -736,12 +736,11 @@ public sealed class PlayerBike : Bike
             shouldEndTrick = false;
         }
 
-        // Once landed, this resets "combo_streak" and "combo_latest_trick_id", which are different
-        // keys from the "trick_combo_streak" and "trick_combo_latest_id" read during scoring.
+        // Once landed, the combo streak read during scoring starts over.
         if (!bmxBike.bike.airborne && isDoingCombo)
         {
-            MonoSingleton<TurboVariables>.instance.SetTempVariable("combo_streak", 0);
-            MonoSingleton<TurboVariables>.instance.SetTempVariable("combo_latest_trick_id", -1);
+            MonoSingleton<TurboVariables>.instance.SetTempVariable("trick_combo_streak", 0);
+            MonoSingleton<TurboVariables>.instance.SetTempVariable("trick_combo_latest_id", -1);
 
             isDoingCombo = false;
         }

@@ -119,20 +119,20 @@ public class PlayerProfilePopup : Popup
 			activityPopup = activityPopup ?? new SharedSendToServerPopup();
 
 			activityPopup.SetText(Language.GetTranslatedText("SPINNER_PLAYERPROFILE_FETCHINGINFORMATION"));
-			// onShown calls DownloadData again; each download skips values already set, so a retry
+			// onTryAgain calls DownloadData again; each download skips values already set, so a retry
 			// only refetches what is still missing.
 			activityPopup.Show(
-				onShown: () => { DownloadData(popup, client, userId, activityPopup); },
-				onFailCallBack: () =>
+				onTryAgain: () => { DownloadData(popup, client, userId, activityPopup); },
+				onCancel: () =>
 				{
 					MonoSingleton<TurboNet>.instance.StopPollingClient(client);
 					GameObject.Destroy(popup.gameObject);
 				},
-				onDone: () =>
+				onUpdate: () =>
 				{
 					bool isAuthenticated = MonoSingleton<TurboNet>.instance.IsAuthenticated();
 
-					// onDone may fire before every reply has arrived; each guard waits for a value
+					// onUpdate may fire before every reply has arrived; each guard waits for a value
 					// that this login state requires.
 					if (popup.publicProfile == null) { return; } 
 					if (isAuthenticated && !popup.isFollowing.HasValue) { return; }
@@ -142,7 +142,7 @@ public class PlayerProfilePopup : Popup
 					// decrements it, so the count alone does not prove success.
 					if (popup.activeDownloads != 0) { return; }
 
-					// isInitialized keeps repeated onDone calls from running Init twice, and the
+					// isInitialized keeps repeated onUpdate calls from running Init twice, and the
 					// transition check defers it while popups are animating.
 					if (!popup.isInitialized && !MonoSingleton<PopupSystem>.instance.IsTransitioning())
 					{						
@@ -198,7 +198,7 @@ public class PlayerProfilePopup : Popup
 		if (client != null)
 		{
 			PublicProfile pp = new PublicProfile();
-			// userId is cleared so the onDone check can tell an empty reply from a filled one.
+			// userId is cleared so the onUpdate check can tell an empty reply from a filled one.
 			pp.userId = null;
 
 			client.GetUserData(
@@ -438,7 +438,7 @@ public class PlayerProfilePopup : Popup
 				publicProfile.nation = n;
 				publicProfile.region = r;
 
-				publicProfile.Save(savePicture: true);
+				publicProfile.Save(upload: true);
 
 				SetNationAndRegionText(publicProfile.nation, publicProfile.region);
 

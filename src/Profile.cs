@@ -1,5 +1,5 @@
 using Drasania.Net;
-using Drasania.Net.Client;
+using static Drasania.Net.Client;
 using Drasania.Net.OM;
 
 #pragma warning disable 618

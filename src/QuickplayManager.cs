@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Drasania.Net;
-using Drasania.Net.MultipleHighscores;
+using static Drasania.Net.MultipleHighscores;
 using Drasania.Net.OM;
 using UnityEngine;
 
@@ -342,8 +342,6 @@ public class QuickplayManager : MonoSingleton<QuickplayManager>
         Key key = new Key(boardId, difficulty);
         if (scores.ContainsKey(key))
         {
-            // FindAll returns a new list, so removing from it below does not touch the cached list
-            // in scores[key].
             List<Score> difficultyScores = scores[key].FindAll(s => s.profile.userId == opponent.userId);
             if (difficultyScores != null && difficultyScores.Count > 0)
             {
@@ -352,15 +350,13 @@ public class QuickplayManager : MonoSingleton<QuickplayManager>
                 if (maxReplaysPerDifficulty <= 1 || CountAvailableReplays(difficulty) > minReplaysPerDifficulty)
                 {
                     Score score = difficultyScores.First();
-                    difficultyScores.Remove(score);
+                    scores[key].Remove(score);
 
                     Paths.DeleteSafely(score.path);
                 }
             }
 
-            // Tests the filtered copy, so the key is dropped when this opponent has no entries,
-            // even if other opponents were cached under it.
-            if (difficultyScores.Count == 0)
+            if (scores[key].Count == 0)
             {
                 scores.Remove(key);
             }
@@ -893,7 +889,7 @@ public class QuickplayManager : MonoSingleton<QuickplayManager>
             m_currentQuickPlayTracks.Add(new QuickplayTrack
                 {
                     track = track,
-                    careerOpponent = currentDivision.opponents[i]
+                    careerOpponent = fallbackDivision.opponents[trackIndex]
                 });
         }
     }

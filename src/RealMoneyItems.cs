@@ -417,7 +417,7 @@ public class RealMoneyItems
 						if (isRestoredPurchase || expired)
 						{
 							wallet.AddSubscription(
-								subscriptionItemId: "premium",
+								subscriptionId: "premium",
 								start: receiptPurchaseTime,
 								end: receiptExpireTime);
 						}
@@ -457,7 +457,7 @@ public class RealMoneyItems
 				DateTime finalTime = TimeUtil.ServerMillisToDateTime(long.Parse(googleData.json.purchaseTime));
 
 				bool autoRenewing = string.Compare(googleData.json.autoRenewing, "true") == 0;
-				MonoSingleton<Wallet>.instance.premiumSubscriptionStatus = autoRenewing ? Wallet.SubscriptionStatus.Active : Wallet.SubscriptionStatus.Cancelled;
+				MonoSingleton<Wallet>.instance.premiumSubscriptionStatus = autoRenewing ? Wallet.SubscriptionStatus.Renewing : Wallet.SubscriptionStatus.Cancelled;
 
 				// Simple gold packs don't get any time added to subscription on Android,
 				// but this can't be detected easily. For what it's worth, consider any active premium to be 1 month.

@@ -231,6 +231,6 @@ public class ReplayEventPlayer
         float pitch = replayEvent.reader.ReadSingle();
         float volume = replayEvent.reader.ReadSingle();
 
-        bike.soundController.PlayReplayEffect(inputType, channel, pitch, volume);
+        bike.soundController.PlayReplayEffect(inputType, channel, volume, pitch);
     }
 }

@@ -60,7 +60,7 @@ public class StartUi : MonoBehaviour
           trackName = GameSystem.instance.currentTrackDescriptor.nameKey;
         }
         string laps = Language.GetTranslatedText("GENERAL_LAPS", track.numLaps - i);
-        Vector3 pointOnTrack = track.GetMiddlePointAt(level.GetBikeFrontWheelStartPosition().x + level.trackRamp.trackInfoLabelXOffset);
+        Vector3 pointOnTrack = track.GetMiddlePointAt(level.GetBikeFrontWheelStartPosition(GameSystem.instance.playerBike).x + level.trackRamp.trackInfoLabelXOffset);
         Vector3 normal = track.GetPlaneAt(pointOnTrack.x).normal;
         labelPos = pointOnTrack + lapLineLabelOffset.y * normal;
 

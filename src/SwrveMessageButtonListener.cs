@@ -295,7 +295,7 @@ public class SwrveMessageButtonListener : ISwrveCustomButtonListener
         // next action.
         if (itemPack.price.goldAmount > 0 || itemPack.price.cashAmount > 0)
         {
-            Alert.Show(Language.GetTranslatedText("PURCHASES_PURCHASE_COMPLETE"), Alert.Type.Ok, responseCompleteCallback);
+            Alert.Show(Language.GetTranslatedText("PURCHASES_PURCHASE_COMPLETE"), Alert.Type.Ok, (popup, action) => responseCompleteCallback());
         }
         else
         {

@@ -449,7 +449,7 @@ public class Synchronizer : MonoSingleton<Synchronizer> {
 	public void SynchronizeSoon() {
 		// will cause synchronize to occur after 2 seconds if app was just opened
 		var delaySeconds = 2.0f;
-		lastUserDataUploadAttempt = Mathf.Max(lastUserDataUploadAttempt, Time.realtimeSinceStartup - secondsBetweenUserDataUploads + delaySeconds);
+		lastUserDataUploadAttempt = Mathf.Min(lastUserDataUploadAttempt, Time.realtimeSinceStartup - secondsBetweenUserDataUploads + delaySeconds);
 	}
 
 	public void SynchronizeNow() {

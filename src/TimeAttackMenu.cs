@@ -215,7 +215,7 @@ public class TimeAttackMenu : Menu
                     }
                     
 
-                    for (int j = 0; j < division.tracks.Length; j++)
+                    for (int j = 0; j < division.tracks.Count; j++)
                     {
                         TrackDescriptor track = division.tracks[j];
                         if (division.IsTrackCompleted(track) || unlockAllTracksCheatEnabled)

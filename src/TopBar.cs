@@ -239,9 +239,9 @@ public class TopBar : ClickTarget
         Slide(0.5f, 0.25f, intoView);
     }
 
-    public void SlideFast(bool intoView)
+    public void SlideFast(bool isVisible = false)
     {
-        Slide(0.18f, 0.12f, intoView);
+        Slide(0.18f, 0.12f, isVisible);
     }
 
     /// <summary>

@@ -60,7 +60,7 @@ public class TrackChecker : Pollable
 		return list;
 	}
 
-	public static void CheckTrack(TrackDescriptor track, Action onSuccess, Action onCancel)
+	public static void CheckTrack(TrackDescriptor track, Action onSuccess, Action onCancel = null)
 	{
 		if(!track.hasTrackData)
 		{

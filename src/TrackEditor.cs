@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using AlneZo;
+using TrackItems;
 using UnityEngine;
 using Vectrosity;
 using Object = UnityEngine.Object;
@@ -366,6 +367,8 @@ public class TrackEditor : MonoBehaviour
 		trackSettings.showItems = true;
 
 		trackMesh = level.CreateEditableTrack(LoadEnvironmentInfo(trackSettings.environment), 1000, 0, trackScaleNewTracks);
+		// Creates the root that triggers placed on the new track go under.
+		level.CreateItems();
 		level.SetCameraViewSize(camera);
 		// Drag rays are cast onto the plane through the middle of the drive area, so ScreenToWorld
 		// depends on this being rebuilt per track.
@@ -396,7 +399,7 @@ public class TrackEditor : MonoBehaviour
 			TrackMesh newMesh = null;
 			using (var file = File.OpenRead(path))
 			{
-				newMesh = level.LoadEditableTrack(file, LoadEnvironmentInfo(trackSettings.environment));
+				newMesh = level.LoadEditableTrack(file, LoadEnvironmentInfo(trackSettings.environment), 0);
 			}
 
 			if (newMesh == null)

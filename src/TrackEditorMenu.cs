@@ -815,6 +815,7 @@ public class TrackEditorMenu : Menu
             Debug.Log("Load track " + editorFile.path);
             if (!trackEditor.LoadTrack(editorFile.path, true))
                 return;
+            trackEditor.level.CreateItems();
             
             SetTitle(editorFile.name);
             isLevelLoadedFromDisk = true;
@@ -1032,7 +1033,6 @@ public class TrackEditorMenu : Menu
         {
             // delete segments first
             DeleteSelectionEditEvent deleteEvent = new DeleteSelectionEditEvent("Deleted " + sel.length + " segments");
-            MonoSingleton<EventHistory>.instance.AddEvent(deleteEvent);
             deleteEvent.Delete(sel.leftIndex, sel.rightIndex);
             deleteEvent.EndEdit();
             combinedEvent.Add(deleteEvent);

@@ -111,7 +111,7 @@ public class TrackPreview : MonoBehaviour {
     public void LoadTrack(TrackDescriptor descriptor, GameSystem.GameMode mode) {
         this.descriptor = descriptor; 
         var environment = LoadEnvironmentInfo(descriptor); 
-        trackMesh = level.LoadTrack (environment, descriptor, mode);
+        trackMesh = level.LoadTrack (environment, descriptor, mode, 0);
         level.SetCameraViewSize (camera);
         camera.transform.position = (Vector3)trackMesh.startLapPosition + cameraOffset; 
         CreateBackground ();

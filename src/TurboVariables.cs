@@ -220,10 +220,10 @@ public class TurboVariables : MonoSingleton<TurboVariables>, Synchronizable
 
 	public bool SaveIfDirty()
 	{
-		// isDirty is not cleared here, so every later call saves again.
 		bool needsSaving = this.isDirty;
 		if (needsSaving)
 		{
+			this.isDirty = false;
 			Save();
 		}
 		return needsSaving;

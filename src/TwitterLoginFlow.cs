@@ -244,8 +244,8 @@ public class TwitterLoginFlow : MonoBehaviour
 
 				LoginFlowNationAndName nationAndNameFlow = LoginFlowNationAndName.Show();
 				nationAndNameFlow.Init(OnNationAndNameComplete, LoginCanceled);
-				// Fills the name field with the Twitter id.
-				nationAndNameFlow.SetDefaultText(twitterCredentials.twitterId);
+				// Fills the name field with the Twitter handle.
+				nationAndNameFlow.SetDefaultText(twitterCredentials.twitterHandle);
 			});
 		}
 		else // We know the user's country.
@@ -254,7 +254,7 @@ public class TwitterLoginFlow : MonoBehaviour
 
 			LoginFlowNationAndName nationAndNameFlow = LoginFlowNationAndName.Show();
 			nationAndNameFlow.Init(OnNationAndNameComplete, LoginCanceled);
-			nationAndNameFlow.SetDefaultText(twitterCredentials.twitterId);
+			nationAndNameFlow.SetDefaultText(twitterCredentials.twitterHandle);
 		}
 	}
 

@@ -11,4 +11,10 @@ public static class VectorUtil
 		return "(" + v.x + ", " + v.y + ", " + v.z + ")";
 		}
 		#endregion
+
+		/* The rotation about Z that turns Vector2.right into the direction of v */
+		public static Quaternion ToRotation (this Vector2 v)
+		{
+		return Quaternion.AngleAxis (Mathf.Atan2 (v.y, v.x) * Mathf.Rad2Deg, Vector3.forward);
+		}
 }

@@ -20,7 +20,7 @@ public class VirtualReturnRewardItem : VirtualItems.VirtualItem
 
     public override string rewardedVideoPlacement => "return-reward";
 
-    public override void Take(string reason, bool saveNow)
+    public override void Take(string reason, bool saveNow = true)
     {
         Wallet wallet = MonoSingleton<Wallet>.instance;
         Money earnedCurrency = new Money(0, goldAmount);

@@ -773,14 +773,14 @@ public class Wallet : MonoSingleton<Wallet>
             Save(upload: true);
     }
 
-    public void BuyCurrencies(Product product, RealMoneyItems.RealMoneyItem item, Money money)
+    public void BuyCurrencies(Product product, RealMoneyItems.RealMoneyItem rma, Money currencies)
     {
         // The store's local price is used only when it is already in USD; otherwise the item's
         // configured USD price is recorded.
         double priceInUSD = product.metadata.isoCurrencyCode == "USD"
-            ? (double)product.metadata.localizedPrice : item.priceInUSD;
+            ? (double)product.metadata.localizedPrice : rma.priceInUSD;
 
-        BuyCurrencies(product.definition.id, product.transactionID, priceInUSD, product.metadata.localizedPriceString, money);
+        BuyCurrencies(product.definition.id, product.transactionID, priceInUSD, product.metadata.localizedPriceString, currencies);
     }
 
     private void BuyCurrencies(string productId, string transactionId, double priceInUSD, string realMoney, Money amount)
@@ -1013,7 +1013,7 @@ public class Wallet : MonoSingleton<Wallet>
     /// extends rather than overlaps. Returns false when there is no accurate server time and no
     /// period to start from.
     /// </summary>
-    public bool GiveSubscription(string subscriptionId, int days, string giftCode)
+    public bool GiveSubscription(string subscriptionId, int days, string giftCode = null)
     {
         Subscription subscription = null;
         virtualGoods.subscriptions.TryGetValue(subscriptionId, out subscription);
@@ -1040,7 +1040,7 @@ public class Wallet : MonoSingleton<Wallet>
         return GiveSubscription(subscriptionId, subscriptionStartDate.Value, subscriptionEndDate, giftCode);
     }
 
-    public bool GiveSubscription(string subscriptionId, DateTime start, DateTime end, string giftCode)
+    public bool GiveSubscription(string subscriptionId, DateTime start, DateTime end, string giftCode = null)
     {
         AddSubscription(subscriptionId, start, end);
         LogSubscriptionAcquired(start, end, subscriptionId, giftCode);
@@ -1052,7 +1052,7 @@ public class Wallet : MonoSingleton<Wallet>
     /// A positive amount is recorded as earned, a negative one as spent. Returns false, changing
     /// nothing, when both amounts are zero or a deduction exceeds the balance.
     /// </summary>
-    public bool GiveCurrencies(string reason, Money money, bool saveNow)
+    public bool GiveCurrencies(string reason, Money money, bool saveNow = true)
     {
         if (money.goldAmount == 0 && money.cashAmount == 0)
             return false;
@@ -1106,7 +1106,7 @@ public class Wallet : MonoSingleton<Wallet>
     /// <summary>
     /// Amounts below 1 are ignored.
     /// </summary>
-    public void GiveItem(string reason, string itemName, int amount = 1, bool saveNow = true)
+    public void GiveItem(string reason, string itemName, int amount = 1, bool saveNow = true, bool equipItem = false)
     {
         if (amount < 1)
             return;
@@ -1116,6 +1116,16 @@ public class Wallet : MonoSingleton<Wallet>
         AddItems(date, items);
 
         LogItemsAcquired(date, null, items, reason);
+
+        // Gear given with equipItem is put on at once.
+        if (equipItem)
+        {
+            VirtualItems.VirtualItem given = MonoSingleton<VirtualItemList>.instance.GetItem(itemName);
+            if (given is VirtualItems.VirtualRiderCustomizeItem)
+                ((VirtualItems.VirtualRiderCustomizeItem)given).Equip();
+            else if (given is VirtualItems.VirtualBikeCustomizeItem)
+                ((VirtualItems.VirtualBikeCustomizeItem)given).Equip();
+        }
 
         if (saveNow)
             Save(upload: true);

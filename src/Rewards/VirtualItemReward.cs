@@ -20,10 +20,10 @@ namespace Rewards
 			this.amount = amount;
 		}
 
-		public VirtualItemReward(string itemId, int amount = 1)
+		public VirtualItemReward(string virtualItemId, int quantity = 1)
 		{
-			this.itemId = itemId;
-			this.amount = amount;
+			this.itemId = virtualItemId;
+			this.amount = quantity;
 		}
 
 		public void OnReward(string logText = "", bool saveNow = true)

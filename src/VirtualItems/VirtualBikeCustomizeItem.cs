@@ -9,7 +9,7 @@ namespace VirtualItems
 			: base(menuItemRequirements, ownedItemRequirements, levelRequirement)
 		{
 			this.id = id;
-			this.price = new Money(cash: cashPrice, gold: goldPrice);
+			this.price = new Money(cashPrice, goldPrice);
 			this.bike = bike;
 		}
 
@@ -51,7 +51,7 @@ namespace VirtualItems
 			}
 		}
 
-		public override bool Purchase(bool saveNow)
+		public override bool Purchase(bool saveNow = true)
 		{
 			bool purchased = base.Purchase(saveNow);
 			// Achievements and tracking only run once the base purchase went through.

@@ -229,7 +229,8 @@ namespace VirtualItems {
           var aGold = a.price.goldAmount > 0;
           var bGold = b.price.goldAmount > 0;
           // The order is by level requirement, with a missing requirement treated as 0; at equal
-          // level, gold-priced skins go after cash-priced ones. Equal pairs never return 0.
+          // level, gold-priced skins go after cash-priced ones.
+          if (ax == bx && aGold == bGold) return 0;
           return ((ax > bx) || ((ax == bx) && (aGold || !bGold))) ? 1 : -1;
         });
       }

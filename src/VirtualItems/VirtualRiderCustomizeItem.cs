@@ -60,7 +60,7 @@ namespace VirtualItems
             this.rider = rider;
         }
 
-		public override bool Purchase(bool saveNow)
+		public override bool Purchase(bool saveNow = true)
 		{
 			bool hadEnough = base.Purchase(saveNow);
 

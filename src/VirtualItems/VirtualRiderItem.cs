@@ -172,7 +172,8 @@ namespace VirtualItems
                     long levelA = a.levelRequirement.HasValue ? a.levelRequirement.Value : 0, levelB = b.levelRequirement.HasValue ? b.levelRequirement.Value : 0;
                     bool aHasGemPrice = a.price.goldAmount > 0, bHasGemPrice = b.price.goldAmount > 0;
                     // Orders by level, then puts gem-priced skins after the rest at the same
-                    // level. Equal inputs return 1 rather than 0.
+                    // level.
+                    if (levelA == levelB && aHasGemPrice == bHasGemPrice) return 0;
                     return levelA > levelB || ( levelA == levelB && (aHasGemPrice || !bHasGemPrice)) ? 1 : -1;
                 });
         }

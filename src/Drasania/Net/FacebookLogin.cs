@@ -72,10 +72,8 @@ namespace Drasania.Net
 		}
 
 		/// <summary>
-		/// This static dictionary hides the base field and is shared by every instance, so keys
-		/// written by an earlier login stay in it; an "appFacebookId" from a previous login would
-		/// still be present when a later one sets only "facebookId".
+		/// One dictionary per login, so no id from an earlier login is sent along.
 		/// </summary>
-		protected new static readonly IDictionary<string, object> parameters = new Dictionary<string, object>();
+		protected readonly IDictionary<string, object> parameters = new Dictionary<string, object>();
 	}
 }

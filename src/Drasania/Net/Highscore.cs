@@ -18,7 +18,7 @@ namespace Drasania.Net {
 			string name,
 			string username,
 			long score,
-			long? secondaryScore) {
+			long? secondaryScore = null) {
 			this.userId = userId;
 			this.facebookId = facebookId;
 			this.twitterId = twitterId;

@@ -25,7 +25,7 @@ namespace Drasania.Net
 
 	public class GooglePlayCredentials : IdProviderCredentials
 	{
-		public GooglePlayCredentials(string playerId, string name) :  base(playerId, name) {}
+		public GooglePlayCredentials(string playerId, string alias) :  base(playerId, alias) {}
 		
 		public override string providerName
 		{

@@ -233,11 +233,11 @@ namespace Drasania.Net
             previousDivision = division;
             previousRoundNumber = roundNumber;
             // A round with no rank or no score count is treated as not having played, and the
-            // player drops one division (toward 1). The clamp below keeps the result at 1 or
-            // above.
+            // player drops one division (toward NumDivisions, as the card's "race all tracks or
+            // drop" text says). The clamp below keeps the result within 1..NumDivisions.
             if (!rank.rank.HasValue || !rank.numberOfScores.HasValue)
             {
-                division -= 1;
+                division += 1;
             }
             else
             {

@@ -325,7 +325,7 @@ namespace Drasania.Net
 				score.id = dict.GetRequiredValue<string>("scoreId");
 				score.boardIds = new List<string>(dict.GetRequiredValue<IList<object>>("boardIds").Cast<string>());
 				score.boardNames = new List<string>(dict.GetRequiredValue<IList<object>>("boardNames").Cast<string>());
-				var rankBoards = dict.GetValue<bool>("rankBoards");
+				var rankBoards = dict.GetValue<bool>("rankBoards", false);
 				var rankedBoards = dict.GetValue<Dictionary<string, object>>("rankedBoards");
 				score.rankedBoards = new RankedBoards(rankBoards, rankedBoards);
 				score.score = dict.GetRequiredValue<long>("score");

@@ -37,10 +37,10 @@ namespace Drasania.Net
 				username = dict.GetValue<string>("username");
 				firstName = dict.GetValue<string>("firstName");
 				lastName = dict.GetValue<string>("lastName");
-				score = dict.GetValue<long>("score");
+				score = dict.GetValue<long>("score", 0L);
 				// Read as a nullable value, so a missing secondary score stays null instead of 0.
-				secondaryScore = dict.GetValue<long?>("secondaryScore");
-				attempts = dict.GetValue<long>("attempts");
+				secondaryScore = dict.GetValue<long>("secondaryScore");
+				attempts = dict.GetValue<long>("attempts", 0L);
 			}
 
 			public Profile ToProfile()

@@ -7,7 +7,7 @@ namespace Drasania.Net {
         /// <summary>
         /// Loads from device and maybe from server
         /// </summary>
-        private ServerConfigLoader(string filepath, bool encrypted) : base(FileCacheType.JSON, filepath, encrypted, prettyPrint: false, path: "app/madskillsmx2/config.json") {
+        private ServerConfigLoader(string filepath, bool encrypted) : base(FileCacheType.JSON, filepath, encrypted, authenticated: false, servletPath: "app/madskillsmx2/config.json") {
             method = HTTPRequestHandler.Method.GET;
 
             // The cached config goes stale after a day (86400 seconds); a failed fetch is retried

@@ -5,6 +5,14 @@ namespace Drasania.Net
 	/// </summary>
 	public class TwitterCredentials : Credentials
 	{
+		// Twitter API error codes that mean the stored token no longer works (FailureSolver).
+		public const int ERROR_CODE_32 = 32;	// could not authenticate you
+		public const int ERROR_CODE_64 = 64;	// account suspended
+		public const int ERROR_CODE_89 = 89;	// invalid or expired token
+		public const int ERROR_CODE_135 = 135;	// timestamp out of bounds
+		public const int ERROR_CODE_215 = 215;	// bad authentication data
+		public const int ERROR_CODE_231 = 231;	// login verification needed
+
 		public TwitterCredentials(string twitterId,
 								  string twitterHandle,
 								  string accessToken,

@@ -232,8 +232,8 @@ namespace Drasania.Net
 						twitterId   : twitterId, 
 						twitterHandle: twitterHandle,
 
-						oauthToken: null,
-						oauthSecret: null
+						accessToken: null,
+						accessTokenSecret: null
 					);
 					user.credentialsDict.Add(typeof(TwitterCredentials), twitterCredentials);
 				}

@@ -63,8 +63,23 @@ namespace UnityEngine
 
         public static string persistentDataPath { get { return Folder("persistent"); } }
         public static string temporaryCachePath { get { return Folder("cache"); } }
-        public static string dataPath { get { return Folder("data"); } }
-        public static string streamingAssetsPath { get { return Folder("data", "StreamingAssets"); } }
+        // As on Android: dataPath is the package (a zip whose "assets/" entries are the game's shipped
+        // src/StreamingAssets, written once per data root) and streaming assets sit in an "assets" folder.
+        public static string dataPath
+        {
+            get
+            {
+                var apk = Path.Combine(Folder("data"), "game.apk");
+                if (File.Exists(apk)) return apk;
+                var shipped = Resources.Root == null ? null : Path.Combine(Path.GetDirectoryName(Resources.Root), "StreamingAssets");
+                using (var zip = System.IO.Compression.ZipFile.Open(apk, System.IO.Compression.ZipArchiveMode.Create))
+                    if (shipped != null && Directory.Exists(shipped))
+                        foreach (var f in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
+                            System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(zip, f, "assets/" + Path.GetRelativePath(shipped, f).Replace('\\', '/'));
+                return apk;
+            }
+        }
+        public static string streamingAssetsPath { get { return Folder("data", "assets"); } }
         public static string consoleLogPath { get { return ""; } }
 
         public static RuntimePlatform platform { get { return RuntimePlatform.Android; } }

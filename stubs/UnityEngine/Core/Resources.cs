@@ -106,6 +106,9 @@ namespace UnityEngine
                 return c;
             }
             if (!typeof(Object).IsAssignableFrom(type) || type.IsAbstract) return null;
+            // Missing art is a blank placeholder; a numbered set ("name_01", "name_02", ...) holds its first item only.
+            var n = System.Text.RegularExpressions.Regex.Match(path, @"_(\d{2,})$");
+            if (n.Success && int.Parse(n.Groups[1].Value) > 1) return null;
             var key = type.FullName + ":" + path;
             Object o;
             if (s_Assets.TryGetValue(key, out o) && o) return o;

@@ -1,0 +1,11 @@
+namespace Drasania.Net
+{
+	/// <summary>
+	/// What FailureSolver advises after a failed request.
+	/// </summary>
+	public enum FailureAction
+	{
+		Retry,
+		LoginAgain,
+	}
+}
