@@ -18,6 +18,9 @@ public class GoldPopupPack : ClickTarget
 	[SerializeField]
 	private TurboLabel bonusLabel;
 
+	[SerializeField]
+	private MenuButton buyButton;
+
 	private RealMoneyItems.GoldPack goldPack;
 
 	private bool purchaseEnabled = true;
@@ -25,6 +28,10 @@ public class GoldPopupPack : ClickTarget
 	public void Init(RealMoneyItems.GoldPack goldPack, RealMoneyItems.GoldPack basePack)
 	{
 		this.goldPack = goldPack;
+		if (buyButton != null && string.IsNullOrEmpty(buyButton.functionName))
+		{
+			buyButton.functionName = "Buy";
+		}
 		goldLabel.text = Money.GetGoldString(goldPack.goldAmount);
 		priceLabel.text = MonoSingleton<Purchases>.instance.isInitialized ? goldPack.localizedPriceString : string.Empty;
 

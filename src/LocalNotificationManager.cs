@@ -4,6 +4,7 @@ using System.IO;
 using Drasania.Net;
 using Drasania.Net.OM;
 using UnityEngine;
+using Prime31;
 using VirtualItems;
 using Random = UnityEngine.Random;
 

@@ -2,8 +2,8 @@ using UnityEngine;
 using VirtualItems;
 
 /// <summary>
-/// One upgrade row (pedal, pump or jump) of a bike card: the stat bar, the level, and the upgrade
-/// button with the price of the next level. The button sends OnClickUpgradeStat to the menu
+/// One upgrade row (pedal, pump or jump) of a bike card: the level bar (owned level, and the part
+/// that can still be bought), the level, and the upgrade button with the price of the next level. The button sends OnClickUpgradeStat to the menu
 /// holding the card, with the bike id and the upgrade id as arguments 0 and 1.
 /// </summary>
 public class StatUpgradeUi : MonoBehaviour
@@ -11,17 +11,15 @@ public class StatUpgradeUi : MonoBehaviour
 	public TurboLabel titleLabel;
 	public TurboLabel levelLabel;
 	public TurboLabel priceLabel;
-	public StatsBar statsBar;
+	public UISprite levelFill;
+	public UISprite reachableFill;
 	public MenuButton upgradeButton;
-	public UIButton button;
 	public GameObject maxedOutRoot;
 	public GameObject premiumUpgradeRoot;
 
 	private VirtualBikeItem bike;
 	private VirtualUpgradeItem stat;
 	private bool m_isEnabled = true;
-
-	public VirtualUpgradeItem upgradeItem { get { return stat; } }
 
 	/// <summary>
 	/// Clearing it keeps the row visible but its button inert (the mini shop tutorial uses this to
@@ -67,14 +65,18 @@ public class StatUpgradeUi : MonoBehaviour
 			return;
 		}
 
-		stat.UpdateCurrentLevel();
 		int level = stat.currentLevel;
 		int maxLevel = stat.maxLevel;
 
-		if (statsBar != null)
+		// The bar spans all levels a stat can ever have.
+		float fullBar = VirtualUpgradeItem.globalMaxLevel;
+		if (levelFill != null)
 		{
-			statsBar.SetStat(level, maxLevel);
-			statsBar.Animate();
+			levelFill.fillAmount = Mathf.Clamp01(level / fullBar);
+		}
+		if (reachableFill != null)
+		{
+			reachableFill.fillAmount = Mathf.Clamp01(maxLevel / fullBar);
 		}
 
 		if (levelLabel != null)
@@ -109,14 +111,16 @@ public class StatUpgradeUi : MonoBehaviour
 
 	void UpdateButtonState()
 	{
+		if (upgradeButton == null)
+		{
+			return;
+		}
 		bool interactable = m_isEnabled && stat != null && stat.canPurchase;
+		upgradeButton.enabled = interactable;
+		UIButton button = upgradeButton.GetComponent<UIButton>();
 		if (button != null)
 		{
 			button.isEnabled = interactable;
-		}
-		if (upgradeButton != null)
-		{
-			upgradeButton.enabled = interactable;
 		}
 	}
 }

@@ -3,14 +3,13 @@ using TrackItems;
 
 /// <summary>
 /// Registry of the item kinds a track file can hold: the index is the type id stored in
-/// TrackData.Item, so entries are only ever appended. Triggers come in the order of the editor's
-/// trigger palette.
+/// TrackData.Item, so entries are only ever appended. Triggers come first, in the order of the
+/// editor's trigger palette (the trigger tool starts on index 0).
 /// </summary>
 public static class TrackItemList
 {
 	static readonly Type[] types = new Type[]
 	{
-		typeof(CollectableItem),
 		typeof(SupermanTrigger),
 		typeof(TutorialTriggerUp),
 		typeof(TutorialTriggerDown),
@@ -18,6 +17,7 @@ public static class TrackItemList
 		typeof(TutorialTriggerForward),
 		typeof(TutorialTriggerDownLanding),
 		typeof(TutorialTriggerBackflip),
+		typeof(CollectableItem),
 	};
 
 	public static int count { get { return types.Length; } }

@@ -8,9 +8,10 @@ using UnityEngine;
 public class TrackRamp : MonoBehaviour
 {
 	/// <summary>
-	/// Heights added on top of the track, ending at startExtent.
+	/// Heights added on top of the track, ending at startExtent (raw height map units). The
+	/// default is a flat start; an environment's ramp shapes it.
 	/// </summary>
-	public int[] heightData = new int[0];
+	public int[] heightData = new int[16];
 	public int firstTrackHeightIndex;
 	public float trackInfoLabelXOffset = 4f;
 	/// <summary>

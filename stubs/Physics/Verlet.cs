@@ -153,4 +153,6 @@ namespace VerletPhysics
 // Only imported by the game; the bike body lives in Drasania.BMX.
 namespace VerletSandbox
 {
+    // The game only imports this namespace; a namespace needs a type to exist in an assembly.
+    internal static class NamespaceMarker { }
 }

@@ -86,7 +86,7 @@ namespace SharpUnit
             catch (ReflectionTypeLoadException e) { all = e.Types; }
             var types = new List<Type>();
             foreach (var t in all)
-                if (t != null && !t.IsAbstract && typeof(TestCase).IsAssignableFrom(t)) types.Add(t);
+                if (t != null && !t.IsAbstract && t != typeof(TestCase) && typeof(TestCase).IsAssignableFrom(t)) types.Add(t);
             types.Sort((a, b) => string.CompareOrdinal(a.FullName, b.FullName));
             return types;
         }

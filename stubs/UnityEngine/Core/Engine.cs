@@ -190,7 +190,7 @@ namespace UnityEngine
             }
             if (typeof(Transform).IsAssignableFrom(type)) return Transform.Replace(g, type);
             foreach (var req in RequiredComponents(type))
-                if (req != type && IsComponentType(req) && !req.IsAbstract && g.GetComponent(req) == null) AddComponent(g, req, depth);
+                if (req != type && IsComponentType(req) && !req.IsAbstract && g.FindComponent(req) == null) AddComponent(g, req, depth);
             Component c;
             try { c = (Component)Activator.CreateInstance(type, true); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); return null; }
@@ -442,7 +442,6 @@ namespace UnityEngine
             }
             if (pos != null) { ct.rotation = rot.Value; ct.position = pos.Value; }
 
-            foreach (var kv in pairs) Placeholders.Fill(kv.Value, kv.Value.m_GameObject, 1);
             var tree = Hierarchy(clone);
             foreach (var g in tree) { g.m_IsAsset = false; g.m_WasLive = false; }
             PropagateActive(clone);
@@ -455,6 +454,7 @@ namespace UnityEngine
         {
             var g = new GameObject(src.name, true);
             g.m_ActiveSelf = src.m_ActiveSelf;
+            g.m_IsPlaceholder = src.m_IsPlaceholder;
             g.layer = src.layer; g.tag = src.tag; g.isStatic = src.isStatic;
             var st = src.m_Transform; var t = g.m_Transform;
             t.localPosition = st.localPosition; t.localRotation = st.localRotation; t.localScale = st.localScale;

@@ -12,6 +12,7 @@ namespace UnityEngine
         internal bool m_ActiveSelf = true;
         internal bool m_IsAsset;          // off-scene (a prefab placeholder or an object being built)
         internal bool m_DontDestroy;
+        internal bool m_IsPlaceholder;    // blank scene/prefab content: it has whatever component the code asks for
         internal bool m_WasLive;          // activeInHierarchy as last propagated
         string m_Tag = "Untagged";
 
@@ -78,6 +79,13 @@ namespace UnityEngine
 
         public Component GetComponent(Type type)
         {
+            var found = FindComponent(type);
+            if (found == null && m_IsPlaceholder && !m_Destroyed && typeof(Component).IsAssignableFrom(type) && !type.IsAbstract
+                && !type.IsInterface && !typeof(Transform).IsAssignableFrom(type)) found = Engine.AddComponent(this, type, 1);
+            return found;
+        }
+        internal Component FindComponent(Type type)
+        {
             foreach (var c in m_Components) if (c.IsAlive && type.IsInstanceOfType(c)) return c;
             return null;
         }
@@ -114,7 +122,7 @@ namespace UnityEngine
             for (var t = m_Transform; t != null; t = t.m_Parent)
             {
                 if (!includeInactive && !t.m_GameObject.activeChain) continue;
-                var c = t.m_GameObject.GetComponent(type);
+                var c = t.m_GameObject.FindComponent(type);
                 if (c != null) return c;
             }
             return null;

@@ -198,6 +198,12 @@ namespace UnityEngine
             }
             if (typeof(Component).IsAssignableFrom(ft))
             {
+                // A reference to a component that the object or one of its parents carries (a card's menu) points there.
+                for (var t = owner == null ? null : owner.m_Transform; t != null; t = t.m_Parent)
+                {
+                    var up = t.m_GameObject.FindComponent(ft);
+                    if (up != null && !ReferenceEquals(up, target)) { f.SetValue(target, up); return; }
+                }
                 if (depth >= MaxDepth) return;
                 var child = NewChild(owner, f.Name);
                 var c = ft == typeof(Transform) ? child.m_Transform : Engine.AddComponent(child, ft, depth + 1);
@@ -242,6 +248,7 @@ namespace UnityEngine
                 owner.m_Transform.m_Children.Add(g.m_Transform);
             }
             if (!asset) g.m_IsAsset = false;
+            g.m_IsPlaceholder = true;
             g.m_WasLive = g.activeInHierarchy;
             return g;
         }

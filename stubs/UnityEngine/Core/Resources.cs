@@ -77,6 +77,7 @@ namespace UnityEngine
             if (s_Prefabs.TryGetValue(path, out g) && g) return g;
             var name = LastSegment(path);
             g = new GameObject(name, true);
+            g.m_IsPlaceholder = true;
             s_Prefabs[path] = g;
             var t = Engine.FindTypeByName(name, typeof(MonoBehaviour));
             if (t != null) Engine.AddComponent(g, t, 0);

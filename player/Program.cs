@@ -1,0 +1,42 @@
+// The host's part: plays the game's first scene the way the Unity player would, on the engine stand-in.
+// Usage: dotnet run --project player [-- FRAMES] [--server URL]   (or TURBONET_URL=URL)
+// Without FRAMES it runs until the main menu is pushed (at most 20000 frames).
+using System;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+static class Program
+{
+    static int Main(string[] args)
+    {
+        int frames = 20000;
+        bool untilMenu = true;
+        string server = Environment.GetEnvironmentVariable("TURBONET_URL");
+        for (int i = 0; i < args.Length; i++)
+        {
+            if (args[i] == "--server" && i + 1 < args.Length) server = args[++i];
+            else if (int.TryParse(args[i], out int n)) { frames = n; untilMenu = false; }
+        }
+
+        bool bailed = false;
+        SceneManager.sceneLoaded += (scene, mode) =>
+        {
+            // The bailout scene holds the Bailout screen.
+            if (scene.name != Scenes.bailoutScene) return;
+            bailed = true;
+            new GameObject("Bailout").AddComponent<Bailout>();
+        };
+
+        FrameLoop.Reset(Scenes.installAssets);
+        if (!string.IsNullOrEmpty(server)) DebugSettings.instance.turbonetUrl = server;
+        new GameObject("InstallAssets").AddComponent<InstallAssets>();
+
+        Func<bool> menuUp = () => MenuSystem.hasInstance && MenuSystem.instance.Peek() is MainMenu;
+        bool reached = FrameLoop.RunUntil(() => bailed || (untilMenu && menuUp()), frames);
+        Console.WriteLine("frames: " + FrameLoop.frame + ", scene: " + SceneManager.GetActiveScene().name
+            + ", main menu: " + (menuUp() ? "up" : "not up") + (bailed ? ", bailout" : ""));
+        FrameLoop.Quit();
+        if (bailed) return 2;
+        return untilMenu && !reached ? 1 : 0;
+    }
+}
