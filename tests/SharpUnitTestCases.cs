@@ -21,7 +21,8 @@ public class SharpUnitTestCases
         var game = Assembly.Load("Assembly-CSharp");
         var cases = SharpUnit.TestRunner.TestCases(game).FindAll(t => t.Name != "Achievements_Test");
         var failures = new System.Collections.Generic.List<string>();
-        foreach (var type in cases) failures.AddRange(SharpUnit.TestRunner.Run(type));
+        try { foreach (var type in cases) failures.AddRange(SharpUnit.TestRunner.Run(type)); }
+        finally { UnityEngine.FrameLoop.Reset(); Directory.Delete(root, true); }
 
         Assert.True(failures.Count == 0,
             "SharpUnit test cases run: " + string.Join(", ", cases.ConvertAll(t => t.Name)) +
