@@ -33,6 +33,8 @@ namespace Vectrosity
         {
             this.name = name;
             points3 = points ?? new List<Vector3>();
+            // An empty list given with a capacity is a line of that many points.
+            if (points3.Count == 0) while (points3.Count < points3.Capacity) points3.Add(Vector3.zero);
             this.texture = texture;
             lineWidth = width;
             this.lineType = lineType;
