@@ -5,24 +5,17 @@ using System.Reflection;
 using Xunit;
 
 // Runs the first commit's own SharpUnit test cases (src/*_Test.cs) through the SharpUnit stand-in.
-public class SharpUnitTestCases
+public class SharpUnitTestCases : GameTest
 {
     [Fact]
     public void FirstCommitTestCasesPass()
     {
-        var root = Path.Combine(Path.GetTempPath(), "sharpunit-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(root);
-        Environment.SetEnvironmentVariable("UNITY_DATA_ROOT", root);
-
-        UnityEngine.FrameLoop.Reset();
-
         InstallShippedAssets();
 
         var game = Assembly.Load("Assembly-CSharp");
         var cases = SharpUnit.TestRunner.TestCases(game).FindAll(t => t.Name != "Achievements_Test");
         var failures = new System.Collections.Generic.List<string>();
-        try { foreach (var type in cases) failures.AddRange(SharpUnit.TestRunner.Run(type)); }
-        finally { UnityEngine.FrameLoop.Reset(); Directory.Delete(root, true); }
+        foreach (var type in cases) failures.AddRange(SharpUnit.TestRunner.Run(type));
 
         Assert.True(failures.Count == 0,
             "SharpUnit test cases run: " + string.Join(", ", cases.ConvertAll(t => t.Name)) +
