@@ -38,24 +38,16 @@ public static class Alert
 		switch (type)
 		{
 		case Type.Ok:
-			AddButton(popup, "BUTTON_OK", ActionOk);
-			popup.backAction = ActionOk;
+			AddButtons(popup, ActionOk);
 			break;
 		case Type.OkDetails:
-			AddButton(popup, "BUTTON_DETAILS", ActionDetails);
-			AddButton(popup, "BUTTON_OK", ActionOk);
-			popup.backAction = ActionOk;
+			AddButtons(popup, ActionDetails, ActionOk);
 			break;
 		case Type.YesNo:
-			AddButton(popup, "BUTTON_YES", ActionYes);
-			AddButton(popup, "BUTTON_NO", ActionNo);
-			popup.backAction = ActionNo;
+			AddButtons(popup, ActionYes, ActionNo);
 			break;
 		case Type.YesNoCancel:
-			AddButton(popup, "BUTTON_YES", ActionYes);
-			AddButton(popup, "BUTTON_NO", ActionNo);
-			AddButton(popup, "BUTTON_CANCEL", ActionCancel);
-			popup.backAction = ActionCancel;
+			AddButtons(popup, ActionYes, ActionNo, ActionCancel);
 			break;
 		}
 
@@ -152,8 +144,16 @@ public static class Alert
 		};
 	}
 
-	static void AddButton(MessagePopup popup, string labelKey, string action)
+	/// <summary>
+	/// Buttons labelled BUTTON_OK, BUTTON_YES, ... after their actions; the back key acts as the
+	/// last one.
+	/// </summary>
+	static void AddButtons(MessagePopup popup, params string[] actions)
 	{
-		popup.AddButton(Language.GetTranslatedText(labelKey), action);
+		foreach (string action in actions)
+		{
+			popup.AddButton(Language.GetTranslatedText("BUTTON_" + action.ToUpperInvariant()), action);
+		}
+		popup.backAction = actions[actions.Length - 1];
 	}
 }

@@ -7,22 +7,10 @@ using UnityEngine;
 /// the way the end screen's next button does (new bike, mini shop, or leave); in the menus it
 /// simply pops.
 /// </summary>
-public class CelebrationMenu : Menu
+public class CelebrationMenu : FollowUpMenu
 {
 	[SerializeField]
-	private TurboLabel titleLabel;
-	[SerializeField]
-	private TurboLabel messageLabel;
-	[SerializeField]
-	private MenuButton continueButton;
-	[SerializeField]
-	private TurboLabel continueLabel;
-	[SerializeField]
-	private Animator animator;
-	[SerializeField]
 	private ParticleSystem fireworks;
-
-	private bool didContinue;
 
 	public void InitProDivisionsUnlocked()
 	{
@@ -80,26 +68,12 @@ public class CelebrationMenu : Menu
 	void Init(string celebration, string seenId, string title, string message)
 	{
 		MonoSingleton<PrivateProfile>.instance.SetHasSeen(seenId, true);
-
-		titleLabel.text = title;
-		messageLabel.text = message;
-		continueLabel.text = Language.GetTranslatedText("MENU_MINISHOP_CONTINUE_BUTTON");
-		if (string.IsNullOrEmpty(continueButton.functionName))
-		{
-			continueButton.functionName = "Continue";
-		}
-
-		animator.SetTrigger(celebration);
+		Show(celebration, title, message);
 	}
 
 	public override void OnEnter()
 	{
 		base.OnEnter();
-		didContinue = false;
-
-		// Continue (or the back key) is the only way on; the top bar shows no back button.
-		addBackButton = false;
-
 		if (fireworks != null)
 		{
 			fireworks.Play();
@@ -109,50 +83,16 @@ public class CelebrationMenu : Menu
 		gameSoundManager.PlayFireworksExplode(0.5f);
 	}
 
-	public override void OnClickBack()
+	protected override void ContinueAfterRace()
 	{
-		OnClickContinue();
-	}
-
-	void OnClickContinue()
-	{
-		MenuSystem menuSystem = MonoSingleton<MenuSystem>.instance;
-		if (didContinue || menuSystem.IsTransitioning())
-		{
-			return;
-		}
-		didContinue = true;
-
-		// Shown in the menus after leaving a race: the menu under it comes back.
-		if (!MonoSingleton<GameSystem>.hasInstance)
-		{
-			menuSystem.Pop();
-			return;
-		}
-
 		// After a race the end screen's order goes on: new bike, mini shop, leave.
 		if (EndScreenTools.shouldShowNewBikeMenu)
 		{
 			EndScreenTools.ShowNewBikeMenu(this);
 		}
-		else if (EndScreenTools.shouldShowMiniShopMenu)
-		{
-			EndScreenTools.ShowMiniShopMenu();
-		}
 		else
 		{
-			EndScreenTools.WaitForReplayRecording(this, () =>
-			{
-				DivisionItem divisionItem = MainMenuItemList.activeMainMenuItem as DivisionItem;
-				if (divisionItem != null)
-				{
-					MonoSingleton<AdManager>.instance.ShowAd("win_race", divisionItem.Play);
-				}
-				else
-				{
-					EndScreenTools.ExitToMenu();
-				}
-			});
+			base.ContinueAfterRace();
 		}
 	}
 }

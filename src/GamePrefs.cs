@@ -35,8 +35,8 @@ public static class GamePrefs
 
 	public static int recentlyExchangedGoldToCash
 	{
-		get { return PlayerPrefs.GetInt(prefix + "recentlyExchangedGoldToCash", 0); }
-		set { PlayerPrefs.SetInt(prefix + "recentlyExchangedGoldToCash", value); }
+		get { return GetInt("recentlyExchangedGoldToCash"); }
+		set { SetInt("recentlyExchangedGoldToCash", value); }
 	}
 
 	public static bool canShowUpgradePopup
@@ -49,8 +49,8 @@ public static class GamePrefs
 
 	public static int numXpVideosWatched
 	{
-		get { return PlayerPrefs.GetInt(prefix + "numXpVideosWatched", 0); }
-		set { PlayerPrefs.SetInt(prefix + "numXpVideosWatched", value); }
+		get { return GetInt("numXpVideosWatched"); }
+		set { SetInt("numXpVideosWatched", value); }
 	}
 
 	public static DateTime lastXpVideoTime
@@ -61,8 +61,8 @@ public static class GamePrefs
 
 	public static int numCashVideosWatched
 	{
-		get { return PlayerPrefs.GetInt(prefix + "numCashVideosWatched", 0); }
-		set { PlayerPrefs.SetInt(prefix + "numCashVideosWatched", value); }
+		get { return GetInt("numCashVideosWatched"); }
+		set { SetInt("numCashVideosWatched", value); }
 	}
 
 	public static DateTime lastCashVideoTime
@@ -75,8 +75,8 @@ public static class GamePrefs
 
 	public static int lastNotifiedJamRound
 	{
-		get { return PlayerPrefs.GetInt(prefix + "lastNotifiedJamRound", 0); }
-		set { PlayerPrefs.SetInt(prefix + "lastNotifiedJamRound", value); }
+		get { return GetInt("lastNotifiedJamRound"); }
+		set { SetInt("lastNotifiedJamRound", value); }
 	}
 
 	public static bool adjustPlayedJam
@@ -95,14 +95,14 @@ public static class GamePrefs
 
 	public static int numTwitterFollowers
 	{
-		get { return PlayerPrefs.GetInt(prefix + "numTwitterFollowers", 0); }
-		set { PlayerPrefs.SetInt(prefix + "numTwitterFollowers", value); }
+		get { return GetInt("numTwitterFollowers"); }
+		set { SetInt("numTwitterFollowers", value); }
 	}
 
 	public static int numFacebookFriends
 	{
-		get { return PlayerPrefs.GetInt(prefix + "numFacebookFriends", 0); }
-		set { PlayerPrefs.SetInt(prefix + "numFacebookFriends", value); }
+		get { return GetInt("numFacebookFriends"); }
+		set { SetInt("numFacebookFriends", value); }
 	}
 
 	public static bool isTwitterFollowed
@@ -160,14 +160,24 @@ public static class GamePrefs
 		}
 	}
 
+	private static int GetInt(string name, int defaultValue = 0)
+	{
+		return PlayerPrefs.GetInt(prefix + name, defaultValue);
+	}
+
+	private static void SetInt(string name, int value)
+	{
+		PlayerPrefs.SetInt(prefix + name, value);
+	}
+
 	private static bool GetBool(string name, bool defaultValue)
 	{
-		return PlayerPrefs.GetInt(prefix + name, defaultValue ? 1 : 0) != 0;
+		return GetInt(name, defaultValue ? 1 : 0) != 0;
 	}
 
 	private static void SetBool(string name, bool value)
 	{
-		PlayerPrefs.SetInt(prefix + name, value ? 1 : 0);
+		SetInt(name, value ? 1 : 0);
 	}
 
 	/// <summary>
@@ -215,14 +225,9 @@ public static class GamePrefs
 
 	private static void SetScrollPosition(string name, InfiniteScroll.ScrollPosition? value)
 	{
-		if (value == null)
-		{
-			PlayerPrefs.DeleteKey(prefix + name);
-			return;
-		}
 		CultureInfo invariant = CultureInfo.InvariantCulture;
-		InfiniteScroll.ScrollPosition position = value.Value;
-		PlayerPrefs.SetString(prefix + name, string.Join(";",
+		InfiniteScroll.ScrollPosition position = value.GetValueOrDefault();
+		SetString(name, value == null ? null : string.Join(";",
 			position.position.ToString("R", invariant),
 			position.clip.ToString("R", invariant),
 			position.firstIndex.ToString(invariant),

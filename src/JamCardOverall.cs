@@ -41,10 +41,7 @@ public class JamCardOverall : JamCardBase
     public JamCardDivision divisionCard;
 
     private BoardId boardId;
-    private CachedBoardRanks cachedRanks;
-    private CachedBoardLeaders cachedLeaders;
-    private FileCacheListener ranksListener;
-    private FileCacheListener leadersListener;
+    private JamCardTools.BoardStats boardStats;
     private bool isDivisionCardDirty;
 
     /// <summary>
@@ -61,31 +58,21 @@ public class JamCardOverall : JamCardBase
 
     protected override void Start()
     {
-        JamMenu parentMenu = NGUITools.FindInParents<JamMenu>(gameObject);
-        if (parentMenu != null)
-        {
-            jamMenu = parentMenu;
-        }
-
+        JamCardTools.UseParentMenu(this);
         base.Start();
     }
 
     public void Init(BoardId boardId)
     {
         this.boardId = boardId;
-
-        JamManager jamManager = MonoSingleton<TurboNet>.instance.jamManager;
-        cachedRanks = jamManager.GetCachedBoardRanks(boardId.id);
-        cachedLeaders = jamManager.GetCachedBoardLeaders(boardId.id);
-        ranksListener = new FileCacheListener((fileStatus, status, errorMessage) =>
+        boardStats = new JamCardTools.BoardStats(boardId.id, (fileStatus, status, errorMessage) =>
             {
                 UpdateStats();
                 if (status == FileCacheStatus.Success)
                 {
                     isDivisionCardDirty = true;
                 }
-            });
-        leadersListener = new FileCacheListener((fileStatus, status, errorMessage) => UpdateStats());
+            }, (fileStatus, status, errorMessage) => UpdateStats());
     }
 
     /// <summary>
@@ -98,18 +85,7 @@ public class JamCardOverall : JamCardBase
         isDivisionCardDirty = true;
 
         JamRound jamRound = MonoSingleton<TurboNet>.instance.jamManager.jamRound;
-        long myScore = jamRound == null ? 0 : jamRound.GetCombinedScore();
-        BoardRankList ranks = cachedRanks.Get();
-        BoardRank rank = ranks == null ? null : ranks.GetRankByBoardId(boardId.id);
-        if (RaceTimeUtil.IsValid(myScore) && rank != null && (!rank.score.HasValue || myScore < rank.score.Value))
-        {
-            cachedRanks.RefreshNow(ranksListener);
-        }
-        else
-        {
-            cachedRanks.Refresh(ranksListener);
-        }
-        cachedLeaders.Refresh(leadersListener);
+        boardStats.Refresh(jamRound == null ? 0 : jamRound.GetCombinedScore());
     }
 
     public override void ClearStats()
@@ -123,13 +99,11 @@ public class JamCardOverall : JamCardBase
         playersLabel.text = "-";
         attemptsLabel.text = "-";
 
-        if (cachedRanks != null)
+        if (boardStats != null)
         {
-            cachedRanks.MarkOutOfDate();
-            cachedLeaders.MarkOutOfDate();
+            boardStats.MarkOutOfDate();
         }
     }
-
 
     private void UpdateStats()
     {
@@ -139,59 +113,15 @@ public class JamCardOverall : JamCardBase
         playersLabel.text = jamRound == null ? "-" : jamRound.players.ToString("n0");
         attemptsLabel.text = jamRound == null ? "-" : jamRound.userAttempts.ToString("n0");
 
-        BetterHighscore best = null;
-        CachedBoardLeaders.Leaders leaders = cachedLeaders.Get();
-        if (leaders != null)
-        {
-            foreach (BetterHighscore leader in leaders.leaders)
-            {
-                if (leader.boardId == null || leader.boardId == boardId.id)
-                {
-                    best = leader;
-                    break;
-                }
-            }
-        }
-
-        if (best != null)
-        {
-            bestTimeLabel.text = RaceTimeUtil.FormatScore(best.score, "-");
-            bestNameLabel.text = string.IsNullOrEmpty(best.username) ? (best.name ?? string.Empty) : best.username;
-            long difference = myScore - best.score;
-            differenceLabel.text = (RaceTimeUtil.IsValid(myScore) && difference > 0) ? "+" + RaceTimeUtil.FormatScore(difference) : string.Empty;
-        }
-        else
-        {
-            bestTimeLabel.text = "-";
-            bestNameLabel.text = string.Empty;
-            differenceLabel.text = string.Empty;
-        }
-
-        BoardRankList ranks = cachedRanks.Get();
-        BoardRank rank = ranks == null ? null : ranks.GetRankByBoardId(boardId.id);
-        if (rank != null && rank.rank.HasValue && RaceTimeUtil.IsValid(myScore))
-        {
-            rankLabel.text = string.Format("#{0:n0}", rank.rank.Value + 1);
-            string percent = rank.GetPercentString();
-            percentLabel.text = percent == null ? string.Empty : percent + "%";
-        }
-        else
-        {
-            rankLabel.text = "-";
-            percentLabel.text = string.Empty;
-        }
+        boardStats.ShowBest(myScore, bestTimeLabel, bestNameLabel, differenceLabel);
+        boardStats.ShowRank(myScore, rankLabel, percentLabel);
     }
 
     private void Update()
     {
-        if (ranksListener != null)
+        if (boardStats != null)
         {
-            ranksListener.Poll();
-        }
-
-        if (leadersListener != null)
-        {
-            leadersListener.Poll();
+            boardStats.Poll();
         }
 
         // The division card forecasts from the rank, once per change, after the cards are laid out.

@@ -28,12 +28,7 @@ public class JamCardQuest : JamCardBase
 
     protected override void Start()
     {
-        JamMenu parentMenu = NGUITools.FindInParents<JamMenu>(gameObject);
-        if (parentMenu != null)
-        {
-            jamMenu = parentMenu;
-        }
-
+        JamCardTools.UseParentMenu(this);
         base.Start();
     }
 

@@ -11,12 +11,7 @@ public class JamCardShop : JamCardBase
 
     protected override void Start()
     {
-        JamMenu parentMenu = NGUITools.FindInParents<JamMenu>(gameObject);
-        if (parentMenu != null)
-        {
-            jamMenu = parentMenu;
-        }
-
+        JamCardTools.UseParentMenu(this);
         base.Start();
     }
 

@@ -44,10 +44,7 @@ public class JamCardTrack : JamCardBase
         private set;
     }
 
-    private CachedBoardRanks cachedRanks;
-    private CachedBoardLeaders cachedLeaders;
-    private FileCacheListener ranksListener;
-    private FileCacheListener leadersListener;
+    private JamCardTools.BoardStats boardStats;
 
     /// <summary>
     /// The level of the current round that this card shows; null once the round no longer has it.
@@ -63,26 +60,14 @@ public class JamCardTrack : JamCardBase
 
     protected override void Start()
     {
-        // Cards are clones of the menu's template, so the menu they were placed in is the one they
-        // play and scroll in.
-        JamMenu parentMenu = NGUITools.FindInParents<JamMenu>(gameObject);
-        if (parentMenu != null)
-        {
-            jamMenu = parentMenu;
-        }
-
+        JamCardTools.UseParentMenu(this);
         base.Start();
     }
 
     public void Init(BoardId boardId)
     {
         this.boardId = boardId;
-
-        JamManager jamManager = MonoSingleton<TurboNet>.instance.jamManager;
-        cachedRanks = jamManager.GetCachedBoardRanks(boardId.id);
-        cachedLeaders = jamManager.GetCachedBoardLeaders(boardId.id);
-        ranksListener = new FileCacheListener((fileStatus, status, errorMessage) => UpdateStats());
-        leadersListener = new FileCacheListener((fileStatus, status, errorMessage) => UpdateStats());
+        boardStats = new JamCardTools.BoardStats(boardId.id, (fileStatus, status, errorMessage) => UpdateStats(), (fileStatus, status, errorMessage) => UpdateStats());
     }
 
     /// <summary>
@@ -94,18 +79,7 @@ public class JamCardTrack : JamCardBase
         UpdateStats();
 
         JamRound.Level currentLevel = level;
-        long myScore = currentLevel == null ? 0 : currentLevel.GetScore();
-        BoardRankList ranks = cachedRanks.Get();
-        BoardRank rank = ranks == null ? null : ranks.GetRankByBoardId(boardId.id);
-        if (RaceTimeUtil.IsValid(myScore) && rank != null && (!rank.score.HasValue || myScore < rank.score.Value))
-        {
-            cachedRanks.RefreshNow(ranksListener);
-        }
-        else
-        {
-            cachedRanks.Refresh(ranksListener);
-        }
-        cachedLeaders.Refresh(leadersListener);
+        boardStats.Refresh(currentLevel == null ? 0 : currentLevel.GetScore());
     }
 
     public override void ClearStats()
@@ -118,10 +92,9 @@ public class JamCardTrack : JamCardBase
         percentLabel.text = string.Empty;
         attemptsLabel.text = "-";
 
-        if (cachedRanks != null)
+        if (boardStats != null)
         {
-            cachedRanks.MarkOutOfDate();
-            cachedLeaders.MarkOutOfDate();
+            boardStats.MarkOutOfDate();
         }
     }
 
@@ -132,60 +105,15 @@ public class JamCardTrack : JamCardBase
         myTimeLabel.text = RaceTimeUtil.FormatScore(myScore, "-");
         attemptsLabel.text = currentLevel == null ? "-" : currentLevel.userAttempts.ToString("n0");
 
-        BetterHighscore best = null;
-        CachedBoardLeaders.Leaders leaders = cachedLeaders.Get();
-        if (leaders != null)
-        {
-            foreach (BetterHighscore leader in leaders.leaders)
-            {
-                if (leader.boardId == null || leader.boardId == boardId.id)
-                {
-                    best = leader;
-                    break;
-                }
-            }
-        }
-
-        if (best != null)
-        {
-            bestTimeLabel.text = RaceTimeUtil.FormatScore(best.score, "-");
-            bestNameLabel.text = string.IsNullOrEmpty(best.username) ? (best.name ?? string.Empty) : best.username;
-            // Only a time behind the best is shown; the best player sees no difference.
-            long difference = myScore - best.score;
-            differenceLabel.text = (RaceTimeUtil.IsValid(myScore) && difference > 0) ? "+" + RaceTimeUtil.FormatScore(difference) : string.Empty;
-        }
-        else
-        {
-            bestTimeLabel.text = "-";
-            bestNameLabel.text = string.Empty;
-            differenceLabel.text = string.Empty;
-        }
-
-        BoardRankList ranks = cachedRanks.Get();
-        BoardRank rank = ranks == null ? null : ranks.GetRankByBoardId(boardId.id);
-        if (rank != null && rank.rank.HasValue && RaceTimeUtil.IsValid(myScore))
-        {
-            rankLabel.text = string.Format("#{0:n0}", rank.rank.Value + 1);
-            string percent = rank.GetPercentString();
-            percentLabel.text = percent == null ? string.Empty : percent + "%";
-        }
-        else
-        {
-            rankLabel.text = "-";
-            percentLabel.text = string.Empty;
-        }
+        boardStats.ShowBest(myScore, bestTimeLabel, bestNameLabel, differenceLabel);
+        boardStats.ShowRank(myScore, rankLabel, percentLabel);
     }
 
     private void Update()
     {
-        if (ranksListener != null)
+        if (boardStats != null)
         {
-            ranksListener.Poll();
-        }
-
-        if (leadersListener != null)
-        {
-            leadersListener.Poll();
+            boardStats.Poll();
         }
     }
 

@@ -9,13 +9,8 @@ using UnityEngine;
 /// (plus the overall row) to watch the best replays or open the full leaderboard. Tabs switch
 /// between the world, national, regional and friends boards.
 /// </summary>
-public class JamStatsPopup : Popup
+public class JamStatsPopup : LeaderboardTabsPopup
 {
-    const int worldIndex = 0;
-    const int nationalIndex = 1;
-    const int regionalIndex = 2;
-    const int friendsIndex = 3;
-
     [SerializeField]
     private TurboLabel titleLabel;
 
@@ -55,14 +50,7 @@ public class JamStatsPopup : Popup
     [SerializeField]
     private JamStatsPlayer myPlayer;
 
-    /// <summary>
-    /// One marker per tab, in leaderboard index order.
-    /// </summary>
-    [SerializeField]
-    private GameObject[] tabHighlights;
-
     private JamRound jamRound;
-    private int leaderboardIndex;
     private readonly List<JamStatsTrack> rows = new List<JamStatsTrack>();
     private LeaderboardManager.CachedLeaderboard cachedLeaderboard;
 
@@ -137,14 +125,9 @@ public class JamStatsPopup : Popup
         return string.Format("#{0:n0}/{1:n0}", rank.Value + 1, numberOfScores.Value);
     }
 
-    private void ShowLeaderboard(int index)
+    protected override void ShowLeaderboard(int index)
     {
-        leaderboardIndex = index;
-        for (int i = 0; i < tabHighlights.Length; ++i)
-        {
-            tabHighlights[i].SetActive(i == index);
-        }
-
+        base.ShowLeaderboard(index);
         BuildRows();
         FetchTopPlayers();
     }
@@ -188,21 +171,7 @@ public class JamStatsPopup : Popup
         cachedLeaderboard = null;
 
         TurboNet turboNet = MonoSingleton<TurboNet>.instance;
-        PublicProfile me = PublicProfile.GetMe();
-        string boardId = null;
-        switch (leaderboardIndex)
-        {
-            case worldIndex:
-            case friendsIndex:
-                boardId = jamRound.boardId.id;
-                break;
-            case nationalIndex:
-                boardId = jamRound.boardId.GetNationalId(me.nation);
-                break;
-            case regionalIndex:
-                boardId = jamRound.boardId.GetRegionalId(me.nation, me.region);
-                break;
-        }
+        string boardId = GetBoardId(jamRound.boardId, leaderboardIndex);
 
         // Without a nation (or region) there is no such board to show.
         if (boardId == null)
@@ -279,34 +248,6 @@ public class JamStatsPopup : Popup
         if (cachedLeaderboard != null)
         {
             cachedLeaderboard.Poll();
-        }
-    }
-
-    private void OnClickWorld()
-    {
-        ShowLeaderboard(worldIndex);
-    }
-
-    private void OnClickNational()
-    {
-        ShowLeaderboard(nationalIndex);
-    }
-
-    private void OnClickRegional()
-    {
-        ShowLeaderboard(regionalIndex);
-    }
-
-    private void OnClickFriends()
-    {
-        ShowLeaderboard(friendsIndex);
-    }
-
-    private void OnClickProfile(MenuButton.ClickEvent e)
-    {
-        if (e.arguments.Count > 0 && !string.IsNullOrEmpty(e.arguments[0]) && e.arguments[0] != "not_logged_in_player")
-        {
-            PlayerProfilePopup.Show(e.arguments[0]);
         }
     }
 

@@ -9,30 +9,18 @@ using UnityEngine;
 /// raced or watched (LeaderboardPanel.WatchOrPlay); every row opens the player's profile. Pulling
 /// the list down reloads it, scrolling to its end loads the next page.
 /// </summary>
-public class LeaderboardPopup : Popup
+public class LeaderboardPopup : LeaderboardTabsPopup
 {
-    const int worldIndex = 0;
-    const int nationalIndex = 1;
-    const int regionalIndex = 2;
-    const int friendsIndex = 3;
-
     [SerializeField]
     private TurboLabel titleLabel;
 
     [SerializeField]
     private LeaderboardPanel leaderboardPanel;
 
-    /// <summary>
-    /// One marker per tab, in leaderboard index order.
-    /// </summary>
-    [SerializeField]
-    private GameObject[] tabHighlights;
-
     private TrackDescriptor track;
     private BoardId boardId;
     private bool clickedFromResults;
     private CachedJamEvent cachedEvent;
-    private int leaderboardIndex;
     private bool isPanelInitialized;
 
     private LeaderboardManager.CachedLeaderboard cachedLeaderboard;
@@ -93,21 +81,9 @@ public class LeaderboardPopup : Popup
         leaderboardPanel.enablePlay = type != LeaderboardPanel.Type.JamCombined;
     }
 
-    /// <summary>
-    /// The board shown on a tab; null when the player has no nation (or region) for it.
-    /// </summary>
     private string GetBoardId(int index)
     {
-        PublicProfile me = PublicProfile.GetMe();
-        switch (index)
-        {
-            case nationalIndex:
-                return boardId.GetNationalId(me.nation);
-            case regionalIndex:
-                return boardId.GetRegionalId(me.nation, me.region);
-            default:
-                return boardId.id;
-        }
+        return GetBoardId(boardId, index);
     }
 
     private LocalScores.Score GetLocalScore(string id)
@@ -115,14 +91,9 @@ public class LeaderboardPopup : Popup
         return MonoSingleton<TurboNet>.instance.GetLocalScores().FindScore(id);
     }
 
-    private void ShowLeaderboard(int index)
+    protected override void ShowLeaderboard(int index)
     {
-        leaderboardIndex = index;
-        for (int i = 0; i < tabHighlights.Length; ++i)
-        {
-            tabHighlights[i].SetActive(i == index);
-        }
-
+        base.ShowLeaderboard(index);
         cachedLeaderboard = null;
         cachedNextPage = null;
 
@@ -259,26 +230,6 @@ public class LeaderboardPopup : Popup
         }
     }
 
-    private void OnClickWorld()
-    {
-        ShowLeaderboard(worldIndex);
-    }
-
-    private void OnClickNational()
-    {
-        ShowLeaderboard(nationalIndex);
-    }
-
-    private void OnClickRegional()
-    {
-        ShowLeaderboard(regionalIndex);
-    }
-
-    private void OnClickFriends()
-    {
-        ShowLeaderboard(friendsIndex);
-    }
-
     private void OnClickRetry()
     {
         leaderboardPanel.ShowRetry(false, false);
@@ -311,15 +262,6 @@ public class LeaderboardPopup : Popup
             popup.Init("leaderboard");
             popup.onClickDone = () => ShowLeaderboard(leaderboardIndex);
             popupSystem.Push(popup);
-        }
-    }
-
-    private void OnClickProfile(MenuButton.ClickEvent e)
-    {
-        string userId = GetArgument(e.arguments, 0);
-        if (!string.IsNullOrEmpty(userId) && userId != "not_logged_in_player")
-        {
-            PlayerProfilePopup.Show(userId);
         }
     }
 

@@ -6,12 +6,8 @@ using VirtualItems;
 /// can now afford, or, once a bike's pro version is unlocked, offers it fully upgraded. The bike
 /// can be bought here; continue goes on to the mini shop or leaves the race.
 /// </summary>
-public class NewBikeMenu : Menu
+public class NewBikeMenu : FollowUpMenu
 {
-	[SerializeField]
-	private TurboLabel titleLabel;
-	[SerializeField]
-	private TurboLabel messageLabel;
 	[SerializeField]
 	private BikeShopItem bikeCard;
 	[SerializeField]
@@ -19,16 +15,9 @@ public class NewBikeMenu : Menu
 	[SerializeField]
 	private TurboLabel buyLabel;
 	[SerializeField]
-	private MenuButton continueButton;
-	[SerializeField]
-	private TurboLabel continueLabel;
-	[SerializeField]
-	private Animator animator;
-	[SerializeField]
 	private ParticleSystem purchaseParticles;
 
 	private VirtualBikeItem offer;
-	private bool didContinue;
 
 	/// <summary>
 	/// The pro version of an owned bike was unlocked: the fully upgraded bike is offered.
@@ -63,20 +52,12 @@ public class NewBikeMenu : Menu
 		{
 			buyButton.functionName = "Buy";
 		}
-		if (string.IsNullOrEmpty(continueButton.functionName))
-		{
-			continueButton.functionName = "Continue";
-		}
-
-		titleLabel.text = title;
-		messageLabel.text = message;
-		continueLabel.text = Language.GetTranslatedText("MENU_MINISHOP_CONTINUE_BUTTON");
 
 		MonoSingleton<VirtualItemList>.instance.UpdateABTestPrices();
 		bikeCard.Init(bike, true, false);
 		UpdateBuyButton();
 
-		animator.SetTrigger(animation);
+		Show(animation, title, message);
 	}
 
 	void UpdateBuyButton()
@@ -92,14 +73,7 @@ public class NewBikeMenu : Menu
 	public override void OnEnter()
 	{
 		base.OnEnter();
-		didContinue = false;
-		addBackButton = false;
 		MonoSingleton<GameSoundManager>.instance.PlayNewBikeCheers();
-	}
-
-	public override void OnClickBack()
-	{
-		OnClickContinue();
 	}
 
 	/// <summary>
@@ -138,42 +112,6 @@ public class NewBikeMenu : Menu
 			{
 				playerBike.bikeNode.ReloadSkins();
 			}
-		}
-	}
-
-	void OnClickContinue()
-	{
-		MenuSystem menuSystem = MonoSingleton<MenuSystem>.instance;
-		if (didContinue || menuSystem.IsTransitioning())
-		{
-			return;
-		}
-		didContinue = true;
-
-		if (!MonoSingleton<GameSystem>.hasInstance)
-		{
-			menuSystem.Pop();
-			return;
-		}
-
-		if (EndScreenTools.shouldShowMiniShopMenu)
-		{
-			EndScreenTools.ShowMiniShopMenu();
-		}
-		else
-		{
-			EndScreenTools.WaitForReplayRecording(this, () =>
-			{
-				DivisionItem divisionItem = MainMenuItemList.activeMainMenuItem as DivisionItem;
-				if (divisionItem != null)
-				{
-					MonoSingleton<AdManager>.instance.ShowAd("win_race", divisionItem.Play);
-				}
-				else
-				{
-					EndScreenTools.ExitToMenu();
-				}
-			});
 		}
 	}
 }

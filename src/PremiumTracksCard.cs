@@ -1,21 +1,11 @@
 /// <summary>
 /// Main-menu card that opens the list of unlocked premium tracks.
 /// </summary>
-public class PremiumTracksCard : MainMenuCard
+public class PremiumTracksCard : TimeAttackCard
 {
-	public void OnClickPlay()
+	protected override bool isPremiumTracks
 	{
-		if (!areInteractionsAllowed)
-		{
-			return;
-		}
-		mainMenu.SaveScrollPosition(item);
-		item.OnPlay();
-
-		MenuSystem menuSystem = MonoSingleton<MenuSystem>.instance;
-		TimeAttackMenu menu = menuSystem.CreateMenu<TimeAttackMenu>("TimeAttackMenu");
-		menu.Init(true);
-		menuSystem.Push(menu);
+		get { return true; }
 	}
 
 	/// <summary>

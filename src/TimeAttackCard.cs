@@ -3,6 +3,14 @@
 /// </summary>
 public class TimeAttackCard : MainMenuCard
 {
+	/// <summary>
+	/// The list opened holds the premium tracks instead (PremiumTracksCard).
+	/// </summary>
+	protected virtual bool isPremiumTracks
+	{
+		get { return false; }
+	}
+
 	public void OnClickPlay()
 	{
 		if (!areInteractionsAllowed)
@@ -14,7 +22,7 @@ public class TimeAttackCard : MainMenuCard
 
 		MenuSystem menuSystem = MonoSingleton<MenuSystem>.instance;
 		TimeAttackMenu menu = menuSystem.CreateMenu<TimeAttackMenu>("TimeAttackMenu");
-		menu.Init(false);
+		menu.Init(isPremiumTracks);
 		menuSystem.Push(menu);
 	}
 }

@@ -157,15 +157,7 @@ public static class TimeUtil
 		int hours = minutes / 60;
 		minutes -= hours * 60;
 
-		if (days > 0)
-		{
-			return Join(Language.GetTranslatedText("MENU_JAM_DAYS", days), hours > 0 ? Language.GetTranslatedText("MENU_JAM_HOURS", hours) : null);
-		}
-		if (hours > 0)
-		{
-			return Join(Language.GetTranslatedText("MENU_JAM_HOURS", hours), minutes > 0 ? Language.GetTranslatedText("MENU_JAM_MINUTES", minutes) : null);
-		}
-		return Language.GetTranslatedText("MENU_JAM_MINUTES", minutes);
+		return GetLocalizedTwoLargestUnits("MENU_JAM_DAYS", days, "MENU_JAM_HOURS", hours, "MENU_JAM_MINUTES", minutes);
 	}
 
 	/// <summary>
@@ -180,15 +172,7 @@ public static class TimeUtil
 		int days = hours / 24;
 		hours -= days * 24;
 
-		if (weeks > 0)
-		{
-			return Join(Language.GetTranslatedText("GENERAL_TIME_WEEKS", weeks), days > 0 ? Language.GetTranslatedText("MENU_JAM_DAYS", days) : null);
-		}
-		if (days > 0)
-		{
-			return Join(Language.GetTranslatedText("MENU_JAM_DAYS", days), hours > 0 ? Language.GetTranslatedText("MENU_JAM_HOURS", hours) : null);
-		}
-		return Language.GetTranslatedText("MENU_JAM_HOURS", hours);
+		return GetLocalizedTwoLargestUnits("GENERAL_TIME_WEEKS", weeks, "MENU_JAM_DAYS", days, "MENU_JAM_HOURS", hours);
 	}
 
 	public static string TimeUntilDateText(DateTime now, DateTime end, string textIfPassed)
@@ -198,6 +182,23 @@ public static class TimeUtil
 			return textIfPassed;
 		}
 		return GetLocalizedDaysHoursMinutes(end - now);
+	}
+
+	/// <summary>
+	/// The largest of three units that is not zero (the smallest one even when it is), followed by
+	/// the next smaller one unless that is zero.
+	/// </summary>
+	private static string GetLocalizedTwoLargestUnits(string largeKey, int large, string middleKey, int middle, string smallKey, int small)
+	{
+		if (large > 0)
+		{
+			return Join(Language.GetTranslatedText(largeKey, large), middle > 0 ? Language.GetTranslatedText(middleKey, middle) : null);
+		}
+		if (middle > 0)
+		{
+			return Join(Language.GetTranslatedText(middleKey, middle), small > 0 ? Language.GetTranslatedText(smallKey, small) : null);
+		}
+		return Language.GetTranslatedText(smallKey, small);
 	}
 
 	private static string Join(string first, string second)

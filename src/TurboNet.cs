@@ -340,15 +340,8 @@ public class TurboNet : MonoSingleton<TurboNet>
 		AddIfSet(input, "gameCircleId", gameCircleId);
 		AddIfSet(input, "steamId", steamId);
 
-		SendPolled("isconnected", input, (responseData, success, status) =>
-		{
-			if (!success)
-			{
-				onFailed(status, responseData.GetValue("errorMessage", "MISSING ERROR MESSAGE!"));
-				return;
-			}
-			onResult(responseData.GetValue<string>("userId", null), responseData.GetValue<string>("username", null));
-		});
+		SendPolled("isconnected", input, responseData =>
+			onResult(responseData.GetValue<string>("userId", null), responseData.GetValue<string>("username", null)), onFailed);
 	}
 
 	public void IsUsernameAvailable(string username, bool isFinal, Action<string, bool> onResult, Action<ResponseStatus, string> onFailed)
@@ -357,15 +350,8 @@ public class TurboNet : MonoSingleton<TurboNet>
 		input["username"] = username;
 		input["isFinal"] = isFinal;
 
-		SendPolled("isusernameavailable", input, (responseData, success, status) =>
-		{
-			if (!success)
-			{
-				onFailed(status, responseData.GetValue("errorMessage", "MISSING ERROR MESSAGE!"));
-				return;
-			}
-			onResult(responseData.GetValue<string>("suggestion", null), responseData.GetValue("available", false));
-		});
+		SendPolled("isusernameavailable", input, responseData =>
+			onResult(responseData.GetValue<string>("suggestion", null), responseData.GetValue("available", false)), onFailed);
 	}
 
 	/// <summary>
@@ -381,13 +367,8 @@ public class TurboNet : MonoSingleton<TurboNet>
 		input["userId"] = userId;
 		input["keys"] = new[] { profile.identifier };
 
-		SendPolled("getuserdata", input, (responseData, success, status) =>
+		SendPolled("getuserdata", input, responseData =>
 		{
-			if (!success)
-			{
-				onFailed(status, responseData.GetValue("errorMessage", "MISSING ERROR MESSAGE!"));
-				return;
-			}
 			try
 			{
 				var data = responseData.GetValue<Dictionary<string, object>>("data", null);
@@ -404,16 +385,24 @@ public class TurboNet : MonoSingleton<TurboNet>
 				return;
 			}
 			onSuccess(profile);
-		});
+		}, onFailed);
 	}
 
-	private void SendPolled(string servlet, Dictionary<string, object> input, TNRequestHandler.TNResponseDelegate onFinish)
+	/// <summary>
+	/// Sends the request on a polled client; a failure goes to onFailed with the server's message.
+	/// </summary>
+	private void SendPolled(string servlet, Dictionary<string, object> input, Action<IDictionary<string, object>> onSuccess, Action<ResponseStatus, string> onFailed)
 	{
 		Client client = InstantiateClient();
 		client.SendRequest(servlet, input, (responseData, success, status) =>
 		{
 			StopPollingClient(client);
-			onFinish(responseData, success, status);
+			if (!success)
+			{
+				onFailed(status, responseData.GetValue("errorMessage", "MISSING ERROR MESSAGE!"));
+				return;
+			}
+			onSuccess(responseData);
 		});
 		PollClient(client);
 	}
@@ -762,14 +751,8 @@ public class TurboNet : MonoSingleton<TurboNet>
 		}
 
 		leaderboardManager.Poll();
-		if (jamManager != null)
-		{
-			jamManager.Poll();
-		}
-		if (powerUserNotification != null)
-		{
-			powerUserNotification.Poll();
-		}
+		PollIfSet(jamManager);
+		PollIfSet(powerUserNotification);
 
 		if (useLowResources)
 		{
@@ -781,29 +764,22 @@ public class TurboNet : MonoSingleton<TurboNet>
 			followings.Poll();
 			followManager.Poll();
 		}
-		if (facebookFriendManager != null)
-		{
-			facebookFriendManager.Poll();
-		}
-		if (twitterFriendManager != null)
-		{
-			twitterFriendManager.Poll();
-		}
-		if (googlePlayFriendManager != null)
-		{
-			googlePlayFriendManager.Poll();
-		}
-		if (m_jamEventManager != null)
-		{
-			m_jamEventManager.Poll();
-		}
-		if (m_gameEventManager != null)
-		{
-			m_gameEventManager.Poll();
-		}
+		PollIfSet(facebookFriendManager);
+		PollIfSet(twitterFriendManager);
+		PollIfSet(googlePlayFriendManager);
+		PollIfSet(m_jamEventManager);
+		PollIfSet(m_gameEventManager);
 		if (m_humanOpponentDownloader != null)
 		{
 			m_humanOpponentDownloader.Poll();
+		}
+	}
+
+	private static void PollIfSet(Pollable pollable)
+	{
+		if (pollable != null)
+		{
+			pollable.Poll();
 		}
 	}
 

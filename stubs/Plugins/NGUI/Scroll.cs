@@ -100,26 +100,14 @@ public class UIScrollView : MonoBehaviour
     public bool canMoveVertically { get { return movement == Movement.Vertical || movement == Movement.Unrestricted || (movement == Movement.Custom && customMovement.y != 0f); } }
     public virtual Bounds bounds { get { return NGUIMath.CalculateRelativeWidgetBounds(transform, transform); } }
 
-    public virtual bool shouldMoveHorizontally
-    {
-        get
-        {
-            float size = bounds.size.x;
-            UIPanel p = panel;
-            if (p.clipping == UIDrawCall.Clipping.SoftClip) size += p.clipSoftness.x * 2f;
-            return Mathf.RoundToInt(size - p.width) > 0;
-        }
-    }
+    public virtual bool shouldMoveHorizontally { get { UIPanel p = panel; return IsLargerThanPanel(bounds.size.x, p.clipSoftness.x, p.width); } }
+    public virtual bool shouldMoveVertically { get { UIPanel p = panel; return IsLargerThanPanel(bounds.size.y, p.clipSoftness.y, p.height); } }
 
-    public virtual bool shouldMoveVertically
+    // Content of this size (widened by a soft clip's edges) does not fit the panel's view.
+    bool IsLargerThanPanel(float size, float softness, float panelSize)
     {
-        get
-        {
-            float size = bounds.size.y;
-            UIPanel p = panel;
-            if (p.clipping == UIDrawCall.Clipping.SoftClip) size += p.clipSoftness.y * 2f;
-            return Mathf.RoundToInt(size - p.height) > 0;
-        }
+        if (panel.clipping == UIDrawCall.Clipping.SoftClip) size += softness * 2f;
+        return Mathf.RoundToInt(size - panelSize) > 0;
     }
 
     void OnEnable() { if (!list.Contains(this)) list.Add(this); }

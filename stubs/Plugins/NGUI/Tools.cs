@@ -61,8 +61,7 @@ public class EventDelegate
     {
         if (list == null) return null;
         var ed = new EventDelegate(callback);
-        list.Clear();
-        list.Add(ed);
+        Set(list, ed);
         return ed;
     }
 
@@ -94,19 +93,15 @@ public class EventDelegate
         list.Add(ev);
     }
 
-    public static bool Remove(List<EventDelegate> list, Callback callback)
-    {
-        if (list == null) return false;
-        for (int i = 0; i < list.Count; i++)
-            if (list[i] != null && list[i].Equals(callback)) { list.RemoveAt(i); return true; }
-        return false;
-    }
+    public static bool Remove(List<EventDelegate> list, Callback callback) { return RemoveFirstEqual(list, callback); }
+    public static bool Remove(List<EventDelegate> list, EventDelegate ev) { return RemoveFirstEqual(list, ev); }
 
-    public static bool Remove(List<EventDelegate> list, EventDelegate ev)
+    // Removes the first delegate equal to the callback or delegate given.
+    static bool RemoveFirstEqual(List<EventDelegate> list, object callbackOrDelegate)
     {
         if (list == null) return false;
         for (int i = 0; i < list.Count; i++)
-            if (list[i] != null && list[i].Equals(ev)) { list.RemoveAt(i); return true; }
+            if (list[i] != null && list[i].Equals(callbackOrDelegate)) { list.RemoveAt(i); return true; }
         return false;
     }
 }
@@ -148,15 +143,7 @@ public static class NGUITools
     public static GameObject AddChild(GameObject parent, bool undo)
     {
         var go = new GameObject();
-        if (parent != null)
-        {
-            Transform t = go.transform;
-            t.SetParent(parent.transform, false);
-            t.localPosition = Vector3.zero;
-            t.localRotation = Quaternion.identity;
-            t.localScale = Vector3.one;
-            go.layer = parent.layer;
-        }
+        if (parent != null) Attach(go, parent);
         return go;
     }
 
@@ -166,14 +153,20 @@ public static class NGUITools
         if (go != null && parent != null)
         {
             go.name = prefab.name;
-            Transform t = go.transform;
-            t.SetParent(parent.transform, false);
-            t.localPosition = Vector3.zero;
-            t.localRotation = Quaternion.identity;
-            t.localScale = Vector3.one;
-            go.layer = parent.layer;
+            Attach(go, parent);
         }
         return go;
+    }
+
+    // Puts go under parent with an identity local transform, on the parent's layer.
+    static void Attach(GameObject go, GameObject parent)
+    {
+        Transform t = go.transform;
+        t.SetParent(parent.transform, false);
+        t.localPosition = Vector3.zero;
+        t.localRotation = Quaternion.identity;
+        t.localScale = Vector3.one;
+        go.layer = parent.layer;
     }
 
     public static T AddChild<T>(GameObject parent) where T : Component
@@ -199,15 +192,7 @@ public static class NGUITools
         return depth + 1;
     }
 
-    public static T AddWidget<T>(GameObject go) where T : UIWidget
-    {
-        int depth = CalculateNextDepth(go);
-        T w = AddChild<T>(go);
-        w.width = 100;
-        w.height = 100;
-        w.depth = depth;
-        return w;
-    }
+    public static T AddWidget<T>(GameObject go) where T : UIWidget { return AddWidget<T>(go, CalculateNextDepth(go)); }
 
     public static T AddWidget<T>(GameObject go, int depth) where T : UIWidget
     {

@@ -99,15 +99,7 @@ public abstract class UITweener : MonoBehaviour
     {
         UITweener before = current;
         current = this;
-        try
-        {
-            foreach (var ed in new List<EventDelegate>(onFinished))
-            {
-                if (ed == null) continue;
-                if (ed.oneShot) onFinished.Remove(ed);
-                ed.Execute();
-            }
-        }
+        try { EventDelegate.Execute(onFinished); }
         finally { current = before; }
     }
 
@@ -203,10 +195,30 @@ public abstract class UITweener : MonoBehaviour
     }
 }
 
-public class TweenAlpha : UITweener
+// A tween between two values of one type, begun from the current value.
+public abstract class UITweener<TValue> : UITweener
 {
-    [Range(0f, 1f)] public float from = 1f;
-    [Range(0f, 1f)] public float to = 1f;
+    public TValue from;
+    public TValue to;
+
+    public abstract TValue value { get; set; }
+
+    public override void SetStartToCurrentValue() { from = value; }
+    public override void SetEndToCurrentValue() { to = value; }
+
+    protected static T Begin<T>(GameObject go, float duration, TValue target) where T : UITweener<TValue>
+    {
+        T comp = Begin<T>(go, duration);
+        comp.from = comp.value;
+        comp.to = target;
+        comp.FinishAtOnceIfInstant();
+        return comp;
+    }
+}
+
+public class TweenAlpha : UITweener<float>
+{
+    public TweenAlpha() { from = 1f; to = 1f; }
 
     UIRect Target
     {
@@ -217,7 +229,7 @@ public class TweenAlpha : UITweener
         }
     }
 
-    public float value
+    public override float value
     {
         get { UIRect r = Target; return r != null ? r.alpha : 1f; }
         set { UIRect r = Target; if (r != null) r.alpha = value; }
@@ -225,26 +237,14 @@ public class TweenAlpha : UITweener
 
     protected override void OnUpdate(float factor, bool isFinished) { value = Mathf.Lerp(from, to, factor); }
 
-    public static TweenAlpha Begin(GameObject go, float duration, float alpha)
-    {
-        TweenAlpha comp = Begin<TweenAlpha>(go, duration);
-        comp.from = comp.value;
-        comp.to = alpha;
-        comp.FinishAtOnceIfInstant();
-        return comp;
-    }
-
-    public override void SetStartToCurrentValue() { from = value; }
-    public override void SetEndToCurrentValue() { to = value; }
+    public static TweenAlpha Begin(GameObject go, float duration, float alpha) { return Begin<TweenAlpha>(go, duration, alpha); }
 }
 
-public class TweenPosition : UITweener
+public class TweenPosition : UITweener<Vector3>
 {
-    public Vector3 from;
-    public Vector3 to;
     public bool worldSpace;
 
-    public Vector3 value
+    public override Vector3 value
     {
         get { return worldSpace ? transform.position : transform.localPosition; }
         set { if (worldSpace) transform.position = value; else transform.localPosition = value; }
@@ -263,32 +263,19 @@ public class TweenPosition : UITweener
         comp.FinishAtOnceIfInstant();
         return comp;
     }
-
-    public override void SetStartToCurrentValue() { from = value; }
-    public override void SetEndToCurrentValue() { to = value; }
 }
 
-public class TweenScale : UITweener
+public class TweenScale : UITweener<Vector3>
 {
-    public Vector3 from = Vector3.one;
-    public Vector3 to = Vector3.one;
     public bool updateTable;
 
-    public Vector3 value { get { return transform.localScale; } set { transform.localScale = value; } }
+    public TweenScale() { from = Vector3.one; to = Vector3.one; }
+
+    public override Vector3 value { get { return transform.localScale; } set { transform.localScale = value; } }
 
     protected override void OnUpdate(float factor, bool isFinished) { value = from * (1f - factor) + to * factor; }
 
-    public static TweenScale Begin(GameObject go, float duration, Vector3 scale)
-    {
-        TweenScale comp = Begin<TweenScale>(go, duration);
-        comp.from = comp.value;
-        comp.to = scale;
-        comp.FinishAtOnceIfInstant();
-        return comp;
-    }
-
-    public override void SetStartToCurrentValue() { from = value; }
-    public override void SetEndToCurrentValue() { to = value; }
+    public static TweenScale Begin(GameObject go, float duration, Vector3 scale) { return Begin<TweenScale>(go, duration, scale); }
 }
 
 // Plays a legacy Animation clip and raises onFinished when it ends. Clips have no length here, so
@@ -340,15 +327,7 @@ public class ActiveAnimation : MonoBehaviour
 
         ActiveAnimation before = current;
         current = this;
-        try
-        {
-            foreach (var ed in new List<EventDelegate>(onFinished))
-            {
-                if (ed == null) continue;
-                if (ed.oneShot) onFinished.Remove(ed);
-                ed.Execute();
-            }
-        }
+        try { EventDelegate.Execute(onFinished); }
         finally { current = before; }
 
         if (mDisableDirection != AnimationOrTween.Direction.Toggle && mLastDirection == mDisableDirection)
