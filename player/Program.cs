@@ -1,5 +1,6 @@
 // The host's part: plays the game's first scene the way the Unity player would, on the engine stand-in.
-// Usage: dotnet run --project player [-- FRAMES] [--server URL]   (or TURBONET_URL=URL)
+// Usage: dotnet run --project player [-- FRAMES] [--server URL | --local-server]   (or TURBONET_URL=URL)
+// --local-server starts the game's server stand-in (stubs/Server) in this process and uses it.
 // Without FRAMES it runs until the main menu is pushed (at most 20000 frames).
 using System;
 using UnityEngine;
@@ -12,9 +13,11 @@ static class Program
         int frames = 20000;
         bool untilMenu = true;
         string server = Environment.GetEnvironmentVariable("TURBONET_URL");
+        LocalServer.GameServer localServer = null;
         for (int i = 0; i < args.Length; i++)
         {
             if (args[i] == "--server" && i + 1 < args.Length) server = args[++i];
+            else if (args[i] == "--local-server") localServer = localServer ?? new LocalServer.GameServer { Log = Console.Error };
             else if (int.TryParse(args[i], out int n)) { frames = n; untilMenu = false; }
         }
 
@@ -27,6 +30,11 @@ static class Program
             new GameObject("Bailout").AddComponent<Bailout>();
         };
 
+        if (localServer != null)
+        {
+            localServer.Start();
+            server = localServer.Url;
+        }
         FrameLoop.Reset(Scenes.installAssets);
         if (!string.IsNullOrEmpty(server)) DebugSettings.instance.turbonetUrl = server;
         new GameObject("InstallAssets").AddComponent<InstallAssets>();
@@ -36,6 +44,7 @@ static class Program
         Console.WriteLine("frames: " + FrameLoop.frame + ", scene: " + SceneManager.GetActiveScene().name
             + ", main menu: " + (menuUp() ? "up" : "not up") + (bailed ? ", bailout" : ""));
         FrameLoop.Quit();
+        if (localServer != null) localServer.Stop();
         if (bailed) return 2;
         return untilMenu && !reached ? 1 : 0;
     }
