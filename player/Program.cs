@@ -22,22 +22,17 @@ static class Program
         }
 
         bool bailed = false;
-        SceneManager.sceneLoaded += (scene, mode) =>
-        {
-            // The bailout scene holds the Bailout screen.
-            if (scene.name != Scenes.bailoutScene) return;
-            bailed = true;
-            new GameObject("Bailout").AddComponent<Bailout>();
-        };
+        SceneManager.sceneLoaded += (scene, mode) => bailed |= scene.name == Scenes.bailoutScene;
 
         if (localServer != null)
         {
             localServer.Start();
             server = localServer.Url;
         }
-        FrameLoop.Reset(Scenes.installAssets);
-        if (!string.IsNullOrEmpty(server)) DebugSettings.instance.turbonetUrl = server;
-        new GameObject("InstallAssets").AddComponent<InstallAssets>();
+        SceneContent.StartGame(() =>
+        {
+            if (!string.IsNullOrEmpty(server)) DebugSettings.instance.turbonetUrl = server;
+        });
 
         Func<bool> menuUp = () => MenuSystem.hasInstance && MenuSystem.instance.Peek() is MainMenu;
         bool reached = FrameLoop.RunUntil(() => bailed || (untilMenu && menuUp()), frames);

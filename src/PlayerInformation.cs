@@ -114,13 +114,18 @@ public class PlayerInformation
 	}
 
 	/// <summary>
-	/// Fills what an old replay or profile lacks, so bike, stats and rider are never null.
+	/// Fills what an old replay or profile lacks, so bike, stats and rider are never null and a
+	/// missing skin becomes the default skin (the skinner needs a skin id).
 	/// </summary>
 	public void RepairMissingData()
 	{
 		if (bike == null || string.IsNullOrEmpty(bike.id))
 		{
 			bike = new Bike { id = defaultBikeId };
+		}
+		if (string.IsNullOrEmpty(bike.skinId))
+		{
+			bike.skinId = MonoSingleton<VirtualItemList>.instance.GetDefaultBikeSkin(bike.id);
 		}
 		if (bikeStats == null)
 		{
@@ -129,6 +134,10 @@ public class PlayerInformation
 		if (rider == null || string.IsNullOrEmpty(rider.id))
 		{
 			rider = new Rider { id = defaultRiderId };
+		}
+		if (string.IsNullOrEmpty(rider.skinId))
+		{
+			rider.skinId = MonoSingleton<VirtualItemList>.instance.GetDefaultRiderSkin(rider.id);
 		}
 		if (level < Progression.minLevel)
 		{

@@ -13,13 +13,13 @@ public abstract class GameTest : IDisposable
     {
         Environment.SetEnvironmentVariable("UNITY_DATA_ROOT", dataRoot);
         UnityEngine.Input.ResetAll();
-        FrameLoop.Reset(Scenes.installAssets);
+        FrameLoop.Reset();
     }
 
     // Plays the first scene as the player program does.
     protected void StartGame()
     {
-        new GameObject("InstallAssets").AddComponent<InstallAssets>();
+        SceneContent.StartGame();
     }
 
     protected static bool IsMainMenuUp

@@ -160,7 +160,7 @@ namespace UnityEngine
     // Blank content for fields Unity would have deserialized (PLAN point 3).
     internal static class Placeholders
     {
-        internal const int MaxDepth = 3;
+        internal const int MaxDepth = 4;
 
         internal static void Fill(object target, GameObject owner, int depth)
         {
@@ -198,8 +198,9 @@ namespace UnityEngine
             }
             if (typeof(Component).IsAssignableFrom(ft))
             {
-                // A reference to a component that the object or one of its parents carries (a card's menu) points there.
-                for (var t = owner == null ? null : owner.m_Transform; t != null; t = t.m_Parent)
+                // A reference to a component that the object or one of its parents carries (a card's menu) points there;
+                // every object carries a Transform, so a Transform field gets its blank child.
+                for (var t = owner == null || typeof(Transform).IsAssignableFrom(ft) ? null : owner.m_Transform; t != null; t = t.m_Parent)
                 {
                     var up = t.m_GameObject.FindComponent(ft);
                     if (up != null && !ReferenceEquals(up, target)) { f.SetValue(target, up); return; }
