@@ -19,12 +19,13 @@ namespace UnityEngine
 
         public static void Reset(string firstScene)
         {
-            PlayerPrefs.Flush();
             Scheduler.Clear();
             Engine.Clear();
             Scheduler.Clear();
+            PlayerPrefs.Flush();   // after OnDestroy, which may still write
             SceneManager.ResetState(firstScene);
             Time.ResetState();
+            Input.ResetAll();
             PlayerPrefs.DropCache();
             Resources.ClearCache();
             Application.ResetState();
