@@ -12,7 +12,6 @@ public abstract class GameTest : IDisposable
     protected GameTest()
     {
         Environment.SetEnvironmentVariable("UNITY_DATA_ROOT", dataRoot);
-        UnityEngine.Input.ResetAll();
         FrameLoop.Reset();
     }
 
