@@ -692,6 +692,7 @@ public class GameSystem : MonoSingleton<GameSystem>
 
 		if( gameMode == GameMode.Jam && !GamePrefs.adjustPlayedJam ) {
 			AdjustSDK.playedJam.Track();
+			GamePrefs.adjustPlayedJam = true;
 			GamePrefs.Save();
 		}
 

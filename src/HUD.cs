@@ -169,7 +169,8 @@ public class HUD : MonoBehaviour
 		GameSystem gameSystem = MonoSingleton<GameSystem>.instance;
 
 		float time = logicSystem.hasCrossedFinishLine && logicSystem.playerTime.HasValue ? logicSystem.playerTime.Value : logicSystem.raceClock;
-		raceTimeLabel.text = RaceTimeUtil.FormatTime(time);
+		// Before the start the clock is 0, which is no valid race time but still reads as one.
+		raceTimeLabel.text = RaceTimeUtil.FormatTime(time, "0:00.000");
 
 		int numLaps = gameSystem.level != null && gameSystem.level.track != null ? gameSystem.level.track.numLaps : 1;
 		lapsLabel.gameObject.SetActive(numLaps > 1);

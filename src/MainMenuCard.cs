@@ -100,7 +100,7 @@ public abstract class MainMenuCard : ClickTarget
 		StopAnimateNew();
 		Vector3 from = transform.localScale;
 		RunAnimation(onDone,
-			t => transform.localScale = Vector3.Lerp(from, Vector3.zero, Drasania.Math.SmoothInOut(t)),
+			t => transform.localScale = Vector3.Lerp(from, Vector3.zero, Easing.SmoothStep(t)),
 			transitionOutDuration);
 	}
 
@@ -129,7 +129,7 @@ public abstract class MainMenuCard : ClickTarget
 					onDone();
 				}
 			},
-			t => lockTransform.localScale = Vector3.Lerp(from, Vector3.zero, Drasania.Math.SmoothInOut(t)),
+			t => lockTransform.localScale = Vector3.Lerp(from, Vector3.zero, Easing.SmoothStep(t)),
 			unlockDuration);
 	}
 

@@ -82,7 +82,7 @@ public abstract class TopBarFlyAnimation : MonoBehaviour
 				continue;
 			}
 
-			float eased = Drasania.Math.SmoothInOut(t);
+			float eased = Easing.SmoothStep(t);
 			Vector3 position = Vector3.Lerp(flight.from, target.position, eased);
 			position.y += Mathf.Sin(t * Mathf.PI) * arcHeight;
 			flight.icon.transform.position = position;
