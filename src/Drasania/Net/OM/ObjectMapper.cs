@@ -191,7 +191,7 @@ namespace Drasania.Net.OM {
 
                     // The type is read again because a conversion above may have replaced dictObj.
                     objType = dictObj.GetType();
-                    if (objType.IsAssignableFrom(memberType)) {
+                    if (memberType.IsAssignableFrom(objType)) {
                         SetMemberValue(info, obj, dictObj);
                     } else {
                         throw new Exception("Failed to assign " + info.Name + ", expected " + memberType.Name + " but was " + objType.Name);
