@@ -44,14 +44,14 @@ public class SelectLanguagePopup : Popup {
     public void Init() {
         title.text = Language.GetTranslatedText("POPUP_SELECTLANGUAGE_TITLE");
 		                   
-        // The Japanese and Korean buttons are left out of this list, so they are never cleared
-        // when the marker moves.
         allButtons.Add(englishButton);
         allButtons.Add(frenchButton);
         allButtons.Add(italianButton);
         allButtons.Add(germanButton);
         allButtons.Add(spanishButton);
         allButtons.Add(swedishButton);
+        allButtons.Add(japaneseButton);
+        allButtons.Add(koreanButton);
 	    allButtons.Add(portugueseButton);
         allButtons.Add(russianButton);
 		

@@ -179,9 +179,8 @@ public class TrackEditorMenu : Menu
             Destroy(TopBar.instance.gameObject);
         }
 
-        if (savePath != null && File.Exists(savePath))
+        if (savePath != null && File.Exists(savePath) && trackEditor.LoadTrack(savePath, false))
         {
-            trackEditor.LoadTrack(savePath, false);
             trackEditor.level.CreateItems();
 
             string name = Path.GetFileNameWithoutExtension(savePath);

@@ -983,8 +983,7 @@ public class Wallet : MonoSingleton<Wallet>
     }
 
     /// <summary>
-    /// Matches the first period whose start is no more than 30 minutes before startTime. The
-    /// difference is signed, so any period that starts later than startTime also matches.
+    /// Matches the first period whose start is within 30 minutes of startTime.
     /// </summary>
     public SubscriptionPeriod GetSubscriptionPeriod(string subscriptionId, DateTime startTime)
     {
@@ -993,7 +992,7 @@ public class Wallet : MonoSingleton<Wallet>
             for (int i = 0; i < subscription.periods.Count; i++)
             {
                 var period = subscription.periods[i];
-                if ((startTime - period.start).TotalMinutes <= 30)
+                if (Math.Abs((startTime - period.start).TotalMinutes) <= 30)
                     return period;
             }
         }
