@@ -13,6 +13,8 @@ public interface Synchronizable
 
 	Dictionary<string, object> AsDictionary();
 	void FromDictionary(Dictionary<string, object> dictionary);
-	void Save(bool upload = true);
+	// The Synchronizer calls Save() after an upload or a download: that only stores the data, so
+	// through this interface nothing is flagged for another upload unless asked.
+	void Save(bool upload = false);
 	void Wipe();
 }

@@ -1,0 +1,190 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Threading;
+using Drasania.Net;
+using UnityEngine;
+using Xunit;
+
+// The online jobs against the in-process server stand-in, through the game's own client code.
+public class NetTests : GameTest, IDisposable
+{
+    readonly LocalServer.GameServer server = new LocalServer.GameServer();
+    readonly string shippedUrl = TNRequestHandler.turbonetUrl;
+
+    public NetTests()
+    {
+        server.Start();
+        DebugSettings.instance.turbonetUrl = server.Url;
+    }
+
+    void IDisposable.Dispose()
+    {
+        server.Stop();
+        TNRequestHandler.turbonetUrl = shippedUrl;
+        Dispose();
+    }
+
+    // Runs frames until the condition holds (the replies come in on the server's own threads).
+    static bool Until(Func<bool> condition, double seconds = 5)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > end) return false;
+            FrameLoop.Step();
+            Thread.Sleep(1);
+        }
+        return true;
+    }
+
+    static T Top<T>() where T : Popup
+    {
+        return PopupSystem.instance.Peek() as T;
+    }
+
+    // The nation and region lists, as the game installs them from its package on first start.
+    static void InstallNationLists()
+    {
+        var target = Path.Combine(Application.streamingAssetsPath, "TurboNet");
+        Directory.CreateDirectory(target);
+        using (var package = ZipFile.OpenRead(Application.dataPath))
+            foreach (var entry in package.Entries)
+                if (entry.FullName.StartsWith("assets/TurboNet/")) entry.ExtractToFile(Path.Combine(target, entry.Name), true);
+    }
+
+    [Fact]
+    public void GooglePlaySignInCreatesTheAccountWithTheChosenNameAndCountry()
+    {
+        InstallNationLists();
+        bool done = false;
+        var flow = new TurboNetLoginFlow(new GameObject("LoginCard"), "login", () => done = true, null, null);
+        flow.Start();
+        // Each popup's button sends its message to the popup, as NGUI does.
+        Assert.True(Until(() => Top<LoginFlowFirst>() != null));
+        Top<LoginFlowFirst>().SendMessage("OnClickVendorSpecific");
+
+        Assert.True(Until(() => { flow.Poll(); return Top<LoginFlowVerifyLogin>() != null; }));
+        Top<LoginFlowVerifyLogin>().SendMessage("OnClickOk");
+
+        Assert.True(Until(() => { flow.Poll(); return Top<LoginFlowNationAndName>() != null; }));
+        var nameAndCountry = Top<LoginFlowNationAndName>();
+        // The alias is offered as the name and the United States as the country; a state must be picked.
+        nameAndCountry.OnClickRegionDropDownButton();
+        nameAndCountry.GetComponentsInChildren<DropDownEntry>()[0].OnClickEntry();
+        nameAndCountry.SendMessage("OnClickDone");
+
+        // Back in the reloaded menu (its loading screen gone), the flow offers to link more accounts.
+        Assert.True(Until(() => { flow.Poll(); return Top<LoginFlowAttach>() != null && !SceneLoader.isLoading; }));
+        Top<LoginFlowAttach>().SendMessage("OnClickDone");
+        Assert.True(done);
+        User user = TurboNet.instance.user;
+        Assert.True(user.IsLoggedIn<GooglePlayCredentials>());
+        Assert.Equal(GameService.Binding.playerAlias, user.username);
+        Assert.Equal("US", PublicProfile.GetMe().nation.id);
+        Assert.Equal("alabama", PublicProfile.GetMe().region.id);
+
+        // The server now keeps the name for this account.
+        bool? free = null;
+        TurboNet.instance.IsUsernameAvailable(user.username, true, (suggestion, available) => free = available, (status, message) => { });
+        Assert.True(Until(() => free != null));
+        Assert.False(free);
+    }
+
+    // Signs in the local Google Play player with the login the game's silent re-login uses.
+    static User SignIn()
+    {
+        GameService.Binding.AuthenticateLocalPlayerSilently();
+        Assert.True(Until(() => GameService.Binding.isPlayerAuthenticated));
+        var turboNet = TurboNet.instance;
+        var credentials = new GooglePlayCredentials(GameService.Binding.playerIdentifier, GameService.Binding.playerAlias);
+        User user = null;
+        var login = new IdProviderLogin<GooglePlayCredentials>("login/googleplay", turboNet.game, turboNet.gameVersion, turboNet.platform,
+            credentials, signedIn => user = signedIn, (status, message) => { });
+        Assert.True(Until(() => { login.Poll(); return user != null; }));
+        turboNet.ConnectUser(user);
+        return user;
+    }
+
+    [Fact]
+    public void ANewBestTimeIsSubmittedWithItsReplayAndReadBackFromTheWorldLeaderboard()
+    {
+        User me = SignIn();
+        var track = new BoardId("track-7");
+        var ranked = new RankedBoards(rankAllBoards: false);
+        ranked.SetBoardRanked(track.id, true);
+        string replay = Path.Combine(Application.temporaryCachePath, "run.replay");
+        File.WriteAllBytes(replay, new byte[] { 7, 1, 2 });
+
+        var task = TurboNet.instance.AddScore(track.GetBoardIdList(null, null), track.GetBoardNameList("Track 7", null, null),
+            ranked, replay, RaceTimeUtil.TimeToScore(41.25f).Value);
+        Assert.True(Until(() => task.uploaded));
+
+        Leaderboard board = null;
+        byte[] blob = null;
+        var client = TurboNet.instance.InstantiateClient();
+        client.GetLeaderboard(track.id, page => board = page, (status, message) => { });
+        client.GetHighscoreBlob(track.id, me.userId, bytes => blob = bytes, message => { });
+        Assert.True(Until(() => { client.Poll(); return board != null && blob != null; }));
+        Assert.Equal(41.25f, RaceTimeUtil.ScoreToTime(board.GetScore(me.userId).score));
+        Assert.Equal(1, board.getBestRank(me.userId));
+        Assert.Equal(new byte[] { 7, 1, 2 }, blob);
+    }
+
+    [Fact]
+    public void AServerReplyBringsTheClientClockInStep()
+    {
+        // The offset kept from an earlier run is three hours off.
+        TimeUtil.SyncServerTime(TimeUtil.DateTimeToServerMillis(DateTime.UtcNow.AddHours(-3)));
+        long serverMillis = 0;
+        var client = TurboNet.instance.InstantiateClient();
+        client.GetServerTime(millis => serverMillis = millis);
+        Assert.True(Until(() => { client.Poll(); return serverMillis != 0; }));
+
+        var serverNow = TimeUtil.ServerMillisToDateTime(serverMillis);
+        Assert.True((TimeUtil.serverTimeIfAvailable - serverNow).Duration() < TimeSpan.FromSeconds(2));
+        Assert.True((TimeUtil.serverTimeAccurate.Value - serverNow).Duration() < TimeSpan.FromSeconds(2));
+    }
+
+    [Fact]
+    public void SyncedUserDataIsUploadedAndDownloadedAgainWithNothingLeftToUpload()
+    {
+        SignIn();
+        var variables = TurboVariables.instance;
+        variables.SetPersistentVariable("bestTrick", 7);
+        variables.SaveIfDirty();
+        File.Delete(variables.pathStoreFile);
+        Synchronizer.instance.SynchronizeNow();
+        // The synchronizer saves what it uploaded once the server took it; that save must not
+        // flag it for another upload (nor must saving what was downloaded).
+        Assert.True(Until(() => File.Exists(variables.pathStoreFile)));
+        Assert.False(variables.needsUpload);
+
+        variables.RemovePersistentVariable("bestTrick");
+        bool downloaded = false;
+        Synchronizer.instance.DownloadUserData(onSuccess: () => downloaded = true);
+        Assert.True(Until(() => downloaded));
+        Assert.Equal(7, variables.GetPersistentVariable<int>("bestTrick"));
+        Assert.False(variables.needsUpload);
+    }
+
+    [Fact]
+    public void AFailedRequestIsRetriedWhileTheGooglePlaySessionLastsElseTheAccountLogsInAgain()
+    {
+        User me = SignIn();
+        var client = TurboNet.instance.InstantiateAuthenticatedClient();
+        server.Stop();
+        ResponseStatus? failure = null;
+        client.GetUserData(me.userId, new string[0], data => { }, (status, message) => failure = status);
+        Assert.True(Until(() => { client.Poll(); return failure != null; }));
+        Assert.Equal(ResponseStatus.WWW_ERROR, failure);
+
+        Assert.Equal(FailureAction.Retry, TurboNet.instance.HandleFailure(failure.Value));
+        Assert.True(TurboNet.instance.IsAuthenticated());
+
+        // The Google Play session lapsed: its link goes, and with it the account's last way to sign in.
+        GameService.Binding.Logout();
+        Assert.Equal(FailureAction.LoginAgain, TurboNet.instance.HandleFailure(failure.Value));
+        Assert.False(TurboNet.instance.IsAuthenticated());
+    }
+}
