@@ -10,7 +10,10 @@ public class EconomyTests : GameTest
 {
     public EconomyTests()
     {
-        ShippedData.Install();
+        // The career's tracks are described once per process and look for their files in the
+        // installed data; the wallet's file path is kept per process, so it is found anew here.
+        InstallShippedData();
+        Wallet.walletPath = null;
     }
 
     [Fact]
@@ -169,17 +172,9 @@ public class EconomyTests : GameTest
     }
 }
 
-// A data folder as after the first start: the career's tracks are described once per process, by
-// whichever test comes first, and look for their files in the installed data; the wallet's file
-// path is also kept per process, so it is dropped to be found in this test's folder.
+// The game's shipped folders, for tests that add to them.
 static class ShippedData
 {
-    public static void Install()
-    {
-        Copy(Folder("StreamingAssets"), Application.streamingAssetsPath);
-        Wallet.walletPath = null;
-    }
-
     public static string Folder(string name)
     {
         foreach (var start in new[] { AppContext.BaseDirectory, Directory.GetCurrentDirectory() })

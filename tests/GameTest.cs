@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using UnityEngine;
 
 // The engine stand-in is one per process: tests run one at a time, each on a fresh frame loop and data folder.
@@ -19,6 +20,21 @@ public abstract class GameTest : IDisposable
     protected void StartGame()
     {
         SceneContent.StartGame();
+    }
+
+    // The game's data as after the first start: the package's "assets/" entries unpacked beside
+    // streamingAssetsPath, as InstallAssets does.
+    protected static void InstallShippedData()
+    {
+        var target = Path.GetDirectoryName(Application.streamingAssetsPath.TrimEnd('/'));
+        using (var package = ZipFile.OpenRead(Application.dataPath))
+            foreach (var entry in package.Entries)
+            {
+                if (!entry.FullName.StartsWith("assets/") || entry.FullName.EndsWith("/")) continue;
+                var file = Path.Combine(target, entry.FullName);
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                entry.ExtractToFile(file, true);
+            }
     }
 
     protected static bool IsMainMenuUp

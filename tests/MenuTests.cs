@@ -9,7 +9,10 @@ public class MenuTests : GameTest
 {
     public MenuTests()
     {
-        ShippedData.Install();
+        // The career's tracks are described once per process and look for their files in the
+        // installed data; the wallet's file path is kept per process, so it is found anew here.
+        InstallShippedData();
+        Wallet.walletPath = null;
     }
 
     [Fact]

@@ -43,20 +43,10 @@ public class NetTests : GameTest, IDisposable
         return PopupSystem.instance.Peek() as T;
     }
 
-    // The nation and region lists, as the game installs them from its package on first start.
-    static void InstallNationLists()
-    {
-        var target = Path.Combine(Application.streamingAssetsPath, "TurboNet");
-        Directory.CreateDirectory(target);
-        using (var package = ZipFile.OpenRead(Application.dataPath))
-            foreach (var entry in package.Entries)
-                if (entry.FullName.StartsWith("assets/TurboNet/")) entry.ExtractToFile(Path.Combine(target, entry.Name), true);
-    }
-
     [Fact]
     public void GooglePlaySignInCreatesTheAccountWithTheChosenNameAndCountry()
     {
-        InstallNationLists();
+        InstallShippedData();
         bool done = false;
         var flow = new TurboNetLoginFlow(new GameObject("LoginCard"), "login", () => done = true, null, null);
         flow.Start();

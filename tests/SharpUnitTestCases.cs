@@ -10,7 +10,7 @@ public class SharpUnitTestCases : GameTest
     [Fact]
     public void FirstCommitTestCasesPass()
     {
-        InstallShippedAssets();
+        InstallShippedData();
 
         var game = Assembly.Load("Assembly-CSharp");
         var cases = SharpUnit.TestRunner.TestCases(game).FindAll(t => t.Name != "Achievements_Test");
@@ -25,20 +25,4 @@ public class SharpUnitTestCases : GameTest
     [Fact(Skip = "Achievements_Test reads the achievements data file (achievements.ms in the streaming assets), which no commit ships: the game now defines its achievements in AchievementSystem")]
     public void AchievementsTestCase() { }
 
-    // The test cases expect an installed game: the package's "assets/" entries (the shipped
-    // streaming assets) unpacked beside streamingAssetsPath, as InstallAssets does on first start.
-    static void InstallShippedAssets()
-    {
-        var package = UnityEngine.Application.dataPath;
-        if (!File.Exists(package)) return;
-        var target = Path.GetDirectoryName(Path.GetFullPath(UnityEngine.Application.streamingAssetsPath).TrimEnd('/', '\\'));
-        using (var zip = ZipFile.OpenRead(package))
-            foreach (var entry in zip.Entries)
-            {
-                if (!entry.FullName.StartsWith("assets/", StringComparison.Ordinal) || entry.FullName.EndsWith("/", StringComparison.Ordinal)) continue;
-                var file = Path.GetFullPath(Path.Combine(target, entry.FullName));
-                Directory.CreateDirectory(Path.GetDirectoryName(file));
-                entry.ExtractToFile(file, true);
-            }
-    }
 }
