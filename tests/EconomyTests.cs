@@ -10,9 +10,7 @@ public class EconomyTests : GameTest
 {
     public EconomyTests()
     {
-        // The career's tracks are described once per process and look for their files in the
-        // installed data; the wallet's file path is kept per process, so it is found anew here.
-        InstallShippedData();
+        // The wallet's file path is kept per process, so it is found anew in this test's folder.
         Wallet.walletPath = null;
     }
 

@@ -10,10 +10,15 @@ public abstract class GameTest : IDisposable
 {
     protected readonly string dataRoot = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
 
-    protected GameTest()
+    // Each test starts as after the game's first start, with its shipped data installed (the career's
+    // tracks are described once per process and look for their files there), unless it says otherwise.
+    protected GameTest() : this(true) { }
+
+    protected GameTest(bool installed)
     {
         Environment.SetEnvironmentVariable("UNITY_DATA_ROOT", dataRoot);
         FrameLoop.Reset();
+        if (installed) InstallShippedData();
     }
 
     // Plays the first scene as the player program does.
@@ -24,7 +29,7 @@ public abstract class GameTest : IDisposable
 
     // The game's data as after the first start: the package's "assets/" entries unpacked beside
     // streamingAssetsPath, as InstallAssets does.
-    protected static void InstallShippedData()
+    static void InstallShippedData()
     {
         var target = Path.GetDirectoryName(Application.streamingAssetsPath.TrimEnd('/'));
         using (var package = ZipFile.OpenRead(Application.dataPath))

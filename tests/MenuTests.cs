@@ -9,9 +9,7 @@ public class MenuTests : GameTest
 {
     public MenuTests()
     {
-        // The career's tracks are described once per process and look for their files in the
-        // installed data; the wallet's file path is kept per process, so it is found anew here.
-        InstallShippedData();
+        // The wallet's file path is kept per process, so it is found anew in this test's folder.
         Wallet.walletPath = null;
     }
 

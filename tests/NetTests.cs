@@ -46,7 +46,6 @@ public class NetTests : GameTest, IDisposable
     [Fact]
     public void GooglePlaySignInCreatesTheAccountWithTheChosenNameAndCountry()
     {
-        InstallShippedData();
         bool done = false;
         var flow = new TurboNetLoginFlow(new GameObject("LoginCard"), "login", () => done = true, null, null);
         flow.Start();

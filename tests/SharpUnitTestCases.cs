@@ -10,7 +10,6 @@ public class SharpUnitTestCases : GameTest
     [Fact]
     public void FirstCommitTestCasesPass()
     {
-        InstallShippedData();
 
         var game = Assembly.Load("Assembly-CSharp");
         var cases = SharpUnit.TestRunner.TestCases(game).FindAll(t => t.Name != "Achievements_Test");

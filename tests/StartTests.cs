@@ -4,6 +4,8 @@ using Xunit;
 
 public class StartTests : GameTest
 {
+    public StartTests() : base(false) { }
+
     [Fact]
     public void FirstStartInstallsTheShippedDataAndPushesTheMainMenu()
     {
