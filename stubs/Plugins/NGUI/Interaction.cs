@@ -39,7 +39,6 @@ public class UIButtonColor : UIWidgetContainer
     }
 
     public void ResetDefaultColor() { defaultColor = mStartingColor; }
-    public void CacheDefaultColor() { if (!mInitDone) OnInit(); }
 
     public virtual void SetState(State state, bool instant)
     {
@@ -83,7 +82,6 @@ public class UIButton : UIButtonColor
 {
     public static UIButton current;
 
-    public bool dragHighlight;
     public string hoverSprite;
     public string pressedSprite;
     public string disabledSprite;
@@ -249,12 +247,6 @@ public class UIToggle : UIWidgetContainer
 
     public bool isColliderEnabled { get { var c = GetComponent<Collider>(); return c == null || c.enabled; } }
 
-    public static UIToggle GetActiveToggle(int group)
-    {
-        foreach (var t in list) if (t != null && t.group == group && t.mIsActive) return t;
-        return null;
-    }
-
     void OnEnable() { list.Add(this); }
     void OnDisable() { list.Remove(this); }
 
@@ -288,19 +280,12 @@ public class UIToggle : UIWidgetContainer
 
 public class UIProgressBar : UIWidgetContainer
 {
-    public enum FillDirection { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
-    public delegate void OnDragFinished();
-
     public static UIProgressBar current;
 
     public List<EventDelegate> onChange = new List<EventDelegate>();
-    public OnDragFinished onDragFinished;
     public int numberOfSteps;
     [SerializeField] protected float mValue = 1f;
-    [SerializeField] protected FillDirection mFill = FillDirection.LeftToRight;
     [NonSerialized] float mAlpha = 1f;
-
-    public FillDirection fillDirection { get { return mFill; } set { mFill = value; } }
 
     public float value
     {
@@ -329,40 +314,24 @@ public class UIProgressBar : UIWidgetContainer
             finally { current = null; }
         }
     }
-
-    public void ForceUpdate() { }
 }
 
 public class UISlider : UIProgressBar { }
 
 public class UIScrollBar : UISlider
 {
-    [SerializeField] protected float mSize = 1f;
-    public float barSize { get { return mSize; } set { mSize = Mathf.Clamp01(value); } }
 }
 
 public class UIInput : MonoBehaviour
 {
     public enum InputType { Standard, AutoCorrect, Password }
-    public enum Validation { None, Integer, Float, Alphanumeric, Username, Name, Filename }
-    public enum KeyboardType { Default, ASCIICapable, NumbersAndPunctuation, URL, NumberPad, PhonePad, NamePhonePad, EmailAddress }
-    public enum OnReturnKey { Default, Submit, NewLine }
 
     public static UIInput current;
     public static UIInput selection;
 
     [SerializeField] UILabel mLabel;
     public InputType inputType = InputType.Standard;
-    public OnReturnKey onReturnKey = OnReturnKey.Default;
-    public KeyboardType keyboardType = KeyboardType.Default;
-    public bool hideInput;
-    public Validation validation = Validation.None;
     public int characterLimit;
-    public string savedAs;
-    public Color activeTextColor = Color.white;
-    public Color caretColor = new Color(1f, 1f, 1f, 0.8f);
-    public Color selectionColor = new Color(1f, 223f / 255f, 141f / 255f, 0.5f);
-    public List<EventDelegate> onSubmit = new List<EventDelegate>();
     public List<EventDelegate> onChange = new List<EventDelegate>();
 
     [NonSerialized] string mValue = "";
@@ -424,15 +393,6 @@ public class UIInput : MonoBehaviour
         label.text = string.IsNullOrEmpty(mValue) ? d : (inputType == InputType.Password ? new string('*', mValue.Length) : mValue);
     }
 
-
-    public void Submit()
-    {
-        if (current != null) return;
-        current = this;
-        try { EventDelegate.Execute(onSubmit); }
-        finally { current = null; }
-    }
-
     void OnSelect(bool isSelected)
     {
         if (isSelected) { selection = this; UpdateLabel(); }
@@ -450,8 +410,6 @@ public class UIPopupList : UIWidgetContainer
     public List<object> itemData = new List<object>();
     public List<EventDelegate> onChange = new List<EventDelegate>();
     [SerializeField] protected string mSelectedItem;
-
-    public bool isOpen { get { return false; } }
 
     public string value
     {
@@ -475,6 +433,4 @@ public class UIPopupList : UIWidgetContainer
     }
 
     public void Clear() { items.Clear(); itemData.Clear(); }
-    public void AddItem(string text) { items.Add(text); itemData.Add(null); }
-    public void AddItem(string text, object data) { items.Add(text); itemData.Add(data); }
 }

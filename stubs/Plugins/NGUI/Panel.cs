@@ -10,7 +10,6 @@ public class UIDrawCall : MonoBehaviour
 
 public class UIPanel : UIRect
 {
-    public enum RenderQueue { Automatic, StartAt, Explicit }
     public delegate void OnClippingMoved(UIPanel panel);
 
     public static List<UIPanel> list = new List<UIPanel>();
@@ -25,18 +24,12 @@ public class UIPanel : UIRect
 
     public bool widgetsAreStatic;
     public bool rebuildOnEnable = true;
-    public RenderQueue renderQueue = RenderQueue.Automatic;
-    public int startingRenderQueue = 3000;
     public OnClippingMoved onClipMove;
     [NonSerialized] public List<UIWidget> widgets = new List<UIWidget>();
-    [NonSerialized] public List<UIDrawCall> drawCalls = new List<UIDrawCall>();
     [NonSerialized] public int changeCount;
 
     public override float alpha { get { return mAlpha; } set { mAlpha = Mathf.Clamp01(value); } }
-    public int depth { get { return mDepth; } set { mDepth = value; } }
-    public int sortingOrder { get { return mSortingOrder; } set { mSortingOrder = value; } }
     public UIDrawCall.Clipping clipping { get { return mClipping; } set { mClipping = value; } }
-    public bool hasClipping { get { return mClipping == UIDrawCall.Clipping.SoftClip || mClipping == UIDrawCall.Clipping.TextureMask; } }
     public Vector2 clipSoftness { get { return mClipSoftness; } set { mClipSoftness = value; } }
     public Vector4 baseClipRegion { get { return mClipRange; } set { mClipRange = value; } }
 
@@ -105,7 +98,6 @@ public class UIPanel : UIRect
     void OnDisable() { list.Remove(this); }
 
     public void AddWidget(UIWidget w) { if (w != null && !widgets.Contains(w)) widgets.Add(w); }
-    public void RemoveWidget(UIWidget w) { widgets.Remove(w); }
     public void SortWidgets() { widgets.Sort(UIWidget.FullCompareFunc); }
     public void SetDirty() { changeCount++; }
     public void Refresh() { changeCount++; }
@@ -129,8 +121,6 @@ public class UIPanel : UIRect
         target.localPosition += offset;
         return true;
     }
-
-    public bool IsVisible(UIWidget w) { return w != null && w.isVisible; }
 }
 
 public class UIRoot : MonoBehaviour
@@ -146,8 +136,6 @@ public class UIRoot : MonoBehaviour
     public int maximumHeight = 1536;
     public bool fitWidth;
     public bool fitHeight = true;
-    public bool adjustByDPI;
-    public bool shrinkPortraitUI;
 
     public Scaling activeScaling { get { return scalingStyle == Scaling.ConstrainedOnMobiles ? Scaling.Constrained : scalingStyle; } }
 
@@ -161,14 +149,6 @@ public class UIRoot : MonoBehaviour
             if (fitWidth && fitHeight && sw / sh < (float)manualWidth / manualHeight) return Mathf.RoundToInt(manualWidth * sh / sw);
             return manualHeight;
         }
-    }
-
-    public float pixelSizeAdjustment { get { return GetPixelSizeAdjustment(Screen.height); } }
-    public float GetPixelSizeAdjustment(int height) { return height > 0 ? (float)activeHeight / height : 1f; }
-    public static float GetPixelSizeAdjustment(GameObject go)
-    {
-        UIRoot r = NGUITools.FindInParents<UIRoot>(go);
-        return r != null ? r.pixelSizeAdjustment : 1f;
     }
 
     void OnEnable() { if (!list.Contains(this)) list.Add(this); }

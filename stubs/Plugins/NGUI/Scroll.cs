@@ -68,7 +68,6 @@ public class UIScrollView : MonoBehaviour
 {
     public enum Movement { Horizontal, Vertical, Unrestricted, Custom }
     public enum DragEffect { None, Momentum, MomentumAndSpring }
-    public enum ShowCondition { Always, OnlyIfNeeded, WhenDragging }
     public delegate void OnDragNotification();
 
     public static List<UIScrollView> list = new List<UIScrollView>();
@@ -77,11 +76,8 @@ public class UIScrollView : MonoBehaviour
     public DragEffect dragEffect = DragEffect.MomentumAndSpring;
     public bool restrictWithinPanel = true;
     public bool disableDragIfFits;
-    public bool smoothDragStart = true;
-    public bool iOSDragEmulation = true;
     public float scrollWheelFactor = 0.25f;
     public float momentumAmount = 35f;
-    public ShowCondition showScrollBars = ShowCondition.OnlyIfNeeded;
     public Vector2 customMovement = new Vector2(1f, 0f);
     public UIWidget.Pivot contentPivot = UIWidget.Pivot.TopLeft;
     public OnDragNotification onDragStarted;
@@ -99,9 +95,6 @@ public class UIScrollView : MonoBehaviour
     public bool canMoveHorizontally { get { return movement == Movement.Horizontal || movement == Movement.Unrestricted || (movement == Movement.Custom && customMovement.x != 0f); } }
     public bool canMoveVertically { get { return movement == Movement.Vertical || movement == Movement.Unrestricted || (movement == Movement.Custom && customMovement.y != 0f); } }
     public virtual Bounds bounds { get { return NGUIMath.CalculateRelativeWidgetBounds(transform, transform); } }
-
-    public virtual bool shouldMoveHorizontally { get { UIPanel p = panel; return IsLargerThanPanel(bounds.size.x, p.clipSoftness.x, p.width); } }
-    public virtual bool shouldMoveVertically { get { UIPanel p = panel; return IsLargerThanPanel(bounds.size.y, p.clipSoftness.y, p.height); } }
 
     // Content of this size (widened by a soft clip's edges) does not fit the panel's view.
     bool IsLargerThanPanel(float size, float softness, float panelSize)
@@ -150,7 +143,6 @@ public class UIScrollView : MonoBehaviour
 
     public void UpdateScrollbars() { UpdateScrollbars(true); }
     public virtual void UpdateScrollbars(bool recalculateBounds) { }
-    public void InvalidateBounds() { }
 
     // Puts the content so that the clip window shows the point (x, y) of its travel, 0..1 from the
     // left/top; the panel's position and its clip offset move by opposite amounts.
@@ -193,13 +185,6 @@ public class UIScrollView : MonoBehaviour
             p.clipOffset = new Vector2(co.x - relative.x, co.y - relative.y);
         }
         UpdateScrollbars(false);
-    }
-
-    public void MoveAbsolute(Vector3 absolute)
-    {
-        Vector3 a = transform.InverseTransformPoint(absolute);
-        Vector3 b = transform.InverseTransformPoint(Vector3.zero);
-        MoveRelative(a - b);
     }
 
     public void StopMomentum() { currentMomentum = Vector3.zero; }
@@ -307,13 +292,10 @@ public class UICenterOnChild : MonoBehaviour
     public delegate void OnCenterCallback(GameObject centeredObject);
 
     public float springStrength = 8f;
-    public float nextPageThreshold;
     public SpringPanel.OnFinished onFinished;
     public OnCenterCallback onCenter;
 
     [NonSerialized] GameObject mCenteredObject;
-
-    public GameObject centeredObject { get { return mCenteredObject; } }
 
     UIScrollView scrollView { get { return NGUITools.FindInParents<UIScrollView>(gameObject); } }
 
@@ -387,8 +369,6 @@ public class UIGrid : UIWidgetContainer
 
     [NonSerialized] bool mReposition;
 
-    public bool repositionNow { set { if (value) { mReposition = true; enabled = true; } } }
-
     void Start()
     {
         Reposition();
@@ -427,16 +407,6 @@ public class UIGrid : UIWidgetContainer
         for (int i = 0; i < list.Count; i++) list[i] = indexed[i].Value;
     }
 
-    public Transform GetChild(int index)
-    {
-        List<Transform> l = GetChildList();
-        return index >= 0 && index < l.Count ? l[index] : null;
-    }
-
-    public int GetIndex(Transform trans) { return GetChildList().IndexOf(trans); }
-
-    public void AddChild(Transform trans) { AddChild(trans, true); }
-
     // The child goes last among its siblings, so adding children again sets their order.
     public void AddChild(Transform trans, bool sort)
     {
@@ -444,14 +414,6 @@ public class UIGrid : UIWidgetContainer
         trans.SetParent(transform, false);
         trans.SetAsLastSibling();
         if (sort) Reposition();
-    }
-
-    public bool RemoveChild(Transform t)
-    {
-        if (t == null || t.parent != transform) return false;
-        t.SetParent(null, true);
-        Reposition();
-        return true;
     }
 
     // Lays the children out in cells from the grid's origin (x to the right, y downwards), then

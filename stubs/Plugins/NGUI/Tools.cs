@@ -14,11 +14,7 @@ public class EventDelegate
     public EventDelegate() { }
     public EventDelegate(Callback call) { Set(call); }
 
-    public bool isValid { get { return mCachedCallback != null; } }
-    public bool isEnabled { get { return mCachedCallback != null; } }
-
     public void Set(Callback call) { mCachedCallback = call; }
-    public void Clear() { mCachedCallback = null; }
 
     public bool Execute()
     {
@@ -49,12 +45,6 @@ public class EventDelegate
             if (ed.oneShot) list.Remove(ed);
             ed.Execute();
         }
-    }
-
-    public static bool IsValid(List<EventDelegate> list)
-    {
-        if (list != null) foreach (var ed in list) if (ed != null && ed.isValid) return true;
-        return false;
     }
 
     public static EventDelegate Set(List<EventDelegate> list, Callback callback)
@@ -108,17 +98,13 @@ public class EventDelegate
 
 public static class NGUITools
 {
-    public static float soundVolume = 1f;
-
     public static bool GetActive(GameObject go) { return go != null && go.activeInHierarchy; }
-    public static bool GetActive(Behaviour mb) { return mb != null && mb.enabled && mb.gameObject.activeInHierarchy; }
 
     public static void SetActive(GameObject go, bool state) { SetActive(go, state, true); }
     public static void SetActive(GameObject go, bool state, bool compatibilityMode)
     {
         if (go != null && go.activeSelf != state) go.SetActive(state);
     }
-    public static void SetActiveSelf(GameObject go, bool state) { if (go != null && go.activeSelf != state) go.SetActive(state); }
 
     public static T FindInParents<T>(GameObject go) where T : Component { return go != null ? FindInParents<T>(go.transform) : null; }
     public static T FindInParents<T>(Transform trans) where T : Component
@@ -129,14 +115,6 @@ public static class NGUITools
             if (comp != null) return comp;
         }
         return null;
-    }
-
-    public static GameObject GetRoot(GameObject go)
-    {
-        if (go == null) return null;
-        Transform t = go.transform;
-        while (t.parent != null) t = t.parent;
-        return t.gameObject;
     }
 
     public static GameObject AddChild(GameObject parent) { return AddChild(parent, true); }
@@ -176,8 +154,6 @@ public static class NGUITools
         return go.AddComponent<T>();
     }
 
-    public static T AddChild<T>(GameObject parent, bool undo) where T : Component { return AddChild<T>(parent); }
-
     public static string GetTypeName<T>() { return GetTypeName(typeof(T)); }
     public static string GetTypeName(Type type)
     {
@@ -213,13 +189,6 @@ public static class NGUITools
         return sprite;
     }
 
-    public static UISprite AddSprite(GameObject go, UIAtlas atlas, string spriteName, int depth)
-    {
-        UISprite sprite = AddSprite(go, atlas, spriteName);
-        sprite.depth = depth;
-        return sprite;
-    }
-
     // A box collider around the widgets of the object (or its children), as NGUI sizes it.
     public static BoxCollider AddWidgetCollider(GameObject go) { return AddWidgetCollider(go, false); }
     public static BoxCollider AddWidgetCollider(GameObject go, bool considerInactive)
@@ -231,7 +200,6 @@ public static class NGUITools
         return box;
     }
 
-    public static void UpdateWidgetCollider(GameObject go) { if (go != null) UpdateWidgetCollider(go.GetComponent<BoxCollider>(), false); }
     public static void UpdateWidgetCollider(BoxCollider box, bool considerInactive)
     {
         if (box == null) return;
@@ -260,24 +228,7 @@ public static class NGUITools
         }
     }
 
-    public static void Destroy(UnityEngine.Object obj)
-    {
-        if (obj == null) return;
-        if (obj is Transform tr) obj = tr.gameObject;
-        if (obj is GameObject go) go.transform.SetParent(null, true);
-        UnityEngine.Object.Destroy(obj);
-    }
-
     public static void DestroyImmediate(UnityEngine.Object obj) { if (obj != null) UnityEngine.Object.DestroyImmediate(obj); }
-
-    public static void MarkParentAsChanged(GameObject go)
-    {
-        foreach (var w in go.GetComponentsInChildren<UIWidget>()) w.MarkAsChanged();
-    }
-
-    public static AudioSource PlaySound(AudioClip clip) { return null; }
-    public static AudioSource PlaySound(AudioClip clip, float volume) { return null; }
-    public static AudioSource PlaySound(AudioClip clip, float volume, float pitch) { return null; }
 
     public static Camera FindCameraForLayer(int layer)
     {
@@ -307,8 +258,6 @@ public static class NGUIMath
         if (deltaTime > 1f) deltaTime = 1f;
         return 1f - Mathf.Exp(-strength * deltaTime);
     }
-    public static float SpringLerp(float from, float to, float strength, float deltaTime) { return Mathf.Lerp(from, to, SpringLerp(strength, deltaTime)); }
-    public static Vector2 SpringLerp(Vector2 from, Vector2 to, float strength, float deltaTime) { return Vector2.Lerp(from, to, SpringLerp(strength, deltaTime)); }
     public static Vector3 SpringLerp(Vector3 from, Vector3 to, float strength, float deltaTime) { return Vector3.Lerp(from, to, SpringLerp(strength, deltaTime)); }
 
     public static Vector3 SpringDampen(Vector3 velocity, float strength, float deltaTime)
@@ -344,8 +293,6 @@ public static class NGUIMath
         return r;
     }
 
-    public static Bounds CalculateRelativeWidgetBounds(Transform trans) { return CalculateRelativeWidgetBounds(trans, trans, false); }
-    public static Bounds CalculateRelativeWidgetBounds(Transform trans, bool considerInactive) { return CalculateRelativeWidgetBounds(trans, trans, considerInactive); }
     public static Bounds CalculateRelativeWidgetBounds(Transform relativeTo, Transform content) { return CalculateRelativeWidgetBounds(relativeTo, content, false); }
 
     // Bounds, in relativeTo's space, of the corners of every enabled widget under content.

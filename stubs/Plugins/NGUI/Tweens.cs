@@ -5,7 +5,6 @@ using UnityEngine;
 
 namespace AnimationOrTween
 {
-    public enum Trigger { OnClick, OnHover, OnPress, OnHoverTrue, OnHoverFalse, OnPressTrue, OnPressFalse, OnActivate, OnActivateTrue, OnActivateFalse, OnDoubleClick, OnSelect, OnSelectTrue, OnSelectFalse }
     public enum Direction { Reverse = -1, Toggle = 0, Forward = 1 }
     public enum EnableCondition { DoNothing = 0, EnableThenPlay, IgnoreDisabledState }
     public enum DisableCondition { DisableAfterReverse = -1, DoNotDisable = 0, DisableAfterForward = 1 }
@@ -48,10 +47,6 @@ public abstract class UITweener : MonoBehaviour
             return mAmountPerDelta;
         }
     }
-
-    public float tweenFactor { get { return mFactor; } set { mFactor = Mathf.Clamp01(value); } }
-
-    public AnimationOrTween.Direction direction { get { return amountPerDelta < 0f ? AnimationOrTween.Direction.Reverse : AnimationOrTween.Direction.Forward; } }
 
     protected virtual void Start() { Update(); }
 
@@ -104,10 +99,7 @@ public abstract class UITweener : MonoBehaviour
     }
 
     public void SetOnFinished(EventDelegate.Callback del) { EventDelegate.Set(onFinished, del); }
-    public void SetOnFinished(EventDelegate del) { EventDelegate.Set(onFinished, del); }
     public void AddOnFinished(EventDelegate.Callback del) { EventDelegate.Add(onFinished, del); }
-    public void AddOnFinished(EventDelegate del) { EventDelegate.Add(onFinished, del); }
-    public void RemoveOnFinished(EventDelegate del) { onFinished.Remove(del); }
 
     void OnDisable() { mStarted = false; }
 
@@ -143,10 +135,8 @@ public abstract class UITweener : MonoBehaviour
         return 7.5625f * t * t + 0.984375f;
     }
 
-    public void Play() { Play(true); }
     public void PlayForward() { Play(true); }
     public void PlayReverse() { Play(false); }
-    public void Toggle() { mAmountPerDelta = mFactor > 0f ? -amountPerDelta : Mathf.Abs(amountPerDelta); enabled = true; }
 
     public virtual void Play(bool forward)
     {
@@ -267,8 +257,6 @@ public class TweenPosition : UITweener<Vector3>
 
 public class TweenScale : UITweener<Vector3>
 {
-    public bool updateTable;
-
     public TweenScale() { from = Vector3.one; to = Vector3.one; }
 
     public override Vector3 value { get { return transform.localScale; } set { transform.localScale = value; } }
@@ -351,11 +339,6 @@ public class ActiveAnimation : MonoBehaviour
         aa.onFinished.Clear();
         aa.Play(clipName, playDirection);
         return aa;
-    }
-
-    public static ActiveAnimation Play(Animation anim, string clipName, AnimationOrTween.Direction playDirection)
-    {
-        return Play(anim, clipName, playDirection, AnimationOrTween.EnableCondition.DoNothing, AnimationOrTween.DisableCondition.DoNotDisable);
     }
 
     public static ActiveAnimation Play(Animation anim, AnimationOrTween.Direction playDirection)

@@ -22,31 +22,14 @@ public abstract class UIRect : MonoBehaviour
     public AnchorPoint leftAnchor = new AnchorPoint(0f);
     public AnchorPoint rightAnchor = new AnchorPoint(1f);
     public AnchorPoint bottomAnchor = new AnchorPoint(0f);
-    public AnchorPoint topAnchor = new AnchorPoint(1f);
 
     public Transform cachedTransform { get { return transform; } }
-    public GameObject cachedGameObject { get { return gameObject; } }
-    public bool isAnchored { get { return leftAnchor.target != null || rightAnchor.target != null || bottomAnchor.target != null || topAnchor.target != null; } }
     public UIRoot root { get { return NGUITools.FindInParents<UIRoot>(gameObject); } }
 
     public abstract float alpha { get; set; }
     public abstract Vector3[] localCorners { get; }
     public abstract Vector3[] worldCorners { get; }
     public abstract void SetRect(float x, float y, float width, float height);
-
-    public float finalAlpha
-    {
-        get
-        {
-            float a = alpha;
-            for (Transform t = transform.parent; t != null; t = t.parent)
-            {
-                var r = t.GetComponent<UIRect>();
-                if (r != null) { a *= r.finalAlpha; break; }
-            }
-            return a;
-        }
-    }
 }
 
 public class UIWidget : UIRect
@@ -66,7 +49,6 @@ public class UIWidget : UIRect
     public AspectRatioSource keepAspectRatio = AspectRatioSource.Free;
     public float aspectRatio = 1f;
     public bool autoResizeBoxCollider;
-    public bool hideIfOffScreen;
     public OnDimensionsChanged onChange;
     [NonSerialized] public int changeCount;
 
@@ -76,10 +58,7 @@ public class UIWidget : UIRect
     public int depth { get { return mDepth; } set { mDepth = value; MarkAsChanged(); } }
     public virtual int minWidth { get { return 2; } }
     public virtual int minHeight { get { return 2; } }
-    public bool isVisible { get { return enabled && gameObject.activeInHierarchy && finalAlpha > 0.001f; } }
     public Vector2 pivotOffset { get { return NGUIMath.GetPivotOffset(mPivot); } }
-    public Vector2 localSize { get { return new Vector2(mWidth, mHeight); } }
-    public UIPanel panel { get { return NGUITools.FindInParents<UIPanel>(gameObject); } }
 
     public int width
     {
@@ -149,8 +128,6 @@ public class UIWidget : UIRect
         }
     }
 
-    public Bounds CalculateBounds() { return CalculateBounds(null); }
-
     // The widget's corners as bounds in relativeParent's space (its own space when null).
     public Bounds CalculateBounds(Transform relativeParent)
     {
@@ -205,14 +182,6 @@ public class UISpriteData
     public int borderLeft, borderRight, borderTop, borderBottom;
     public int paddingLeft, paddingRight, paddingTop, paddingBottom;
     public bool hasBorder { get { return (borderLeft | borderRight | borderTop | borderBottom) != 0; } }
-    public bool hasPadding { get { return (paddingLeft | paddingRight | paddingTop | paddingBottom) != 0; } }
-    public void SetRect(int x, int y, int width, int height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-    public void CopyFrom(UISpriteData sd)
-    {
-        name = sd.name; x = sd.x; y = sd.y; width = sd.width; height = sd.height;
-        borderLeft = sd.borderLeft; borderRight = sd.borderRight; borderTop = sd.borderTop; borderBottom = sd.borderBottom;
-        paddingLeft = sd.paddingLeft; paddingRight = sd.paddingRight; paddingTop = sd.paddingTop; paddingBottom = sd.paddingBottom;
-    }
 }
 
 public class UIAtlas : MonoBehaviour
@@ -225,7 +194,6 @@ public class UIAtlas : MonoBehaviour
     public Texture texture { get { return material != null ? material.mainTexture : null; } }
     public List<UISpriteData> spriteList { get { return mSprites; } set { mSprites = value ?? new List<UISpriteData>(); } }
     public float pixelSize { get { return mPixelSize; } set { mPixelSize = Mathf.Clamp(value, 0.25f, 4f); } }
-    public bool premultipliedAlpha { get { return false; } }
 
     public UISpriteData GetSprite(string name)
     {
@@ -235,7 +203,6 @@ public class UIAtlas : MonoBehaviour
         return null;
     }
 
-
     // Present in the game's NGUI copy: picks the texture variant for the configured quality.
     // Textures here are blank placeholders, so there is nothing to swap.
     public void SetTextureQuality() { }
@@ -244,25 +211,17 @@ public class UIAtlas : MonoBehaviour
 public class UISprite : UIWidget
 {
     public enum Type { Simple, Sliced, Tiled, Filled, Advanced }
-    public enum FillDirection { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-    public enum Flip { Nothing, Horizontally, Vertically, Both }
 
     [SerializeField] UIAtlas mAtlas;
     [SerializeField] string mSpriteName = "";
     [SerializeField] Type mType = Type.Simple;
-    [SerializeField] FillDirection mFillDirection = FillDirection.Radial360;
     [SerializeField] float mFillAmount = 1f;
     [SerializeField] bool mInvert;
-    [SerializeField] Flip mFlip = Flip.Nothing;
 
     public UIAtlas atlas { get { return mAtlas; } set { mAtlas = value; MarkAsChanged(); } }
     public string spriteName { get { return mSpriteName; } set { mSpriteName = value; MarkAsChanged(); } }
     public Type type { get { return mType; } set { mType = value; MarkAsChanged(); } }
-    public FillDirection fillDirection { get { return mFillDirection; } set { mFillDirection = value; MarkAsChanged(); } }
     public float fillAmount { get { return mFillAmount; } set { mFillAmount = Mathf.Clamp01(value); MarkAsChanged(); } }
-    public bool invert { get { return mInvert; } set { mInvert = value; MarkAsChanged(); } }
-    public Flip flip { get { return mFlip; } set { mFlip = value; MarkAsChanged(); } }
-    public bool isValid { get { return GetAtlasSprite() != null; } }
 
     public UISpriteData GetAtlasSprite() { return mAtlas != null ? mAtlas.GetSprite(mSpriteName) : null; }
 
@@ -295,7 +254,6 @@ public class UITexture : UIWidget
     }
     public override Material material { get { return mMat; } set { mMat = value; MarkAsChanged(); } }
     public override Shader shader { get { return mMat != null ? mMat.shader : mShader; } set { mShader = value; } }
-    public Rect uvRect { get { return mRect; } set { mRect = value; MarkAsChanged(); } }
 
     public override void MakePixelPerfect()
     {
@@ -311,23 +269,6 @@ public class BMGlyph
 {
     public int index, x, y, width, height, offsetX, offsetY, advance, channel;
     public List<int> kerning;
-
-    public int GetKerning(int previousChar)
-    {
-        if (kerning != null)
-            for (int i = 0; i + 1 < kerning.Count; i += 2)
-                if (kerning[i] == previousChar) return kerning[i + 1];
-        return 0;
-    }
-
-    public void SetKerning(int previousChar, int amount)
-    {
-        if (kerning == null) kerning = new List<int>();
-        for (int i = 0; i + 1 < kerning.Count; i += 2)
-            if (kerning[i] == previousChar) { kerning[i + 1] = amount; return; }
-        kerning.Add(previousChar);
-        kerning.Add(amount);
-    }
 }
 
 [Serializable]
@@ -340,15 +281,6 @@ public class BMFont
     [SerializeField] string mSpriteName = "";
     [SerializeField] List<BMGlyph> mSaved = new List<BMGlyph>();
     [NonSerialized] Dictionary<int, BMGlyph> mDict;
-
-    public bool isValid { get { return mSaved.Count > 0; } }
-    public int charSize { get { return mSize; } set { mSize = value; } }
-    public int baseOffset { get { return mBase; } set { mBase = value; } }
-    public int texWidth { get { return mWidth; } set { mWidth = value; } }
-    public int texHeight { get { return mHeight; } set { mHeight = value; } }
-    public int glyphCount { get { return mSaved.Count; } }
-    public string spriteName { get { return mSpriteName; } set { mSpriteName = value; } }
-    public List<BMGlyph> glyphs { get { return mSaved; } }
 
     public BMGlyph GetGlyph(int index, bool createIfMissing)
     {
@@ -365,9 +297,6 @@ public class BMFont
         mDict[index] = glyph;
         return glyph;
     }
-
-    public BMGlyph GetGlyph(int index) { return GetGlyph(index, false); }
-    public void Clear() { mDict = null; mSaved.Clear(); }
 }
 
 public class UIFont : MonoBehaviour
@@ -377,9 +306,6 @@ public class UIFont : MonoBehaviour
 
     public BMFont bmFont { get { return mFont; } set { mFont = value; } }
     public Material material { get { return mMat; } set { mMat = value; } }
-    public Texture2D texture { get { return mMat != null ? mMat.mainTexture as Texture2D : null; } }
-    public int defaultSize { get { return mFont.charSize; } set { mFont.charSize = value; } }
-    public bool isDynamic { get { return false; } }
 
     static UIFont sBlank;
     internal static UIFont blank
@@ -399,9 +325,7 @@ public class UIFont : MonoBehaviour
 
 public class UILabel : UIWidget
 {
-    public enum Effect { None, Shadow, Outline, Outline8 }
     public enum Overflow { ShrinkContent, ClampContent, ResizeFreely, ResizeHeight }
-    public enum Crispness { Never, OnDesktop, Always }
 
     [SerializeField] UIFont mFont;
     [SerializeField] Font mTrueTypeFont;
@@ -409,7 +333,6 @@ public class UILabel : UIWidget
     [SerializeField] int mFontSize = 16;
     [SerializeField] bool mEncoding = true;
     [SerializeField] int mMaxLineCount;
-    [SerializeField] Effect mEffectStyle = Effect.None;
     [SerializeField] Color mEffectColor = Color.black;
     [SerializeField] Vector2 mEffectDistance = Vector2.one;
     [SerializeField] Overflow mOverflow = Overflow.ShrinkContent;
@@ -421,24 +344,13 @@ public class UILabel : UIWidget
         get { if (mFont == null && mTrueTypeFont == null) mFont = UIFont.blank; return mFont; }
         set { mFont = value; MarkAsChanged(); }
     }
-    public Font trueTypeFont { get { return mTrueTypeFont; } set { mTrueTypeFont = value; MarkAsChanged(); } }
     public string text
     {
         get { return mText; }
         set { mText = value ?? ""; MarkAsChanged(); if (mOverflow == Overflow.ResizeFreely) MakePixelPerfect(); }
     }
-    public int fontSize { get { return mFontSize; } set { mFontSize = Mathf.Clamp(value, 0, 256); MarkAsChanged(); } }
-    public int defaultFontSize { get { return mFont != null ? mFont.defaultSize : mFontSize; } }
     public bool supportEncoding { get { return mEncoding; } set { mEncoding = value; MarkAsChanged(); } }
-    public int maxLineCount { get { return mMaxLineCount; } set { mMaxLineCount = value; MarkAsChanged(); } }
-    public bool multiLine { get { return mMaxLineCount != 1; } set { mMaxLineCount = value ? 0 : 1; } }
-    public Effect effectStyle { get { return mEffectStyle; } set { mEffectStyle = value; MarkAsChanged(); } }
     public Color effectColor { get { return mEffectColor; } set { mEffectColor = value; MarkAsChanged(); } }
-    public Vector2 effectDistance { get { return mEffectDistance; } set { mEffectDistance = value; MarkAsChanged(); } }
-    public Overflow overflowMethod { get { return mOverflow; } set { mOverflow = value; MarkAsChanged(); } }
-    public int spacingX { get { return mSpacingX; } set { mSpacingX = value; } }
-    public int spacingY { get { return mSpacingY; } set { mSpacingY = value; } }
-    public string processedText { get { return ProcessText(); } }
 
     public override Material material { get { return mFont != null ? mFont.material : base.material; } set { base.material = value; } }
 

@@ -72,13 +72,6 @@ namespace SharpUnit
             return failures;
         }
 
-        public static List<string> RunAll(Assembly assembly)
-        {
-            var failures = new List<string>();
-            foreach (var t in TestCases(assembly)) failures.AddRange(Run(t));
-            return failures;
-        }
-
         public static List<Type> TestCases(Assembly assembly)
         {
             Type[] all;

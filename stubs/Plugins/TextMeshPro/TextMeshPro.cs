@@ -13,9 +13,7 @@ namespace TMPro
         [SerializeField] protected string m_text = "";
         [SerializeField] protected Color m_fontColor = Color.white;
         [SerializeField] protected float m_fontSize = 36f;
-        [SerializeField] protected float m_fontSizeMin = 18f;
         [SerializeField] protected float m_fontSizeMax = 72f;
-        [SerializeField] protected bool m_enableAutoSizing;
 
         public virtual string text
         {
@@ -25,16 +23,7 @@ namespace TMPro
 
         public virtual Color color { get { return m_fontColor; } set { m_fontColor = value; } }
 
-        public float alpha
-        {
-            get { return m_fontColor.a; }
-            set { var c = m_fontColor; c.a = value; m_fontColor = c; }
-        }
-
-        public float fontSize { get { return m_fontSize; } set { m_fontSize = value; } }
-        public float fontSizeMin { get { return m_fontSizeMin; } set { m_fontSizeMin = value; } }
         public float fontSizeMax { get { return m_fontSizeMax; } set { m_fontSizeMax = value; } }
-        public bool enableAutoSizing { get { return m_enableAutoSizing; } set { m_enableAutoSizing = value; } }
 
         public RectTransform rectTransform
         {
@@ -55,10 +44,7 @@ namespace TMPro
         internal float lineHeight { get { return m_fontSize * 0.12f; } }
         internal float glyphWidth { get { return m_fontSize * 0.06f; } }
 
-        public float preferredWidth { get { return GetPreferredValues(m_text).x; } }
         public float preferredHeight { get { return GetPreferredValues(m_text).y; } }
-
-        public Vector2 GetPreferredValues() { return GetPreferredValues(m_text); }
 
         public Vector2 GetPreferredValues(string text)
         {

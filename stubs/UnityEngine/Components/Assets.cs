@@ -55,29 +55,6 @@ namespace UnityEngine
             }
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            if (m_Width == 0 || m_Height == 0) return new Color(0, 0, 0, 0);
-            x = Mathf.Clamp(x, 0, m_Width - 1); y = Mathf.Clamp(y, 0, m_Height - 1);
-            return Pixels[y * m_Width + x];
-        }
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
-            Pixels[y * m_Width + x] = color; m_Encoded = null;
-        }
-        public Color[] GetPixels()
-        {
-            var p = Pixels; var r = new Color[p.Length];
-            for (int i = 0; i < p.Length; i++) r[i] = p[i];
-            return r;
-        }
-        public void SetPixels(Color[] colors)
-        {
-            var p = Pixels;
-            for (int i = 0; i < p.Length && i < colors.Length; i++) p[i] = colors[i];
-            m_Encoded = null;
-        }
         public Color32[] GetPixels32() { return (Color32[])Pixels.Clone(); }
         public void SetPixels32(Color32[] colors)
         {
@@ -86,8 +63,6 @@ namespace UnityEngine
             m_Encoded = null;
         }
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         public bool Resize(int width, int height)
         {
@@ -249,13 +224,11 @@ namespace UnityEngine
         {
             m_Width = width; m_Height = height; this.depth = depth; this.format = format;
         }
-        public static RenderTexture active { get; set; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         bool m_Created;
         public bool Create() { m_Created = true; return true; }
         public void Release() { m_Created = false; }
-        public bool IsCreated() { return m_Created; }
     }
 
     public sealed class Sprite : Object { Sprite() { } }
@@ -323,46 +296,27 @@ namespace UnityEngine
 
         public Texture mainTexture { get { return GetTexture(s_MainTex); } set { SetTexture(s_MainTex, value); } }
         public Color color { get { return GetColor(s_Color); } set { SetColor(s_Color, value); } }
-        public Vector2 mainTextureOffset { get { return GetTextureOffset(s_MainTex); } set { SetTextureOffset(s_MainTex, value); } }
-        public Vector2 mainTextureScale { get { return GetTextureScale(s_MainTex); } set { SetTextureScale(s_MainTex, value); } }
 
         T Get<T>(int id, T def) { object v; return Props.TryGetValue(id, out v) && v is T ? (T)v : def; }
         static int Id(string name) { return Shader.PropertyToID(name); }
         static int StId(int id) { return -id; }         // texture offsets/scales live under derived keys
         static int SclId(int id) { return -id - 0x40000000; }
 
-        public bool HasProperty(string name) { return HasProperty(Id(name)); }
-        public bool HasProperty(int nameID) { return Props.ContainsKey(nameID) || nameID == s_MainTex || nameID == s_Color; }
-
         public void SetTexture(string name, Texture value) { SetTexture(Id(name), value); }
         public void SetTexture(int nameID, Texture value) { Props[nameID] = value; }
-        public Texture GetTexture(string name) { return GetTexture(Id(name)); }
         public Texture GetTexture(int nameID) { return Get<Texture>(nameID, null); }
 
         public void SetFloat(string name, float value) { SetFloat(Id(name), value); }
         public void SetFloat(int nameID, float value) { Props[nameID] = value; }
-        public float GetFloat(string name) { return GetFloat(Id(name)); }
-        public float GetFloat(int nameID) { return Get(nameID, 0f); }
 
         public void SetColor(string name, Color value) { SetColor(Id(name), value); }
         public void SetColor(int nameID, Color value) { Props[nameID] = value; }
-        public Color GetColor(string name) { return GetColor(Id(name)); }
         public Color GetColor(int nameID) { return Get(nameID, nameID == s_Color ? new Color(1, 1, 1, 1) : new Color(0, 0, 0, 0)); }
-
-        public void SetVector(string name, Vector4 value) { SetVector(Id(name), value); }
-        public void SetVector(int nameID, Vector4 value) { Props[nameID] = value; }
-        public Vector4 GetVector(string name) { return GetVector(Id(name)); }
-        public Vector4 GetVector(int nameID) { return Get(nameID, new Vector4(0, 0, 0, 0)); }
 
         public void SetTextureOffset(string name, Vector2 value) { SetTextureOffset(Id(name), value); }
         public void SetTextureOffset(int nameID, Vector2 value) { Props[StId(nameID)] = value; }
         public Vector2 GetTextureOffset(string name) { return GetTextureOffset(Id(name)); }
         public Vector2 GetTextureOffset(int nameID) { return Get(StId(nameID), new Vector2(0, 0)); }
-
-        public void SetTextureScale(string name, Vector2 value) { SetTextureScale(Id(name), value); }
-        public void SetTextureScale(int nameID, Vector2 value) { Props[SclId(nameID)] = value; }
-        public Vector2 GetTextureScale(string name) { return GetTextureScale(Id(name)); }
-        public Vector2 GetTextureScale(int nameID) { return Get(SclId(nameID), new Vector2(1, 1)); }
     }
 
     public sealed class Mesh : Object
@@ -388,8 +342,6 @@ namespace UnityEngine
             set { var c = new Color[value == null ? 0 : value.Length]; for (int i = 0; i < c.Length; i++) c[i] = value[i]; m_Colors = c; }
         }
         public int[] triangles { get { return Copy(m_Triangles); } set { m_Triangles = Copy(value); } }
-        public int vertexCount { get { return m_Vertices.Length; } }
-        public int subMeshCount { get; set; } = 1;
         public Bounds bounds { get; set; }
 
         public void Clear() { Clear(true); }
@@ -435,10 +387,5 @@ namespace UnityEngine
     {
         public AnimationClip() { }
         public float length { get; internal set; }
-    }
-
-    public class RuntimeAnimatorController : Object
-    {
-        protected RuntimeAnimatorController() { }
     }
 }

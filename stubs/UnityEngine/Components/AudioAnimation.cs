@@ -25,8 +25,6 @@ namespace UnityEngine
 
         public void Play() { m_Playing = true; m_Paused = false; }
         public void PlayDelayed(float delay) { Play(); }
-        public void PlayOneShot(AudioClip clip) { }
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
         public void Stop() { m_Playing = false; m_Paused = false; time = 0f; }
         public void Pause() { if (m_Playing) m_Paused = true; }
         public void UnPause() { m_Paused = false; }
@@ -34,8 +32,6 @@ namespace UnityEngine
 
     public sealed class AudioListener : Behaviour
     {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
     }
 
     public sealed class AnimationState
@@ -47,14 +43,7 @@ namespace UnityEngine
         public bool enabled { get; set; }
         public float weight { get; set; }
         public float time { get; set; }
-        public float speed { get; set; } = 1f;
-        public int layer { get; set; }
         public float length { get { return clip == null ? 0f : clip.length; } }
-        public float normalizedTime
-        {
-            get { return length > 0 ? time / length : 0f; }
-            set { time = value * length; }
-        }
     }
 
     // Legacy animation: clips and states are kept, Play marks states as playing; nothing advances.
@@ -102,9 +91,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isPlaying { get { foreach (var s in States.Values) if (s.enabled) return true; return false; } }
-        public bool IsPlaying(string name) { AnimationState s; return name != null && States.TryGetValue(name, out s) && s.enabled; }
-
         public bool Play() { return Play(clip.name); }
         public bool Play(string animation)
         {
@@ -114,11 +100,8 @@ namespace UnityEngine
             st.enabled = true; st.weight = 1f;
             return true;
         }
-        public void CrossFade(string animation) { Play(animation); }
-        public void CrossFade(string animation, float fadeLength) { Play(animation); }
         public void Stop() { foreach (var s in States.Values) { s.enabled = false; s.time = 0f; } }
         public void Stop(string name) { AnimationState s; if (name != null && States.TryGetValue(name, out s)) { s.enabled = false; s.time = 0f; } }
-        public void Sample() { }
 
         public AnimationClip GetClip(string name)
         {
@@ -141,13 +124,8 @@ namespace UnityEngine
         internal float m_Time;
         internal int m_Layer;
         public bool IsName(string name) { return name != null && (name == m_Name || name == "Base Layer." + m_Name); }
-        public bool IsTag(string tag) { return false; }
         public float normalizedTime { get { return m_Time; } }
         public float length { get { return 0f; } }
-        public float speed { get { return 1f; } }
-        public bool loop { get { return false; } }
-        public int shortNameHash { get { return Animator.StringToHash(m_Name ?? ""); } }
-        public int fullPathHash { get { return Animator.StringToHash("Base Layer." + (m_Name ?? "")); } }
     }
 
     // No state machine runs: parameters are kept; Play sets the current state of a layer, which counts
@@ -165,7 +143,6 @@ namespace UnityEngine
 
         public float speed { get; set; } = 1f;
         public AnimatorUpdateMode updateMode { get; set; }
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public bool isInitialized { get { return true; } }
 
         public static int StringToHash(string name)
@@ -183,18 +160,9 @@ namespace UnityEngine
         public bool GetBool(string name) { return Get<bool>(StringToHash(name)); }
         public bool GetBool(int id) { return Get<bool>(id); }
         public void SetFloat(string name, float value) { Params[StringToHash(name)] = value; }
-        public void SetFloat(int id, float value) { Params[id] = value; }
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) { SetFloat(name, value); }
         public float GetFloat(string name) { return Get<float>(StringToHash(name)); }
         public float GetFloat(int id) { return Get<float>(id); }
-        public void SetInteger(string name, int value) { Params[StringToHash(name)] = value; }
-        public void SetInteger(int id, int value) { Params[id] = value; }
-        public int GetInteger(string name) { return Get<int>(StringToHash(name)); }
-        public int GetInteger(int id) { return Get<int>(id); }
         public void SetTrigger(string name) { Params[StringToHash(name)] = true; }
-        public void SetTrigger(int id) { Params[id] = true; }
-        public void ResetTrigger(string name) { Params[StringToHash(name)] = false; }
-        public void ResetTrigger(int id) { Params[id] = false; }
 
         public void Play(string stateName) { Play(stateName, -1, float.NegativeInfinity); }
         public void Play(string stateName, int layer) { Play(stateName, layer, float.NegativeInfinity); }
@@ -207,7 +175,6 @@ namespace UnityEngine
             States[layer] = new AnimatorStateInfo { m_Name = name, m_Layer = layer, m_Time = float.IsInfinity(normalizedTime) || float.IsNaN(normalizedTime) ? 1f : normalizedTime };
         }
         public void Play(int stateNameHash) { Play(stateNameHash, -1, float.NegativeInfinity); }
-        public void Play(int stateNameHash, int layer) { Play(stateNameHash, layer, float.NegativeInfinity); }
         public void Play(int stateNameHash, int layer, float normalizedTime)
         {
             string n;
@@ -243,9 +210,6 @@ namespace UnityEngine
         }
 
         public EmissionModule emission { get { return new EmissionModule(this); } }
-        public bool isPlaying { get { return m_Playing && !m_Paused; } }
-        public bool isPaused { get { return m_Paused; } }
-        public bool isStopped { get { return !m_Playing; } }
         public int particleCount { get { return 0; } }
         public float time { get; set; }
 
@@ -263,9 +227,6 @@ namespace UnityEngine
         public void Pause(bool withChildren) { foreach (var p in Systems(withChildren)) if (p.m_Playing) p.m_Paused = true; }
         public void Clear() { Clear(true); }
         public void Clear(bool withChildren) { }
-        public void Emit(int count) { }
-        public void Simulate(float t) { Simulate(t, true, true, true); }
-        public void Simulate(float t, bool withChildren) { Simulate(t, withChildren, true, true); }
         public void Simulate(float t, bool withChildren, bool restart) { Simulate(t, withChildren, restart, true); }
         public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)
         {

@@ -15,9 +15,7 @@ namespace UnityEngine
         public float orthographicSize { get; set; } = 5f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
         public RenderTexture targetTexture { get; set; }
         internal Shader replacementShader;
@@ -27,7 +25,6 @@ namespace UnityEngine
             get { if (m_Aspect > 0f) return m_Aspect; var r = pixelRect; return r.height > 0 ? r.width / r.height : 1f; }
             set { m_Aspect = value; }
         }
-        public void ResetAspect() { m_Aspect = -1f; }
 
         float TargetWidth { get { return targetTexture != null ? targetTexture.width : Screen.width; } }
         float TargetHeight { get { return targetTexture != null ? targetTexture.height : Screen.height; } }
@@ -46,8 +43,6 @@ namespace UnityEngine
                 rect = new Rect(value.x / w, value.y / h, value.width / w, value.height / h);
             }
         }
-        public int pixelWidth { get { return (int)pixelRect.width; } }
-        public int pixelHeight { get { return (int)pixelRect.height; } }
 
         public static Camera main
         {
@@ -63,16 +58,13 @@ namespace UnityEngine
                 return any;
             }
         }
-        public static Camera current { get { return null; } }
         public static Camera[] allCameras
         {
             get { var l = new List<Camera>(); foreach (var c in Object.FindObjectsOfType<Camera>()) if (c.isActiveAndEnabled) l.Add(c); return l.ToArray(); }
         }
-        public static int allCamerasCount { get { return allCameras.Length; } }
 
         public void Render() { }
         public void SetReplacementShader(Shader shader, string replacementTag) { replacementShader = shader; }
-        public void ResetReplacementShader() { replacementShader = null; }
 
         Vector3 Pos { get { return transform.position; } }
         Quaternion Rot { get { return transform.rotation; } }
@@ -142,7 +134,6 @@ namespace UnityEngine
                 return m;
             }
         }
-        public Matrix4x4 cameraToWorldMatrix { get { return worldToCameraMatrix.inverse; } }
 
         public Matrix4x4 projectionMatrix
         {

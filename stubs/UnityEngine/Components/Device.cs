@@ -46,10 +46,6 @@ namespace UnityEngine
         // ---- setters for the player and tests
         public static void SetKey(KeyCode key, bool down) { Set(Key((int)key, true), down); }
         public static void SetMouseButton(int button, bool down) { SetKey(KeyCode.Mouse0 + button, down); }
-        public static void SetButton(string buttonName, bool down) { Set(Button(buttonName, true), down); }
-        public static void SetAxis(string axisName, float value) { s_Axes[axisName ?? ""] = value; }
-        public static void SetTouches(params Touch[] touches) { s_Touches = touches == null ? new Touch[0] : (Touch[])touches.Clone(); }
-        public static void SetJoystickNames(params string[] names) { s_Joysticks = names == null ? new string[0] : (string[])names.Clone(); }
         public static void ResetAll()
         {
             s_Keys.Clear(); s_Buttons.Clear(); s_Axes.Clear();
@@ -79,24 +75,12 @@ namespace UnityEngine
         public static bool anyKeyDown { get { foreach (var s in s_Keys.Values) if (Down(s)) return true; return false; } }
 
         public static int touchCount { get { return s_Touches.Length; } }
-        public static Touch[] touches { get { return (Touch[])s_Touches.Clone(); } }
-        public static Touch GetTouch(int index) { return s_Touches[index]; }
     }
-
-    // Not in Math/Enums.cs (engA) when this was written; only Touch uses it.
-    public enum TouchPhase { Began = 0, Moved = 1, Stationary = 2, Ended = 3, Canceled = 4 }
 
     public struct Touch
     {
-        public int fingerId { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 deltaPosition { get; set; }
-        public float deltaTime { get; set; }
-        public int tapCount { get; set; }
-        public TouchPhase phase { get; set; }
     }
-
-    public enum TouchScreenKeyboardType { Default = 0, ASCIICapable = 1, NumbersAndPunctuation = 2, URL = 3, NumberPad = 4, PhonePad = 5, NamePhonePad = 6, EmailAddress = 7 }
 
     // An opened keyboard keeps its text; a test or the player closes it (done/active).
     public sealed class TouchScreenKeyboard
@@ -106,14 +90,6 @@ namespace UnityEngine
         TouchScreenKeyboard(string text) { this.text = text ?? ""; }
 
         public static bool visible { get { return s_Open != null && s_Open.active; } }
-
-        public static TouchScreenKeyboard Open(string text, TouchScreenKeyboardType keyboardType = TouchScreenKeyboardType.Default,
-            bool autocorrection = true, bool multiline = false, bool secure = false, bool alert = false, string textPlaceholder = "")
-        {
-            if (s_Open != null) s_Open.active = false;
-            s_Open = new TouchScreenKeyboard(text) { active = true };
-            return s_Open;
-        }
 
         public string text { get; set; }
         public bool done { get; set; }
@@ -132,12 +108,7 @@ namespace UnityEngine
         public static int width { get { return s_Width; } }
         public static int height { get { return s_Height; } }
         public static float dpi { get; set; } = 320f;
-        public static bool fullScreen { get; set; } = true;
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            s_Width = Math.Max(1, width); s_Height = Math.Max(1, height); fullScreen = fullscreen;
-        }
     }
 
     public static class SleepTimeout
@@ -153,7 +124,6 @@ namespace UnityEngine
     {
         public static string deviceUniqueIdentifier { get; set; } = MakeId();
         public static string deviceModel { get; set; } = "Stand-in Android Phone";
-        public static string deviceName { get; set; } = "Stand-in Phone";
         public static string operatingSystem { get; set; } = "Android OS 9 / API-28";
         public static int systemMemorySize { get; set; } = 3072;
         public static int graphicsMemorySize { get; set; } = 1024;

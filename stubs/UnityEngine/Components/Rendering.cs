@@ -12,7 +12,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isVisible { get { return enabled && gameObject != null && gameObject.activeInHierarchy; } }
         public int sortingOrder { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
@@ -40,17 +39,6 @@ namespace UnityEngine
             }
             set { sharedMaterial = value; }
         }
-        public Material[] materials
-        {
-            get
-            {
-                var a = (Material[])m_Materials.Clone();
-                for (int i = 0; i < a.Length; i++) a[i] = Instance(a[i]);
-                m_Materials = a;
-                return (Material[])a.Clone();
-            }
-            set { sharedMaterials = value; }
-        }
 
         Material Instance(Material m)
         {
@@ -59,21 +47,6 @@ namespace UnityEngine
             if (m != null) c.name = m.name + " (Instance)";
             c.m_InstancedFor = this;
             return c;
-        }
-
-        public Bounds bounds
-        {
-            get
-            {
-                var t = transform;
-                if (t == null) return new Bounds();
-                Mesh mesh = null;
-                var smr = this as SkinnedMeshRenderer;
-                if (smr != null) mesh = smr.sharedMesh;
-                else { var f = GetComponent<MeshFilter>(); if (f != null) mesh = f.sharedMesh; }
-                if (mesh == null) return new Bounds(t.position, Vector3.zero);
-                return BoundsUtil.Transform(mesh.bounds, t);
-            }
         }
     }
 
@@ -152,7 +125,6 @@ namespace UnityEngine
         static int s_Level = 5;
         public static string[] names { get { return new[] { "Very Low", "Low", "Medium", "High", "Very High", "Ultra" }; } }
         public static int GetQualityLevel() { return s_Level; }
-        public static void SetQualityLevel(int index) { SetQualityLevel(index, true); }
         public static void SetQualityLevel(int index, bool applyExpensiveChanges) { s_Level = Mathf.Clamp(index, 0, names.Length - 1); }
     }
 
@@ -187,8 +159,5 @@ namespace UnityEngine
 namespace UnityEngine.UI
 {
     // The game only names this namespace in `using` lines.
-    public class Graphic : Behaviour
-    {
-        public Color color { get; set; } = new Color(1, 1, 1, 1);
-    }
+    internal static class NamespaceMarker { }
 }

@@ -15,8 +15,6 @@ namespace UnityEngine
 
         public static event LogCallback logMessageReceived;
         public static event LogCallback logMessageReceivedThreaded;
-        [Obsolete] public static void RegisterLogCallback(LogCallback handler) { logMessageReceived += handler; }
-        [Obsolete] public static void RegisterLogCallbackThreaded(LogCallback handler) { logMessageReceivedThreaded += handler; }
 
         static readonly List<string> s_OpenedUrls = new List<string>();
         [ThreadStatic] static bool s_InLog;
@@ -80,28 +78,16 @@ namespace UnityEngine
             }
         }
         public static string streamingAssetsPath { get { return Folder("data", "assets"); } }
-        public static string consoleLogPath { get { return ""; } }
 
         public static RuntimePlatform platform { get { return RuntimePlatform.Android; } }
         public static bool isPlaying { get { return true; } }
         public static bool isEditor { get { return false; } }
-        public static bool isMobilePlatform { get { return true; } }
-        public static bool isConsolePlatform { get { return false; } }
-        public static bool isFocused { get { return !FrameLoop.paused; } }
         public static string version { get; set; } = "1.0.0";
-        public static string identifier { get; set; } = "com.standin.player";
-        [Obsolete] public static string bundleIdentifier { get { return identifier; } }
-        public static string productName { get; set; } = "Player";
-        public static string companyName { get; set; } = "";
-        public static string unityVersion { get { return "2018.4.36f1"; } }
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
         public static NetworkReachability internetReachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
-        public static bool genuine { get { return true; } }
-        public static bool genuineCheckAvailable { get { return true; } }
 
-        public static IList<string> openedUrls { get { return s_OpenedUrls; } }
         public static void OpenURL(string url)
         {
             s_OpenedUrls.Add(url);
@@ -193,15 +179,12 @@ namespace UnityEngine
         public static void SetInt(string key, int value) { Set(key, value); }
         public static void SetFloat(string key, float value) { Set(key, value); }
         public static void SetString(string key, string value) { Set(key, value ?? ""); }
-        public static int GetInt(string key) { return GetInt(key, 0); }
         public static int GetInt(string key, int defaultValue) { var v = Get(key); return v is int ? (int)v : defaultValue; }
-        public static float GetFloat(string key) { return GetFloat(key, 0f); }
         public static float GetFloat(string key, float defaultValue) { var v = Get(key); return v is float ? (float)v : defaultValue; }
         public static string GetString(string key) { return GetString(key, ""); }
         public static string GetString(string key, string defaultValue) { var v = Get(key) as string; return v ?? defaultValue; }
         public static bool HasKey(string key) { lock (s_Lock) return Data.ContainsKey(key); }
         public static void DeleteKey(string key) { lock (s_Lock) { if (Data.Remove(key)) s_Dirty = true; } }
-        public static void DeleteAll() { lock (s_Lock) { Data.Clear(); s_Dirty = true; } }
         public static void Save() { lock (s_Lock) { if (s_Data != null) { s_Dirty = true; Flush(); } } }
     }
 }

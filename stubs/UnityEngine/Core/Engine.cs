@@ -50,7 +50,6 @@ namespace UnityEngine
             foreach (var g in s_Objects) if (!g.m_Destroyed && g.m_Transform.m_Parent == null && !g.m_IsAsset) l.Add(g);
             return l;
         }
-        internal static int RootIndex(Transform t) { return SceneRoots().IndexOf(t.m_GameObject); }
 
         internal static bool IsAsset(GameObject g)
         {

@@ -161,26 +161,16 @@ namespace UnityEngine
         internal static void LevelLoaded() { s_LevelStart = s_Time; }
 
         public static float time { get { return (float)(s_InFixed ? s_Fixed : s_Time); } }
-        public static float timeSinceLevelLoad { get { return (float)(s_Time - s_LevelStart); } }
         public static float deltaTime { get { return s_InFixed ? s_FixedDelta : s_Delta; } }
-        public static float unscaledTime { get { return (float)s_Unscaled; } }
         public static float unscaledDeltaTime { get { return s_UnscaledDelta; } }
-        public static float fixedTime { get { return (float)s_Fixed; } }
-        public static float fixedUnscaledTime { get { return (float)s_Fixed; } }
         public static float fixedDeltaTime { get { return s_FixedDelta; } set { s_FixedDelta = value; } }
-        public static float fixedUnscaledDeltaTime { get { return s_FixedDelta; } }
-        public static float smoothDeltaTime { get { return s_Delta; } }
         public static float timeScale { get { return s_TimeScale; } set { s_TimeScale = value < 0f ? 0f : value; } }
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static float maximumParticleDeltaTime { get; set; } = 0.03f;
         public static int captureFramerate { get; set; }
-        public static float captureDeltaTime { get { return captureFramerate > 0 ? 1f / captureFramerate : 0f; } set { captureFramerate = value > 0 ? (int)Math.Round(1f / value) : 0; } }
         public static int frameCount { get { return FrameLoop.frame; } }
-        public static int renderedFrameCount { get { return FrameLoop.frame; } }
         public static float realtimeSinceStartup { get { return (float)s_Real; } }
         public static double realtimeSinceStartupAsDouble { get { return s_Real; } }
         public static double timeAsDouble { get { return s_Time; } }
-        public static bool inFixedTimeStep { get { return s_InFixed; } }
     }
 
     // Coroutines and Invoke timers.

@@ -60,16 +60,10 @@ namespace UnityEngine
                 return true;
             }
         }
-        [Obsolete] public bool active { get { return activeInHierarchy; } set { SetActive(value); } }
         public void SetActive(bool value)
         {
             if (m_ActiveSelf == value || m_Destroyed) return;
             m_ActiveSelf = value;
-            Engine.PropagateActive(this);
-        }
-        [Obsolete] public void SetActiveRecursively(bool state)
-        {
-            foreach (var t in Engine.Hierarchy(this)) t.m_ActiveSelf = state;
             Engine.PropagateActive(this);
         }
 
@@ -90,19 +84,9 @@ namespace UnityEngine
             return null;
         }
         public T GetComponent<T>() { return (T)(object)GetComponent(typeof(T)); }
-        public Component GetComponent(string type)
-        {
-            foreach (var c in m_Components) if (c.IsAlive && c.GetType().Name == type) return c;
-            return null;
-        }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
 
-        public Component[] GetComponents(Type type) { var l = new List<Component>(); Engine.Collect(this, type, l, false, false); return l.ToArray(); }
         public T[] GetComponents<T>() { var l = new List<T>(); Engine.Collect(this, l, false, false); return l.ToArray(); }
-        public void GetComponents<T>(List<T> results) { results.Clear(); Engine.Collect(this, results, false, false); }
-        public void GetComponents(Type type, List<Component> results) { results.Clear(); Engine.Collect(this, type, results, false, false); }
 
-        public Component GetComponentInChildren(Type type) { return GetComponentInChildren(type, false); }
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
             var l = new List<Component>(); Engine.Collect(this, type, l, true, includeInactive); return l.Count > 0 ? l[0] : null;
@@ -116,7 +100,6 @@ namespace UnityEngine
         public void GetComponentsInChildren<T>(List<T> results) { GetComponentsInChildren(false, results); }
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); Engine.Collect(this, results, true, includeInactive); }
 
-        public Component GetComponentInParent(Type type) { return GetComponentInParent(type, false); }
         public Component GetComponentInParent(Type type, bool includeInactive)
         {
             for (var t = m_Transform; t != null; t = t.m_Parent)
@@ -128,36 +111,12 @@ namespace UnityEngine
             return null;
         }
         public T GetComponentInParent<T>() { return (T)(object)GetComponentInParent(typeof(T), false); }
-        public T GetComponentInParent<T>(bool includeInactive) { return (T)(object)GetComponentInParent(typeof(T), includeInactive); }
-        public Component[] GetComponentsInParent(Type type, bool includeInactive = false)
-        {
-            var l = new List<Component>();
-            for (var t = m_Transform; t != null; t = t.m_Parent)
-                if (includeInactive || t.m_GameObject.activeChain) Engine.Collect(t.m_GameObject, type, l, false, true);
-            return l.ToArray();
-        }
-        public T[] GetComponentsInParent<T>() { return GetComponentsInParent<T>(false); }
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var l = new List<T>();
-            for (var t = m_Transform; t != null; t = t.m_Parent)
-                if (includeInactive || t.m_GameObject.activeChain) Engine.Collect(t.m_GameObject, l, false, true);
-            return l.ToArray();
-        }
 
         // ---- messages
         public void SendMessage(string methodName) { Messages.Send(this, methodName, null, false, SendMessageOptions.RequireReceiver); }
         public void SendMessage(string methodName, object value) { Messages.Send(this, methodName, value, true, SendMessageOptions.RequireReceiver); }
         public void SendMessage(string methodName, SendMessageOptions options) { Messages.Send(this, methodName, null, false, options); }
         public void SendMessage(string methodName, object value, SendMessageOptions options) { Messages.Send(this, methodName, value, true, options); }
-        public void BroadcastMessage(string methodName) { Messages.Broadcast(this, methodName, null, false, SendMessageOptions.RequireReceiver); }
-        public void BroadcastMessage(string methodName, object parameter) { Messages.Broadcast(this, methodName, parameter, true, SendMessageOptions.RequireReceiver); }
-        public void BroadcastMessage(string methodName, SendMessageOptions options) { Messages.Broadcast(this, methodName, null, false, options); }
-        public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options) { Messages.Broadcast(this, methodName, parameter, true, options); }
-        public void SendMessageUpwards(string methodName) { Messages.Upwards(this, methodName, null, false, SendMessageOptions.RequireReceiver); }
-        public void SendMessageUpwards(string methodName, object value) { Messages.Upwards(this, methodName, value, true, SendMessageOptions.RequireReceiver); }
-        public void SendMessageUpwards(string methodName, SendMessageOptions options) { Messages.Upwards(this, methodName, null, false, options); }
-        public void SendMessageUpwards(string methodName, object value, SendMessageOptions options) { Messages.Upwards(this, methodName, value, true, options); }
 
         // ---- find
         public static GameObject Find(string name) { return Engine.FindGameObject(name); }
@@ -166,12 +125,6 @@ namespace UnityEngine
         {
             foreach (var g in Engine.SceneObjects()) if (g.m_Tag == tag && g.activeInHierarchy) return g;
             return null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var l = new List<GameObject>();
-            foreach (var g in Engine.SceneObjects()) if (g.m_Tag == tag && g.activeInHierarchy) l.Add(g);
-            return l.ToArray();
         }
     }
 }

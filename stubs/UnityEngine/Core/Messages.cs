@@ -34,12 +34,6 @@ namespace UnityEngine
             return r;
         }
 
-        internal static bool Has(Type type, string name)
-        {
-            var m = Find(type, name);
-            return m != null && m[0] != null;
-        }
-
         internal static object Invoke(object target, MethodInfo m, object[] args)
         {
             try
@@ -117,43 +111,6 @@ namespace UnityEngine
             int n = SendTo(g, name, value, hasValue);
             if (n == 0 && options == SendMessageOptions.RequireReceiver)
                 Debug.LogError("SendMessage " + name + " has no receiver!");
-        }
-
-        internal static void Broadcast(GameObject g, string name, object value, bool hasValue, SendMessageOptions options)
-        {
-            int n = 0;
-            foreach (var x in Engine.Hierarchy(g)) n += SendTo(x, name, value, hasValue);
-            if (n == 0 && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("BroadcastMessage " + name + " has no receiver!");
-        }
-
-        internal static void Upwards(GameObject g, string name, object value, bool hasValue, SendMessageOptions options)
-        {
-            int n = 0;
-            for (var t = g.m_Transform; t != null; t = t.m_Parent) n += SendTo(t.m_GameObject, name, value, hasValue);
-            if (n == 0 && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("SendMessage " + name + " has no receiver!");
-        }
-
-        // StartCoroutine(string): call the method and hand back its enumerator.
-        internal static IEnumerator InvokeForEnumerator(MonoBehaviour mb, string name, object value)
-        {
-            var m = Find(mb.GetType(), name);
-            MethodInfo mi = null;
-            object[] args = null;
-            if (m != null)
-            {
-                if (value != null && m[1] != null) { mi = m[1]; args = new[] { value }; }
-                else if (m[0] != null) mi = m[0];
-                else if (m[1] != null) { mi = m[1]; args = new[] { value }; }
-            }
-            if (mi == null || !typeof(IEnumerator).IsAssignableFrom(mi.ReturnType))
-            {
-                Debug.LogError("Coroutine '" + name + "' couldn't be started!");
-                return null;
-            }
-            try { return (IEnumerator)mi.Invoke(mb, BindingFlags.DoNotWrapExceptions, null, args, null); }
-            catch (Exception e) { Debug.LogException(e, mb); return null; }
         }
     }
 

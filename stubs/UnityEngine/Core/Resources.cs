@@ -124,7 +124,6 @@ namespace UnityEngine
             return o;
         }
 
-        public static ResourceRequest LoadAsync(string path) { return LoadAsync(path, typeof(Object)); }
         public static ResourceRequest LoadAsync<T>(string path) where T : Object { return LoadAsync(path, typeof(T)); }
         public static ResourceRequest LoadAsync(string path, Type type)
         {
@@ -134,27 +133,7 @@ namespace UnityEngine
             return r;
         }
 
-        public static Object[] LoadAll(string path) { return LoadAll(path, typeof(Object)); }
-        public static T[] LoadAll<T>(string path) where T : Object { return Array.ConvertAll(LoadAll(path, typeof(T)), o => (T)o); }
-        public static Object[] LoadAll(string path, Type systemTypeInstance)
-        {
-            var l = new List<Object>();
-            var root = Root;
-            if (root == null || !(systemTypeInstance == typeof(TextAsset) || systemTypeInstance == typeof(Object))) return l.ToArray();
-            var dir = Path.Combine(root, (path ?? "").TrimStart('/'));
-            if (!Directory.Exists(dir)) return l.ToArray();
-            foreach (var f in Directory.GetFiles(dir))
-            {
-                if (Array.IndexOf(s_Extensions, Path.GetExtension(f).ToLowerInvariant()) < 0) continue;
-                var rel = (path ?? "").Trim('/');
-                var t = LoadText((rel.Length > 0 ? rel + "/" : "") + Path.GetFileNameWithoutExtension(f));
-                if (t != null) l.Add(t);
-            }
-            return l.ToArray();
-        }
-
         public static Object[] FindObjectsOfTypeAll(Type type) { return Engine.FindObjects(type, true).ToArray(); }
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object { return Engine.FindObjects(typeof(T), true).ConvertAll(o => (T)o).ToArray(); }
 
         public static AsyncOperation UnloadUnusedAssets()
         {
@@ -162,6 +141,5 @@ namespace UnityEngine
             op.SetDone();
             return op;
         }
-        public static void UnloadAsset(Object assetToUnload) { }
     }
 }

@@ -5,11 +5,8 @@ using UnityEngine.Events;
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
-    public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
 }
 
 namespace UnityEngine.SceneManagement
@@ -24,17 +21,6 @@ namespace UnityEngine.SceneManagement
 
         public string name { get { return m_Name ?? ""; } }
         public string path { get { return m_Handle == 0 ? "" : "Assets/Scenes/" + name + ".unity"; } }
-        public int buildIndex { get { return m_BuildIndex; } }
-        public int handle { get { return m_Handle; } }
-        public bool isLoaded { get { return m_Handle != 0; } }
-        public bool IsValid() { return m_Handle != 0; }
-        public int rootCount { get { return GetRootGameObjects().Length; } }
-        public GameObject[] GetRootGameObjects()
-        {
-            var l = new List<GameObject>();
-            foreach (var g in Engine.SceneRoots()) if (SceneManager.SceneOf(g).m_Handle == m_Handle) l.Add(g);
-            return l.ToArray();
-        }
         public bool Equals(Scene other) { return m_Handle == other.m_Handle; }
         public override bool Equals(object o) { return o is Scene && Equals((Scene)o); }
         public override int GetHashCode() { return m_Handle; }
@@ -92,24 +78,10 @@ namespace UnityEngine.SceneManagement
             return root.m_DontDestroy ? s_DontDestroy : s_Active;
         }
 
-        public static int sceneCount { get { return 1; } }
-        public static int sceneCountInBuildSettings { get { return s_BuildScenes.Count; } }
         public static Scene GetActiveScene() { return s_Active; }
-        public static bool SetActiveScene(Scene scene) { return scene == s_Active; }
-        public static Scene GetSceneAt(int index) { return s_Active; }
-        public static Scene GetSceneByName(string name) { return s_Active.name == name ? s_Active : default(Scene); }
-        public static Scene GetSceneByBuildIndex(int buildIndex) { return s_Active.buildIndex == buildIndex ? s_Active : default(Scene); }
 
         public static void LoadScene(string sceneName) { Queue(sceneName, -1, LoadSceneMode.Single); }
-        public static void LoadScene(string sceneName, LoadSceneMode mode) { Queue(sceneName, -1, mode); }
-        public static void LoadScene(int sceneBuildIndex) { Queue(null, sceneBuildIndex, LoadSceneMode.Single); }
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) { Queue(null, sceneBuildIndex, mode); }
         public static AsyncOperation LoadSceneAsync(string sceneName) { return Queue(sceneName, -1, LoadSceneMode.Single); }
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) { return Queue(sceneName, -1, mode); }
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) { return Queue(null, sceneBuildIndex, LoadSceneMode.Single); }
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) { return Queue(null, sceneBuildIndex, mode); }
-        public static AsyncOperation UnloadSceneAsync(string sceneName) { var op = new AsyncOperation(); op.SetDone(); return op; }
-        public static AsyncOperation UnloadSceneAsync(Scene scene) { var op = new AsyncOperation(); op.SetDone(); return op; }
 
         static AsyncOperation Queue(string name, int index, LoadSceneMode mode)
         {

@@ -48,20 +48,6 @@ namespace UnityEngine
         public override void Reset() { m_End = -1; }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting { get { return !m_Predicate(); } }
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting { get { return m_Predicate(); } }
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         bool m_IsDone;
@@ -72,7 +58,6 @@ namespace UnityEngine
 
         public virtual bool isDone { get { return m_IsDone; } }
         public virtual float progress { get { return m_IsDone ? 1f : m_Progress; } }
-        public int priority { get; set; }
         public bool allowSceneActivation { get; set; } = true;
 
         public event Action<AsyncOperation> completed
@@ -101,6 +86,5 @@ namespace UnityEngine
     public class ResourceRequest : AsyncOperation
     {
         internal Object m_Asset;
-        public Object asset { get { return m_Asset; } }
     }
 }

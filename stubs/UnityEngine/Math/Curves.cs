@@ -23,17 +23,6 @@ namespace UnityEngine
             set { m_Keys = value == null ? new Keyframe[0] : (Keyframe[])value.Clone(); Array.Sort(m_Keys, (a, b) => a.time.CompareTo(b.time)); }
         }
         public int length => m_Keys.Length;
-        public Keyframe this[int index] => m_Keys[index];
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key)
-        {
-            foreach (var k in m_Keys) if (k.time == key.time) return -1;
-            var list = new System.Collections.Generic.List<Keyframe>(m_Keys) { key };
-            keys = list.ToArray();
-            return Array.FindIndex(m_Keys, k => k.time == key.time);
-        }
-        public void MoveKey(int index, Keyframe key) { var k = keys; k[index] = key; keys = k; }
-        public void RemoveKey(int index) { var list = new System.Collections.Generic.List<Keyframe>(m_Keys); list.RemoveAt(index); m_Keys = list.ToArray(); }
 
         public float Evaluate(float time)
         {
@@ -53,14 +42,5 @@ namespace UnityEngine
             float h00 = 2f * t3 - 3f * t2 + 1f, h10 = t3 - 2f * t2 + t, h01 = -2f * t3 + 3f * t2, h11 = t3 - t2;
             return h00 * a.value + h10 * dt * a.outTangent + h01 * b.value + h11 * dt * b.inTangent;
         }
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            float s = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart);
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, s), new Keyframe(timeEnd, valueEnd, s, 0f));
-        }
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-            => new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
     }
 }

@@ -7,8 +7,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static bool isDebugBuild => true;
-
         static void Write(LogType type, string condition, string stackTrace)
         {
             Console.Error.WriteLine("[" + type + "] " + condition);
@@ -24,31 +22,19 @@ namespace UnityEngine
         public static void LogWarning(object message) => Emit(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => Emit(LogType.Warning, message);
         public static void LogError(object message) => Emit(LogType.Error, message);
-        public static void LogError(object message, Object context) => Emit(LogType.Error, message);
         public static void LogFormat(string format, params object[] args) => EmitFormat(LogType.Log, format, args);
-        public static void LogFormat(Object context, string format, params object[] args) => EmitFormat(LogType.Log, format, args);
         public static void LogWarningFormat(string format, params object[] args) => EmitFormat(LogType.Warning, format, args);
-        public static void LogWarningFormat(Object context, string format, params object[] args) => EmitFormat(LogType.Warning, format, args);
         public static void LogErrorFormat(string format, params object[] args) => EmitFormat(LogType.Error, format, args);
-        public static void LogErrorFormat(Object context, string format, params object[] args) => EmitFormat(LogType.Error, format, args);
         public static void LogException(Exception exception) => LogException(exception, null);
         public static void LogException(Exception exception, Object context)
         {
             if (exception == null) { Write(LogType.Exception, "Null", ""); return; }
             Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "");
         }
-        public static void LogAssertion(object message) => Emit(LogType.Assert, message);
         public static void Assert(bool condition) { if (!condition) Emit(LogType.Assert, "Assertion failed"); }
         public static void Assert(bool condition, object message) { if (!condition) Emit(LogType.Assert, message); }
 
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration, bool depthTest) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
         public static void DebugBreak() { }
-        public static void Break() { }
     }
 }

@@ -30,7 +30,6 @@ namespace UnityEngine
         }
 
         public static void InitState(int seed) { st = Make(seed); }
-        [Obsolete] public static int seed { get => (int)st.s0; set => InitState(value); }
         public static State state { get => st; set => st = value; }
 
         static float Next01() => (Next() & 0x7FFFFFu) / 8388607f;   // [0, 1] inclusive
@@ -42,15 +41,6 @@ namespace UnityEngine
             if (max < min) return max + (int)((ulong)Next() % (ulong)((long)min - max)) + 1;
             return (int)(min + (long)((ulong)Next() % (ulong)((long)max - min)));
         }
-        public static Vector2 insideUnitCircle
-        {
-            get { float a = Range(0f, 2f * Mathf.PI), r = (float)Math.Sqrt(value); return new Vector2((float)Math.Cos(a) * r, (float)Math.Sin(a) * r); }
-        }
-        public static Vector3 onUnitSphere
-        {
-            get { float z = Range(-1f, 1f), a = Range(0f, 2f * Mathf.PI), r = (float)Math.Sqrt(1f - z * z); return new Vector3((float)Math.Cos(a) * r, (float)Math.Sin(a) * r, z); }
-        }
-        public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Pow(value, 1.0 / 3.0);
         public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 }

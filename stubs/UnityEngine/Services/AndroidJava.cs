@@ -18,7 +18,6 @@ namespace UnityEngine
 
         public void Call(string methodName, params object[] args) { }
         public ReturnType Call<ReturnType>(string methodName, params object[] args) { return default(ReturnType); }
-        public void CallStatic(string methodName, params object[] args) { }
         public ReturnType CallStatic<ReturnType>(string methodName, params object[] args) { return default(ReturnType); }
 
         public FieldType Get<FieldType>(string fieldName)
@@ -35,14 +34,6 @@ namespace UnityEngine
             lock (staticFields)
                 return staticFields.TryGetValue(className + "." + fieldName, out v) && v is FieldType ? (FieldType)v : default(FieldType);
         }
-
-        public void SetStatic<FieldType>(string fieldName, FieldType val)
-        {
-            lock (staticFields) staticFields[className + "." + fieldName] = val;
-        }
-
-        public IntPtr GetRawObject() { return IntPtr.Zero; }
-        public IntPtr GetRawClass() { return IntPtr.Zero; }
 
         public void Dispose() { }
     }

@@ -21,28 +21,15 @@ namespace UnityEngine
             return b;
         }
 
-        public bool isStreamedSceneAssetBundle { get { return false; } }
-
         public bool Contains(string name) { return false; }
-        public string[] GetAllAssetNames() { return new string[0]; }
-        public string[] GetAllScenePaths() { return new string[0]; }
 
-        public Object LoadAsset(string name) { return null; }
-        public Object LoadAsset(string name, Type type) { return null; }
         public T LoadAsset<T>(string name) where T : Object { return null; }
-        public Object[] LoadAllAssets() { return new Object[0]; }
-        public T[] LoadAllAssets<T>() where T : Object { return new T[0]; }
 
         public void Unload(bool unloadAllLoadedObjects) { bytes = null; }
 
         public static AssetBundle LoadFromFile(string path)
         {
             return File.Exists(path) ? Create(Path.GetFileName(path), File.ReadAllBytes(path)) : null;
-        }
-
-        public static AssetBundle LoadFromMemory(byte[] binary)
-        {
-            return binary == null || binary.Length == 0 ? null : Create("", binary);
         }
     }
 
@@ -113,7 +100,6 @@ namespace UnityEngine
         static readonly Dictionary<string, Dictionary<Hash128, byte[]>> store = new Dictionary<string, Dictionary<Hash128, byte[]>>();
 
         public static bool ready { get { return true; } }
-        public static bool compressionEnabled { get; set; } = true;
 
         internal static void Store(string name, Hash128 hash, byte[] data)
         {
@@ -133,12 +119,6 @@ namespace UnityEngine
                 byte[] data;
                 return store.TryGetValue(name ?? "", out versions) && versions.TryGetValue(hash, out data) ? data : null;
             }
-        }
-
-        public static bool ClearCache()
-        {
-            lock (store) store.Clear();
-            return true;
         }
 
         public static bool ClearCachedVersion(string assetBundleName, Hash128 hash)
@@ -162,19 +142,9 @@ namespace UnityEngine
             }
         }
 
-        public static bool ClearAllCachedVersions(string assetBundleName)
-        {
-            lock (store) return store.Remove(assetBundleName ?? "");
-        }
-
         public static bool IsVersionCached(CachedAssetBundle cachedBundle)
         {
             return Get(cachedBundle.name, cachedBundle.hash) != null;
-        }
-
-        public static bool IsVersionCached(string url, Hash128 hash)
-        {
-            return Get(url, hash) != null;
         }
     }
 }

@@ -46,28 +46,15 @@ namespace UnityEngine.Purchasing.Security
 
     public class AppleInAppPurchaseReceipt : IPurchaseReceipt
     {
-        public int quantity { get; set; }
         public string productID { get; set; }
         public string transactionID { get; set; }
-        public string originalTransactionIdentifier { get; set; }
         public DateTime purchaseDate { get; set; }
         public DateTime originalPurchaseDate { get; set; }
         public DateTime subscriptionExpirationDate { get; set; }
-        public DateTime cancellationDate { get; set; }
-        public int isFreeTrial { get; set; }
-        public int productType { get; set; }
-        public int isIntroductoryPricePeriod { get; set; }
     }
 
     public class AppleReceipt
     {
-        public string bundleID;
-        public string appVersion;
-        public DateTime expirationDate;
-        public byte[] opaque;
-        public byte[] hash;
-        public string originalApplicationVersion;
-        public DateTime receiptCreationDate;
         public AppleInAppPurchaseReceipt[] inAppPurchaseReceipts = new AppleInAppPurchaseReceipt[0];
     }
 
@@ -75,17 +62,6 @@ namespace UnityEngine.Purchasing.Security
     public class AppleReceiptParser
     {
         public AppleReceipt Parse(byte[] receiptData)
-        {
-            throw new InvalidReceiptDataException();
-        }
-    }
-
-    public class CrossPlatformValidator
-    {
-        public CrossPlatformValidator(byte[] googlePublicKey, byte[] appleRootCert, string appBundleId) { }
-        public CrossPlatformValidator(byte[] googlePublicKey, byte[] appleRootCert, string googleBundleId, string appleBundleId) { }
-
-        public IPurchaseReceipt[] Validate(string unityIAPReceipt)
         {
             throw new InvalidReceiptDataException();
         }

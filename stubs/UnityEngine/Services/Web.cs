@@ -59,7 +59,6 @@ namespace UnityEngine
             }
         }
         public float progress { get { return done ? 1f : expected > 0 ? (float)Interlocked.Read(ref received) / expected : 0f; } }
-        public ulong receivedBytes { get { return (ulong)Interlocked.Read(ref received); } }
 
         WebJob(string url, Action<WebJob> onDone) { this.url = url; this.onDone = onDone; }
 
@@ -291,9 +290,6 @@ namespace UnityEngine
         public override bool keepWaiting { get { return !job.isDone; } }
         public bool isDone { get { return job.isDone; } }
         public string url { get { return _url; } }
-        public float progress { get { return job.progress; } }
-        public float uploadProgress { get { return job.isDone ? 1f : 0f; } }
-        public int bytesDownloaded { get { return (int)job.receivedBytes; } }
         public string error { get { return job.isDone ? job.error : null; } }
         public byte[] bytes { get { return job.isDone ? job.data : Array.Empty<byte>(); } }
 
@@ -329,8 +325,6 @@ namespace UnityEngine
             }
         }
 
-        public Texture2D textureNonReadable { get { return texture; } }
-
         public static string EscapeURL(string s)
         {
             return EscapeURL(s, Encoding.UTF8);
@@ -340,17 +334,6 @@ namespace UnityEngine
         {
             if (s == null) return null;
             return System.Web.HttpUtility.UrlEncode(s, e ?? Encoding.UTF8);
-        }
-
-        public static string UnEscapeURL(string s)
-        {
-            return UnEscapeURL(s, Encoding.UTF8);
-        }
-
-        public static string UnEscapeURL(string s, Encoding e)
-        {
-            if (s == null) return null;
-            return System.Web.HttpUtility.UrlDecode(s, e ?? Encoding.UTF8);
         }
 
         public void Dispose()
@@ -383,19 +366,9 @@ namespace UnityEngine
             types.Add("text/plain; charset=\"" + (e ?? Encoding.UTF8).WebName + "\"");
         }
 
-        public void AddField(string fieldName, int i)
-        {
-            AddField(fieldName, i.ToString(System.Globalization.CultureInfo.InvariantCulture));
-        }
-
         public void AddBinaryData(string fieldName, byte[] contents)
         {
             AddBinaryData(fieldName, contents, null, null);
-        }
-
-        public void AddBinaryData(string fieldName, byte[] contents, string fileName)
-        {
-            AddBinaryData(fieldName, contents, fileName, null);
         }
 
         public void AddBinaryData(string fieldName, byte[] contents, string fileName, string mimeType)
