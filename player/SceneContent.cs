@@ -26,6 +26,7 @@ public static class SceneContent
             hooked = true;
             SceneManager.sceneLoaded += (scene, mode) => Add(scene.name);
         }
+        Prefabs.Describe();
         FrameLoop.Reset(Scenes.installAssets);
         if (beforeFirstScene != null) beforeFirstScene();
         Add(Scenes.installAssets);

@@ -17,6 +17,7 @@ public abstract class GameTest : IDisposable
     protected GameTest(bool installed)
     {
         Environment.SetEnvironmentVariable("UNITY_DATA_ROOT", dataRoot);
+        Prefabs.Describe();
         FrameLoop.Reset();
         if (installed) InstallShippedData();
     }

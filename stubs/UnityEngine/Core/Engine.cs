@@ -197,6 +197,7 @@ namespace UnityEngine
             c.m_GameObject = g;
             g.m_Components.Add(c);
             Placeholders.Fill(c, g, depth);
+            PrefabContent.Apply(c);
             if (g.activeInHierarchy) Wake(c);
             return c;
         }

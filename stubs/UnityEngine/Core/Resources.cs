@@ -79,7 +79,7 @@ namespace UnityEngine
             g = new GameObject(name, true);
             g.m_IsPlaceholder = true;
             s_Prefabs[path] = g;
-            var t = Engine.FindTypeByName(name, typeof(MonoBehaviour));
+            var t = PrefabContent.ClassOf(name) ?? Engine.FindTypeByName(name, typeof(MonoBehaviour));
             if (t != null) Engine.AddComponent(g, t, 0);
             return g;
         }

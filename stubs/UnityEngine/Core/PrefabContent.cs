@@ -1,0 +1,46 @@
+// Stand-in for the Unity engine (UnityEngine): plain replacement so the game's code runs; not Unity's code.
+// The hook for the host's one description of prefab content (PLAN point 3): what a prefab would hold
+// beyond blank content and the game's code reads. The host (player/) fills it; the engine applies it.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public static class PrefabContent
+    {
+        static readonly Dictionary<Type, Action<Component>> s_Content = new Dictionary<Type, Action<Component>>();
+        static readonly Dictionary<string, Type> s_Classes = new Dictionary<string, Type>();
+
+        // What an object carrying T holds: run once as a T is created (AddComponent, a placeholder, a
+        // loaded prefab), after its blank fill and before its Awake.
+        public static void Describe<T>(Action<T> content) where T : Component
+        {
+            s_Content[typeof(T)] = c => content((T)c);
+        }
+
+        // A prefab loaded by this name carries this class (a prefab whose name is not its class's).
+        public static void Carries(string prefabName, Type component)
+        {
+            s_Classes[prefabName] = component;
+        }
+
+        internal static Type ClassOf(string prefabName)
+        {
+            Type t;
+            return s_Classes.TryGetValue(prefabName, out t) ? t : null;
+        }
+
+        internal static void Apply(Component c)
+        {
+            var chain = new List<Type>();
+            for (var t = c.GetType(); t != null && t != typeof(Component); t = t.BaseType) chain.Insert(0, t);
+            foreach (var t in chain)
+            {
+                Action<Component> content;
+                if (!s_Content.TryGetValue(t, out content)) continue;
+                try { content(c); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
+        }
+    }
+}
