@@ -16,5 +16,14 @@ public static class Prefabs
         // ---- the race (game scene)
 
         // ---- menus, shops and popups
+
+        // ---- start, saving, achievement banner, notifications
+
+        // The banner's animator sits on the banner; its "Switch" animation brings in the next queued title.
+        PrefabContent.Describe<AchievementNotification>(n =>
+        {
+            n.achievementAnimator = n.gameObject.AddComponent<Animator>();
+            PrefabContent.AnimationEvent(n.achievementAnimator, "Switch", "SwitchAchievementText");
+        });
     }
 }

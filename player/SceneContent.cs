@@ -1,5 +1,6 @@
-// The host's part: what each of the game's scenes holds, the one object that the game's code looks up
-// there (FindObjectOfType). A scene holds nothing else; the game's singletons create the rest.
+// The host's part: what each of the game's scenes holds, the objects that the game's code looks up
+// there (FindObjectOfType) or that nothing else creates. A scene holds nothing else; the game's
+// singletons create the rest.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -7,13 +8,16 @@ using UnityEngine.SceneManagement;
 
 public static class SceneContent
 {
-    static readonly Dictionary<string, Type> roots = new Dictionary<string, Type>
+    static readonly Dictionary<string, Type[]> roots = new Dictionary<string, Type[]>
     {
-        { Scenes.installAssets, typeof(InstallAssets) },
-        { Scenes.gameScene, typeof(GameSystem) },
-        { Scenes.trackEditor, typeof(TrackEditor) },
-        { Scenes.trackPreview, typeof(TrackPreview) },
-        { Scenes.bailoutScene, typeof(Bailout) },
+        { Scenes.installAssets, new[] { typeof(InstallAssets) } },
+        // Startup saves on pause (it comes after InstallAssets' own call of Startup.Initialize);
+        // the achievement banner shows unlocks made in the menus and at a race's end.
+        { Scenes.menuScene, new[] { typeof(Startup), typeof(AchievementNotification) } },
+        { Scenes.gameScene, new[] { typeof(GameSystem), typeof(AchievementNotification) } },
+        { Scenes.trackEditor, new[] { typeof(TrackEditor) } },
+        { Scenes.trackPreview, new[] { typeof(TrackPreview) } },
+        { Scenes.bailoutScene, new[] { typeof(Bailout) } },
     };
     static bool hooked;
 
@@ -34,7 +38,8 @@ public static class SceneContent
 
     static void Add(string scene)
     {
-        Type root;
-        if (roots.TryGetValue(scene, out root)) new GameObject(root.Name).AddComponent(root);
+        Type[] content;
+        if (roots.TryGetValue(scene, out content))
+            foreach (var root in content) new GameObject(root.Name).AddComponent(root);
     }
 }

@@ -66,9 +66,8 @@ public class AchievementNotification : MonoSingleton<AchievementNotification>
         achievementAnimator.SetBool("Active", true);
         anchor.SetActive(true);
 
-        // A title is queued only when the queue is already non-empty. While the queue is empty, a
-        // new title replaces the label at once, even if one is still showing.
-        if (achievementQueue.Count > 0)
+        // While a title is showing, a new one waits in the queue for its turn.
+        if (isShowing)
         {
             achievementQueue.Enqueue(achievement.title);
         }

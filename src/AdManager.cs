@@ -1,3 +1,4 @@
+// The game's own class, standing in for the ad network (none here): no rewarded video is ever available.
 using System;
 using UnityEngine;
 

@@ -12,7 +12,7 @@ class AtomicFileWriter : FileStream
     private bool failedAtDisposing;
     
     private AtomicFileWriter( string path, string tempPath )
-        : base( tempPath, File.Exists( tempPath ) ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None )
+        : base( tempPath, FileMode.Create, FileAccess.Write, FileShare.None )
     {
         this.tempPath = tempPath;
         this.outputPath = path;

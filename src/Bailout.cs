@@ -147,21 +147,25 @@ public class Bailout : MonoBehaviour
 		
 		User user = TurboNet.instance.user;
 		
-		FacebookCredentials facebookCredentials = user.GetCredentials<FacebookCredentials>();
-		if (facebookCredentials != null)
-			msg.AppendLine("facebookId: " + facebookCredentials.facebookId);
-		
-		TwitterCredentials twitterCredentials = user.GetCredentials<TwitterCredentials>();
-		if (twitterCredentials != null)
+		// A signed-out player has no accounts to list.
+		if (TurboNet.instance.IsAuthenticated())
 		{
-			msg.AppendLine("twitterId: " + twitterCredentials.twitterId);
-			msg.AppendLine("twitterHandle: " + twitterCredentials.twitterHandle);
-		}
+			FacebookCredentials facebookCredentials = user.GetCredentials<FacebookCredentials>();
+			if (facebookCredentials != null)
+				msg.AppendLine("facebookId: " + facebookCredentials.facebookId);
 		
-		IEnumerable<Credentials> credentials = user.GetAllCredentials<IdProviderCredentials>();
-		foreach (IdProviderCredentials credential in credentials)
-		{
-			msg.AppendLine(credential.providerName + ": " + credential.playerId);
+			TwitterCredentials twitterCredentials = user.GetCredentials<TwitterCredentials>();
+			if (twitterCredentials != null)
+			{
+				msg.AppendLine("twitterId: " + twitterCredentials.twitterId);
+				msg.AppendLine("twitterHandle: " + twitterCredentials.twitterHandle);
+			}
+		
+			IEnumerable<Credentials> credentials = user.GetAllCredentials<IdProviderCredentials>();
+			foreach (IdProviderCredentials credential in credentials)
+			{
+				msg.AppendLine(credential.providerName + ": " + credential.playerId);
+			}
 		}
 		
 		foreach (KeyValuePair<string, object> additionalParam in additionalParams)

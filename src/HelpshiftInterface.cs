@@ -1,3 +1,4 @@
+// The game's own class, standing in for the help desk service (none here): no page opens, no reply is ever unread.
 using UnityEngine;
 
 /// <summary>

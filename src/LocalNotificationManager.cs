@@ -357,6 +357,11 @@ public class LocalNotificationManager : MonoSingleton<LocalNotificationManager>
 			notificationData.lastFiredTime[notificationId] = value;
 			DebugLog.Log("local-notifications", DebugLog.Level.Verbose, "Saving that {0} was last fired at {1}", notificationId, serverLocalTimeIfAvailable);
 			CancelNotifications(notificationId);
+			Notification notification;
+			if (allNotifications.TryGetValue(notificationId, out notification) && notification.doAfterFiring != null)
+			{
+				notification.doAfterFiring();
+			}
 		}
 		if (notificationData.scheduledNotifications.Count == 0)
 		{

@@ -168,6 +168,7 @@ public class MainMenuItemList : MonoSingleton<MainMenuItemList>
         AddItem(new ShopItem(),                 null,   areShopsHidden);
         AddItem(new PremiumTracksItem(),        null,   hidePremiumTracks);
         AddItem(new StarterPackItem(),          null,   !isEligibleForStarterPack);
+        AddItem(new EditorItem());
 
         DivisionItem tutorialItem = new DivisionItem(id:"tutorial",
                                     division:Divisions.tutorial,

@@ -259,26 +259,12 @@ public static class SceneLoader
 
 	private static bool HasFadedIn(LoadingScreen screen)
 	{
-		try
-		{
-			return screen == null || screen.hasFadedIn;
-		}
-		catch (Exception)
-		{
-			return true;
-		}
+		return screen == null || screen.hasFadedIn;
 	}
 
 	private static bool HasFadedOut(LoadingScreen screen)
 	{
-		try
-		{
-			return screen == null || screen.hasFadedOut;
-		}
-		catch (Exception)
-		{
-			return true;
-		}
+		return screen == null || screen.hasFadedOut;
 	}
 
 	private static void ApplyNewTextureQuality()

@@ -141,13 +141,6 @@ public class TurboNet : MonoSingleton<TurboNet>
 			return;
 		}
 
-		if (jamManager == null)
-		{
-			jamManager = new JamManager(game, platform, protocolVersion, user);
-			jamManager.LoadJamDivision();
-			MonoSingleton<Synchronizer>.instance.AddSynchronizeable(jamManager.jamDivision);
-		}
-
 		FacebookCredentials facebookCredentials = user.GetCredentials<FacebookCredentials>();
 		if (facebookCredentials != null && FacebookSDK.isSessionValid())
 		{
@@ -301,6 +294,14 @@ public class TurboNet : MonoSingleton<TurboNet>
 		}
 
 		user = newUser;
+
+		// The jam card and menus read the signed-in account's jam manager as soon as they are set up.
+		if (user != null && jamManager == null)
+		{
+			jamManager = new JamManager(game, platform, protocolVersion, user);
+			jamManager.LoadJamDivision();
+			MonoSingleton<Synchronizer>.instance.AddSynchronizeable(jamManager.jamDivision);
+		}
 
 		// Friend lists belong to the account; the login flows hand in the new account's ones.
 		facebookFriendManager = null;

@@ -1,3 +1,4 @@
+// The game's own class, standing in for the device's screen capture (none here): recording never starts.
 /// <summary>
 /// Records race replays to a video file on devices that can capture the screen. This game has no
 /// screen capture, so recording is not supported: it never starts and there is no video to show or

@@ -896,6 +896,8 @@ public class Wallet : MonoSingleton<Wallet>
 
         if (saveNow)
             Save(upload: true);
+        else
+            isDirty = true;
 
         return true;
     }
@@ -1086,6 +1088,8 @@ public class Wallet : MonoSingleton<Wallet>
         LogAcquiredCurrencies(reason, money);
         if (saveNow)
             Save(upload: true);
+        else
+            isDirty = true;
 
         return true;
     }
@@ -1100,6 +1104,8 @@ public class Wallet : MonoSingleton<Wallet>
 
         if (saveNow)
             Save(upload: true);
+        else
+            isDirty = true;
     }
 
     /// <summary>
@@ -1128,6 +1134,8 @@ public class Wallet : MonoSingleton<Wallet>
 
         if (saveNow)
             Save(upload: true);
+        else
+            isDirty = true;
     }
 
     /// <summary>

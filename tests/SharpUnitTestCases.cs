@@ -16,6 +16,7 @@ public class SharpUnitTestCases : GameTest
         var failures = new System.Collections.Generic.List<string>();
         foreach (var type in cases) failures.AddRange(SharpUnit.TestRunner.Run(type));
 
+        Assert.True(cases.Count > 0, "No SharpUnit test case found");
         Assert.True(failures.Count == 0,
             "SharpUnit test cases run: " + string.Join(", ", cases.ConvertAll(t => t.Name)) +
             "\n" + failures.Count + " failure(s):\n" + string.Join("\n", failures));

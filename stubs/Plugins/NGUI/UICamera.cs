@@ -1,5 +1,6 @@
 // Stand-in for the NGUI UI toolkit (event camera): plain replacement so the game's code runs; not NGUI's code.
-// There is no ray casting: the player or a test presses a button with UICamera.Click(gameObject).
+// There is no ray casting: a button is pressed by sending its object the message NGUI sends, with
+// UICamera.Notify(gameObject, "OnClick", null) or gameObject.SendMessage("OnClick").
 using System;
 using System.Collections.Generic;
 using UnityEngine;

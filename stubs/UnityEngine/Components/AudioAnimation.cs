@@ -136,10 +136,13 @@ namespace UnityEngine
         int m_ParamsOwner;
         Dictionary<int, AnimatorStateInfo> m_States;
         int m_StatesOwner;
+        Dictionary<int, string> m_Events;
+        int m_EventsOwner;
         static readonly Dictionary<int, string> s_Names = new Dictionary<int, string>();
 
         Dictionary<int, object> Params { get { return Owned.Map(this, ref m_Params, ref m_ParamsOwner); } }
         Dictionary<int, AnimatorStateInfo> States { get { return Owned.Map(this, ref m_States, ref m_StatesOwner); } }
+        Dictionary<int, string> Events { get { return Owned.Map(this, ref m_Events, ref m_EventsOwner); } }
 
         public float speed { get; set; } = 1f;
         public AnimatorUpdateMode updateMode { get; set; }
@@ -162,7 +165,16 @@ namespace UnityEngine
         public void SetFloat(string name, float value) { Params[StringToHash(name)] = value; }
         public float GetFloat(string name) { return Get<float>(StringToHash(name)); }
         public float GetFloat(int id) { return Get<float>(id); }
-        public void SetTrigger(string name) { Params[StringToHash(name)] = true; }
+        public void SetTrigger(string name)
+        {
+            int id = StringToHash(name);
+            Params[id] = true;
+            string method;
+            if (Events.TryGetValue(id, out method)) gameObject.SendMessage(method);
+        }
+
+        // An animation event (PrefabContent.AnimationEvent): the animation this trigger starts calls the method.
+        internal void AddEvent(string trigger, string method) { Events[StringToHash(trigger)] = method; }
 
         public void Play(string stateName) { Play(stateName, -1, float.NegativeInfinity); }
         public void Play(string stateName, int layer) { Play(stateName, layer, float.NegativeInfinity); }

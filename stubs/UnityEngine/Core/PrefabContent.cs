@@ -24,6 +24,12 @@ namespace UnityEngine
             s_Classes[prefabName] = component;
         }
 
+        // An animation event: the animation that this trigger starts calls the method on the animator's object.
+        public static void AnimationEvent(Animator animator, string trigger, string method)
+        {
+            animator.AddEvent(trigger, method);
+        }
+
         internal static Type ClassOf(string prefabName)
         {
             Type t;
