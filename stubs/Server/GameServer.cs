@@ -32,6 +32,7 @@ namespace LocalServer
             requestedPort = port;
             this.dataPath = dataPath;
             RegisterServlets();
+            RegisterTracks();
         }
 
         public int Port { get; private set; }
@@ -197,6 +198,8 @@ namespace LocalServer
         {
             if (r.HttpMethod != "POST")
             {
+                var content = Content(path);
+                if (content != null) return content;
                 lock (gate) return Get(path);
             }
             byte[] raw;

@@ -94,12 +94,11 @@ namespace LocalServer
             {
                 ["gethighscoreblob"] = r => BlobReply(Entry(Str(r.data, "boardId"), Str(r.data, "userId")), Str(r.data, "boardId") + "/" + Str(r.data, "userId")),
                 ["getblob"] = r => BlobReply(state.boards.Values.SelectMany(b => b.Values).FirstOrDefault(s => s.blobKey != null && s.blobKey == Str(r.data, "blobKey")), Str(r.data, "blobKey")),
-                ["downloadlevel"] = r => Reply.NotFound("level data " + Str(r.data, "levelId")),
             };
         }
 
-        // GET: the server config and content files. Nothing but what the server builds is stored, so
-        // other files (tracks, flags) are not found.
+        // GET: the server config and content files (tracks: Tracks.cs). Nothing but what the server
+        // builds is stored, so other files (flags) are not found.
         Reply Get(string path)
         {
             if (path.StartsWith("app/") && path.EndsWith("/config.json"))
