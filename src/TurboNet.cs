@@ -136,6 +136,12 @@ public class TurboNet : MonoSingleton<TurboNet>
 		FacebookSDK.Init();
 		TwitterSDK.Init(twitterConsumerKey, twitterConsumerSecret);
 
+		// Each reply carries the server's clock; this first one brings it to a player who is not
+		// signed in as well (a signed-in player's Synchronizer asks again every two minutes).
+		Client timeClient = InstantiateClient();
+		PollClient(timeClient);
+		timeClient.GetServerTime(serverMillis => StopPollingClient(timeClient), (status, error) => StopPollingClient(timeClient));
+
 		if (user == null)
 		{
 			return;
@@ -769,6 +775,8 @@ public class TurboNet : MonoSingleton<TurboNet>
 		PollIfSet(googlePlayFriendManager);
 		PollIfSet(m_jamEventManager);
 		PollIfSet(m_gameEventManager);
+		// Premium weeks download in the background (and on request from the premium tracks menu).
+		PremiumTracksManager.instance.Poll();
 		if (m_humanOpponentDownloader != null)
 		{
 			m_humanOpponentDownloader.Poll();

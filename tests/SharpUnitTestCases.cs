@@ -21,7 +21,12 @@ public class SharpUnitTestCases : GameTest
             "\n" + failures.Count + " failure(s):\n" + string.Join("\n", failures));
     }
 
-    [Fact(Skip = "Achievements_Test reads the achievements data file (achievements.ms in the streaming assets), which no commit ships: the game now defines its achievements in AchievementSystem")]
-    public void AchievementsTestCase() { }
+    // Achievements_Test reads the shipped achievements data (achievements.ms, installed with the game's data).
+    [Fact]
+    public void AchievementsTestCase()
+    {
+        var failures = SharpUnit.TestRunner.Run(typeof(Achievements_Test));
+        Assert.True(failures.Count == 0, string.Join("\n", failures));
+    }
 
 }
