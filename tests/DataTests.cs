@@ -100,7 +100,8 @@ public class DataTests : GameTest, IDisposable
         StartToMainMenu();
         var level = LoadTrack(Divisions.tutorial.tracks[0], GameSystem.GameMode.Career, out _);
         level.CreateItems();
-        level.FindTriggerItems(out _, out var signs); // as LoadLevel finds them
+        level.FindTriggerItems(out _, out var signs); // as LoadLevel finds and draws them
+        level.BuildTutorialDotLines(signs);
 
         Assert.Equal(new[] { typeof(TutorialTriggerForward), typeof(TutorialTriggerUp), typeof(TutorialTriggerDownLanding) }, signs.Select(s => s.GetType()));
         Assert.All(signs, s => Assert.IsType<TutorialIndicator>(s.trigger));
