@@ -1,6 +1,7 @@
 // The host's part: plays the game's first scene the way the Unity player would, on the engine stand-in.
 // Usage: dotnet run --project player [-- FRAMES] [--server URL | --local-server]   (or TURBONET_URL=URL)
-// --local-server starts the game's server stand-in (stubs/Server) in this process and uses it.
+// --local-server starts the game's server stand-in (stubs/Server) in this process and uses it, and
+// points the Facebook Graph host at the Facebook stand-in's answerer on this machine.
 // Without FRAMES it runs until the main menu is pushed (at most 20000 frames).
 using System;
 using UnityEngine;
@@ -28,6 +29,8 @@ static class Program
         {
             localServer.Start();
             server = localServer.Url;
+            // The Facebook Graph host is served on this machine by the Facebook stand-in.
+            LocalHosts.Map("graph.facebook.com", Prime31.FacebookGraph.Start(() => TurboNet.instance.facebookAppId));
         }
         SceneContent.StartGame(() =>
         {

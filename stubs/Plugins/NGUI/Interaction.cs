@@ -336,6 +336,7 @@ public class UIInput : MonoBehaviour
 
     [NonSerialized] string mValue = "";
     [NonSerialized] string mDefaultText;
+    [NonSerialized] TouchScreenKeyboard mKeyboard;
 
     // An input always shows a label; without one set, the first child label or a new blank one.
     public UILabel label
@@ -393,10 +394,16 @@ public class UIInput : MonoBehaviour
         label.text = string.IsNullOrEmpty(mValue) ? d : (inputType == InputType.Password ? new string('*', mValue.Length) : mValue);
     }
 
+    // As on a phone, a selected input opens the on-screen keyboard and deselecting closes it.
     void OnSelect(bool isSelected)
     {
-        if (isSelected) { selection = this; UpdateLabel(); }
-        else if (selection == this) selection = null;
+        if (isSelected) { selection = this; UpdateLabel(); mKeyboard = TouchScreenKeyboard.Open(mValue); }
+        else if (selection == this)
+        {
+            selection = null;
+            if (mKeyboard != null) mKeyboard.active = false;
+            mKeyboard = null;
+        }
     }
 
     void OnDisable() { if (selection == this) UICamera.selectedObject = null; }

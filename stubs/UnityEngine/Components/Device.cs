@@ -91,6 +91,12 @@ namespace UnityEngine
 
         public static bool visible { get { return s_Open != null && s_Open.active; } }
 
+        public static TouchScreenKeyboard Open(string text)
+        {
+            s_Open = new TouchScreenKeyboard(text) { active = true };
+            return s_Open;
+        }
+
         public string text { get; set; }
         public bool done { get; set; }
         public bool wasCanceled { get; set; }

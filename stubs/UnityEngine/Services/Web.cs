@@ -12,6 +12,31 @@ using System.Threading.Tasks;
 
 namespace UnityEngine
 {
+    // A setting of the stand-ins: a host named here is served on this machine instead (e.g.
+    // "graph.facebook.com" -> "http://127.0.0.1:PORT", where a sign-in service's stand-in answers
+    // its web API); requests to it go to that address with their own path and query.
+    public static class LocalHosts
+    {
+        static readonly Dictionary<string, string> map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        public static void Map(string host, string loopbackUrl)
+        {
+            lock (map)
+            {
+                if (loopbackUrl == null) map.Remove(host);
+                else map[host] = loopbackUrl.TrimEnd('/');
+            }
+        }
+
+        internal static Uri Resolve(Uri uri)
+        {
+            string target;
+            lock (map)
+                if (!map.TryGetValue(uri.Host, out target)) return uri;
+            return new Uri(target + uri.PathAndQuery);
+        }
+    }
+
     // One HTTP (or file) transfer run on a Task. Only the loopback host is ever contacted: any
     // other host fails at once, as on a phone without network.
     internal sealed class WebJob
@@ -86,6 +111,7 @@ namespace UnityEngine
                 job.Fail("Malformed URL", true);
                 return job;
             }
+            uri = LocalHosts.Resolve(uri);
             if (!IsLoopback(uri))
             {
                 job.Fail(OfflineError, true);
