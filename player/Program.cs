@@ -1,5 +1,5 @@
 // The host's part: plays the game's first scene the way the Unity player would, on the engine stand-in.
-// Usage: dotnet run --project player [-- FRAMES] [--server URL | --local-server]   (or TURBONET_URL=URL)
+// Usage: dotnet run --project player [-- FRAMES] [--server URL | --local-server [--jam-round SECONDS]]   (or TURBONET_URL=URL)
 // --local-server starts the game's server stand-in (stubs/Server) in this process and uses it, and
 // points the Facebook Graph host at the Facebook stand-in's answerer on this machine.
 // Without FRAMES it runs until the main menu is pushed (at most 20000 frames).
@@ -15,10 +15,12 @@ static class Program
         bool untilMenu = true;
         string server = Environment.GetEnvironmentVariable("TURBONET_URL");
         LocalServer.GameServer localServer = null;
+        TimeSpan? jamRound = null;
         for (int i = 0; i < args.Length; i++)
         {
             if (args[i] == "--server" && i + 1 < args.Length) server = args[++i];
             else if (args[i] == "--local-server") localServer = localServer ?? new LocalServer.GameServer { Log = Console.Error };
+            else if (args[i] == "--jam-round" && i + 1 < args.Length) jamRound = TimeSpan.FromSeconds(double.Parse(args[++i]));
             else if (int.TryParse(args[i], out int n)) { frames = n; untilMenu = false; }
         }
 
@@ -27,6 +29,7 @@ static class Program
 
         if (localServer != null)
         {
+            if (jamRound.HasValue) localServer.JamRoundLength = jamRound.Value;
             localServer.Start();
             server = localServer.Url;
             // The Facebook Graph host is served on this machine by the Facebook stand-in.

@@ -21,6 +21,7 @@ public class NetTests : GameTest, IDisposable
     void IDisposable.Dispose()
     {
         server.Stop();
+        LocalHosts.Map("graph.facebook.com", null);
         TNRequestHandler.turbonetUrl = shippedUrl;
         Dispose();
     }
@@ -43,41 +44,106 @@ public class NetTests : GameTest, IDisposable
         return PopupSystem.instance.Peek() as T;
     }
 
-    [Fact]
-    public void GooglePlaySignInCreatesTheAccountWithTheChosenNameAndCountry()
+    // Plays the first scene on the server stand-in, with the Facebook Graph host on the Facebook
+    // stand-in (as --local-server does), up to the main menu.
+    void StartOnline()
     {
-        bool done = false;
-        var flow = new TurboNetLoginFlow(new GameObject("LoginCard"), "login", () => done = true, null, null);
-        flow.Start();
-        // Each popup's button sends its message to the popup, as NGUI does.
-        Assert.True(Until(() => Top<LoginFlowFirst>() != null));
-        Top<LoginFlowFirst>().SendMessage("OnClickVendorSpecific");
+        LocalHosts.Map("graph.facebook.com", Prime31.FacebookGraph.Start(() => TurboNet.instance.facebookAppId));
+        SceneContent.StartGame(() => DebugSettings.instance.turbonetUrl = server.Url);
+        Assert.True(FrameLoop.RunUntil(() => IsMainMenuUp, 3000));
+    }
 
-        Assert.True(Until(() => { flow.Poll(); return Top<LoginFlowVerifyLogin>() != null; }));
+    // A new player signs in from the top bar's profile button with the given provider's button,
+    // types a name, keeps the offered country (the United States) and picks its first state.
+    static void SignInFromTopBar(string providerButton, string name)
+    {
+        TopBar.instance.SendMessage("OnClickProfile");
+        Assert.True(Until(() => Top<LoginFlowFirst>() != null));
+        Top<LoginFlowFirst>().SendMessage(providerButton);
+        Assert.True(Until(() => Top<LoginFlowVerifyLogin>() != null));
         Top<LoginFlowVerifyLogin>().SendMessage("OnClickOk");
 
-        Assert.True(Until(() => { flow.Poll(); return Top<LoginFlowNationAndName>() != null; }));
+        Assert.True(Until(() => Top<LoginFlowNationAndName>() != null));
         var nameAndCountry = Top<LoginFlowNationAndName>();
-        // The alias is offered as the name and the United States as the country; a state must be picked.
+        var input = nameAndCountry.GetComponentInChildren<UIInput>();
+        input.isSelected = true;
+        input.value = name;
+        nameAndCountry.OnChanged();
+        input.isSelected = false;
         nameAndCountry.OnClickRegionDropDownButton();
         nameAndCountry.GetComponentsInChildren<DropDownEntry>()[0].OnClickEntry();
         nameAndCountry.SendMessage("OnClickDone");
 
         // Back in the reloaded menu (its loading screen gone), the flow offers to link more accounts.
-        Assert.True(Until(() => { flow.Poll(); return Top<LoginFlowAttach>() != null && !SceneLoader.isLoading; }));
-        Top<LoginFlowAttach>().SendMessage("OnClickDone");
-        Assert.True(done);
-        User user = TurboNet.instance.user;
-        Assert.True(user.IsLoggedIn<GooglePlayCredentials>());
-        Assert.Equal(GameService.Binding.playerAlias, user.username);
+        Assert.True(Until(() => Top<LoginFlowAttach>() != null && !SceneLoader.isLoading, 20));
+        Assert.Equal(name, TurboNet.instance.user.username);
         Assert.Equal("US", PublicProfile.GetMe().nation.id);
         Assert.Equal("alabama", PublicProfile.GetMe().region.id);
+    }
+
+    // From the attach popup, links the provider of that button to the signed-in account.
+    static void AttachFromPopup<C>(string providerButton) where C : class, Credentials
+    {
+        var attach = Top<LoginFlowAttach>();
+        attach.SendMessage(providerButton);
+        Assert.True(Until(() => Top<MessagePopup>() != null));
+        var question = Top<MessagePopup>();
+        var yes = Array.Find(question.GetComponentsInChildren<MessagePopupButton>(), b => b.label.text == "Yes");
+        question.SendMessage("OnClickButton", new MenuButton.ClickEvent(yes.arguments));
+        Assert.True(Until(() => TurboNet.instance.user.IsLoggedIn<C>()));
+        Assert.Same(attach, Top<LoginFlowAttach>());
+    }
+
+    // Whether the server signs the provider's id in to the account.
+    bool ServerConnects(User user, string facebookId = null, string twitterId = null, string googlePlayId = null)
+    {
+        string found = null;
+        bool answered = false;
+        TurboNet.instance.IsConnected(null, facebookId, null, twitterId, null, googlePlayId, null, null, null,
+            (userId, username) => { found = userId; answered = true; }, (status, message) => answered = true);
+        Assert.True(Until(() => answered));
+        return found == user.userId;
+    }
+
+    [Fact]
+    public void GooglePlaySignInCreatesTheAccountWithTheChosenNameAndCountry()
+    {
+        StartOnline();
+        SignInFromTopBar("OnClickVendorSpecific", "GoogleRider");
+        Top<LoginFlowAttach>().SendMessage("OnClickDone");
+        User user = TurboNet.instance.user;
+        Assert.True(user.IsLoggedIn<GooglePlayCredentials>());
+        Assert.True(ServerConnects(user, googlePlayId: user.GetCredentials<GooglePlayCredentials>().playerId));
 
         // The server now keeps the name for this account.
         bool? free = null;
         TurboNet.instance.IsUsernameAvailable(user.username, true, (suggestion, available) => free = available, (status, message) => { });
         Assert.True(Until(() => free != null));
         Assert.False(free);
+    }
+
+    [Fact]
+    public void TwitterSignInCreatesTheAccountAndFacebookAttachesToIt()
+    {
+        StartOnline();
+        SignInFromTopBar("OnClickTwitter", "TweetRider");
+        AttachFromPopup<FacebookCredentials>("OnClickFacebook");
+        User user = TurboNet.instance.user;
+        Assert.True(user.IsLoggedIn<TwitterCredentials>());
+        Assert.True(ServerConnects(user, twitterId: user.GetCredentials<TwitterCredentials>().twitterId));
+        Assert.True(ServerConnects(user, facebookId: user.GetCredentials<FacebookCredentials>().appFacebookId));
+    }
+
+    [Fact]
+    public void FacebookSignInCreatesTheAccountAndTwitterAttachesToIt()
+    {
+        StartOnline();
+        SignInFromTopBar("OnClickFacebook", "BookRider");
+        AttachFromPopup<TwitterCredentials>("OnClickTwitter");
+        User user = TurboNet.instance.user;
+        Assert.True(user.IsLoggedIn<FacebookCredentials>());
+        Assert.True(ServerConnects(user, facebookId: user.GetCredentials<FacebookCredentials>().appFacebookId));
+        Assert.True(ServerConnects(user, twitterId: user.GetCredentials<TwitterCredentials>().twitterId));
     }
 
     // Signs in the local Google Play player with the login the game's silent re-login uses.
@@ -155,6 +221,42 @@ public class NetTests : GameTest, IDisposable
         Assert.True(Until(() => downloaded));
         Assert.Equal(7, variables.GetPersistentVariable<int>("bestTrick"));
         Assert.False(variables.needsUpload);
+    }
+
+    [Fact]
+    public void ASignedInPlayersExperienceAndLevelProgressReadBackAsStored()
+    {
+        User me = SignIn();
+        var profile = PublicProfile.GetMe();
+        // 3000 experience from level 1 (2325 to go) is level 2 with 675 of its 3650.
+        profile.progression.AddExperience(3000, false);
+        profile.Save(true);
+        Synchronizer.instance.SynchronizeNow();
+
+        // A player is found by name once it has one.
+        var client = TurboNet.instance.InstantiateAuthenticatedClient();
+        bool named = false;
+        client.UpdateUser("XpRider", () => named = true, (status, message) => { });
+        Assert.True(Until(() => { client.Poll(); return named; }));
+        var challenges = new ChallengeManager(TurboNet.instance.game, TurboNet.instance.platform, TurboNet.protocolVersion, me);
+        Client.UserData read = null;
+        ChallengeManager.Progression progression = null;
+        bool asked = false;
+        Assert.True(Until(() =>
+        {
+            if (!asked)
+            {
+                asked = true;
+                client.GetUserWithId(me.userId, data => { read = data; asked = false; }, (status, message) => asked = false);
+                challenges.GetProgressions(list => progression = list[0], message => { }, me.userId);
+            }
+            client.Poll();
+            challenges.Poll();
+            return read != null && read.experience == 675 && progression != null;
+        }));
+        Assert.Equal(2, read.level);
+        Assert.Equal(675.0 / 3650, read.experienceProgress, 5);
+        Assert.Equal(675.0 / 3650, progression.levelProgress, 5);
     }
 
     [Fact]

@@ -15,9 +15,12 @@ namespace LocalServer
 
         static readonly string[] providers = { "facebook", "twitter", "googleplay", "gamecenter", "gamecircle" };
         static readonly string[] environments = { "redwoodforest", "junkyard", "stadium", "desert", "favela" };
-        // Jam rounds are weeks counted from this Monday; each round has three levels.
+        // Jam rounds follow one another from this Monday, each JamRoundLength long (a week unless
+        // set); each round has three levels.
         static readonly DateTime jamEpoch = new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         const int jamLevels = 3;
+
+        public TimeSpan JamRoundLength { get; set; } = TimeSpan.FromDays(7);
 
         void RegisterServlets()
         {
@@ -272,6 +275,15 @@ namespace LocalServer
             };
         }
 
+        // The player's public profile as the game last uploaded it (user data "public-profile").
+        static JsonObject PublicProfile(Account a)
+        {
+            string json;
+            if (!a.data.TryGetValue("public-profile", out json)) return null;
+            try { return JsonNode.Parse(json) as JsonObject; }
+            catch (Exception) { return null; }
+        }
+
         JsonObject GetUser(Request r)
         {
             var a = Find(Str(r.data, "userId")) ?? FindByUsername(Str(r.data, "username"));
@@ -280,8 +292,9 @@ namespace LocalServer
             long jamAttempts = state.jamAttempts.Values.Sum(round => round.TryGetValue(a.id, out var l) ? l.Sum() : 0);
             o["level"] = a.level;
             o["paragon"] = a.paragon;
-            o["experience"] = 0;
-            o["experienceProgress"] = 0;
+            var profile = PublicProfile(a);
+            o["experience"] = Long(profile, "profile experience") ?? 0;
+            o["experienceProgress"] = Double(profile, "profile levelProgress");
             o["jamAttempts"] = jamAttempts;
             o["following"] = a.following.Count;
             o["followers"] = state.users.Values.Count(x => x.following.Contains(a.id));
@@ -296,7 +309,7 @@ namespace LocalServer
             foreach (var id in Strings(r.data, "userIds"))
             {
                 var a = Find(id);
-                if (a != null) progressions[id] = new JsonObject { ["level"] = a.level, ["levelProgress"] = 0.0 };
+                if (a != null) progressions[id] = new JsonObject { ["level"] = a.level, ["levelProgress"] = Double(PublicProfile(a), "profile levelProgress") };
             }
             return new JsonObject { ["progressions"] = progressions };
         }
@@ -795,13 +808,33 @@ namespace LocalServer
 
         #region Jam
 
-        // The round of the current week (times in server milliseconds), with the attempt counts
-        // sent so far and the signed-in player's own attempts and best scores.
+        // Whether the player raced in the round (sent attempts or set a time on one of its levels).
+        bool PlayedRound(long week, Account me)
+        {
+            Dictionary<string, List<long>> attempts;
+            if (state.jamAttempts.TryGetValue("jam-round-" + week, out attempts) && attempts.ContainsKey(me.id)) return true;
+            for (int i = 0; i < jamLevels; i++)
+                if (Entry("jam-" + week + "-" + (i + 1), me.id) != null) return true;
+            return false;
+        }
+
+        // The rounds in a row the player raced in, up to this round (or the one before while
+        // this one is not raced yet).
+        long StarStreak(long week, Account me)
+        {
+            if (me == null) return 0;
+            long from = PlayedRound(week, me) ? week : week - 1, streak = 0;
+            while (from - streak >= 0 && PlayedRound(from - streak, me)) streak++;
+            return streak;
+        }
+
+        // The current round (times in server milliseconds), with the attempt counts sent so far
+        // and the signed-in player's own attempts, best scores and star streak.
         JsonObject CurrentRound(Account me)
         {
-            long week = (long)Math.Floor((DateTime.UtcNow - jamEpoch).TotalDays / 7);
+            long week = (long)Math.Floor((DateTime.UtcNow - jamEpoch) / JamRoundLength);
             string id = "jam-round-" + week;
-            var open = jamEpoch.AddDays(7 * week);
+            var open = jamEpoch + JamRoundLength * week;
             Dictionary<string, List<long>> attempts;
             if (!state.jamAttempts.TryGetValue(id, out attempts)) attempts = new Dictionary<string, List<long>>();
             List<long> mine = null;
@@ -829,9 +862,9 @@ namespace LocalServer
             return new JsonObject
             {
                 ["id"] = id, ["name"] = "Jam round " + week, ["roundNumber"] = week, ["previousRoundId"] = "jam-round-" + (week - 1),
-                ["openTime"] = new DateTimeOffset(open).ToUnixTimeMilliseconds(), ["closeTime"] = new DateTimeOffset(open.AddDays(7)).ToUnixTimeMilliseconds(),
+                ["openTime"] = new DateTimeOffset(open).ToUnixTimeMilliseconds(), ["closeTime"] = new DateTimeOffset(open + JamRoundLength).ToUnixTimeMilliseconds(),
                 ["boardId"] = "jam-" + week, ["attempts"] = attempts.Values.Sum(l => l.Sum()), ["userAttempts"] = mine == null ? 0 : mine.Sum(),
-                ["players"] = players.Count, ["starStreak"] = 0, ["eventId"] = null, ["levels"] = levels,
+                ["players"] = players.Count, ["starStreak"] = StarStreak(week, me), ["eventId"] = null, ["levels"] = levels,
             };
         }
 
