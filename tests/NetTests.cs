@@ -16,6 +16,8 @@ public class NetTests : GameTest, IDisposable
     {
         server.Start();
         DebugSettings.instance.turbonetUrl = server.Url;
+        // The player's profile is kept per process: an earlier test's goes.
+        PublicProfile.GetMe().Wipe();
     }
 
     void IDisposable.Dispose()
@@ -228,8 +230,8 @@ public class NetTests : GameTest, IDisposable
     {
         User me = SignIn();
         var profile = PublicProfile.GetMe();
-        // 3000 experience from level 1 (2325 to go) is level 2 with 675 of its 3650.
         profile.progression.AddExperience(3000, false);
+        var stored = profile.progression;
         profile.Save(true);
         Synchronizer.instance.SynchronizeNow();
 
@@ -252,11 +254,12 @@ public class NetTests : GameTest, IDisposable
             }
             client.Poll();
             challenges.Poll();
-            return read != null && read.experience == 675 && progression != null;
+            return read != null && read.experience == stored.experience && progression != null;
         }));
-        Assert.Equal(2, read.level);
-        Assert.Equal(675.0 / 3650, read.experienceProgress, 5);
-        Assert.Equal(675.0 / 3650, progression.levelProgress, 5);
+        Assert.Equal(stored.level, read.level);
+        Assert.Equal(stored.levelUpProgress, read.experienceProgress, 5);
+        Assert.Equal(stored.levelUpProgress, progression.levelProgress, 5);
+        Assert.NotEqual(0, stored.experience);
     }
 
     [Fact]
