@@ -2,6 +2,7 @@
 // beyond blank content (array slots, references into the same prefab, children by name, sizes, the
 // class a prefab of another name carries, animation events it waits for). The engine stand-in applies
 // it (UnityEngine.PrefabContent) as each component is created. The game's own code stays as it is.
+using System.Reflection;
 using UnityEngine;
 
 public static class Prefabs
@@ -16,5 +17,26 @@ public static class Prefabs
         // ---- the race (game scene)
 
         // ---- menus, shops and popups
+
+        // ---- jam (online)
+        // The division card's bars label the divisions they show: three on the three-bar view,
+        // two on the two-bar view.
+        PrefabContent.Describe<JamCardDivision>(c =>
+        {
+            JamLabels(c, "bar3Numbers", 3);
+            JamLabels(c, "bar2Numbers", 2);
+        });
+    }
+
+    // ---- jam (online): a serialized label array of that many labels, children of the component.
+    static void JamLabels(Component c, string field, int count)
+    {
+        var labels = new TurboLabel[count];
+        for (int i = 0; i < count; i++)
+        {
+            labels[i] = new GameObject(field + i).AddComponent<TurboLabel>();
+            labels[i].transform.SetParent(c.transform, false);
+        }
+        c.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(c, labels);
     }
 }

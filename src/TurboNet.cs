@@ -6,7 +6,8 @@ using Drasania.Net;
 
 /// <summary>
 /// The game's side of the online service: holds the signed-in user and the local scores, hands out
-/// clients, owns the jam, event, leaderboard and friend managers and polls them every frame.
+/// clients, owns the jam, event, leaderboard and friend managers and the server config and polls
+/// them every frame (the event managers and the config from the first one).
 /// The server address comes from DebugSettings.turbonetUrl when it is set.
 /// </summary>
 public class TurboNet : MonoSingleton<TurboNet>
@@ -65,6 +66,7 @@ public class TurboNet : MonoSingleton<TurboNet>
 	private JamEventManager m_jamEventManager;
 	private GameEventManager m_gameEventManager;
 	private HumanOpponentDownloader m_humanOpponentDownloader;
+	private ServerConfigLoader serverConfig;
 
 	private TwitterFriendManager twitterFriendManager;
 	private DummyFriendManager googlePlayFriendManager;
@@ -135,6 +137,7 @@ public class TurboNet : MonoSingleton<TurboNet>
 
 		FacebookSDK.Init();
 		TwitterSDK.Init(twitterConsumerKey, twitterConsumerSecret);
+		serverConfig = ServerConfigLoader.Create();
 
 		if (user == null)
 		{
@@ -767,8 +770,9 @@ public class TurboNet : MonoSingleton<TurboNet>
 		PollIfSet(facebookFriendManager);
 		PollIfSet(twitterFriendManager);
 		PollIfSet(googlePlayFriendManager);
-		PollIfSet(m_jamEventManager);
-		PollIfSet(m_gameEventManager);
+		jamEventManager.Poll();
+		gameEventManager.Poll();
+		serverConfig.Poll();
 		if (m_humanOpponentDownloader != null)
 		{
 			m_humanOpponentDownloader.Poll();

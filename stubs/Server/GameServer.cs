@@ -63,6 +63,7 @@ namespace LocalServer
                     l.Close();
                 }
             }
+            LoadContent();
             var running = listener;
             thread = new Thread(() => Serve(running)) { IsBackground = true, Name = "GameServer" };
             thread.Start();

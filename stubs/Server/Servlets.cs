@@ -64,9 +64,9 @@ namespace LocalServer
                 ["jam/getcurrentround"] = r => CurrentRound(r.user),
                 ["jam/updateroundstats"] = UpdateRoundStats,
                 ["jam/registeremail"] = r => { r.Me.email = Str(r.data, "email") ?? r.Me.email; state.registeredEmails.Add(r.Me.id + " " + Str(r.data, "email") + " " + Str(r.data, "roundId")); return null; },
-                ["getcurrentevent"] = r => new JsonObject { ["exists"] = false },
-                ["getevent"] = r => new JsonObject { ["id"] = Str(r.data, "eventId"), ["exists"] = false },
-                ["getcurrentgameevents"] = r => new JsonObject { ["events"] = new JsonArray() },
+                ["getcurrentevent"] = r => JamEvent(null),
+                ["getevent"] = r => JamEvent(Str(r.data, "eventId")),
+                ["getcurrentgameevents"] = r => new JsonObject { ["events"] = gameEvents.DeepClone() },
                 ["validatestorereceipt"] = r => throw new ServletError("FAILED", "Receipt is not valid (store: " + Str(r.data, "store") + ")"),
                 ["getbetapermission"] = r => new JsonObject { ["task"] = Str(r.data, "task"), ["timeleft"] = 0 },
                 ["poweruserconnected"] = r => { state.powerUsers.Add(Str(r.data, "twitterId") + " " + Str(r.data, "twitterHandle") + " " + Long(r.data, "numFollowers")); return null; },
@@ -101,12 +101,18 @@ namespace LocalServer
             };
         }
 
-        // GET: the server config and content files. Nothing but what the server builds is stored, so
-        // other files (tracks, flags) are not found.
+        // GET: the server config and the event files of the content folder. Nothing else is stored,
+        // so other files (tracks, flags) are not found.
         Reply Get(string path)
         {
             if (path.StartsWith("app/") && path.EndsWith("/config.json"))
-                return Reply.Json(new JsonObject { ["result"] = "SUCCESS", ["enabled"] = true, ["resources"] = new JsonObject(), ["serverTime"] = Now() }, "config");
+            {
+                var answer = WithResult("SUCCESS", (JsonObject)config.DeepClone());
+                answer["serverTime"] = Now();
+                return Reply.Json(answer, "config");
+            }
+            if (path.StartsWith("content/events/"))
+                return ContentFile(path);
             if (path == "content/premium-tracks/corrections.json")
                 return Reply.Json(new JsonObject { ["filenames"] = new JsonObject() }, "corrections");
             if (path.StartsWith("avatar/"))
@@ -864,7 +870,7 @@ namespace LocalServer
                 ["id"] = id, ["name"] = "Jam round " + week, ["roundNumber"] = week, ["previousRoundId"] = "jam-round-" + (week - 1),
                 ["openTime"] = new DateTimeOffset(open).ToUnixTimeMilliseconds(), ["closeTime"] = new DateTimeOffset(open + JamRoundLength).ToUnixTimeMilliseconds(),
                 ["boardId"] = "jam-" + week, ["attempts"] = attempts.Values.Sum(l => l.Sum()), ["userAttempts"] = mine == null ? 0 : mine.Sum(),
-                ["players"] = players.Count, ["starStreak"] = StarStreak(week, me), ["eventId"] = null, ["levels"] = levels,
+                ["players"] = players.Count, ["starStreak"] = StarStreak(week, me), ["eventId"] = jamEvent == null ? null : Str(jamEvent, "id"), ["levels"] = levels,
             };
         }
 

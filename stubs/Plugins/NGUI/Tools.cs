@@ -107,8 +107,11 @@ public static class NGUITools
     }
 
     public static T FindInParents<T>(GameObject go) where T : Component { return go != null ? FindInParents<T>(go.transform) : null; }
+    // A component that is there wins over one that a blank placeholder on the way makes up.
     public static T FindInParents<T>(Transform trans) where T : Component
     {
+        T there = trans != null ? (T)trans.gameObject.GetComponentInParent(typeof(T), true) : null;
+        if (there != null) return there;
         for (Transform t = trans; t != null; t = t.parent)
         {
             T comp = t.GetComponent<T>();
