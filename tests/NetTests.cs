@@ -148,6 +148,69 @@ public class NetTests : GameTest, IDisposable
         Assert.True(ServerConnects(user, twitterId: user.GetCredentials<TwitterCredentials>().twitterId));
     }
 
+    // A new Google Play player, signed in from the top bar, opens the jam from its main menu card
+    // (the profile popup the top bar opens after the sign-in closed).
+    JamCard SignInAndOpenJam()
+    {
+        StartOnline();
+        SignInFromTopBar("OnClickVendorSpecific", "JamRider");
+        Top<LoginFlowAttach>().SendMessage("OnClickDone");
+        Assert.True(Until(() => Top<PlayerProfilePopup>() != null));
+        Top<PlayerProfilePopup>().OnClickBack();
+        var card = (JamCard)MainMenuItemList.instance.GetItem("jam").card;
+        card.TryOpenJamMenu();
+        return card;
+    }
+
+    [Fact]
+    public void TheServersJamEventIsIntroducedBeforeTheJamMenu()
+    {
+        SignInAndOpenJam();
+        // The event of stubs/Server/Content/jam-event.json, with its logo from the event's atlas.
+        Assert.True(Until(() => MenuSystem.instance.Peek() is JamEventIntro));
+        var intro = (JamEventIntro)MenuSystem.instance.Peek();
+        FrameLoop.Run(2);
+        var labels = Array.ConvertAll(intro.GetComponentsInChildren<TurboLabel>(), l => l.text);
+        Assert.Contains("Stand-in Jam", labels);
+        Assert.Contains(intro.GetComponentsInChildren<UISprite>(), s => s.spriteName == "jam_logo" && s.atlas != null);
+
+        intro.SendMessage("OnClickContinue");
+        Assert.True(Until(() => MenuSystem.instance.Peek() is JamMenu));
+    }
+
+    [Fact]
+    public void WhenAShortJamRoundEndsTheRoundResultsShowAndTheDivisionMoves()
+    {
+        server.JamRoundLength = TimeSpan.FromSeconds(4);
+        var card = SignInAndOpenJam();
+        Assert.True(Until(() => MenuSystem.instance.Peek() is JamEventIntro));
+        MenuSystem.instance.Peek().SendMessage("OnClickContinue");
+        Assert.True(Until(() => MenuSystem.instance.Peek() is JamMenu));
+
+        // The round the division started from gets the player's overall time: the only one, so
+        // the best, and the game's rule moves the player up one division from the lowest.
+        var jam = TurboNet.instance.jamManager;
+        Assert.True(Until(() => jam.jamDivision.boardId != null));
+        Assert.Equal(JamDivision.NumDivisions, jam.jamDivision.division);
+        var board = new BoardId(jam.jamDivision.boardId);
+        var me = PublicProfile.GetMe();
+        var task = TurboNet.instance.AddScore(board.GetBoardIdList(me), board.GetBoardNameList("Jam", me.nation, me.region),
+            new RankedBoards(rankAllBoards: true), null, RaceTimeUtil.TimeToScore(95f).Value);
+        Assert.True(Until(() => task.uploaded));
+
+        // The round ends while the game runs; back on the main menu the jam card opens the next one.
+        Assert.True(Until(() => jam.jamRound.isClosed));
+        MenuSystem.instance.Pop();
+        Assert.True(Until(() => MenuSystem.instance.Peek() is MainMenu));
+        card.TryOpenJamMenu();
+        Assert.True(Until(() => MenuSystem.instance.Peek() is JamEventIntro));
+        MenuSystem.instance.Peek().SendMessage("OnClickContinue");
+
+        Assert.True(Until(() => Top<JamStatsPopup>() != null));
+        Assert.Equal(JamDivision.NumDivisions - 1, jam.jamDivision.division);
+        Assert.Equal(JamDivision.NumDivisions, jam.jamDivision.previousDivision);
+    }
+
     // Signs in the local Google Play player with the login the game's silent re-login uses.
     static User SignIn()
     {
