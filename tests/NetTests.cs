@@ -211,6 +211,19 @@ public class NetTests : GameTest, IDisposable
         Assert.Equal(JamDivision.NumDivisions, jam.jamDivision.previousDivision);
     }
 
+    [Fact]
+    public void TheServersGameEventShowsAndHidesWhatItsCategoryMarks()
+    {
+        StartOnline();
+        // Menu content marked for the event's category (stubs/Server/Content/game-events.json).
+        var shown = new GameObject("EventBanner").AddComponent<GameEventShowObject>();
+        shown.category = "stand-in";
+        var hidden = new GameObject("UsualBanner").AddComponent<GameEventHideObject>();
+        hidden.category = "stand-in";
+        FrameLoop.Step();
+        Assert.True(Until(() => shown.target.activeSelf && !hidden.target.activeSelf));
+    }
+
     // Signs in the local Google Play player with the login the game's silent re-login uses.
     static User SignIn()
     {
