@@ -814,14 +814,14 @@ namespace LocalServer
 
         #region Jam
 
-        // Whether the player raced in the round (sent attempts or set a time on one of its levels).
+        // Whether the player raced in the round (sent attempts or set a time on it or one of its levels).
         bool PlayedRound(long week, Account me)
         {
             Dictionary<string, List<long>> attempts;
             if (state.jamAttempts.TryGetValue("jam-round-" + week, out attempts) && attempts.ContainsKey(me.id)) return true;
             for (int i = 0; i < jamLevels; i++)
                 if (Entry("jam-" + week + "-" + (i + 1), me.id) != null) return true;
-            return false;
+            return Entry("jam-" + week, me.id) != null;
         }
 
         // The rounds in a row the player raced in, up to this round (or the one before while

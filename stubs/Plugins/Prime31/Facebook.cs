@@ -29,6 +29,7 @@ namespace Prime31
             NativeDispatcher.NextFrame(() =>
             {
                 s_Session = true;
+                FacebookGraph.SessionOpened();
                 FacebookManager.RaiseSessionOpened();
             });
         }

@@ -17,8 +17,10 @@ namespace Prime31
         static HttpListener s_Listener;
         static string s_Url;
         static Func<string> s_AppId;
+        static volatile string s_SessionAppId;
 
-        // Starts the answerer (once); appId gives the id of the app the session's tokens belong to.
+        // Starts the answerer (once); appId gives the id of the app a session's tokens belong to,
+        // asked on the game's thread as the session opens.
         public static string Start(Func<string> appId)
         {
             s_AppId = appId;
@@ -36,6 +38,11 @@ namespace Prime31
                 new Thread(() => Serve(listener)) { IsBackground = true, Name = "FacebookGraph" }.Start();
             }
             return s_Url;
+        }
+
+        internal static void SessionOpened()
+        {
+            s_SessionAppId = s_AppId == null ? null : s_AppId();
         }
 
         static void Serve(HttpListener listener)
@@ -72,7 +79,7 @@ namespace Prime31
                 return Error("Invalid OAuth access token.", 190);
             code = 200;
             if (path == "app")
-                return MiniJSON.Json.Serialize(new Dictionary<string, object> { { "id", s_AppId == null ? null : s_AppId() } });
+                return MiniJSON.Json.Serialize(new Dictionary<string, object> { { "id", s_SessionAppId } });
             if (path == "me")
                 return MiniJSON.Json.Serialize(new Dictionary<string, object> { { "id", LocalPlayer.NumericId("facebook") }, { "name", LocalPlayer.name } });
             return MiniJSON.Json.Serialize(new Dictionary<string, object> { { "data", new List<object>() } });
