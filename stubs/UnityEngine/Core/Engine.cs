@@ -35,7 +35,7 @@ namespace UnityEngine
                 foreach (var c in g.m_Components) c.m_Destroyed = true;
             }
             foreach (var o in s_Loose) o.m_Destroyed = true;
-            s_Objects.Clear(); s_Loose.Clear(); s_Behaviours.Clear(); s_PendingDestroy.Clear(); s_TimedDestroy.Clear();
+            s_Objects.Clear(); s_Loose.Clear(); s_Behaviours.Clear(); s_ToWake.Clear(); s_Filling = 0; s_PendingDestroy.Clear(); s_TimedDestroy.Clear();
         }
 
         internal static List<GameObject> SceneObjects()
@@ -196,11 +196,25 @@ namespace UnityEngine
             catch (Exception e) { Debug.LogException(e); return null; }
             c.m_GameObject = g;
             g.m_Components.Add(c);
-            Placeholders.Fill(c, g, depth);
-            PrefabContent.Apply(c);
-            if (g.activeInHierarchy) Wake(c);
+            // Blank content is all there before any of it wakes up, as a scene or prefab is deserialized whole.
+            int at = s_ToWake.Count;
+            s_Filling++;
+            try
+            {
+                Placeholders.Fill(c, g, depth);
+                PrefabContent.Apply(c);
+            }
+            finally { s_Filling--; }
+            s_ToWake.Insert(at, c);
+            if (s_Filling > 0) return c;
+            var wake = s_ToWake.ToArray();
+            s_ToWake.Clear();
+            foreach (var w in wake) if (!w.m_Destroyed && w.m_GameObject.activeInHierarchy) Wake(w);
             return c;
         }
+
+        static int s_Filling;
+        static readonly List<Component> s_ToWake = new List<Component>();
 
         static readonly Dictionary<Type, List<Type>> s_Required = new Dictionary<Type, List<Type>>();
         static List<Type> RequiredComponents(Type type)

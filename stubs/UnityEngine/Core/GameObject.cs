@@ -73,10 +73,19 @@ namespace UnityEngine
 
         public Component GetComponent(Type type)
         {
+            // A blank object answers with a blank component; one that already is one of the game's behaviours
+            // (a card, a menu) is not also another of them.
             var found = FindComponent(type);
             if (found == null && m_IsPlaceholder && !m_Destroyed && typeof(Component).IsAssignableFrom(type) && !type.IsAbstract
-                && !type.IsInterface && !typeof(Transform).IsAssignableFrom(type)) found = Engine.AddComponent(this, type, 1);
+                && !type.IsInterface && !typeof(Transform).IsAssignableFrom(type) && (!IsGameBehaviour(type) || !CarriesGameBehaviour()))
+                found = Engine.AddComponent(this, type, 1);
             return found;
+        }
+        static bool IsGameBehaviour(Type type) { return typeof(MonoBehaviour).IsAssignableFrom(type) && !Cloner.IsStandIn(type.Assembly); }
+        bool CarriesGameBehaviour()
+        {
+            foreach (var c in m_Components) if (c.IsAlive && IsGameBehaviour(c.GetType())) return true;
+            return false;
         }
         internal Component FindComponent(Type type)
         {

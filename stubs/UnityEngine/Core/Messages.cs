@@ -148,9 +148,11 @@ namespace UnityEngine
             if (ft.IsArray) { if (ft.GetArrayRank() == 1) f.SetValue(target, Array.CreateInstance(ft.GetElementType(), 0)); return; }
             if (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>)) { f.SetValue(target, Activator.CreateInstance(ft)); return; }
             if (ft.IsAbstract || ft.IsInterface || ft.ContainsGenericParameters || typeof(Delegate).IsAssignableFrom(ft)) return;
+            // A field named for a prefab holds an asset of its own, not a live scene object (nor a child one).
+            bool prefab = f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
             if (ft == typeof(GameObject))
             {
-                if (depth < MaxDepth) f.SetValue(target, NewChild(owner, f.Name));
+                if (depth < MaxDepth) f.SetValue(target, NewChild(owner, f.Name, prefab));
                 return;
             }
             if (typeof(Component).IsAssignableFrom(ft))
@@ -163,7 +165,7 @@ namespace UnityEngine
                     if (up != null && !ReferenceEquals(up, target)) { f.SetValue(target, up); return; }
                 }
                 if (depth >= MaxDepth) return;
-                var child = NewChild(owner, f.Name);
+                var child = NewChild(owner, f.Name, prefab);
                 var c = ft == typeof(Transform) ? child.m_Transform : Engine.AddComponent(child, ft, depth + 1);
                 f.SetValue(target, c);
                 return;
@@ -196,11 +198,11 @@ namespace UnityEngine
             }
         }
 
-        static GameObject NewChild(GameObject owner, string name)
+        static GameObject NewChild(GameObject owner, string name, bool prefab)
         {
-            bool asset = owner == null || !owner.activeInHierarchy && Engine.IsAsset(owner);
+            bool asset = prefab || owner == null || !owner.activeInHierarchy && Engine.IsAsset(owner);
             var g = new GameObject(name, true);
-            if (owner != null && !owner.m_Destroyed)
+            if (owner != null && !owner.m_Destroyed && !prefab)
             {
                 g.m_Transform.m_Parent = owner.m_Transform;
                 owner.m_Transform.m_Children.Add(g.m_Transform);
