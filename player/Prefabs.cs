@@ -38,6 +38,9 @@ public static class Prefabs
             UnityEngine.Object.DestroyImmediate(b.soundController.gameObject);
             b.soundController = null;
         });
+        // The end screen's share and replay panel holds a button.
+        PrefabContent.Describe<EndScreenMenu>(m => ((GameObject)typeof(EndScreenMenu).GetField("shareReplay", BindingFlags.NonPublic | BindingFlags.Instance)
+            .GetValue(m)).AddComponent<MenuButton>());
         // The end screen's result badges are buttons.
         PrefabContent.Describe<ParticipantBadge>(b => b.gameObject.AddComponent<MenuButton>());
         // The bike's animated parts that its ragdoll follows.

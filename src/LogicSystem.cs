@@ -6,7 +6,7 @@ using UnityEngine;
 /// (GameSystem starts it on the first touch) and the start gate opens. The race clock runs until
 /// the player crosses the finish line; then the result is decided, the end animation plays and is
 /// recorded, the end screen is shown, and once the recording is done the level is finished
-/// (GameSystem.FinishRace closes the replay and sends the score).
+/// (GameSystem.FinishRace closes the replay and sends the score) and the recorded run plays again.
 /// It also counts crashes, airtime, flips and distance, and decides when a rocket may be fired.
 /// </summary>
 public class LogicSystem : MonoSingleton<LogicSystem>
@@ -399,6 +399,9 @@ public class LogicSystem : MonoSingleton<LogicSystem>
 		{
 			isLevelFinished = true;
 			gameSystem.FinishRace();
+			// The recorded run plays on behind the end screen; the editor keeps its recording for its own ghosts.
+			if (gameSystem.gameMode != GameSystem.GameMode.Editor)
+				gameSystem.ReplayRace();
 		}
 	}
 }
