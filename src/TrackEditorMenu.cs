@@ -1175,6 +1175,7 @@ public class TrackEditorMenu : Menu
                     // opponent keeps its data.
                     var ms = new MemoryStream();
                     f.CopyTo(ms);
+                    ms.Position = 0;
 
                     var profile = new Profile();
                     profile.name = "Bike " + (i + 1);

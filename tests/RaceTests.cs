@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+// A career race from the main menu to the end screen (J5-J8, J11), as a new player rides it.
+public class RaceTests : GameTest, IDisposable
+{
+    readonly List<string> exceptions = new List<string>();
+
+    public RaceTests()
+    {
+        Wallet.walletPath = null; // kept per process: found anew in this test's folder
+        Application.logMessageReceived += OnLog;
+    }
+
+    void OnLog(string message, string stack, LogType type)
+    {
+        // From Play on (the game system is up): the main menu's own faults are not the race's.
+        if (type == LogType.Exception && GameSystem.hasInstance) exceptions.Add(message + "\n" + stack);
+    }
+
+    void IDisposable.Dispose()
+    {
+        Application.logMessageReceived -= OnLog;
+        Dispose();
+    }
+
+    static string MenuOnTop => MenuSystem.hasInstance && !MenuSystem.instance.IsEmpty() ? MenuSystem.instance.Peek().GetType().Name : null;
+
+    // From the game's start: the current career item's Play, then Space held (pedal) until the end
+    // screen is up and the level is finished. Returns the bike's positions by race time.
+    internal static Dictionary<float, Vector3> RideCareerRace(Func<bool> until = null)
+    {
+        SceneContent.StartGame();
+        Assert.True(FrameLoop.RunUntil(() => IsMainMenuUp && !SceneLoader.isLoading, 2000));
+        FrameLoop.Run(30);
+        UnityEngine.Object.FindObjectsOfType<DivisionCard>().Single(c => c.divisionItem.division == Divisions.instance.divisions[0]).OnClickPlay(); // the tutorial division
+        Assert.True(FrameLoop.RunUntil(() => GameSystem.hasInstance && GameSystem.instance.isLevelLoaded && !SceneLoader.isLoading, 1000));
+
+        var path = new Dictionary<float, Vector3>();
+        var logic = LogicSystem.instance;
+        Input.SetKey(KeyCode.Space, true);
+        FrameLoop.RunUntil(() =>
+        {
+            var bike = GameSystem.instance.playerBike;
+            if (logic.isRaceClockRunning && !logic.hasCrossedFinishLine && bike.gameObject.activeSelf) path[logic.replayTime] = bike.bikePosition;
+            return (until != null && until()) || logic.isLevelFinished && MenuOnTop == "EndScreenMenu";
+        }, 3000);
+        Input.SetKey(KeyCode.Space, false);
+        return path;
+    }
+
+    [Fact]
+    public void CareerRaceFromTheMainMenuFinishesPaysSavesAndPlaysTheRunAgain()
+    {
+        var path = RideCareerRace();
+
+        Assert.Empty(exceptions);
+        var logic = LogicSystem.instance;
+        Assert.True(logic.isLevelFinished);
+        Assert.InRange(logic.playerTime.Value, 4f, 10f);
+        Assert.Equal("EndScreenMenu", MenuOnTop);
+        Assert.Equal(30, Wallet.instance.GetBalance(Currency.Cash));
+        Assert.Equal(200, PublicProfile.GetMe().progression.experience);
+
+        var saved = Directory.GetFiles(Paths.UserReplaysPath, "*.replay").Single();
+        var replay = new Replay();
+        replay.LoadFromStream(GameSystem.ReadReplayBlobFile(saved));
+        Assert.Equal(logic.playerTime.Value, replay.finishTime, 3);
+
+        // Behind the end screen the run plays again from its start, as it was ridden.
+        Assert.True(GameSystem.instance.isReplayingRace);
+        FrameLoop.Run(120);
+        var ghost = GameSystem.instance.replayBikes.Last();
+        Assert.Equal(path[logic.replayTime].x, ghost.bikePosition.x, 1);
+
+        MenuSystem.instance.Peek().SendMessage("OnClickShowPlayback");
+        FrameLoop.Run(10);
+        Assert.True(EndScreenTools.isWatchingPlayback);
+        Assert.Empty(exceptions);
+    }
+}
