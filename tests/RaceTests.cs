@@ -30,13 +30,17 @@ public class RaceTests : GameTest, IDisposable
 
     static string MenuOnTop => MenuSystem.hasInstance && !MenuSystem.instance.IsEmpty() ? MenuSystem.instance.Peek().GetType().Name : null;
 
-    // From the game's start: the current career item's Play, then Space held (pedal) until the end
-    // screen is up and the level is finished. Returns the bike's positions by race time.
-    internal static Dictionary<float, Vector3> RideCareerRace(Func<bool> until = null)
+    internal static void StartToMainMenu()
     {
         SceneContent.StartGame();
         Assert.True(FrameLoop.RunUntil(() => IsMainMenuUp && !SceneLoader.isLoading, 2000));
         FrameLoop.Run(30);
+    }
+
+    // From the main menu: the current career item's Play, then Space held (pedal) until the end
+    // screen is up and the level is finished. Returns the bike's positions by race time.
+    internal static Dictionary<float, Vector3> RideCareerRace(Func<bool> until = null)
+    {
         UnityEngine.Object.FindObjectsOfType<DivisionCard>().Single(c => c.divisionItem.division == Divisions.instance.divisions[0]).OnClickPlay(); // the tutorial division
         Assert.True(FrameLoop.RunUntil(() => GameSystem.hasInstance && GameSystem.instance.isLevelLoaded && !SceneLoader.isLoading, 1000));
 
@@ -56,6 +60,8 @@ public class RaceTests : GameTest, IDisposable
     [Fact]
     public void CareerRaceFromTheMainMenuFinishesPaysSavesAndPlaysTheRunAgain()
     {
+        StartToMainMenu();
+        long cash = Wallet.instance.GetBalance(Currency.Cash), xp = PublicProfile.GetMe().progression.experience;
         var path = RideCareerRace();
 
         Assert.Empty(exceptions);
@@ -63,8 +69,8 @@ public class RaceTests : GameTest, IDisposable
         Assert.True(logic.isLevelFinished);
         Assert.InRange(logic.playerTime.Value, 4f, 10f);
         Assert.Equal("EndScreenMenu", MenuOnTop);
-        Assert.Equal(30, Wallet.instance.GetBalance(Currency.Cash));
-        Assert.Equal(200, PublicProfile.GetMe().progression.experience);
+        Assert.Equal(cash + 30, Wallet.instance.GetBalance(Currency.Cash));
+        Assert.Equal(xp + 200, PublicProfile.GetMe().progression.experience);
 
         var saved = Directory.GetFiles(Paths.UserReplaysPath, "*.replay").Single();
         var replay = new Replay();
