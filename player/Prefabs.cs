@@ -23,6 +23,8 @@ public static class Prefabs
             return t;
         };
         PrefabContent.Carries("TrackEditorFileSelectPopup", typeof(TrackEditorFileSelect));
+        // A menu or popup slides in and out by its own animation (the editor reads an alert's).
+        PrefabContent.Describe<Menu>(m => m.gameObject.AddComponent<MenuAnimation>());
         // An environment's background: its textures' loader, and the layer that limits the camera is one of its layers.
         PrefabContent.Describe<TrackEnvironment>(e =>
         {

@@ -50,7 +50,8 @@ public class RaceTests : GameTest, IDisposable
         FrameLoop.RunUntil(() =>
         {
             var bike = GameSystem.instance.playerBike;
-            if (logic.isRaceClockRunning && !logic.hasCrossedFinishLine && bike.gameObject.activeSelf) path[logic.replayTime] = bike.bikePosition;
+            // the frame saved in the last physics step, by its race time
+            if (logic.isRaceClockRunning && !logic.hasCrossedFinishLine && bike.gameObject.activeSelf) path[logic.replayTime - Time.fixedDeltaTime] = bike.bikePosition;
             return (until != null && until()) || logic.isLevelFinished && MenuOnTop == "EndScreenMenu";
         }, 3000);
         Input.SetKey(KeyCode.Space, false);
@@ -81,7 +82,7 @@ public class RaceTests : GameTest, IDisposable
         Assert.True(GameSystem.instance.isReplayingRace);
         FrameLoop.Run(120);
         var ghost = GameSystem.instance.replayBikes.Last();
-        Assert.Equal(path[logic.replayTime].x, ghost.bikePosition.x, 1);
+        Assert.Equal(path[logic.replayTime - Time.fixedDeltaTime].x, ghost.bikePosition.x, 2);
 
         MenuSystem.instance.Peek().SendMessage("OnClickShowPlayback");
         FrameLoop.Run(10);

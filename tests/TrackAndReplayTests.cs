@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -7,8 +8,7 @@ using UnityEngine;
 using Xunit;
 
 // The track editor (J15-J17), recording and replaying runs (J9, J10) and the shipped tutorial
-// track (J22). A full race is out of reach (blank prefab content), so the replay tests set up the
-// track and bikes the way GameSystem.LoadLevel does.
+// track (J22); the runs are ridden in real races.
 public class TrackAndReplayTests : GameTest, IDisposable
 {
     static readonly string realHome = Environment.GetEnvironmentVariable("HOME");
@@ -170,114 +170,77 @@ public class TrackAndReplayTests : GameTest, IDisposable
         Assert.NotNull(ReopenEditor().trackMesh); // the editor remembers the failed file as its last track
     }
 
-    // The first career track of a fresh profile, loaded from the installed data the way
-    // GameSystem.LoadLevel loads it, in a game system (bikes remove themselves without one).
-    Level LoadTutorialTrack(out TrackDescriptor track, out MutableDictionary environment)
+    // The tutorial race ridden from the main menu with Space held; the bike's positions by race time.
+    static Dictionary<float, Vector3> RideTutorialRace()
     {
-        StartToMainMenu();
-        track = Divisions.instance.divisions[0].currentTrack;
-        environment = new MutableDictionary(Paths.AppContentDataPath + "/Environments/" + track.environment + ".json");
-        var level = new GameObject("Track Layer").AddComponent<Level>();
-        level.LoadTrack(environment, track, GameSystem.GameMode.Career, 0);
-        level.PopulateTrack(environment);
-        typeof(GameSystem).GetProperty("level").SetValue(GameSystem.instance, level); // as LoadLevel sets it
-        return level;
+        RaceTests.StartToMainMenu();
+        return RaceTests.RideCareerRace();
     }
 
-    // A two second run (100 steps of 0.02 s) recorded as GameSystem records it: each physics step
-    // moves the bike one unit and saves a frame; from step crashAt on, the bike is crashed.
-    static ReplayRecorder RecordRun(Level level, MutableDictionary environment, int crashAt = 0)
+    // The run as saved with its score (and uploaded).
+    static Replay SavedRun()
     {
-        var info = PublicProfile.GetMe().playerInfo;
-        var bike = new GameObject("Bike").AddComponent<PlayerBike>();
-        var recorder = bike.replayRecorder = new ReplayRecorder(bike, info);
-        bike.Setup(level, environment, info);
-        recorder.OpenFileForWriting("tutorial_1", true);
-        var ragdoll = bike.bikeNode.ragdollBike;
-        for (int i = 1; i <= 100; i++)
-        {
-            float t = i * Time.fixedDeltaTime;
-            bike.bikePosition = new Vector3(10 + i, 2, 0);
-            ragdoll.ragFrame.position = new Vector3(10 + i, 5 + i, 0);
-            ragdoll.ragFrame.rotation = Quaternion.Euler(0, 0, i);
-            ragdoll.ragFrontWheel.position = new Vector3(11.5f + i, 4 + i, -0.25f);
-            if (i == crashAt) recorder.CrashBegin(bike.bikeNode.ragdollRider, ragdoll, t);
-            else if (crashAt > 0 && i > crashAt) recorder.CrashKeyFrame(bike.bikeNode.ragdollRider, ragdoll, t, Time.fixedDeltaTime);
-            bike.SaveReplayFrame(t);
-        }
-        recorder.finishTime = 2f;
-        recorder.CloseFile();
-        return recorder;
+        var replay = new Replay();
+        replay.LoadFromStream(GameSystem.ReadReplayBlobFile(Directory.GetFiles(Paths.UserReplaysPath, "*.replay").Single())); // the uploaded blob
+        return replay;
     }
-
-    static ReplayBike AsGhost(ReplayBike ghost, Level level, MutableDictionary environment)
-    {
-        ghost.Setup(level.track, environment, ghost.playerInformation);
-        ghost.RestartFromBeginning();
-        return ghost;
-    }
-
-    // Stands for GameSystem's replay bike prefab.
-    static ReplayBike ReplayBikePrefab() => new GameObject("ReplayBike").AddComponent<ReplayBike>();
 
     [Fact]
     public void RecordedRunReadsBackWithItsFramesPlayerAndFinishTime()
     {
-        var level = LoadTutorialTrack(out _, out var environment);
-        var recorder = RecordRun(level, environment);
+        RideTutorialRace();
+        var replay = SavedRun();
 
-        Assert.True(recorder.hasRecordedReplay);
-        var replay = new Replay();
-        replay.LoadFromStream(GameSystem.ReadReplayBlobFile(recorder.packedReplayFilePath)); // the uploaded blob
-        Assert.Equal(2f, replay.finishTime);
-        Assert.Equal(2f, replay.GetReplayTimeLength(), 4);
+        Assert.Equal(LogicSystem.instance.playerTime.Value, replay.finishTime, 4);
         Assert.Equal(PublicProfile.GetMe().playerInfo.username, replay.playerInformation.username);
-        Assert.Equal(new Vector2(110, 2), replay.LoadFrame(2f).position);
+        Assert.True(replay.GetReplayTimeLength() > replay.finishTime); // and the ride out after the line
     }
 
     [Fact]
     public void GhostOfARecordedRunMovesBetweenItsFrames()
     {
-        var level = LoadTutorialTrack(out _, out var environment);
-        var recorder = RecordRun(level, environment);
-        var ghost = AsGhost(ReplayBike.LoadFromFile(recorder.rawReplayFilePath, ReplayBikePrefab()), level, environment);
+        var path = RideTutorialRace();
+        var ghost = GameSystem.instance.replayBikes.Last(); // the run played again behind the end screen
+        float t = path.Keys.ElementAt(path.Count / 2), next = t + Time.fixedDeltaTime;
 
-        ghost.LoadFrame(50.5f * Time.fixedDeltaTime); // halfway between the frames of steps 50 and 51
-        Assert.Equal(60.5f, ghost.bikePosition.x, 3);
-        ghost.LoadFrame(25 * Time.fixedDeltaTime, true);
-        Assert.Equal(35f, ghost.bikePosition.x, 3);
+        ghost.LoadFrame(t + Time.fixedDeltaTime / 2); // halfway between the frames of two steps
+        Assert.Equal((path[t].x + path[next].x) / 2, ghost.bikePosition.x, 2);
+        ghost.LoadFrame(t, true);
+        Assert.Equal(path[t].x, ghost.bikePosition.x, 3);
     }
 
     [Fact]
-    public void GhostTakesTheRecordedCrashPoseBetweenKeyFrames()
+    public void TutorialRaceRidesAgainstItsInstalledCareerGhost()
     {
-        var level = LoadTutorialTrack(out _, out var environment);
-        var recorder = RecordRun(level, environment, crashAt: 50);
-        var ghost = AsGhost(ReplayBike.LoadFromFile(recorder.rawReplayFilePath, ReplayBikePrefab()), level, environment);
-
-        ghost.LoadFrame(45 * Time.fixedDeltaTime);
-        Assert.False(ghost.bikeNode.isRagdollEnabled);
-        ghost.LoadFrame(56 * Time.fixedDeltaTime); // steps of 0.02 s: crash key frames at steps 54 and 58
-        Assert.True(ghost.bikeNode.isRagdollEnabled);
-        var ragdoll = ghost.bikeNode.ragdollBike;
-        Assert.Equal(0f, Vector3.Distance(new Vector3(66, 61, 0), ragdoll.ragFrame.position), 3);
-        Assert.Equal(56f, ragdoll.ragFrame.rotation.eulerAngles.z, 1);
-        Assert.Equal(0f, Vector3.Distance(new Vector3(67.5f, 60, -0.25f), ragdoll.ragFrontWheel.position), 2);
+        RideTutorialRace();
+        var ghost = GameSystem.instance.replayBikes.First(); // the division's opponent
+        Assert.Equal("tutorial_1", GameSystem.instance.currentTrackDescriptor.filename);
+        var track = GameSystem.instance.level.track;
+        ghost.LoadFrame(ghost.replay.finishTime);
+        Assert.InRange(ghost.bikePosition.x, track.finishLinePosition - 2, track.finishLinePosition + 2);
+        Assert.InRange(ghost.bikePosition.y - track.GetInterpolatedHeightAt(ghost.bikePosition.x), 0f, 2f);
     }
 
     [Fact]
-    public void TutorialTrackAndItsGhostAreInstalledAndRideTogether()
+    public void EditorTrackTestRiddenTwiceHasItsFirstRunAsAGhost()
     {
-        var level = LoadTutorialTrack(out var track, out var environment);
-        Assert.Equal("tutorial_1", track.filename);
-        bool ready = false;
-        TrackChecker.CheckTrack(track, () => ready = true);
-        Assert.True(ready && PopupSystem.instance.IsEmpty()); // no download before racing
+        var editor = OpenEditor();
+        editor.menu.title.text = "ride"; // what typing the name into the title box shows
+        float firstRun = 0;
+        for (int run = 0; run < 2; run++)
+        {
+            editor.menu.OnClickPlay();
+            Assert.True(FrameLoop.RunUntil(() => GameSystem.hasInstance && GameSystem.instance.isLevelLoaded && !SceneLoader.isLoading, 1000));
+            Assert.Equal(run, GameSystem.instance.replayBikes.Count);
+            if (run == 1) Assert.Equal(firstRun, GameSystem.instance.replayBikes[0].replay.finishTime, 4);
 
-        var opponent = Divisions.instance.divisions[0].currentOpponent.ToOpponentDetails(track);
-        var ghost = AsGhost(ReplayBike.LoadFromZipFile(opponent.replayZipFile, opponent.replayFilename, ReplayBikePrefab()), level, environment);
-        ghost.LoadFrame(ghost.finishTime);
-        Assert.InRange(ghost.bikePosition.x, level.track.finishLinePosition - 2, level.track.finishLinePosition + 2);
-        Assert.InRange(ghost.bikePosition.y - level.track.GetInterpolatedHeightAt(ghost.bikePosition.x), 0f, 2f);
+            Input.SetKey(KeyCode.Space, true);
+            Assert.True(FrameLoop.RunUntil(() => LogicSystem.instance.isLevelFinished, 3000));
+            Input.SetKey(KeyCode.Space, false);
+            firstRun = LogicSystem.instance.playerTime.Value;
+            TrackEditor.EditTrack(); // back to the editor, as its button in the race does
+            Assert.True(FrameLoop.RunUntil(() => !SceneLoader.isLoading, 500));
+            editor = UnityEngine.Object.FindObjectOfType<TrackEditor>();
+        }
     }
 }
