@@ -3,6 +3,7 @@
 // class a prefab of another name carries, animation events it waits for). The engine stand-in applies
 // it (UnityEngine.PrefabContent) as each component is created. The game's own code stays as it is.
 using System;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 
@@ -45,6 +46,40 @@ public static class Prefabs
             .GetValue(m)).AddComponent<MenuButton>());
         // The end screen's result badges are buttons.
         PrefabContent.Describe<ParticipantBadge>(b => b.gameObject.AddComponent<MenuButton>());
+        // The track is ground: on the track's layer, its mesh a collider.
+        PrefabContent.Describe<TrackMesh>(t =>
+        {
+            t.gameObject.layer = LayerMask.NameToLayer("Track");
+            t.gameObject.AddComponent<MeshCollider>();
+        });
+        // The rider's bones carry the ragdoll's bodies (the rider's origin is where the bike meets the ground),
+        // each with a sphere that reports its contacts to the rider; the rider's crash detector is a trigger
+        // sphere at the head, moved with the rider.
+        PrefabContent.Describe<BikeNode>(n =>
+        {
+            var r = n.ragdollRider;
+            r.transform.parent = n.riderObject.transform;
+            var bones = new[]
+            {
+                (r.head, 0.3f, 7.2f), (r.upperBack, 0.2f, 5.8f), (r.lowerBack, 0f, 4.8f), (r.hip, 0f, 3.9f),
+                (r.leftShoulder, 0.4f, 6.5f), (r.rightShoulder, 0.4f, 6.5f), (r.leftElbow, 1.2f, 5.6f), (r.rightElbow, 1.2f, 5.6f),
+                (r.leftWrist, 2f, 5.2f), (r.rightWrist, 2f, 5.2f), (r.leftHip, 0.3f, 3.6f), (r.rightHip, 0.3f, 3.6f),
+                (r.leftKnee, 1f, 2.4f), (r.rightKnee, 1f, 2.4f), (r.leftFoot, 0.6f, 1.2f), (r.rightFoot, 0.6f, 1.2f),
+            };
+            foreach (var (body, x, y) in bones)
+            {
+                body.transform.localPosition = new Vector3(x, y, 0);
+                body.gameObject.AddComponent<SphereCollider>();
+                body.gameObject.AddComponent<RagdollRiderCollisionDetector>();
+            }
+            r.bodies = bones.Select(b => b.Item1).ToArray();
+            r.joints = bones.Select(b => b.Item1.transform).ToArray();
+            var detector = n.riderCrashDetection.transform;
+            detector.parent = n.riderObject.transform;
+            detector.localPosition = new Vector3(0.3f, 7.2f, 0);
+            detector.gameObject.AddComponent<Rigidbody>().isKinematic = true;
+            detector.gameObject.AddComponent<SphereCollider>().isTrigger = true;
+        });
         // The bike's animated parts that its ragdoll follows.
         PrefabContent.Describe<RagdollBike>(r =>
         {

@@ -342,6 +342,8 @@ namespace UnityEngine
             set { var c = new Color[value == null ? 0 : value.Length]; for (int i = 0; i < c.Length; i++) c[i] = value[i]; m_Colors = c; }
         }
         public int[] triangles { get { return Copy(m_Triangles); } set { m_Triangles = Copy(value); } }
+        internal Vector3[] rawVertices { get { return m_Vertices; } }
+        internal int[] rawTriangles { get { return m_Triangles; } }
         public Bounds bounds { get; set; }
 
         public void Clear() { Clear(true); }

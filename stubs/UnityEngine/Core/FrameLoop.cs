@@ -60,6 +60,7 @@ namespace UnityEngine
                 while (Time.NextFixedStep())
                 {
                     foreach (var mb in Live()) if (mb.m_Started && mb.m_Enabled) Messages.Call(mb, "FixedUpdate");
+                    World.Step(Time.fixedDeltaTime);
                     Scheduler.Resume(Scheduler.Phase.FixedUpdate);
                     Time.EndFixedStep();
                 }
