@@ -37,11 +37,11 @@ public class RaceTests : GameTest, IDisposable
         FrameLoop.Run(30);
     }
 
-    // From the main menu: the current career item's Play, then Space held (pedal) until the end
+    // From the main menu (or on in a race): the current career item's Play, then Space held (pedal) until the end
     // screen is up and the level is finished. Returns the bike's positions by race time.
     internal static Dictionary<float, Vector3> RideCareerRace(Func<bool> until = null)
     {
-        UnityEngine.Object.FindObjectsOfType<DivisionCard>().Single(c => c.divisionItem.division == Divisions.instance.divisions[0]).OnClickPlay(); // the tutorial division
+        if (!GameSystem.hasInstance) UnityEngine.Object.FindObjectsOfType<DivisionCard>().Single(c => c.divisionItem.division == Divisions.instance.divisions[0]).OnClickPlay(); // the tutorial division
         Assert.True(FrameLoop.RunUntil(() => GameSystem.hasInstance && GameSystem.instance.isLevelLoaded && !SceneLoader.isLoading, 1000));
 
         var path = new Dictionary<float, Vector3>();
@@ -56,6 +56,46 @@ public class RaceTests : GameTest, IDisposable
         }, 3000);
         Input.SetKey(KeyCode.Space, false);
         return path;
+    }
+
+    // From the main menu: the tutorial race, nose-diving off its first jump (Space with Up and Right
+    // held); once crashed, Space is pressed until the bike is back. Returns where the rider fell and
+    // the race time when the ragdoll lay still.
+    internal static (Vector3 fell, float restTime) RideIntoANoseDive()
+    {
+        RideCareerRace(() => GameSystem.instance.playerBike.hasCrashed || LogicSystem.instance.raceClock > 1f && SetKeys(true, KeyCode.UpArrow, KeyCode.RightArrow));
+        Assert.True(GameSystem.instance.playerBike.hasCrashed);
+        SetKeys(false, KeyCode.UpArrow, KeyCode.RightArrow, KeyCode.Space);
+        var bike = GameSystem.instance.playerBike;
+        FrameLoop.Run(60); // the ragdoll falls and lies still
+        var fell = bike.riderPosition;
+        float rest = LogicSystem.instance.replayTime - Time.fixedDeltaTime;
+        Assert.True(FrameLoop.RunUntil(() => SetKeys(FrameLoop.frame % 20 < 10, KeyCode.Space) || !bike.hasCrashed, 600));
+        SetKeys(false, KeyCode.Space);
+        FrameLoop.Run(2);
+        return (fell, rest);
+    }
+
+    static bool SetKeys(bool down, params KeyCode[] keys)
+    {
+        foreach (var k in keys) Input.SetKey(k, down);
+        return false;
+    }
+
+    [Fact]
+    public void NoseDiveCrashesAndTheBikeRespawnsNearTheCrash()
+    {
+        StartToMainMenu();
+        var (fell, _) = RideIntoANoseDive();
+
+        var bike = GameSystem.instance.playerBike;
+        var logic = LogicSystem.instance;
+        Assert.Equal(1, logic.numCrashes);
+        Assert.InRange(fell.x - logic.crashPosition.x, 0f, 15f); // the ragdoll went on from the crash
+        Assert.InRange(fell.y - GameSystem.instance.level.track.GetInterpolatedHeightAt(fell.x), 0f, 1.5f); // and lies on the ground
+        Assert.InRange(bike.bikePosition.x, fell.x, fell.x + 12); // back on the bike just ahead of it
+        Assert.InRange(bike.riderPosition.y - bike.bikePosition.y, 3f, 6f); // the rider's body on the bike again
+        Assert.Empty(exceptions);
     }
 
     [Fact]

@@ -210,6 +210,21 @@ public class TrackAndReplayTests : GameTest, IDisposable
     }
 
     [Fact]
+    public void GhostTakesTheRecordedCrashPose()
+    {
+        RaceTests.StartToMainMenu();
+        var (fell, restTime) = RaceTests.RideIntoANoseDive(); // lying still a second after the crash
+        RaceTests.RideCareerRace(); // on to the finish
+        var ghost = GameSystem.instance.replayBikes.Last(); // the run played again behind the end screen
+
+        ghost.LoadFrame(restTime - 2f); // before the crash
+        Assert.False(ghost.bikeNode.isRagdollEnabled);
+        ghost.LoadFrame(restTime);
+        Assert.True(ghost.bikeNode.isRagdollEnabled);
+        Assert.Equal(0f, Vector2.Distance(fell, ghost.bikeNode.ragdollRider.upperBack.position), 1);
+    }
+
+    [Fact]
     public void TutorialRaceRidesAgainstItsInstalledCareerGhost()
     {
         RideTutorialRace();
