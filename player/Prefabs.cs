@@ -23,6 +23,7 @@ public static class Prefabs
             t.parent = owner.transform;
             return t;
         };
+        // The editor's track list (opened before its test rides) is a popup of another name.
         PrefabContent.Carries("TrackEditorFileSelectPopup", typeof(TrackEditorFileSelect));
         // A menu or popup slides in and out by its own animation (the editor reads an alert's).
         PrefabContent.Describe<Menu>(m => m.gameObject.AddComponent<MenuAnimation>());
