@@ -127,6 +127,10 @@ public class RaceTests : GameTest, IDisposable
         MenuSystem.instance.Peek().SendMessage("OnClickShowPlayback");
         FrameLoop.Run(10);
         Assert.True(EndScreenTools.isWatchingPlayback);
+        FrameLoop.Run(60);
+        TopBar.instance.OnClickResetPlayback(); // the playback bar's restart
+        FrameLoop.Run(1);
+        Assert.InRange(logic.replayTime, 0f, 0.05f);
         Assert.Empty(exceptions);
     }
 }
