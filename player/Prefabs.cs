@@ -36,7 +36,12 @@ public static class Prefabs
         // The particles before the finish line: two particle systems per bang.
         PrefabContent.Describe<ParticlesCloseToEnd>(p => typeof(ParticlesCloseToEnd).GetField("bangs", BindingFlags.NonPublic | BindingFlags.Instance)
             .SetValue(p, new[] { child(p, "bang").gameObject.AddComponent<ParticleSystem>(), child(p, "bang").gameObject.AddComponent<ParticleSystem>() }));
-        // A ghost makes its sound controller as it wakes up; the prefab holds none.
+        // A bike makes its rider and bike rig as it wakes up, a ghost its sound controller; the prefabs hold none.
+        PrefabContent.Describe<Bike>(b =>
+        {
+            if (b.bikeNode != null) UnityEngine.Object.DestroyImmediate(b.bikeNode.gameObject);
+            b.bikeNode = null;
+        });
         PrefabContent.Describe<ReplayBike>(b =>
         {
             UnityEngine.Object.DestroyImmediate(b.soundController.gameObject);
