@@ -6,38 +6,9 @@ using UnityEngine;
 using Xunit;
 
 // The data the jobs read: tracks from the server stand-in (blank placeholders) and the shipped
-// tutorial track's signs, loaded the way GameSystem.LoadLevel loads them (a full race is out of
-// reach with blank prefab content).
-public class DataTests : GameTest, IDisposable
+// tutorial track's signs, loaded the way GameSystem.LoadLevel loads them.
+public class DataTests : OnlineTest
 {
-    readonly LocalServer.GameServer server = new LocalServer.GameServer();
-    readonly string shippedUrl = Drasania.Net.TNRequestHandler.turbonetUrl;
-
-    public DataTests()
-    {
-        server.Start();
-    }
-
-    void IDisposable.Dispose()
-    {
-        server.Stop();
-        Drasania.Net.TNRequestHandler.turbonetUrl = shippedUrl;
-        Dispose();
-    }
-
-    // Runs frames until the condition holds (the replies come in on the server's own threads).
-    static bool Until(Func<bool> condition, double seconds = 10)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > end) return false;
-            FrameLoop.Step();
-            Thread.Sleep(1);
-        }
-        return true;
-    }
-
     void StartToMainMenu()
     {
         SceneContent.StartGame(() => DebugSettings.instance.turbonetUrl = server.Url);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Threading;
 using UnityEngine;
 
 // The engine stand-in is one per process: tests run one at a time, each on a fresh frame loop and data folder.
@@ -48,9 +49,42 @@ public abstract class GameTest : IDisposable
         get { return MenuSystem.hasInstance && MenuSystem.instance.Peek() is MainMenu; }
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         FrameLoop.Reset();
         if (Directory.Exists(dataRoot)) Directory.Delete(dataRoot, true);
+    }
+}
+
+// A test against the server stand-in in this process (loopback), as the player's --local-server.
+public abstract class OnlineTest : GameTest
+{
+    protected readonly LocalServer.GameServer server = new LocalServer.GameServer();
+    readonly string shippedUrl = Drasania.Net.TNRequestHandler.turbonetUrl;
+
+    protected OnlineTest()
+    {
+        server.Start();
+    }
+
+    public override void Dispose()
+    {
+        server.Stop();
+        LocalHosts.Map("graph.facebook.com", null);
+        Drasania.Net.TNRequestHandler.turbonetUrl = shippedUrl;
+        base.Dispose();
+    }
+
+    // Runs frames until the condition holds (the replies come in on the server's own threads).
+    protected static bool Until(Func<bool> condition, double seconds = 10)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > end) return false;
+            FrameLoop.Step();
+            Thread.Sleep(1);
+        }
+        return true;
     }
 }

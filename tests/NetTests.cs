@@ -7,39 +7,15 @@ using UnityEngine;
 using Xunit;
 
 // The online jobs against the in-process server stand-in, through the game's own client code.
-public class NetTests : GameTest, IDisposable
+public class NetTests : OnlineTest
 {
-    readonly LocalServer.GameServer server = new LocalServer.GameServer();
-    readonly string shippedUrl = TNRequestHandler.turbonetUrl;
-
     public NetTests()
     {
-        server.Start();
         DebugSettings.instance.turbonetUrl = server.Url;
         // The player's profile is kept per process: an earlier test's goes.
         PublicProfile.GetMe().Wipe();
     }
 
-    void IDisposable.Dispose()
-    {
-        server.Stop();
-        LocalHosts.Map("graph.facebook.com", null);
-        TNRequestHandler.turbonetUrl = shippedUrl;
-        Dispose();
-    }
-
-    // Runs frames until the condition holds (the replies come in on the server's own threads).
-    static bool Until(Func<bool> condition, double seconds = 5)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > end) return false;
-            FrameLoop.Step();
-            Thread.Sleep(1);
-        }
-        return true;
-    }
 
     static T Top<T>() where T : Popup
     {

@@ -105,15 +105,12 @@ public class StartupTests : GameTest
 }
 
 // The same for a player signed in to the game's server (the in-process stand-in).
-public class SignedInStartupTests : GameTest, IDisposable
+public class SignedInStartupTests : OnlineTest
 {
-    readonly LocalServer.GameServer server = new LocalServer.GameServer();
-    readonly string shippedUrl = Drasania.Net.TNRequestHandler.turbonetUrl;
     readonly System.Collections.Generic.List<string> faults = new System.Collections.Generic.List<string>();
 
     public SignedInStartupTests()
     {
-        server.Start();
         Application.logMessageReceived += OnLog;
     }
 
@@ -122,24 +119,10 @@ public class SignedInStartupTests : GameTest, IDisposable
         if (type == LogType.Exception) faults.Add(message + "\n" + stackTrace);
     }
 
-    void IDisposable.Dispose()
+    public override void Dispose()
     {
         Application.logMessageReceived -= OnLog;
-        server.Stop();
-        Drasania.Net.TNRequestHandler.turbonetUrl = shippedUrl;
-        Dispose();
-    }
-
-    static bool Until(Func<bool> condition, double seconds = 5)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > end) return false;
-            FrameLoop.Step();
-            System.Threading.Thread.Sleep(1);
-        }
-        return true;
+        base.Dispose();
     }
 
     void StartSignedIn()

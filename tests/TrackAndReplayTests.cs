@@ -7,8 +7,9 @@ using TrackItems;
 using UnityEngine;
 using Xunit;
 
-// The track editor (J15-J17), recording and replaying runs (J9, J10) and the shipped tutorial
-// track (J22); the runs are ridden in real races.
+// The track editor (editing heights with undo and redo, placing triggers and items, saving and
+// loading a track), recording a run and racing its replay as a ghost, and the shipped tutorial track
+// with its career ghost; the runs are ridden in real races.
 public class TrackAndReplayTests : GameTest, IDisposable
 {
     static readonly string realHome = Environment.GetEnvironmentVariable("HOME");
