@@ -16,5 +16,125 @@ public static class Prefabs
         // ---- the race (game scene)
 
         // ---- menus, shops and popups
+
+        // A field of the game's class (also a private [SerializeField]) by name.
+        System.Reflection.FieldInfo MenuField(object owner, string name)
+        {
+            for (var t = owner.GetType(); t != null; t = t.BaseType)
+            {
+                var f = t.GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                if (f != null) return f;
+            }
+            return null;
+        }
+        // The object a GameObject or component field holds; where blank content ends above it, a child named after the field.
+        GameObject MenuPart(Component owner, string name, System.Type type = null)
+        {
+            var f = MenuField(owner, name);
+            var v = f.GetValue(owner);
+            if (v is Component) return ((Component)v).gameObject;
+            if (v != null) return (GameObject)v;
+            var child = new GameObject(name);
+            child.transform.SetParent(owner.transform, false);
+            f.SetValue(owner, f.FieldType == typeof(GameObject) ? (object)child : child.AddComponent(type ?? f.FieldType));
+            return child;
+        }
+        // The scroll view of a shop's skin panel: the first spring keeps it within bounds, the second clears the buy button.
+        void TwoSprings(Component panel)
+        {
+            var scroll = MenuPart(panel, "scrollView");
+            scroll.AddComponent<SpringPanel>();
+            scroll.AddComponent<SpringPanel>();
+        }
+        // A scrolled list of rows: their size, laid out top to bottom, each row from a template carrying T.
+        void Rows<T>(Component menu, Vector2 cellSize) where T : Component
+        {
+            var scroll = (InfiniteScroll)MenuField(menu, "infiniteScroll").GetValue(menu);
+            MenuField(scroll, "cellSize").SetValue(scroll, cellSize);
+            MenuField(scroll, "arrangement").SetValue(scroll, UIGrid.Arrangement.Vertical);
+            MenuPart(scroll, "itemTemplate").AddComponent<T>();
+        }
+
+        PrefabContent.Carries("BikeShop", typeof(BikeShopMenu));
+        PrefabContent.Carries("AccountSettings", typeof(LoginFlowAttach));
+
+        // A shop page's background page is its own (a rider page's bike, a bike page's rider), not the page it is in.
+        bool Above(Component page, Component other)
+        {
+            for (var t = page.transform.parent; t != null; t = t.parent) if (other != null && t == other.transform) return true;
+            return false;
+        }
+        PrefabContent.Describe<RiderShopPage>(p => { if (Above(p, p.backgroundBikePage)) p.backgroundBikePage = null; });
+        PrefabContent.Describe<BikeShopPage>(p => { if (Above(p, p.backgroundRiderPage)) p.backgroundRiderPage = null; });
+        PrefabContent.Describe<RiderShopItem>(item =>
+        {
+            MenuPart(item, "riderRoot");
+            MenuPart(item, "meshRenderer", typeof(SkinnedMeshRenderer));
+        });
+        PrefabContent.Describe<RiderShopCustomizePanel>(p => TwoSprings(p));
+        PrefabContent.Describe<BikeShopCustomizePanel>(p =>
+        {
+            MenuPart(p, "buyButtonRoot");
+            TwoSprings(p);
+        });
+
+        // The top bar's extra buttons: each is pressed as "OnClickExtraButton" with its 1-based slot.
+        PrefabContent.Describe<TopBar>(bar =>
+        {
+            var slots = MenuField(bar, "extraButtons");
+            var type = slots.FieldType.GetElementType();
+            var buttons = System.Array.CreateInstance(type, 4);
+            for (int i = 0; i < buttons.Length; i++)
+            {
+                var button = new GameObject("ExtraButton" + (i + 1));
+                button.transform.SetParent(bar.transform, false);
+                var press = button.AddComponent<MenuButton>();
+                press.functionName = "ExtraButton";
+                press.SetArgument(0, (i + 1).ToString());
+                press.clickTarget = bar;
+                var slot = System.Activator.CreateInstance(type, true);
+                type.GetField("gameObject").SetValue(slot, button);
+                type.GetField("icon").SetValue(slot, NGUITools.AddChild<UISprite>(button));
+                type.GetField("text").SetValue(slot, NGUITools.AddChild<TurboLabel>(button));
+                buttons.SetValue(slot, i);
+            }
+            slots.SetValue(bar, buttons);
+        });
+
+        // The get-gold popup's layouts for 3, 4 and 5 packs ("packs3", ...).
+        PrefabContent.Describe<GetGoldPopupPacks>(layout =>
+        {
+            var packs = new GoldPopupPack[layout.name[layout.name.Length - 1] - '0'];
+            for (int i = 0; i < packs.Length; i++) packs[i] = NGUITools.AddChild<GoldPopupPack>(layout.gameObject);
+            MenuField(layout, "packs").SetValue(layout, packs);
+        });
+
+        // Each language button holds the marker shown while its language is chosen.
+        PrefabContent.Describe<SelectLanguagePopup>(popup =>
+        {
+            foreach (var f in typeof(SelectLanguagePopup).GetFields())
+                if (f.FieldType == typeof(GameObject) && f.Name.EndsWith("Button"))
+                    new GameObject("Selected").transform.SetParent(MenuPart(popup, f.Name).transform, false);
+        });
+
+        PrefabContent.Describe<TimeAttackMenu>(menu => Rows<TimeAttack.ScrollItem>(menu, new Vector2(1000, 120)));
+        PrefabContent.Describe<AchievementsMenu>(menu => Rows<Achievements.ScrollItem>(menu, new Vector2(1000, 160)));
+
+        // The main menu lays its cards out on a grid of DynamicGridItems.
+        PrefabContent.Describe<MainMenuCard>(card => card.gameObject.AddComponent<DynamicGridItem>());
+
+        // The vendor sign-in button carries its label.
+        PrefabContent.Describe<LoginFlowAttach>(popup => NGUITools.AddChild<TurboLabel>(MenuPart(popup, "vendorSpecificButton")));
+
+        // The level-up popup's animator sits on the popup: its intro counts the level up and ends, "Out" closes it,
+        // "Next" shows the next reward.
+        PrefabContent.Describe<LevelUpPopup>(popup =>
+        {
+            var animator = popup.gameObject.AddComponent<Animator>();
+            MenuField(popup, "animator").SetValue(popup, animator);
+            PrefabContent.Raises(animator, "", "IncreaseLevel", "OnInComplete");
+            PrefabContent.Raises(animator, "Out", "OnOutComplete");
+            PrefabContent.Raises(animator, "Next", "OnShowNextReward");
+        });
     }
 }

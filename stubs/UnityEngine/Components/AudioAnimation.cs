@@ -46,9 +46,34 @@ namespace UnityEngine
         public float length { get { return clip == null ? 0f : clip.length; } }
     }
 
+    // Animation events (PrefabContent.Raises): an animation played raises its events on the next frame,
+    // each a message to the animation's object.
+    internal static class AnimationEvents
+    {
+        static readonly List<KeyValuePair<GameObject, string>> s_Due = new List<KeyValuePair<GameObject, string>>();
+
+        internal static void Played(Component animation, Dictionary<string, string[]> events, string name)
+        {
+            string[] raised;
+            if (events == null || name == null || !events.TryGetValue(name, out raised)) return;
+            foreach (var e in raised) s_Due.Add(new KeyValuePair<GameObject, string>(animation.gameObject, e));
+        }
+
+        internal static void Raise()
+        {
+            var due = s_Due.ToArray();
+            s_Due.Clear();
+            foreach (var e in due)
+                if (e.Key != null && e.Key.activeInHierarchy) e.Key.SendMessage(e.Value, SendMessageOptions.DontRequireReceiver);
+        }
+
+        internal static void Clear() { s_Due.Clear(); }
+    }
+
     // Legacy animation: clips and states are kept, Play marks states as playing; nothing advances.
     public sealed class Animation : Behaviour, IEnumerable
     {
+        internal Dictionary<string, string[]> m_Events;
         Dictionary<string, AnimationState> m_States;
         int m_StatesOwner;
         AnimationClip m_Clip;
@@ -98,6 +123,7 @@ namespace UnityEngine
             foreach (var s in States.Values) s.enabled = false;
             var st = this[animation];
             st.enabled = true; st.weight = 1f;
+            AnimationEvents.Played(this, m_Events, animation);
             return true;
         }
         public void Stop() { foreach (var s in States.Values) { s.enabled = false; s.time = 0f; } }
@@ -132,6 +158,7 @@ namespace UnityEngine
     // as played to the end (normalizedTime 1) unless Play was given a time.
     public sealed class Animator : Behaviour
     {
+        internal Dictionary<string, string[]> m_Events;
         Dictionary<int, object> m_Params;
         int m_ParamsOwner;
         Dictionary<int, AnimatorStateInfo> m_States;
@@ -162,7 +189,8 @@ namespace UnityEngine
         public void SetFloat(string name, float value) { Params[StringToHash(name)] = value; }
         public float GetFloat(string name) { return Get<float>(StringToHash(name)); }
         public float GetFloat(int id) { return Get<float>(id); }
-        public void SetTrigger(string name) { Params[StringToHash(name)] = true; }
+        public void SetTrigger(string name) { Params[StringToHash(name)] = true; AnimationEvents.Played(this, m_Events, name); }
+        internal void Enabled() { AnimationEvents.Played(this, m_Events, ""); }
 
         public void Play(string stateName) { Play(stateName, -1, float.NegativeInfinity); }
         public void Play(string stateName, int layer) { Play(stateName, layer, float.NegativeInfinity); }
@@ -173,6 +201,7 @@ namespace UnityEngine
             int dot = name.LastIndexOf('.');
             if (name.StartsWith("Base Layer.", StringComparison.Ordinal)) name = name.Substring(dot + 1);
             States[layer] = new AnimatorStateInfo { m_Name = name, m_Layer = layer, m_Time = float.IsInfinity(normalizedTime) || float.IsNaN(normalizedTime) ? 1f : normalizedTime };
+            AnimationEvents.Played(this, m_Events, name);
         }
         public void Play(int stateNameHash) { Play(stateNameHash, -1, float.NegativeInfinity); }
         public void Play(int stateNameHash, int layer, float normalizedTime)

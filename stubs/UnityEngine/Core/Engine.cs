@@ -244,6 +244,7 @@ namespace UnityEngine
             if (b.m_EnabledCalled) return;
             b.m_EnabledCalled = true;
             if (b is MonoBehaviour) Messages.Call(b, "OnEnable");
+            else if (b is Animator) ((Animator)b).Enabled();
         }
         internal static void DoDisable(Behaviour b)
         {

@@ -20,6 +20,7 @@ namespace UnityEngine
         public static void Reset(string firstScene)
         {
             Scheduler.Clear();
+            AnimationEvents.Clear();
             Engine.Clear();
             Scheduler.Clear();
             PlayerPrefs.Flush();   // after OnDestroy, which may still write
@@ -67,6 +68,7 @@ namespace UnityEngine
                 RunStarts();
                 foreach (var mb in Live()) if (mb.m_Started && mb.m_Enabled && IsLive(mb)) Messages.Call(mb, "Update");
                 Scheduler.Resume(Scheduler.Phase.Update);
+                AnimationEvents.Raise();
                 Scheduler.RunInvokes();
                 foreach (var mb in Live()) if (mb.m_Started && mb.m_Enabled && IsLive(mb)) Messages.Call(mb, "LateUpdate");
                 Scheduler.Resume(Scheduler.Phase.EndOfFrame);

@@ -8,7 +8,11 @@ namespace UnityEngine
     public class AndroidJavaObject : IDisposable
     {
         readonly Dictionary<string, object> fields = new Dictionary<string, object>();
-        static readonly Dictionary<string, object> staticFields = new Dictionary<string, object>();
+        static readonly Dictionary<string, object> staticFields = new Dictionary<string, object>
+        {
+            // The player's activity: an object whose calls do nothing.
+            { "com.unity3d.player.UnityPlayer.currentActivity", new AndroidJavaObject("android.app.Activity") },
+        };
         readonly string className;
 
         public AndroidJavaObject(string className, params object[] args)
