@@ -64,11 +64,21 @@ public static class Prefabs
             for (var t = page.transform.parent; t != null; t = t.parent) if (other != null && t == other.transform) return true;
             return false;
         }
-        PrefabContent.Describe<RiderShopPage>(p => { if (Above(p, p.backgroundBikePage)) p.backgroundBikePage = null; });
-        PrefabContent.Describe<BikeShopPage>(p => { if (Above(p, p.backgroundRiderPage)) p.backgroundRiderPage = null; });
+        PrefabContent.Describe<RiderShopPage>(p =>
+        {
+            if (Above(p, p.backgroundBikePage)) p.backgroundBikePage = null;
+        });
+        PrefabContent.Describe<BikeShopPage>(p =>
+        {
+            if (Above(p, p.backgroundRiderPage)) p.backgroundRiderPage = null;
+            if (p.customizePanel != null) p.customizePanel.bikeShopItem = p.regularBike;   // the skins show on the page's bike
+        });
+        // The bike and rider cards are prefabs of their own.
+        PrefabContent.Describe<BikeShopItem>(item => PrefabContent.Nested(item));
+        PrefabContent.Describe<BikeMiniShopItem>(item => PrefabContent.Nested(item));
         PrefabContent.Describe<RiderShopItem>(item =>
         {
-            MenuPart(item, "riderRoot");
+            PrefabContent.Nested(item);
             MenuPart(item, "meshRenderer", typeof(SkinnedMeshRenderer));
         });
         PrefabContent.Describe<RiderShopCustomizePanel>(p => TwoSprings(p));

@@ -24,6 +24,26 @@ namespace UnityEngine
             s_Classes[prefabName] = component;
         }
 
+        // The object carrying this component is a prefab of its own nested in another: its blank content
+        // is filled as deep as a prefab's own.
+        public static void Nested(Component root)
+        {
+            Refill(root, 0);
+        }
+
+        static void Refill(Component c, int depth)
+        {
+            Placeholders.Fill(c, c.gameObject, depth);
+            if (depth >= Placeholders.MaxDepth) return;
+            foreach (var f in Cloner.Fields(c.GetType()))
+            {
+                var part = Cloner.IsSerialized(f) ? f.GetValue(c) as Component : null;
+                if (part == null || part == c || part is Transform || Cloner.IsStandIn(part.GetType().Assembly)) continue;
+                for (var t = part.transform.parent; t != null; t = t.parent)
+                    if (t == c.transform) { Refill(part, depth + 1); break; }
+            }
+        }
+
         // An animation the game waits on raises these events (messages to its object) when it plays: an
         // Animator state or trigger by name ("" for the state it starts in when enabled), an Animation clip by name.
         public static void Raises(Behaviour animation, string name, params string[] events)
