@@ -140,6 +140,26 @@ public static class Prefabs
         // "Next" shows the next reward.
         PrefabContent.Describe<LevelUpPopup>(popup =>
         {
+            var atlases = new UIAtlas[7];   // one per bike, bike1 to bike7
+            for (int i = 0; i < atlases.Length; i++) atlases[i] = NGUITools.AddChild<UIAtlas>(popup.gameObject);
+            MenuField(popup, "bikeAtlases").SetValue(popup, atlases);
+            foreach (var name in new[] { "bikeSkinGrid", "riderSkinGrid" })   // three skin buttons each
+            {
+                var grid = MenuField(popup, name).GetValue(popup);
+                var slots = MenuField(grid, "buttons");
+                var type = slots.FieldType.GetElementType();
+                var buttons = System.Array.CreateInstance(type, 3);
+                for (int i = 0; i < buttons.Length; i++)
+                {
+                    var root = NGUITools.AddChild(popup.gameObject);
+                    var button = System.Activator.CreateInstance(type, true);
+                    type.GetField("root").SetValue(button, root);
+                    type.GetField("highlightedSprite").SetValue(button, NGUITools.AddChild<UISprite>(root));
+                    type.GetField("skinSprite").SetValue(button, NGUITools.AddChild<UISprite>(root));
+                    buttons.SetValue(button, i);
+                }
+                slots.SetValue(grid, buttons);
+            }
             var animator = popup.gameObject.AddComponent<Animator>();
             MenuField(popup, "animator").SetValue(popup, animator);
             PrefabContent.Raises(animator, "", "IncreaseLevel", "OnInComplete");
