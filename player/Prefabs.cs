@@ -136,6 +136,39 @@ public static class Prefabs
         // The vendor sign-in button carries its label.
         PrefabContent.Describe<LoginFlowAttach>(popup => NGUITools.AddChild<TurboLabel>(MenuPart(popup, "vendorSpecificButton")));
 
+        // The track editor scene holds its menu under the menu stack, which starts with it.
+        PrefabContent.Describe<TrackEditor>(editor =>
+        {
+            var menu = MenuSystem.instance.CreateMenu<TrackEditorMenu>();
+            menu.tag = "Menu";
+            menu.transform.SetParent(MenuSystem.instance.menuStack.transform, false);
+            Object.DestroyImmediate(editor.menu.gameObject);
+            editor.menu = menu;
+        });
+        // The editor's title box shows the title; its palettes hold buttons pressed with their slot on the page.
+        PrefabContent.Describe<TrackEditorMenu>(menu =>
+        {
+            menu.title.transform.SetParent(menu.titleInput.transform, false);
+            menu.titleInput.label = menu.title;
+            T[] Palette<T>(string click, params System.Type[] with) where T : Component
+            {
+                var buttons = new T[5];
+                for (int i = 0; i < buttons.Length; i++)
+                {
+                    buttons[i] = NGUITools.AddChild<T>(menu.gameObject);
+                    foreach (var t in with) buttons[i].gameObject.AddComponent(t);
+                    var press = buttons[i].gameObject.AddComponent<MenuButton>();
+                    press.functionName = click;
+                    press.SetArgument(0, i.ToString());
+                    press.clickTarget = menu;
+                }
+                return buttons;
+            }
+            menu.triggerButtons = Palette<TrackTriggerButton>("TrackItem");
+            menu.itemButtons = Palette<TrackItemButton>("TrackItem");
+            menu.prefabButtons = Palette<TrackPrefabButton>("TrackPrefabItem", typeof(LineRenderer), typeof(UIButton));
+        });
+
         // The level-up popup's animator sits on the popup: its intro counts the level up and ends, "Out" closes it,
         // "Next" shows the next reward.
         PrefabContent.Describe<LevelUpPopup>(popup =>
