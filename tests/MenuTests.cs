@@ -16,23 +16,23 @@ public class MenuTests : GameTest
     [Fact]
     public void MenusAndPopupsOpenByNameGoBackAndReturnFromTheStashAfterASceneLoad()
     {
+        StartGame();
+        Assert.True(FrameLoop.RunUntil(() => IsMainMenuUp, 2000));
         var menus = MenuSystem.instance;
-        menus.Push("MainMenu", "OptionsMenu");
+        menus.Push("OptionsMenu");
         PopupSystem.instance.Push("BuyRocketsPopup");
         FrameLoop.Run(60);
         Assert.IsType<OptionsMenu>(menus.Peek());
         Assert.IsType<BuyRocketsPopup>(PopupSystem.instance.Peek());
 
-        // As a race starts and ends: stash, load the menu scene, restore.
-        menus.Stash();
-        PopupSystem.instance.Stash();
-        SceneLoader.Load(Scenes.menuScene, () =>
-        {
-            MenuSystem.instance.StashPop();
-            PopupSystem.instance.StashPop();
-        });
+        // To the track editor's scene, which starts with its own menu, and back: the menus are stashed and restored.
+        TrackEditor.EditTrack();
         Assert.True(FrameLoop.RunUntil(() => !SceneLoader.isLoading, 600));
-        Assert.NotSame(menus, MenuSystem.instance);
+        FrameLoop.Run(30);
+        var editor = Assert.IsType<TrackEditorMenu>(MenuSystem.instance.Peek());
+        editor.OnClickExit();
+        Assert.True(FrameLoop.RunUntil(() => !SceneLoader.isLoading, 600));
+        FrameLoop.Run(30);
         menus = MenuSystem.instance;
         Assert.Equal(2, menus.Count);
         Assert.IsType<OptionsMenu>(menus.Peek());
@@ -56,7 +56,9 @@ public class MenuTests : GameTest
             FrameLoop.Run(30);
             Assert.Contains("Options", Texts(options));
 
-            var popup = ShowLanguagePopup();
+            options.SendMessage("OnClickLanguage");
+            FrameLoop.Run(30);
+            var popup = Assert.IsType<SelectLanguagePopup>(PopupSystem.instance.Peek());
             popup.SendMessage("OnClickSelectSwedish");
             FrameLoop.Run(2);
 
@@ -78,7 +80,9 @@ public class MenuTests : GameTest
     {
         UseLanguageTables(() =>
         {
-            var popup = ShowLanguagePopup();
+            SelectLanguagePopup.ShowPopup();
+            FrameLoop.Run(30);
+            var popup = (SelectLanguagePopup)PopupSystem.instance.Peek();
             popup.SendMessage("OnClickSelectJapanese");
             Assert.True(IsMarked(popup.japaneseButton));
             popup.SendMessage("OnClickSelectSwedish");
@@ -86,6 +90,122 @@ public class MenuTests : GameTest
             Assert.True(IsMarked(popup.swedishButton));
             Assert.False(IsMarked(popup.japaneseButton));
         });
+    }
+
+    [Fact]
+    public void TheStartLogsNoFaultAndTheTopBarsAchievementsButtonListsThem()
+    {
+        var faults = new System.Collections.Generic.List<string>();
+        Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception || text.Contains("top bar")) faults.Add(text); };
+        Application.logMessageReceived += log;
+        try
+        {
+            StartGame();
+            Assert.True(FrameLoop.RunUntil(() => IsMainMenuUp, 2000));
+            FrameLoop.Run(60);
+            PressBack();   // on the main menu the app goes to the background
+        }
+        finally { Application.logMessageReceived -= log; }
+        Assert.Empty(faults);
+
+        // Help, Options, then the main menu's Achievements.
+        UICamera.Notify(TopBar.instance.transform.Find("ExtraButton3").gameObject, "OnClick", null);
+        FrameLoop.Run(60);
+        var achievements = Assert.IsType<AchievementsMenu>(MenuSystem.instance.Peek());
+        Assert.NotEmpty(achievements.GetComponentsInChildren<Achievements.ScrollItem>());
+    }
+
+    [Fact]
+    public void TheShopsBuyAndEquipABikeAndARider()
+    {
+        StartGame();
+        Assert.True(FrameLoop.RunUntil(() => IsMainMenuUp, 2000));
+        MainMenuItemList.instance.GetItem("boss1").Complete();   // unlocks bike 2 and the first boss's rider
+        Wallet.instance.GiveCurrencies("test", new Money(10000), true);
+        var items = VirtualItemList.instance;
+        long cash = Wallet.instance.GetBalance(Currency.Cash);
+
+        TopBar.instance.SendMessage("OnClickStore");
+        FrameLoop.Run(60);
+        var bikes = Assert.IsType<BikeShopMenu>(MenuSystem.instance.Peek());
+        bikes.OnClickBuyBike(new MenuButton.ClickEvent(new System.Collections.Generic.List<string> { "bike2" }));
+        Assert.Equal("bike2", items.currentBike.id);
+
+        MenuPreloader.instance.ShowRiderShop();
+        FrameLoop.Run(60);
+        var riders = Assert.IsType<RiderShopMenu>(MenuSystem.instance.Peek());
+        riders.OnClickBuyRider(new MenuButton.ClickEvent(new System.Collections.Generic.List<string> { "Shrimp" }));
+        Assert.Equal("Shrimp", items.currentRider.id);
+        Assert.Equal(cash - items.GetItem("bike2").price.cashAmount - items.GetItem("Shrimp").price.cashAmount, Wallet.instance.GetBalance(Currency.Cash));
+    }
+
+    [Fact]
+    public void GetGoldListsTheStoresPacks()
+    {
+        var builder = UnityEngine.Purchasing.ConfigurationBuilder.Instance(UnityEngine.Purchasing.StandardPurchasingModule.Instance());
+        foreach (var pack in new[] { RealMoneyItems.smallGoldPack, RealMoneyItems.mediumGoldPack, RealMoneyItems.largeGoldPack })
+            builder.AddProduct(pack.productId, UnityEngine.Purchasing.ProductType.Consumable);
+        UnityEngine.Purchasing.UnityPurchasing.Initialize(Purchases.instance, builder);
+
+        TopBar.instance.ShowGetGold();
+        FrameLoop.Run(60);
+        var popup = Assert.IsType<GetGoldPopup>(PopupSystem.instance.Peek());
+        var texts = popup.GetComponentsInChildren<TurboLabel>(true).Select(l => l.text).ToArray();
+        Assert.Contains(Money.GetGoldString(RealMoneyItems.smallGoldPack.goldAmount), texts);
+        Assert.Contains(Money.GetGoldString(RealMoneyItems.largeGoldPack.goldAmount), texts);
+    }
+
+    [Fact]
+    public void TimeAttackListsTheCompletedTracks()
+    {
+        var tutorial = (DivisionItem)MainMenuItemList.instance.GetItem("tutorial");
+        tutorial.OnPlay();
+        GameSystem.CompleteItem(MainMenuItemList.activeMainMenuItem, true);
+
+        // As the Time Attack card opens it.
+        var menu = MenuSystem.instance.CreateMenu<TimeAttackMenu>("TimeAttackMenu");
+        menu.Init(false);
+        MenuSystem.instance.Push(menu);
+        FrameLoop.Run(60);
+        Assert.Single(menu.GetComponentsInChildren<TimeAttack.ScrollItem>());
+    }
+
+    [Fact]
+    public void TheLevelUpPopupCountsUpToTheNewLevelAndClosesWhenCollected()
+    {
+        var popup = LevelUpPopup.Show();
+        popup.Init(2);
+        Assert.Contains(Language.GetTranslatedText("POPUP_LEVELUP_LEVEL", 1), Texts(popup));
+        FrameLoop.Run(60);
+        Assert.Contains(Language.GetTranslatedText("POPUP_LEVELUP_LEVEL", 2), Texts(popup));
+
+        popup.SendMessage("OnClickCollect");   // the level's cash, then its new bike paint
+        FrameLoop.Run(120);
+        popup.OnClickBack();
+        FrameLoop.Run(120);
+        Assert.True(PopupSystem.instance.IsEmpty());
+    }
+
+    // The main menu jumps to each card it removes or unlocks; a card it could not find on its grid
+    // left it animating for good, and no card answered.
+    [Fact]
+    public void TheMainMenuRemovesACompletedItemsCardAndIsReadyAgain()
+    {
+        StartGame();
+        Assert.True(FrameLoop.RunUntil(() => IsMainMenuUp, 2000));
+        var item = MainMenuItemList.instance.GetItem("starter-pack");
+        item.Complete();
+
+        // Back on the main menu from another scene (here the track editor), as after a race.
+        TrackEditor.EditTrack();
+        Assert.True(FrameLoop.RunUntil(() => !SceneLoader.isLoading, 600));
+        FrameLoop.Run(30);
+        ((TrackEditorMenu)MenuSystem.instance.Peek()).OnClickExit();
+        Assert.True(FrameLoop.RunUntil(() => !SceneLoader.isLoading, 600));
+        FrameLoop.Run(600);
+        var main = Assert.IsType<MainMenu>(MenuSystem.instance.Peek());
+        Assert.False(main.isAnimatingProgress);
+        Assert.DoesNotContain(item, MainMenuItemList.instance.items);
     }
 
     static void PressBack()
@@ -114,24 +234,12 @@ public class MenuTests : GameTest
         }
     }
 
-    // As SelectLanguagePopup.ShowPopup does, with the "Selected" marker that each language
-    // button holds in the prefab.
-    static SelectLanguagePopup ShowLanguagePopup()
-    {
-        var popup = PopupSystem.instance.CreatePopup<SelectLanguagePopup>();
-        foreach (var field in typeof(SelectLanguagePopup).GetFields().Where(f => f.FieldType == typeof(GameObject)))
-            new GameObject("Selected").transform.SetParent(((GameObject)field.GetValue(popup)).transform, false);
-        PopupSystem.instance.Push(popup);
-        FrameLoop.Run(30);
-        return popup;
-    }
-
     static bool IsMarked(GameObject languageButton)
     {
         return languageButton.transform.Find("Selected").gameObject.activeSelf;
     }
 
-    static string[] Texts(Menu menu)
+    static string[] Texts(Component menu)
     {
         return menu.GetComponentsInChildren<TurboLabel>(true).Select(l => l.text).ToArray();
     }
