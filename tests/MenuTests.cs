@@ -107,6 +107,7 @@ public class MenuTests : GameTest
         }
         finally { Application.logMessageReceived -= log; }
         Assert.Empty(faults);
+        Assert.False(MenuSystem.instance.IsTransitioning());   // downloaded user data waits for this
 
         // Help, Options, then the main menu's Achievements.
         UICamera.Notify(TopBar.instance.transform.Find("ExtraButton3").gameObject, "OnClick", null);
