@@ -56,6 +56,7 @@ public static class Prefabs
         }
 
         PrefabContent.Carries("BikeShop", typeof(BikeShopMenu));
+        PrefabContent.Carries("RiderShop", typeof(RiderShopMenu));
         PrefabContent.Carries("AccountSettings", typeof(LoginFlowAttach));
 
         // A shop page's background page is its own (a rider page's bike, a bike page's rider), not the page it is in.

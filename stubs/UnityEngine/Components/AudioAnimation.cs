@@ -73,7 +73,6 @@ namespace UnityEngine
     // Legacy animation: clips and states are kept, Play marks states as playing; nothing advances.
     public sealed class Animation : Behaviour, IEnumerable
     {
-        internal Dictionary<string, string[]> m_Events;
         Dictionary<string, AnimationState> m_States;
         int m_StatesOwner;
         AnimationClip m_Clip;
@@ -123,7 +122,6 @@ namespace UnityEngine
             foreach (var s in States.Values) s.enabled = false;
             var st = this[animation];
             st.enabled = true; st.weight = 1f;
-            AnimationEvents.Played(this, m_Events, animation);
             return true;
         }
         public void Stop() { foreach (var s in States.Values) { s.enabled = false; s.time = 0f; } }

@@ -45,13 +45,10 @@ namespace UnityEngine
         }
 
         // An animation the game waits on raises these events (messages to its object) when it plays: an
-        // Animator state or trigger by name ("" for the state it starts in when enabled), an Animation clip by name.
-        public static void Raises(Behaviour animation, string name, params string[] events)
+        // Animator state or trigger by name ("" for the state it starts in when enabled).
+        public static void Raises(Animator animator, string name, params string[] events)
         {
-            var a = animation as Animator;
-            var l = animation as Animation;
-            if (a != null) (a.m_Events ?? (a.m_Events = new Dictionary<string, string[]>()))[name] = events;
-            if (l != null) (l.m_Events ?? (l.m_Events = new Dictionary<string, string[]>()))[name] = events;
+            (animator.m_Events ?? (animator.m_Events = new Dictionary<string, string[]>()))[name] = events;
         }
 
         internal static Type ClassOf(string prefabName)
