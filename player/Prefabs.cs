@@ -95,13 +95,202 @@ public static class Prefabs
 
         // ---- menus, shops and popups
 
+        // A field of the game's class (also a private [SerializeField]) by name.
+        System.Reflection.FieldInfo MenuField(object owner, string name)
+        {
+            for (var t = owner.GetType(); t != null; t = t.BaseType)
+            {
+                var f = t.GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                if (f != null) return f;
+            }
+            return null;
+        }
+        // The object a GameObject or component field holds; where blank content ends above it, a child named after the field.
+        GameObject MenuPart(Component owner, string name, System.Type type = null)
+        {
+            var f = MenuField(owner, name);
+            var v = f.GetValue(owner);
+            if (v is Component) return ((Component)v).gameObject;
+            if (v != null) return (GameObject)v;
+            var child = new GameObject(name);
+            child.transform.SetParent(owner.transform, false);
+            f.SetValue(owner, f.FieldType == typeof(GameObject) ? (object)child : child.AddComponent(type ?? f.FieldType));
+            return child;
+        }
+        // The scroll view of a shop's skin panel: the first spring keeps it within bounds, the second clears the buy button.
+        void TwoSprings(Component panel)
+        {
+            var scroll = MenuPart(panel, "scrollView");
+            scroll.AddComponent<SpringPanel>();
+            scroll.AddComponent<SpringPanel>();
+        }
+        // A scrolled list of rows: their size, laid out top to bottom, each row from a template carrying T.
+        void Rows<T>(Component menu, Vector2 cellSize) where T : Component
+        {
+            var scroll = (InfiniteScroll)MenuField(menu, "infiniteScroll").GetValue(menu);
+            MenuField(scroll, "cellSize").SetValue(scroll, cellSize);
+            MenuField(scroll, "arrangement").SetValue(scroll, UIGrid.Arrangement.Vertical);
+            MenuPart(scroll, "itemTemplate").AddComponent<T>();
+        }
+
+        PrefabContent.Carries("BikeShop", typeof(BikeShopMenu));
+        PrefabContent.Carries("RiderShop", typeof(RiderShopMenu));
+        PrefabContent.Carries("AccountSettings", typeof(LoginFlowAttach));
+
+        // A shop page's background page is its own (a rider page's bike, a bike page's rider), not the page it is in.
+        bool Above(Component page, Component other)
+        {
+            for (var t = page.transform.parent; t != null; t = t.parent) if (other != null && t == other.transform) return true;
+            return false;
+        }
+        PrefabContent.Describe<RiderShopPage>(p =>
+        {
+            if (Above(p, p.backgroundBikePage)) p.backgroundBikePage = null;
+        });
+        PrefabContent.Describe<BikeShopPage>(p =>
+        {
+            if (Above(p, p.backgroundRiderPage)) p.backgroundRiderPage = null;
+            if (p.customizePanel != null) p.customizePanel.bikeShopItem = p.regularBike;   // the skins show on the page's bike
+        });
+        // The bike and rider cards are prefabs of their own.
+        PrefabContent.Describe<BikeShopItem>(item => PrefabContent.Nested(item));
+        PrefabContent.Describe<BikeMiniShopItem>(item => PrefabContent.Nested(item));
+        PrefabContent.Describe<RiderShopItem>(item =>
+        {
+            PrefabContent.Nested(item);
+            MenuPart(item, "meshRenderer", typeof(SkinnedMeshRenderer));
+        });
+        PrefabContent.Describe<RiderShopCustomizePanel>(p => TwoSprings(p));
+        PrefabContent.Describe<BikeShopCustomizePanel>(p =>
+        {
+            MenuPart(p, "buyButtonRoot");
+            TwoSprings(p);
+            // The skins grid sits on the panel's own customization panel.
+            var skins = new GameObject("customizationPanel");
+            skins.transform.SetParent(p.transform, false);
+            p.customizationPanel = skins.AddComponent<UIPanel>();
+            skins.AddComponent<BikeShopCustomizeGrid>();
+        });
+
+        // The top bar's extra buttons: each is pressed as "OnClickExtraButton" with its 1-based slot.
+        PrefabContent.Describe<TopBar>(bar =>
+        {
+            var slots = MenuField(bar, "extraButtons");
+            var type = slots.FieldType.GetElementType();
+            var buttons = System.Array.CreateInstance(type, 4);
+            for (int i = 0; i < buttons.Length; i++)
+            {
+                var button = new GameObject("ExtraButton" + (i + 1));
+                button.transform.SetParent(bar.transform, false);
+                var press = button.AddComponent<MenuButton>();
+                press.functionName = "ExtraButton";
+                press.SetArgument(0, (i + 1).ToString());
+                press.clickTarget = bar;
+                var slot = System.Activator.CreateInstance(type, true);
+                type.GetField("gameObject").SetValue(slot, button);
+                type.GetField("icon").SetValue(slot, NGUITools.AddChild<UISprite>(button));
+                type.GetField("text").SetValue(slot, NGUITools.AddChild<TurboLabel>(button));
+                buttons.SetValue(slot, i);
+            }
+            slots.SetValue(bar, buttons);
+        });
+
+        // The get-gold popup's layouts for 3, 4 and 5 packs ("packs3", ...).
+        PrefabContent.Describe<GetGoldPopupPacks>(layout =>
+        {
+            var packs = new GoldPopupPack[layout.name[layout.name.Length - 1] - '0'];
+            for (int i = 0; i < packs.Length; i++) packs[i] = NGUITools.AddChild<GoldPopupPack>(layout.gameObject);
+            MenuField(layout, "packs").SetValue(layout, packs);
+        });
+
+        // Each language button holds the marker shown while its language is chosen.
+        PrefabContent.Describe<SelectLanguagePopup>(popup =>
+        {
+            foreach (var f in typeof(SelectLanguagePopup).GetFields())
+                if (f.FieldType == typeof(GameObject) && f.Name.EndsWith("Button"))
+                    new GameObject("Selected").transform.SetParent(MenuPart(popup, f.Name).transform, false);
+        });
+
+        PrefabContent.Describe<TimeAttackMenu>(menu => Rows<TimeAttack.ScrollItem>(menu, new Vector2(1000, 120)));
+        PrefabContent.Describe<AchievementsMenu>(menu => Rows<Achievements.ScrollItem>(menu, new Vector2(1000, 160)));
+
+        // The main menu lays its cards out on a grid of DynamicGridItems.
+        PrefabContent.Describe<MainMenuCard>(card => card.gameObject.AddComponent<DynamicGridItem>());
+
+        // The vendor sign-in button carries its label.
+        PrefabContent.Describe<LoginFlowAttach>(popup => NGUITools.AddChild<TurboLabel>(MenuPart(popup, "vendorSpecificButton")));
+
+        // The track editor scene holds its menu under the menu stack, which starts with it.
+        PrefabContent.Describe<TrackEditor>(editor =>
+        {
+            var menu = MenuSystem.instance.CreateMenu<TrackEditorMenu>();
+            menu.tag = "Menu";
+            menu.transform.SetParent(MenuSystem.instance.menuStack.transform, false);
+            UnityEngine.Object.DestroyImmediate(editor.menu.gameObject);
+            editor.menu = menu;
+        });
+        // The editor's title box shows the title; its palettes hold buttons pressed with their slot on the page.
+        PrefabContent.Describe<TrackEditorMenu>(menu =>
+        {
+            menu.title.transform.SetParent(menu.titleInput.transform, false);
+            menu.titleInput.label = menu.title;
+            T[] Palette<T>(string click, params System.Type[] with) where T : Component
+            {
+                var buttons = new T[5];
+                for (int i = 0; i < buttons.Length; i++)
+                {
+                    buttons[i] = NGUITools.AddChild<T>(menu.gameObject);
+                    foreach (var t in with) buttons[i].gameObject.AddComponent(t);
+                    var press = buttons[i].gameObject.AddComponent<MenuButton>();
+                    press.functionName = click;
+                    press.SetArgument(0, i.ToString());
+                    press.clickTarget = menu;
+                }
+                return buttons;
+            }
+            menu.triggerButtons = Palette<TrackTriggerButton>("TrackItem");
+            menu.itemButtons = Palette<TrackItemButton>("TrackItem");
+            menu.prefabButtons = Palette<TrackPrefabButton>("TrackPrefabItem", typeof(LineRenderer), typeof(UIButton));
+        });
+
+        // The level-up popup's animator sits on the popup: its intro counts the level up and ends, "Out" closes it,
+        // "Next" shows the next reward.
+        PrefabContent.Describe<LevelUpPopup>(popup =>
+        {
+            var atlases = new UIAtlas[7];   // one per bike, bike1 to bike7
+            for (int i = 0; i < atlases.Length; i++) atlases[i] = NGUITools.AddChild<UIAtlas>(popup.gameObject);
+            MenuField(popup, "bikeAtlases").SetValue(popup, atlases);
+            foreach (var name in new[] { "bikeSkinGrid", "riderSkinGrid" })   // three skin buttons each
+            {
+                var grid = MenuField(popup, name).GetValue(popup);
+                var slots = MenuField(grid, "buttons");
+                var type = slots.FieldType.GetElementType();
+                var buttons = System.Array.CreateInstance(type, 3);
+                for (int i = 0; i < buttons.Length; i++)
+                {
+                    var root = NGUITools.AddChild(popup.gameObject);
+                    var button = System.Activator.CreateInstance(type, true);
+                    type.GetField("root").SetValue(button, root);
+                    type.GetField("highlightedSprite").SetValue(button, NGUITools.AddChild<UISprite>(root));
+                    type.GetField("skinSprite").SetValue(button, NGUITools.AddChild<UISprite>(root));
+                    buttons.SetValue(button, i);
+                }
+                slots.SetValue(grid, buttons);
+            }
+            var animator = popup.gameObject.AddComponent<Animator>();
+            MenuField(popup, "animator").SetValue(popup, animator);
+            PrefabContent.Raises(animator, "", "IncreaseLevel", "OnInComplete");
+            PrefabContent.Raises(animator, "Out", "OnOutComplete");
+            PrefabContent.Raises(animator, "Next", "OnShowNextReward");
+        });
+
         // ---- start, saving, achievement banner, notifications
 
         // The banner's animator sits on the banner; its "Switch" animation brings in the next queued title.
         PrefabContent.Describe<AchievementNotification>(n =>
         {
             n.achievementAnimator = n.gameObject.AddComponent<Animator>();
-            PrefabContent.AnimationEvent(n.achievementAnimator, "Switch", "SwitchAchievementText");
+            PrefabContent.Raises(n.achievementAnimator, "Switch", "SwitchAchievementText");
         });
 
         // ---- jam (online)

@@ -151,7 +151,6 @@ public class SignedInStartupTests : OnlineTest
         faults.Clear();
         StartSignedIn();
         FrameLoop.Run(10);
-        faults.RemoveAll(f => !f.Contains("JamCard"));
         Assert.True(faults.Count == 0, string.Join("\n", faults));
     }
 

@@ -24,10 +24,31 @@ namespace UnityEngine
             s_Classes[prefabName] = component;
         }
 
-        // An animation event: the animation that this trigger starts calls the method on the animator's object.
-        public static void AnimationEvent(Animator animator, string trigger, string method)
+        // The object carrying this component is a prefab of its own nested in another: its blank content
+        // is filled as deep as a prefab's own.
+        public static void Nested(Component root)
         {
-            animator.AddEvent(trigger, method);
+            Refill(root, 0);
+        }
+
+        static void Refill(Component c, int depth)
+        {
+            Placeholders.Fill(c, c.gameObject, depth);
+            if (depth >= Placeholders.MaxDepth) return;
+            foreach (var f in Cloner.Fields(c.GetType()))
+            {
+                var part = Cloner.IsSerialized(f) ? f.GetValue(c) as Component : null;
+                if (part == null || part == c || part is Transform || Cloner.IsStandIn(part.GetType().Assembly)) continue;
+                for (var t = part.transform.parent; t != null; t = t.parent)
+                    if (t == c.transform) { Refill(part, depth + 1); break; }
+            }
+        }
+
+        // An animation the game waits on raises these events (messages to its object) when it plays: an
+        // Animator state or trigger by name ("" for the state it starts in when enabled).
+        public static void Raises(Animator animator, string name, params string[] events)
+        {
+            (animator.m_Events ?? (animator.m_Events = new Dictionary<string, string[]>()))[name] = events;
         }
 
         internal static Type ClassOf(string prefabName)
