@@ -188,6 +188,35 @@ public class NetTests : OnlineTest
     }
 
     [Fact]
+    public void AJamLevelRacedFromTheJamMenuWhileItsRoundEndsFinishesOnTheJamEndScreen()
+    {
+        var exceptions = new System.Collections.Generic.List<string>();
+        Application.LogCallback onLog = (message, stack, type) => { if (type == LogType.Exception && GameSystem.hasInstance) exceptions.Add(message + "\n" + stack); };
+        Application.logMessageReceived += onLog;
+        server.JamRoundLength = TimeSpan.FromSeconds(6);
+        SignInAndOpenJam();
+        Assert.True(Until(() => MenuSystem.instance.Peek() is JamEventIntro));
+        MenuSystem.instance.Peek().SendMessage("OnClickContinue");
+        Assert.True(Until(() => MenuSystem.instance.Peek() is JamMenu && ((JamMenu)MenuSystem.instance.Peek()).cards.Exists(c => c is JamCardTrack)));
+
+        // The first level's card plays it (its track is downloaded first); the round ends while the
+        // bike waits at the start, then it rides to the finish with Space held.
+        var round = TurboNet.instance.jamManager.jamRound;
+        ((JamMenu)MenuSystem.instance.Peek()).GetTrackCard(0).SendMessage("OnClickPlay");
+        Assert.True(Until(() => GameSystem.hasInstance && GameSystem.instance.isLevelLoaded && !SceneLoader.isLoading, 30));
+        Assert.Equal(GameSystem.GameMode.Jam, GameSystem.instance.gameMode);
+        Assert.True(Until(() => round.isClosed));
+        Input.SetKey(KeyCode.Space, true);
+        Assert.True(Until(() => LogicSystem.instance.isLevelFinished && MenuSystem.instance.Peek() is EndScreenMenu, 30));
+        Input.SetKey(KeyCode.Space, false);
+        FrameLoop.Run(30);
+        Application.logMessageReceived -= onLog;
+
+        Assert.True(UnityEngine.Object.FindObjectOfType<JamEndScreen>().gameObject.activeInHierarchy);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
     public void TheServersGameEventShowsAndHidesWhatItsCategoryMarks()
     {
         StartOnline();
