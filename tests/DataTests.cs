@@ -1,80 +1,107 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using TrackItems;
 using UnityEngine;
 using Xunit;
 
-// The data the jobs read: tracks from the server stand-in (blank placeholders) and the shipped
-// tutorial track's signs, loaded the way GameSystem.LoadLevel loads them.
+// The data the jobs read: tracks from the server stand-in (blank placeholders) raced from their
+// menus, and the shipped tutorial track's signs, as the race loads them.
 public class DataTests : OnlineTest
 {
-    void StartToMainMenu()
+    readonly List<string> exceptions = new List<string>();
+
+    public DataTests()
     {
-        SceneContent.StartGame(() => DebugSettings.instance.turbonetUrl = server.Url);
+        Application.logMessageReceived += OnLog;
+    }
+
+    void OnLog(string message, string stack, LogType type)
+    {
+        // From Play on (the game system is up): the menus' own faults are not the race's.
+        if (type == LogType.Exception && GameSystem.hasInstance) exceptions.Add(message + "\n" + stack);
+    }
+
+    public override void Dispose()
+    {
+        Application.logMessageReceived -= OnLog;
+        DebugSettings.instance.unlockAllMenuItems = false;
+        base.Dispose();
+    }
+
+    // With unlockAll, every card of the menu plays (the game's debug setting), as for a player far on.
+    void StartToMainMenu(bool unlockAll = false)
+    {
+        SceneContent.StartGame(() =>
+        {
+            DebugSettings.instance.turbonetUrl = server.Url;
+            DebugSettings.instance.unlockAllMenuItems = unlockAll;
+        });
         Assert.True(FrameLoop.RunUntil(() => IsMainMenuUp && !SceneLoader.isLoading, 2000));
+        FrameLoop.Run(30); // its cards come in
     }
 
-    // The track in its environment, as GameSystem.LoadLevel loads it for the game mode.
-    static Level LoadTrack(TrackDescriptor track, GameSystem.GameMode mode, out MutableDictionary environment)
+    static bool IsLevelLoaded => GameSystem.hasInstance && GameSystem.instance.isLevelLoaded && !SceneLoader.isLoading;
+
+    // Once a card's Play started the race (its track downloaded first): past a boss's words, Space
+    // held until the level is finished and the end screen is up.
+    void RideToTheEndScreen()
     {
-        environment = new MutableDictionary(Paths.AppContentDataPath + "/Environments/" + track.environment + ".json");
-        var level = new GameObject("Track Layer").AddComponent<Level>();
-        level.LoadTrack(environment, track, mode, 0);
-        level.PopulateTrack(environment);
-        typeof(GameSystem).GetProperty("level").SetValue(GameSystem.instance, level); // as LoadLevel sets it
-        return level;
+        Assert.True(Until(() => IsLevelLoaded, 30));
+        FrameLoop.Run(10);
+        if (PopupSystem.instance.Peek() is BossDialoguePopup words) words.OnClickStart();
+        Input.SetKey(KeyCode.Space, true);
+        Assert.True(Until(() => LogicSystem.instance.isLevelFinished && MenuSystem.instance.Peek() is EndScreenMenu, 60));
+        Input.SetKey(KeyCode.Space, false);
+        Assert.Empty(exceptions);
     }
 
     [Fact]
-    public void ABossTrackComesFromTheServerWithAGhostThatRidesItToTheFinish()
+    public void ABossRaceOnItsTrackFromTheServerEndsWithItsGhostOverTheFinish()
     {
-        StartToMainMenu();
-        var boss = MainMenuItemList.instance.allItems.OfType<BossItem>().First(b => b.trackDesc.environment == "junkyard");
-        var track = boss.trackDesc;
-        bool ready = false;
-        TrackChecker.CheckTrack(track, () => ready = true); // what the boss card's play button does first
-        Assert.True(Until(() => ready));
+        StartToMainMenu(unlockAll: true);
+        var boss = (BossItem)MainMenuItemList.instance.GetItem("boss1");
+        ((BossCard)boss.card).OnClickPlay();
+        RideToTheEndScreen();
 
-        var level = LoadTrack(track, GameSystem.GameMode.Career, out var environment);
-        var opponent = boss.opponent.ToOpponentDetails(track);
-        var ghost = ReplayBike.LoadFromZipFile(opponent.replayZipFile, opponent.replayFilename, new GameObject("ReplayBike").AddComponent<ReplayBike>());
-        ghost.Setup(level.track, environment, ghost.playerInformation);
-        ghost.RestartFromBeginning();
+        var game = GameSystem.instance;
+        Assert.Equal(boss.trackDesc.boardId.id, game.currentTrackDescriptor.boardId.id);
+        var ghost = game.replayBikes[0];
         ghost.LoadFrame(ghost.finishTime);
-        Assert.Equal("junkyard", (string)environment["environment"]);
-        Assert.True(ghost.bikePosition.x > level.track.finishLinePosition);
-        Assert.InRange(ghost.bikePosition.y - level.track.GetInterpolatedHeightAt(ghost.bikePosition.x), 0f, 2f);
+        Assert.True(ghost.bikePosition.x > game.level.track.finishLinePosition);
+        Assert.InRange(ghost.bikePosition.y - game.level.track.GetInterpolatedHeightAt(ghost.bikePosition.x), 0f, 2f);
     }
 
     [Fact]
-    public void AnUnlockedPremiumWeekDownloadsItsTrackAndLoadsIt()
+    public void AnUnlockedPremiumWeekDownloadsItsTrackAndIsRacedFromThePremiumTracksList()
     {
         StartToMainMenu();
-        int week = Premium.currentBonusTrackWeek;
         DateTime now = TimeUtil.serverTimeIfAvailable;
         Wallet.instance.GiveSubscription("premium", now.AddDays(-1), now.AddDays(6), "special offer");
-        var premiumTracks = PremiumTracksManager.instance;
-        premiumTracks.UnlockWeeksFromPremiumSubscription();
-        bool downloaded = false;
-        premiumTracks.DownloadTrack(week, () => downloaded = true); // what the week's play button asks for
+        PremiumTracksManager.instance.UnlockWeeksFromPremiumSubscription();
+        MainMenuItemList.instance.Reset(); // the menu's items as the next start makes them, with premium
+        ((MainMenu)MenuSystem.instance.Peek()).RefreshMenu();
 
-        Assert.True(Until(() => downloaded));
-        var track = premiumTracks.LoadTrackDescriptor(week);
-        var level = LoadTrack(track, GameSystem.GameMode.ReplayAttack, out _);
-        Assert.True(level.track.finishLinePosition > level.track.startLapPosition.x);
+        ((PremiumTracksCard)MainMenuItemList.instance.GetItem("premium-tracks").card).OnClickPlay();
+        Assert.True(Until(() => MenuSystem.instance.Peek() is TimeAttackMenu));
+        var week = UnityEngine.Object.FindObjectsOfType<TimeAttack.TrackItem>().First(r => r.trackInfo != null && r.trackInfo.isPremiumTack);
+        week.SendMessage("OnClickPlay");
+        RideToTheEndScreen();
+
+        Assert.Equal(GameSystem.GameMode.ReplayAttack, GameSystem.instance.gameMode);
+        Assert.Equal(week.trackInfo.trackDesc.boardId.id, GameSystem.instance.currentTrackDescriptor.boardId.id);
     }
 
     [Fact]
     public void TheFirstTutorialTrackShowsItsSigns()
     {
         StartToMainMenu();
-        var level = LoadTrack(Divisions.tutorial.tracks[0], GameSystem.GameMode.Career, out _);
-        level.CreateItems();
-        level.FindTriggerItems(out _, out var signs); // as LoadLevel finds and draws them
-        level.BuildTutorialDotLines(signs);
+        UnityEngine.Object.FindObjectsOfType<DivisionCard>().Single(c => c.divisionItem.division == Divisions.tutorial).OnClickPlay();
+        Assert.True(Until(() => IsLevelLoaded));
 
+        var signs = GameSystem.instance.tutorialTriggers; // as LoadLevel finds and draws them
         Assert.Equal(new[] { typeof(TutorialTriggerForward), typeof(TutorialTriggerUp), typeof(TutorialTriggerDownLanding) }, signs.Select(s => s.GetType()));
         Assert.All(signs, s => Assert.IsType<TutorialIndicator>(s.trigger));
+        Assert.Empty(exceptions);
     }
 }
