@@ -26,6 +26,7 @@ public class DataTests : OnlineTest
     {
         Application.logMessageReceived -= OnLog;
         DebugSettings.instance.unlockAllMenuItems = false;
+        MainMenuItemList.activeMainMenuItem = null; // kept per process: the next test's races start from no card
         base.Dispose();
     }
 
