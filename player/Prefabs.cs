@@ -293,17 +293,6 @@ public static class Prefabs
             PrefabContent.Raises(n.achievementAnimator, "Switch", "SwitchAchievementText");
         });
 
-        // ---- other race modes
-        // The time attack and premium tracks list (menus, described here for the premium week's race):
-        // a vertical scroll of cells of its row height, each cell a list entry.
-        PrefabContent.Describe<TimeAttackMenu>(m =>
-        {
-            var scroll = (InfiniteScroll)typeof(TimeAttackMenu).GetField("infiniteScroll", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m);
-            typeof(InfiniteScroll).GetField("arrangement", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(scroll, UIGrid.Arrangement.Vertical);
-            typeof(InfiniteScroll).GetField("cellSize", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(scroll, new Vector2(1000, 200));
-            ((GameObject)typeof(InfiniteScroll).GetField("itemTemplate", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scroll)).AddComponent<TimeAttack.ScrollItem>();
-        });
-
         // ---- jam (online)
         // The division card's bars label the divisions they show: three on the three-bar view,
         // two on the two-bar view.
