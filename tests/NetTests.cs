@@ -157,7 +157,9 @@ public class NetTests : OnlineTest
     [Fact]
     public void WhenAShortJamRoundEndsTheRoundResultsShowAndTheDivisionMoves()
     {
-        server.JamRoundLength = TimeSpan.FromSeconds(4);
+        server.JamRoundLength = TimeSpan.FromSeconds(8);
+        // Signed in early in a round, so that the score goes in before the round the division started from ends.
+        while ((DateTime.UtcNow - LocalServer.GameServer.jamEpoch).Ticks % server.JamRoundLength.Ticks > TimeSpan.TicksPerSecond) Thread.Sleep(20);
         var card = SignInAndOpenJam();
         Assert.True(Until(() => MenuSystem.instance.Peek() is JamEventIntro));
         MenuSystem.instance.Peek().SendMessage("OnClickContinue");
@@ -175,7 +177,7 @@ public class NetTests : OnlineTest
         Assert.True(Until(() => task.uploaded));
 
         // The round ends while the game runs; back on the main menu the jam card opens the next one.
-        Assert.True(Until(() => jam.jamRound.isClosed));
+        Assert.True(Until(() => jam.jamRound.isClosed, 15));
         MenuSystem.instance.Pop();
         Assert.True(Until(() => MenuSystem.instance.Peek() is MainMenu));
         card.TryOpenJamMenu();

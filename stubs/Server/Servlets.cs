@@ -17,7 +17,7 @@ namespace LocalServer
         static readonly string[] environments = { "redwoodforest", "junkyard", "stadium", "desert", "favela" };
         // Jam rounds follow one another from this Monday, each JamRoundLength long (a week unless
         // set); each round has three levels.
-        static readonly DateTime jamEpoch = new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        public static readonly DateTime jamEpoch = new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         const int jamLevels = 3;
 
         public TimeSpan JamRoundLength { get; set; } = TimeSpan.FromDays(7);
