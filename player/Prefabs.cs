@@ -34,8 +34,7 @@ public static class Prefabs
             e.layers.Add(e.limitingLayer);
         });
         // The particles before the finish line: two particle systems per bang.
-        PrefabContent.Describe<ParticlesCloseToEnd>(p => typeof(ParticlesCloseToEnd).GetField("bangs", BindingFlags.NonPublic | BindingFlags.Instance)
-            .SetValue(p, new[] { child(p, "bang").gameObject.AddComponent<ParticleSystem>(), child(p, "bang").gameObject.AddComponent<ParticleSystem>() }));
+        PrefabContent.Describe<ParticlesCloseToEnd>(p => Field(p, "bangs").SetValue(p, new[] { child(p, "bang").gameObject.AddComponent<ParticleSystem>(), child(p, "bang").gameObject.AddComponent<ParticleSystem>() }));
         // A bike makes its rider and bike rig as it wakes up, a ghost its sound controller; the prefabs hold none.
         PrefabContent.Describe<Bike>(b =>
         {
@@ -48,8 +47,7 @@ public static class Prefabs
             b.soundController = null;
         });
         // The end screen's share and replay panel holds a button.
-        PrefabContent.Describe<EndScreenMenu>(m => ((GameObject)typeof(EndScreenMenu).GetField("shareReplay", BindingFlags.NonPublic | BindingFlags.Instance)
-            .GetValue(m)).AddComponent<MenuButton>());
+        PrefabContent.Describe<EndScreenMenu>(m => ((GameObject)Field(m, "shareReplay").GetValue(m)).AddComponent<MenuButton>());
         // The end screen's result badges are buttons.
         PrefabContent.Describe<ParticipantBadge>(b => b.gameObject.AddComponent<MenuButton>());
         // The track is ground: on the track's layer, its mesh a collider.
@@ -95,20 +93,10 @@ public static class Prefabs
 
         // ---- menus, shops and popups
 
-        // A field of the game's class (also a private [SerializeField]) by name.
-        System.Reflection.FieldInfo MenuField(object owner, string name)
-        {
-            for (var t = owner.GetType(); t != null; t = t.BaseType)
-            {
-                var f = t.GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-                if (f != null) return f;
-            }
-            return null;
-        }
         // The object a GameObject or component field holds; where blank content ends above it, a child named after the field.
         GameObject MenuPart(Component owner, string name, System.Type type = null)
         {
-            var f = MenuField(owner, name);
+            var f = Field(owner, name);
             var v = f.GetValue(owner);
             if (v is Component) return ((Component)v).gameObject;
             if (v != null) return (GameObject)v;
@@ -127,9 +115,9 @@ public static class Prefabs
         // A scrolled list of rows: their size, laid out top to bottom, each row from a template carrying T.
         void Rows<T>(Component menu, Vector2 cellSize) where T : Component
         {
-            var scroll = (InfiniteScroll)MenuField(menu, "infiniteScroll").GetValue(menu);
-            MenuField(scroll, "cellSize").SetValue(scroll, cellSize);
-            MenuField(scroll, "arrangement").SetValue(scroll, UIGrid.Arrangement.Vertical);
+            var scroll = (InfiniteScroll)Field(menu, "infiniteScroll").GetValue(menu);
+            Field(scroll, "cellSize").SetValue(scroll, cellSize);
+            Field(scroll, "arrangement").SetValue(scroll, UIGrid.Arrangement.Vertical);
             MenuPart(scroll, "itemTemplate").AddComponent<T>();
         }
 
@@ -175,7 +163,7 @@ public static class Prefabs
         // The top bar's extra buttons: each is pressed as "OnClickExtraButton" with its 1-based slot.
         PrefabContent.Describe<TopBar>(bar =>
         {
-            var slots = MenuField(bar, "extraButtons");
+            var slots = Field(bar, "extraButtons");
             var type = slots.FieldType.GetElementType();
             var buttons = System.Array.CreateInstance(type, 4);
             for (int i = 0; i < buttons.Length; i++)
@@ -200,7 +188,7 @@ public static class Prefabs
         {
             var packs = new GoldPopupPack[layout.name[layout.name.Length - 1] - '0'];
             for (int i = 0; i < packs.Length; i++) packs[i] = NGUITools.AddChild<GoldPopupPack>(layout.gameObject);
-            MenuField(layout, "packs").SetValue(layout, packs);
+            Field(layout, "packs").SetValue(layout, packs);
         });
 
         // Each language button holds the marker shown while its language is chosen.
@@ -259,11 +247,11 @@ public static class Prefabs
         {
             var atlases = new UIAtlas[7];   // one per bike, bike1 to bike7
             for (int i = 0; i < atlases.Length; i++) atlases[i] = NGUITools.AddChild<UIAtlas>(popup.gameObject);
-            MenuField(popup, "bikeAtlases").SetValue(popup, atlases);
+            Field(popup, "bikeAtlases").SetValue(popup, atlases);
             foreach (var name in new[] { "bikeSkinGrid", "riderSkinGrid" })   // three skin buttons each
             {
-                var grid = MenuField(popup, name).GetValue(popup);
-                var slots = MenuField(grid, "buttons");
+                var grid = Field(popup, name).GetValue(popup);
+                var slots = Field(grid, "buttons");
                 var type = slots.FieldType.GetElementType();
                 var buttons = System.Array.CreateInstance(type, 3);
                 for (int i = 0; i < buttons.Length; i++)
@@ -278,7 +266,7 @@ public static class Prefabs
                 slots.SetValue(grid, buttons);
             }
             var animator = popup.gameObject.AddComponent<Animator>();
-            MenuField(popup, "animator").SetValue(popup, animator);
+            Field(popup, "animator").SetValue(popup, animator);
             PrefabContent.Raises(animator, "", "IncreaseLevel", "OnInComplete");
             PrefabContent.Raises(animator, "Out", "OnOutComplete");
             PrefabContent.Raises(animator, "Next", "OnShowNextReward");
@@ -303,6 +291,17 @@ public static class Prefabs
         });
     }
 
+    // A field of the game's class (also a private [SerializeField]) by name.
+    static FieldInfo Field(object owner, string name)
+    {
+        for (var t = owner.GetType(); t != null; t = t.BaseType)
+        {
+            var f = t.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            if (f != null) return f;
+        }
+        return null;
+    }
+
     // ---- jam (online): a serialized label array of that many labels, children of the component.
     static void JamLabels(Component c, string field, int count)
     {
@@ -312,6 +311,6 @@ public static class Prefabs
             labels[i] = new GameObject(field + i).AddComponent<TurboLabel>();
             labels[i].transform.SetParent(c.transform, false);
         }
-        c.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(c, labels);
+        Field(c, field).SetValue(c, labels);
     }
 }
