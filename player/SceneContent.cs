@@ -11,12 +11,13 @@ public static class SceneContent
     static readonly Dictionary<string, Type[]> roots = new Dictionary<string, Type[]>
     {
         { Scenes.installAssets, new[] { typeof(InstallAssets) } },
-        // Startup saves on pause (it comes after InstallAssets' own call of Startup.Initialize);
+        // Startup saves on pause wherever the player is (it comes after InstallAssets' own call of
+        // Startup.Initialize, not in the crash screen a failed Initialize leads to);
         // the achievement banner shows unlocks made in the menus and at a race's end.
         { Scenes.menuScene, new[] { typeof(Startup), typeof(AchievementNotification) } },
-        { Scenes.gameScene, new[] { typeof(GameSystem), typeof(AchievementNotification) } },
-        { Scenes.trackEditor, new[] { typeof(TrackEditor) } },
-        { Scenes.trackPreview, new[] { typeof(TrackPreview) } },
+        { Scenes.gameScene, new[] { typeof(Startup), typeof(GameSystem), typeof(AchievementNotification) } },
+        { Scenes.trackEditor, new[] { typeof(Startup), typeof(TrackEditor) } },
+        { Scenes.trackPreview, new[] { typeof(Startup), typeof(TrackPreview) } },
         { Scenes.bailoutScene, new[] { typeof(Bailout) } },
     };
     static bool hooked;

@@ -385,7 +385,10 @@ public class LogicSystem : MonoSingleton<LogicSystem>
 			if (gameSystem.gameMode != GameSystem.GameMode.Editor)
 			{
 				if (!gameSystem.isWatchingReplay)
+				{
 					gameSystem.CompleteMainMenuItem();
+					GameSystem.SaveProgress();
+				}
 				gameSystem.ShowEndRaceMenus();
 			}
 		}

@@ -44,6 +44,14 @@ public abstract class GameTest : IDisposable
             }
     }
 
+    // The next start as a new process: what the game keeps per process is made again from the data folder.
+    protected static void AsANewProcess()
+    {
+        typeof(PublicProfile).GetField("myself", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+        Wallet.walletPath = null;
+        typeof(Startup).GetProperty("initialized").SetValue(null, false);
+    }
+
     protected static bool IsMainMenuUp
     {
         get { return MenuSystem.hasInstance && MenuSystem.instance.Peek() is MainMenu; }
@@ -56,14 +64,16 @@ public abstract class GameTest : IDisposable
     }
 }
 
-// A test against the server stand-in in this process (loopback), as the player's --local-server.
+// A test against the server stand-in in this process (loopback), as the player's --local-server
+// (its state in a file of the data folder: stopped and started again, it still knows its accounts).
 public abstract class OnlineTest : GameTest
 {
-    protected readonly LocalServer.GameServer server = new LocalServer.GameServer();
+    protected readonly LocalServer.GameServer server;
     readonly string shippedUrl = Drasania.Net.TNRequestHandler.turbonetUrl;
 
     protected OnlineTest()
     {
+        server = new LocalServer.GameServer(0, Path.Combine(dataRoot, "local-server.json"));
         server.Start();
     }
 

@@ -12,8 +12,9 @@ public class NetTests : OnlineTest
     public NetTests()
     {
         DebugSettings.instance.turbonetUrl = server.Url;
-        // The player's profile is kept per process: an earlier test's goes.
+        // The player's profile and wallet file are kept per process: an earlier test's go.
         PublicProfile.GetMe().Wipe();
+        Wallet.walletPath = null;
     }
 
 
@@ -124,15 +125,56 @@ public class NetTests : OnlineTest
         Assert.True(ServerConnects(user, twitterId: user.GetCredentials<TwitterCredentials>().twitterId));
     }
 
+    [Fact]
+    public void TwoTutorialWinsPausedOnTheEndScreenAreKeptByARestart()
+    {
+        AsANewProcess();
+        StartOnline();
+        FrameLoop.Run(30); // its cards come in
+        RaceTests.RideCareerRace();
+        GameAchievements.ShareReplay(); // shared from the end screen, its reward paid
+        EndScreenTools.ExitToMenu();
+        Assert.True(FrameLoop.RunUntil(() => IsMainMenuUp && !SceneLoader.isLoading, 600));
+        RaceTests.RideCareerRace();
+        long xp = PublicProfile.GetMe().progression.experience;
+
+        FrameLoop.Pause(true);
+        AsANewProcess();
+        StartOnline();
+        Assert.Equal(2, Divisions.tutorial.CountCompletedTracks());
+        Assert.Equal(60, Wallet.instance.GetBalance(Currency.Cash));
+        Assert.Equal(xp, PublicProfile.GetMe().progression.experience);
+        Assert.True(AchievementSystem.instance.allAchievements["share_a_replay"].isUnlocked);
+    }
+
+    [Fact]
+    public void ARestartedPlayerIsStillSignedInUnderItsName()
+    {
+        SignInAndCloseTheProfile("Rider");
+        FrameLoop.Pause(true);
+        server.Stop();
+        AsANewProcess();
+        server.Start();
+        StartOnline();
+        Until(() => FrameLoop.frame > 600); // the sign-in and sync replies come in
+        Assert.True(TurboNet.instance.IsAuthenticated());
+        Assert.Equal("Rider", TurboNet.instance.user.username);
+    }
+
+    void SignInAndCloseTheProfile(string name)
+    {
+        StartOnline();
+        SignInFromTopBar("OnClickVendorSpecific", name);
+        Top<LoginFlowAttach>().SendMessage("OnClickDone");
+        Assert.True(Until(() => Top<PlayerProfilePopup>() != null));
+        Top<PlayerProfilePopup>().OnClickBack();
+    }
+
     // A new Google Play player, signed in from the top bar, opens the jam from its main menu card
     // (the profile popup the top bar opens after the sign-in closed).
     JamCard SignInAndOpenJam()
     {
-        StartOnline();
-        SignInFromTopBar("OnClickVendorSpecific", "JamRider");
-        Top<LoginFlowAttach>().SendMessage("OnClickDone");
-        Assert.True(Until(() => Top<PlayerProfilePopup>() != null));
-        Top<PlayerProfilePopup>().OnClickBack();
+        SignInAndCloseTheProfile("JamRider");
         var card = (JamCard)MainMenuItemList.instance.GetItem("jam").card;
         card.TryOpenJamMenu();
         return card;
