@@ -248,6 +248,7 @@ public static class EndScreenTools
         }
 
         MonoSingleton<JamQuestManager>.instance.isChangeQuestEnabled = true;
+        MonoSingleton<NinjaDownloader>.instance.isDownloadEnabled = true;
 
         SceneLoader.Arguments args = new SceneLoader.Arguments();
         // Fades to black only for the career-complete and pro-divisions celebrations.

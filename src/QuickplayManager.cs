@@ -589,15 +589,15 @@ public class QuickplayManager : MonoSingleton<QuickplayManager>
     {
         key = new Key();
 
+        // May prune obsolete tracks and save before a candidate is picked.
+        CheckSettings();
+
         if (currentQuickPlayTracks.Count == 0)
         {
             return false;
         }
 
         var candidateTracks = new List<QuickplayTrack>(currentQuickPlayTracks);
-
-        // May prune obsolete tracks and save before a candidate is picked.
-        CheckSettings();
 
         while (candidateTracks != null && candidateTracks.Count > 0)
         {

@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using TrackItems;
 using UnityEngine;
 using Xunit;
 
 // The data the jobs read: tracks from the server stand-in (blank placeholders) raced from their
-// menus, and the shipped tutorial track's signs, as the race loads them.
+// menus, fetched in the background with quickplay opponents, and the shipped tutorial track's signs,
+// as the race loads them.
 public class DataTests : OnlineTest
 {
     readonly List<string> exceptions = new List<string>();
@@ -103,6 +105,45 @@ public class DataTests : OnlineTest
         var signs = GameSystem.instance.tutorialTriggers; // as LoadLevel finds and draws them
         Assert.Equal(new[] { typeof(TutorialTriggerForward), typeof(TutorialTriggerUp), typeof(TutorialTriggerDownLanding) }, signs.Select(s => s.GetType()));
         Assert.All(signs, s => Assert.IsType<TutorialIndicator>(s.trigger));
+        Assert.Empty(exceptions);
+    }
+
+    // Whether the server was asked for all of these since its log was given.
+    static bool Asked(StringWriter log, params string[] requests)
+    {
+        lock (log) return requests.All(log.ToString().Contains);
+    }
+
+    [Fact]
+    public void BackOnTheMenuAfterAFirstRaceTheDownloaderFetchesTracksAndOpponentsAgain()
+    {
+        AsANewProcess();
+        StartToMainMenu();
+        RaceTests.RideCareerRace(); // before the downloader's first round
+        var log = new StringWriter();
+        server.Log = log;
+        EndScreenTools.ExitToMenu();
+        Assert.True(Until(() => IsMainMenuUp && !SceneLoader.isLoading));
+        Assert.True(Until(() => Asked(log, "/content/tracks/", "/gethighscoreatscore"), 20));
+    }
+
+    [Fact]
+    public void TheQuickplayCardStartsARaceOnATrackWonInTheSameSession()
+    {
+        AsANewProcess();
+        var log = new StringWriter();
+        server.Log = log;
+        StartToMainMenu(unlockAll: true);
+        // The downloader fetches the missing tracks, then looks for quickplay opponents while no track is won.
+        Assert.True(Until(() => Asked(log, "boss1.zip"), 20));
+        FrameLoop.Run(60);
+        RaceTests.RideCareerRace();
+        EndScreenTools.ExitToMenu();
+        Assert.True(Until(() => IsMainMenuUp && !SceneLoader.isLoading));
+
+        ((QuickplayCard)MainMenuItemList.instance.GetItem("quickplay").card).OnClickPlayEasy();
+        Assert.True(Until(() => IsLevelLoaded));
+        Assert.Equal(GameSystem.GameMode.Quickplay, GameSystem.instance.gameMode);
         Assert.Empty(exceptions);
     }
 }
