@@ -436,6 +436,7 @@ public class TrackEditor : MonoBehaviour
 		this.shouldResetCamera = shouldResetCamera;
 
 		UpdateBackground();
+		EventHistory.instance.Clear();
 
 		trackLoaded = true;
 		return true;

@@ -156,6 +156,21 @@ public class TrackAndReplayTests : GameTest, IDisposable
     }
 
     [Fact]
+    public void UndoAfterLoadingATrackChangesNothing()
+    {
+        var editor = OpenEditor();
+        editor.menu.OnClickSelection();
+        Drag(editor, 100, 109, 0f);
+        Press(KeyCode.Delete);
+        editor.menu.title.text = "short";
+        editor.menu.OnClickSave();
+
+        LoadFirstTrackFile(editor);
+        Press(KeyCode.Z, KeyCode.LeftControl);
+        Assert.Equal(990, editor.trackMesh.data.heights.Length);
+    }
+
+    [Fact]
     public void EditorStillOpensAfterATrackFileFailedToLoad()
     {
         var editor = OpenEditor();
