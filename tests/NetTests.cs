@@ -229,6 +229,8 @@ public class NetTests : OnlineTest
         Assert.True(Until(() => Top<JamStatsPopup>() != null));
         Assert.Equal(JamDivision.NumDivisions - 1, jam.jamDivision.division);
         Assert.Equal(JamDivision.NumDivisions, jam.jamDivision.previousDivision);
+        FrameLoop.Step();
+        Assert.Contains("#1/1", Array.ConvertAll(Top<JamStatsPopup>().GetComponentsInChildren<TurboLabel>(), l => l.text)); // the last round's rank
     }
 
     [Fact]

@@ -266,11 +266,11 @@ namespace Drasania.Net
 
             division = Mathf.Clamp(division, 1, NumDivisions);
 
+            UpdateLastRanks(rankList);
+
             roundNumber = round.roundNumber;
             boardId = round.boardId.id;
             isNewJamRound = true;
-
-            UpdateLastRanks(rankList);
 
             Save();
         }
