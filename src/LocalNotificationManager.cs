@@ -529,6 +529,7 @@ public class LocalNotificationManager : MonoSingleton<LocalNotificationManager>
 				{
 					SceneLoader.Load(Scenes.menuScene, delegate
 					{
+						MenuSystem menuSystem = MonoSingleton<MenuSystem>.instance;
 						MainMenu mainMenu = menuSystem.CreateMenu<MainMenu>();
 						JamMenu newJamMenu = menuSystem.CreateMenu<JamMenu>();
 						newJamMenu.Init();

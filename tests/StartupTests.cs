@@ -164,4 +164,22 @@ public class SignedInStartupTests : OnlineTest
         FrameLoop.Pause(false);
         Assert.True(Until(() => MenuSystem.instance.Peek() is JamMenu));
     }
+
+    [Fact]
+    public void TappingAJamRoundNotificationInARaceLeavesItForTheJamMenuOverTheMainMenu()
+    {
+        StartSignedIn();
+        Assert.True(Until(() => TurboNet.instance.jamManager.jamRound != null));
+        FrameLoop.Run(30);
+        RaceTests.RideCareerRace(() => LogicSystem.instance.isRaceClockRunning);
+        FrameLoop.Pause(true);
+        Prime31.EtceteraAndroid.OpenFromNotification("jam-round-started");
+        FrameLoop.Pause(false);
+
+        var leave = (MessagePopup)PopupSystem.instance.Peek();
+        var yes = Array.Find(leave.GetComponentsInChildren<MessagePopupButton>(), b => b.label.text == "Yes");
+        leave.SendMessage("OnClickButton", new MenuButton.ClickEvent(yes.arguments));
+        Assert.True(Until(() => Scenes.IsCurrentScene(Scenes.menuScene) && !SceneLoader.isLoading && MenuSystem.instance.Peek() is JamMenu));
+        Assert.Equal(2, MenuSystem.instance.Count);
+    }
 }
