@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Text;
-using System.Threading;
 using UnityEngine;
 using UnityEngine.Purchasing;
 using Xunit;
@@ -152,42 +150,8 @@ public class EconomyTests : GameTest
         Assert.Equal(1, wallet.realMoneyPurchases);
     }
 
-    // From the game's start with its server running, for a player who has not signed in: the
-    // starter pack, premium and restore each reach the store and come back unpaid with the
-    // game's own message.
-    [Fact]
-    public void StarterPackPremiumAndRestoreComeBackUnpaidFromTheStore()
-    {
-        string shippedUrl = Drasania.Net.TNRequestHandler.turbonetUrl;
-        using (var server = new LocalServer.GameServer())
-        {
-            server.Start();
-            typeof(TimeUtil).GetField("isSyncedThisSession", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false); // a new run
-            try
-            {
-                SceneContent.StartGame(() => DebugSettings.instance.turbonetUrl = server.Url);
-                var end = DateTime.UtcNow.AddSeconds(10);
-                while ((!IsMainMenuUp || TimeUtil.serverTimeAccurate == null) && DateTime.UtcNow < end) { FrameLoop.Step(); Thread.Sleep(1); }
-                OpenStore(); // as Startup does once a process
-
-                var popups = PopupSystem.instance;
-                StarterPackPopup.Show(RealMoneyItems.starterPackRegular).SendMessage("OnClickBuy", new MenuButton.ClickEvent(new List<string>()));
-                Assert.Equal(Language.GetTranslatedText("PURCHASES_ERROR_TITLE"), Assert.IsType<MessagePopup>(popups.Peek()).message);
-                PremiumPopup.Show().SendMessage("OnClickSubscribe");
-                Assert.Equal(Language.GetTranslatedText("PURCHASES_ERROR_DECLINED"), Assert.IsType<MessagePopup>(popups.Peek()).message);
-                Purchases.instance.RestorePurchases(); // what the options menu's restore button does
-                Assert.Equal(Language.GetTranslatedText("PURCHASES_RESTORE_PURCHASES_BACKGROUND"), Assert.IsType<MessagePopup>(popups.Peek()).message);
-
-                Assert.False(Wallet.instance.OwnsItem(RealMoneyItems.starterPackRegular.itemId));
-                Assert.Equal(0, Wallet.instance.GetNumberOfSubscriptionPeriods("premium"));
-                Assert.Equal(0, Wallet.instance.realMoneyPurchases);
-            }
-            finally { Drasania.Net.TNRequestHandler.turbonetUrl = shippedUrl; }
-        }
-    }
-
     // The store as the game starts it, listing the products of the shipped catalog.
-    static Purchases OpenStore()
+    internal static Purchases OpenStore()
     {
         var purchases = Purchases.instance;
         purchases.Startup();

@@ -75,6 +75,21 @@ public abstract class OnlineTest : GameTest
         base.Dispose();
     }
 
+    // Signs in the local Google Play player with the login the game's silent re-login uses.
+    protected static Drasania.Net.User SignIn()
+    {
+        GameService.Binding.AuthenticateLocalPlayerSilently();
+        Xunit.Assert.True(Until(() => GameService.Binding.isPlayerAuthenticated));
+        var turboNet = TurboNet.instance;
+        var credentials = new Drasania.Net.GooglePlayCredentials(GameService.Binding.playerIdentifier, GameService.Binding.playerAlias);
+        Drasania.Net.User user = null;
+        var login = new Drasania.Net.IdProviderLogin<Drasania.Net.GooglePlayCredentials>("login/googleplay", turboNet.game, turboNet.gameVersion,
+            turboNet.platform, credentials, signedIn => user = signedIn, (status, message) => { });
+        Xunit.Assert.True(Until(() => { login.Poll(); return user != null; }));
+        turboNet.ConnectUser(user);
+        return user;
+    }
+
     // Runs frames until the condition holds (the replies come in on the server's own threads).
     protected static bool Until(Func<bool> condition, double seconds = 10)
     {

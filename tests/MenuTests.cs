@@ -143,11 +143,7 @@ public class MenuTests : GameTest
     [Fact]
     public void GetGoldListsTheStoresPacks()
     {
-        var builder = UnityEngine.Purchasing.ConfigurationBuilder.Instance(UnityEngine.Purchasing.StandardPurchasingModule.Instance());
-        foreach (var pack in new[] { RealMoneyItems.smallGoldPack, RealMoneyItems.mediumGoldPack, RealMoneyItems.largeGoldPack })
-            builder.AddProduct(pack.productId, UnityEngine.Purchasing.ProductType.Consumable);
-        UnityEngine.Purchasing.UnityPurchasing.Initialize(Purchases.instance, builder);
-
+        EconomyTests.OpenStore();
         TopBar.instance.ShowGetGold();
         FrameLoop.Run(60);
         var popup = Assert.IsType<GetGoldPopup>(PopupSystem.instance.Peek());
@@ -207,63 +203,6 @@ public class MenuTests : GameTest
         var main = Assert.IsType<MainMenu>(MenuSystem.instance.Peek());
         Assert.False(main.isAnimatingProgress);
         Assert.DoesNotContain(item, MainMenuItemList.instance.items);
-    }
-
-    // Another device took the account's session: its user data, downloaded, is offered on the main
-    // menu once its stack is at rest, and applied when the player accepts.
-    [Fact]
-    public void UserDataDownloadedFromAnotherDeviceIsAppliedOnTheMainMenu()
-    {
-        var server = new LocalServer.GameServer();
-        string shippedUrl = Drasania.Net.TNRequestHandler.turbonetUrl;
-        server.Start();
-        try
-        {
-            StartGame();
-            DebugSettings.instance.turbonetUrl = server.Url;
-            Assert.True(FrameLoop.RunUntil(() => IsMainMenuUp, 2000));
-            GameService.Binding.AuthenticateLocalPlayerSilently();
-            Assert.True(Until(() => GameService.Binding.isPlayerAuthenticated));
-            var turboNet = TurboNet.instance;
-            Drasania.Net.User user = null;
-            var login = new Drasania.Net.IdProviderLogin<Drasania.Net.GooglePlayCredentials>("login/googleplay", turboNet.game, turboNet.gameVersion,
-                turboNet.platform, new Drasania.Net.GooglePlayCredentials(GameService.Binding.playerIdentifier, GameService.Binding.playerAlias),
-                signedIn => user = signedIn, (status, message) => { });
-            Assert.True(Until(() => { login.Poll(); return user != null; }));
-            turboNet.ConnectUser(user);
-
-            var variables = TurboVariables.instance;
-            variables.SetPersistentVariable("bestTrick", 7);
-            variables.SaveIfDirty();
-            File.Delete(variables.pathStoreFile);
-            Synchronizer.instance.SynchronizeNow();
-            Assert.True(Until(() => File.Exists(variables.pathStoreFile)));
-            variables.RemovePersistentVariable("bestTrick");
-
-            Synchronizer.instance.GotSessionFromServer("another-device", 12345);
-            Assert.True(Until(() => PopupSystem.instance.Peek() is DownloadedProgressPopup));
-            UICamera.Notify(((DownloadedProgressPopup)PopupSystem.instance.Peek()).okButton.gameObject, "OnClick", null);
-            Assert.True(Until(() => !SceneLoader.isLoading && IsMainMenuUp));
-            Assert.Equal(7, variables.GetPersistentVariable<int>("bestTrick"));
-        }
-        finally
-        {
-            server.Stop();
-            Drasania.Net.TNRequestHandler.turbonetUrl = shippedUrl;
-        }
-    }
-
-    // Runs frames until the condition holds (the server replies on its own threads).
-    static bool Until(Func<bool> condition)
-    {
-        var end = DateTime.UtcNow.AddSeconds(10);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > end) return false;
-            FrameLoop.Step();
-            System.Threading.Thread.Sleep(1);
-        }
-        return true;
     }
 
     static void PressBack()

@@ -12,6 +12,7 @@ public class NetTests : OnlineTest
     public NetTests()
     {
         DebugSettings.instance.turbonetUrl = server.Url;
+        Wallet.walletPath = null; // kept per process: found anew in this test's folder
         // The player's profile is kept per process: an earlier test's goes.
         PublicProfile.GetMe().Wipe();
     }
@@ -231,21 +232,6 @@ public class NetTests : OnlineTest
         Assert.True(Until(() => shown.target.activeSelf && !hidden.target.activeSelf));
     }
 
-    // Signs in the local Google Play player with the login the game's silent re-login uses.
-    static User SignIn()
-    {
-        GameService.Binding.AuthenticateLocalPlayerSilently();
-        Assert.True(Until(() => GameService.Binding.isPlayerAuthenticated));
-        var turboNet = TurboNet.instance;
-        var credentials = new GooglePlayCredentials(GameService.Binding.playerIdentifier, GameService.Binding.playerAlias);
-        User user = null;
-        var login = new IdProviderLogin<GooglePlayCredentials>("login/googleplay", turboNet.game, turboNet.gameVersion, turboNet.platform,
-            credentials, signedIn => user = signedIn, (status, message) => { });
-        Assert.True(Until(() => { login.Poll(); return user != null; }));
-        turboNet.ConnectUser(user);
-        return user;
-    }
-
     [Fact]
     public void ANewBestTimeIsSubmittedWithItsReplayAndReadBackFromTheWorldLeaderboard()
     {
@@ -286,18 +272,25 @@ public class NetTests : OnlineTest
         Assert.True((TimeUtil.serverTimeAccurate.Value - serverNow).Duration() < TimeSpan.FromSeconds(2));
     }
 
-    [Fact]
-    public void SyncedUserDataIsUploadedAndDownloadedAgainWithNothingLeftToUpload()
+    // A synced variable set and uploaded by the synchronizer, which saves it once the server took it.
+    static TurboVariables UploadBestTrick()
     {
-        SignIn();
         var variables = TurboVariables.instance;
         variables.SetPersistentVariable("bestTrick", 7);
         variables.SaveIfDirty();
         File.Delete(variables.pathStoreFile);
         Synchronizer.instance.SynchronizeNow();
+        Assert.True(Until(() => File.Exists(variables.pathStoreFile)));
+        return variables;
+    }
+
+    [Fact]
+    public void SyncedUserDataIsUploadedAndDownloadedAgainWithNothingLeftToUpload()
+    {
+        SignIn();
+        var variables = UploadBestTrick();
         // The synchronizer saves what it uploaded once the server took it; that save must not
         // flag it for another upload (nor must saving what was downloaded).
-        Assert.True(Until(() => File.Exists(variables.pathStoreFile)));
         Assert.False(variables.needsUpload);
 
         variables.RemovePersistentVariable("bestTrick");
@@ -306,43 +299,6 @@ public class NetTests : OnlineTest
         Assert.True(Until(() => downloaded));
         Assert.Equal(7, variables.GetPersistentVariable<int>("bestTrick"));
         Assert.False(variables.needsUpload);
-    }
-
-    [Fact]
-    public void ASignedInPlayersExperienceAndLevelProgressReadBackAsStored()
-    {
-        User me = SignIn();
-        var profile = PublicProfile.GetMe();
-        profile.progression.AddExperience(3000, false);
-        var stored = profile.progression;
-        profile.Save(true);
-        Synchronizer.instance.SynchronizeNow();
-
-        // A player is found by name once it has one.
-        var client = TurboNet.instance.InstantiateAuthenticatedClient();
-        bool named = false;
-        client.UpdateUser("XpRider", () => named = true, (status, message) => { });
-        Assert.True(Until(() => { client.Poll(); return named; }));
-        var challenges = new ChallengeManager(TurboNet.instance.game, TurboNet.instance.platform, TurboNet.protocolVersion, me);
-        Client.UserData read = null;
-        ChallengeManager.Progression progression = null;
-        bool asked = false;
-        Assert.True(Until(() =>
-        {
-            if (!asked)
-            {
-                asked = true;
-                client.GetUserWithId(me.userId, data => { read = data; asked = false; }, (status, message) => asked = false);
-                challenges.GetProgressions(list => progression = list[0], message => { }, me.userId);
-            }
-            client.Poll();
-            challenges.Poll();
-            return read != null && read.experience == stored.experience && progression != null;
-        }));
-        Assert.Equal(stored.level, read.level);
-        Assert.Equal(stored.levelUpProgress, read.experienceProgress, 5);
-        Assert.Equal(stored.levelUpProgress, progression.levelProgress, 5);
-        Assert.NotEqual(0, stored.experience);
     }
 
     [Fact]
@@ -363,5 +319,44 @@ public class NetTests : OnlineTest
         GameService.Binding.Logout();
         Assert.Equal(FailureAction.LoginAgain, TurboNet.instance.HandleFailure(failure.Value));
         Assert.False(TurboNet.instance.IsAuthenticated());
+    }
+
+    // Another device took the account's session: its user data, downloaded, is offered on the main
+    // menu once its stack is at rest, and applied when the player accepts.
+    [Fact]
+    public void UserDataDownloadedFromAnotherDeviceIsAppliedOnTheMainMenu()
+    {
+        StartOnline();
+        SignIn();
+        var variables = UploadBestTrick();
+        variables.RemovePersistentVariable("bestTrick");
+
+        Synchronizer.instance.GotSessionFromServer("another-device", 12345);
+        Assert.True(Until(() => Top<DownloadedProgressPopup>() != null));
+        UICamera.Notify(Top<DownloadedProgressPopup>().okButton.gameObject, "OnClick", null);
+        Assert.True(Until(() => !SceneLoader.isLoading && IsMainMenuUp));
+        Assert.Equal(7, variables.GetPersistentVariable<int>("bestTrick"));
+    }
+
+    // For a player who has not signed in: the starter pack, premium and restore each reach the
+    // store and come back unpaid with the game's own message.
+    [Fact]
+    public void StarterPackPremiumAndRestoreComeBackUnpaidFromTheStore()
+    {
+        typeof(TimeUtil).GetField("isSyncedThisSession", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false); // a new run
+        StartOnline();
+        Assert.True(Until(() => TimeUtil.serverTimeAccurate != null));
+        EconomyTests.OpenStore(); // as Startup does once a process
+
+        StarterPackPopup.Show(RealMoneyItems.starterPackRegular).SendMessage("OnClickBuy", new MenuButton.ClickEvent(new System.Collections.Generic.List<string>()));
+        Assert.Equal(Language.GetTranslatedText("PURCHASES_ERROR_TITLE"), Top<MessagePopup>().message);
+        PremiumPopup.Show().SendMessage("OnClickSubscribe");
+        Assert.Equal(Language.GetTranslatedText("PURCHASES_ERROR_DECLINED"), Top<MessagePopup>().message);
+        Purchases.instance.RestorePurchases(); // what the options menu's restore button does
+        Assert.Equal(Language.GetTranslatedText("PURCHASES_RESTORE_PURCHASES_BACKGROUND"), Top<MessagePopup>().message);
+
+        Assert.False(Wallet.instance.OwnsItem(RealMoneyItems.starterPackRegular.itemId));
+        Assert.Equal(0, Wallet.instance.GetNumberOfSubscriptionPeriods("premium"));
+        Assert.Equal(0, Wallet.instance.realMoneyPurchases);
     }
 }

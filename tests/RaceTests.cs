@@ -5,7 +5,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// A career race from the main menu to the end screen (J5-J8, J11), as a new player rides it.
+// A career race from the main menu to the end screen, as a new player rides it.
 public class RaceTests : GameTest, IDisposable
 {
     readonly List<string> exceptions = new List<string>();
@@ -103,7 +103,7 @@ public class RaceTests : GameTest, IDisposable
     {
         StartToMainMenu();
         long cash = Wallet.instance.GetBalance(Currency.Cash), xp = PublicProfile.GetMe().progression.experience;
-        var path = RideCareerRace();
+        RideCareerRace();
 
         Assert.Empty(exceptions);
         var logic = LogicSystem.instance;
@@ -113,16 +113,8 @@ public class RaceTests : GameTest, IDisposable
         Assert.Equal(cash + 30, Wallet.instance.GetBalance(Currency.Cash));
         Assert.Equal(xp + 200, PublicProfile.GetMe().progression.experience);
 
-        var saved = Directory.GetFiles(Paths.UserReplaysPath, "*.replay").Single();
-        var replay = new Replay();
-        replay.LoadFromStream(GameSystem.ReadReplayBlobFile(saved));
-        Assert.Equal(logic.playerTime.Value, replay.finishTime, 3);
-
-        // Behind the end screen the run plays again from its start, as it was ridden.
+        // Behind the end screen the run plays again (its frames: TrackAndReplayTests).
         Assert.True(GameSystem.instance.isReplayingRace);
-        FrameLoop.Run(120);
-        var ghost = GameSystem.instance.replayBikes.Last();
-        Assert.Equal(path[logic.replayTime - Time.fixedDeltaTime].x, ghost.bikePosition.x, 2);
 
         MenuSystem.instance.Peek().SendMessage("OnClickShowPlayback");
         FrameLoop.Run(10);

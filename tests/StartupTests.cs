@@ -130,17 +130,9 @@ public class SignedInStartupTests : OnlineTest
         SceneContent.StartGame(() => DebugSettings.instance.turbonetUrl = server.Url);
         Assert.True(FrameLoop.RunUntil(() => IsMainMenuUp, 2000));
         if (TurboNet.instance.IsAuthenticated()) return;
-        // The local Google Play player signs in with the login the game's silent re-login uses.
-        GameService.Binding.AuthenticateLocalPlayerSilently();
-        Assert.True(Until(() => GameService.Binding.isPlayerAuthenticated));
-        var turboNet = TurboNet.instance;
-        var credentials = new Drasania.Net.GooglePlayCredentials(GameService.Binding.playerIdentifier, GameService.Binding.playerAlias);
-        Drasania.Net.User user = null;
-        var login = new Drasania.Net.IdProviderLogin<Drasania.Net.GooglePlayCredentials>("login/googleplay", turboNet.game, turboNet.gameVersion,
-            turboNet.platform, credentials, signedIn => user = signedIn, (status, message) => { });
-        Assert.True(Until(() => { login.Poll(); return user != null; }));
-        user.username = GameService.Binding.playerAlias;
-        turboNet.ConnectUser(user);
+        var user = SignIn();
+        user.username = GameService.Binding.playerAlias; // the name the login flow asks for, saved with the user
+        TurboNet.instance.ConnectUser(user);
     }
 
     [Fact]

@@ -114,7 +114,7 @@ namespace UnityEngine
         }
     }
 
-    // Blank content for fields Unity would have deserialized (PLAN point 3).
+    // Blank content for fields Unity would have deserialized, as if from a scene with no content.
     internal static class Placeholders
     {
         internal const int MaxDepth = 4;

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine): plain replacement so the game's code runs; not Unity's code.
-// The hook for the host's one description of prefab content (PLAN point 3): what a prefab would hold
+// The hook for the host's one description of prefab content: what a prefab would hold
 // beyond blank content and the game's code reads. The host (player/) fills it; the engine applies it.
 using System;
 using System.Collections.Generic;
