@@ -47,4 +47,21 @@ public class EditorMenuTests : GameTest
         finally { Application.logMessageReceived -= log; }
         Assert.Equal(0, errors);
     }
+
+    // The editor's hint: a drag with the middle mouse button pans the camera (the track follows the mouse).
+    [Fact]
+    public void ADragWithTheMiddleButtonPansTheCamera()
+    {
+        OpenEditor();
+        var camera = Object.FindObjectOfType<TrackEditor>().camera.transform;
+        float x = camera.position.x;
+        Input.mousePosition = new Vector3(Screen.width / 2, Screen.height / 2);
+        Input.SetMouseButton(2, true);
+        FrameLoop.Step();
+        Input.mousePosition -= new Vector3(200, 0);
+        FrameLoop.Run(2);
+        Input.SetMouseButton(2, false);
+        FrameLoop.Step();
+        Assert.True(camera.position.x > x + 1); // the mouse went left, the camera right
+    }
 }

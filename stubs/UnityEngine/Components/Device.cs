@@ -46,6 +46,7 @@ namespace UnityEngine
         // ---- setters for the player and tests
         public static void SetKey(KeyCode key, bool down) { Set(Key((int)key, true), down); }
         public static void SetMouseButton(int button, bool down) { SetKey(KeyCode.Mouse0 + button, down); }
+        public static void SetTouches(params Touch[] touches) { s_Touches = (Touch[])(touches ?? new Touch[0]).Clone(); }
         public static void ResetAll()
         {
             s_Keys.Clear(); s_Buttons.Clear(); s_Axes.Clear();
@@ -75,6 +76,7 @@ namespace UnityEngine
         public static bool anyKeyDown { get { foreach (var s in s_Keys.Values) if (Down(s)) return true; return false; } }
 
         public static int touchCount { get { return s_Touches.Length; } }
+        public static Touch GetTouch(int index) { return s_Touches[index]; }
     }
 
     public struct Touch
