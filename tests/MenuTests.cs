@@ -141,12 +141,9 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void GetGoldListsTheStoresPacks()
+    public void GetGoldListsTheStoresPacksAtTheirPrices()
     {
-        var builder = UnityEngine.Purchasing.ConfigurationBuilder.Instance(UnityEngine.Purchasing.StandardPurchasingModule.Instance());
-        foreach (var pack in new[] { RealMoneyItems.smallGoldPack, RealMoneyItems.mediumGoldPack, RealMoneyItems.largeGoldPack })
-            builder.AddProduct(pack.productId, UnityEngine.Purchasing.ProductType.Consumable);
-        UnityEngine.Purchasing.UnityPurchasing.Initialize(Purchases.instance, builder);
+        Purchases.instance.Startup(); // the store, from the shipped catalog
 
         TopBar.instance.ShowGetGold();
         FrameLoop.Run(60);
@@ -154,6 +151,8 @@ public class MenuTests : GameTest
         var texts = popup.GetComponentsInChildren<TurboLabel>(true).Select(l => l.text).ToArray();
         Assert.Contains(Money.GetGoldString(RealMoneyItems.smallGoldPack.goldAmount), texts);
         Assert.Contains(Money.GetGoldString(RealMoneyItems.largeGoldPack.goldAmount), texts);
+        foreach (var pack in new[] { RealMoneyItems.smallGoldPack, RealMoneyItems.mediumGoldPack, RealMoneyItems.largeGoldPack })
+            Assert.Contains("$" + pack.priceInUSD.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), texts);
     }
 
     [Fact]
