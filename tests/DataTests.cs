@@ -58,7 +58,7 @@ public class DataTests : OnlineTest
     }
 
     [Fact]
-    public void ABossRaceOnItsTrackFromTheServerEndsWithItsGhostOverTheFinish()
+    public void ABossRaceOnItsTrackFromTheServerEndsWithItsGhostOverTheFinishAtTheTimeShown()
     {
         StartToMainMenu(unlockAll: true);
         var boss = (BossItem)MainMenuItemList.instance.GetItem("boss1");
@@ -68,8 +68,13 @@ public class DataTests : OnlineTest
         var game = GameSystem.instance;
         Assert.Equal(boss.trackDesc.boardId.id, game.currentTrackDescriptor.boardId.id);
         var ghost = game.replayBikes[0];
+        var rows = MenuSystem.instance.Peek().GetComponentsInChildren<TurboLabel>(true).Select(l => l.text);
+        Assert.Contains(RaceTimeUtil.FormatTime(ghost.finishTime), rows); // the ghost's row
+        float finish = game.level.track.finishLinePosition;
+        ghost.LoadFrame(ghost.finishTime - 0.02f);
+        Assert.True(ghost.bikePosition.x < finish);
         ghost.LoadFrame(ghost.finishTime);
-        Assert.True(ghost.bikePosition.x > game.level.track.finishLinePosition);
+        Assert.Equal(finish, ghost.bikePosition.x, 1);
         Assert.InRange(ghost.bikePosition.y - game.level.track.GetInterpolatedHeightAt(ghost.bikePosition.x), 0f, 2f);
     }
 

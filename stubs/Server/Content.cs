@@ -7,20 +7,22 @@ namespace LocalServer
 {
     // The content is one folder (default: Content beside the server's program, from stubs/Server/
     // Content), read at start: config.json (the server config), jam-event.json (the current jam
-    // event, which the rounds carry) and game-events.json ({"events":[...]}). File URLs in them are
+    // event, which the rounds carry), game-events.json ({"events":[...]}) and tracks.json (the laps
+    // of the career tracks raced with more than one, {"laps":{NAME:N}}). File URLs in them are
     // paths in the folder, served under content/events/; a game event without dates runs from the
     // start.
     public partial class GameServer
     {
         public string ContentPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "Content");
 
-        JsonObject config, jamEvent;
+        JsonObject config, jamEvent, careerLaps;
         JsonArray gameEvents;
 
         void LoadContent()
         {
             config = ReadContent("config.json") ?? new JsonObject { ["enabled"] = false };
             jamEvent = ReadContent("jam-event.json");
+            careerLaps = ReadContent("tracks.json")?["laps"] as JsonObject;
             if (jamEvent != null) ResolveFiles(jamEvent);
             gameEvents = ReadContent("game-events.json")?["events"] as JsonArray ?? new JsonArray();
             long now = Now();

@@ -14,17 +14,16 @@ namespace LocalServer
         const int placeholderColumns = 150;
         static readonly UnityEngine.Vector2 placeholderScale = new UnityEngine.Vector2(1.33f, 0.0375f / 2f);
 
-        // The career ghost of a placeholder rides the flat track at a steady pace, from the start
-        // (Track.startExtent columns in) over as many laps as any career track has.
+        // The career ghost of a placeholder rides the flat track at a steady pace from the start
+        // (Track.startExtent columns in) to the finish line, over the laps the track is raced with.
         const int ghostStartColumn = 82;
-        const int ghostLaps = 5;
         const float ghostSpeed = 30f;
         const float ghostHeight = 1.2f;
 
         void RegisterTracks()
         {
             // A jam level is a raw track, as a track file of the editor.
-            rawServlets["downloadlevel"] = r => Reply.Bytes(TrackFile(), "application/octet-stream");
+            rawServlets["downloadlevel"] = r => Reply.Bytes(TrackFile(1), "application/octet-stream");
         }
 
         // GET content/tracks[/version-N]/NAME.zip: the packed track with its career ghost (under the
@@ -39,14 +38,14 @@ namespace LocalServer
             if (!m.Success)
                 return null;
             if (m.Groups[2].Value == "track")
-                return Reply.Bytes(TrackFile(), "application/octet-stream");
+                return Reply.Bytes(TrackFile(1), "application/octet-stream");
             int week = int.Parse(m.Groups[1].Value);
             return Reply.Json(new JsonObject { ["name"] = "Premium week " + week, ["laps"] = 1, ["environment"] = environments[week % environments.Length] }, "premium track " + week);
         }
 
-        static byte[] TrackFile()
+        static byte[] TrackFile(int laps)
         {
-            var data = new TrackData { heights = new int[placeholderColumns], scale = placeholderScale, laps = 1, seed = 1 };
+            var data = new TrackData { heights = new int[placeholderColumns], scale = placeholderScale, laps = laps, seed = 1 };
             using (var ms = new MemoryStream())
             {
                 new TrackFormat().Save(data, ms);
@@ -54,15 +53,17 @@ namespace LocalServer
             }
         }
 
-        static byte[] PackedTrack(string name)
+        // A career track of the content's laps (tracks.json; one lap unless listed).
+        byte[] PackedTrack(string name)
         {
+            int laps = (int)(Long(careerLaps, name) ?? 1);
             string zip = Path.GetTempFileName();
             try
             {
                 using (var output = File.Create(zip))
-                using (var track = new MemoryStream(TrackFile()))
+                using (var track = new MemoryStream(TrackFile(laps)))
                     ZipUtil.PackFile(name + ".track", track, output);
-                byte[] ghost = Ghost(name);
+                byte[] ghost = Ghost(name, laps);
                 foreach (var entry in new[] { name + ".replay", name + "_pro1.replay" })
                 {
                     if (!ZipUtil.AppendZip(entry, new MemoryStream(ghost), zip))
@@ -77,12 +78,15 @@ namespace LocalServer
         }
 
         // A replay in the layout ReplayRecorder writes: header, sizes, frame count, then per frame no
-        // events and the frame. Two frames, at the start and the finish: the game moves the ghost
-        // evenly between them. No player information: the game gives the ghost its career opponent.
-        static byte[] Ghost(string name)
+        // events and the frame. Two frames, at the start and at the finish line, where the game's
+        // track puts it: the last column of the last lap (Track.finishLinePosition). The game moves
+        // the ghost evenly between them, and its time is the time that run takes. No player
+        // information: the game gives the ghost its career opponent.
+        static byte[] Ghost(string name, int laps)
         {
-            float lapLength = placeholderColumns * placeholderScale.x;
-            float finishTime = ghostLaps * lapLength / ghostSpeed;
+            float start = ghostStartColumn * placeholderScale.x;
+            float finish = (ghostStartColumn + laps * placeholderColumns - 1) * placeholderScale.x;
+            float finishTime = (finish - start) / ghostSpeed;
             var header = new Replay.Header { trackFilename = name, finishTime = finishTime, primaryScore = RaceTimeUtil.TimeToScore(finishTime) ?? 0 };
             using (var ms = new MemoryStream())
             using (var writer = new BinaryWriter(ms))
@@ -96,7 +100,7 @@ namespace LocalServer
                 foreach (float time in new[] { 0f, finishTime })
                 {
                     frame.timeSinceStart = time;
-                    frame.position = new UnityEngine.Vector2(ghostStartColumn * placeholderScale.x + frame.timeSinceStart * ghostSpeed, ghostHeight);
+                    frame.position = new UnityEngine.Vector2(time == 0f ? start : finish, ghostHeight);
                     frame.flags.isRearWheelContact = frame.flags.isFrontWheelContact = frame.flags.isThrottling = true;
                     writer.Write7BitEncodedInt(0);
                     frame.Write(writer);
