@@ -124,6 +124,25 @@ public class NetTests : OnlineTest
         Assert.True(ServerConnects(user, twitterId: user.GetCredentials<TwitterCredentials>().twitterId));
     }
 
+    // After a Facebook or Twitter sign-in the game copies the provider's picture to the server; the
+    // profile shows it and the player's flag.
+    [Theory]
+    [InlineData("OnClickFacebook")]
+    [InlineData("OnClickTwitter")]
+    public void ASocialSignInsPictureIsCopiedToTheServerAndTheProfileShowsItAndTheFlag(string providerButton)
+    {
+        // Pictures are kept per process by user id, which each test's server gives anew: an earlier test's go.
+        ((System.Collections.IDictionary)typeof(AvatarManager).GetField("cache", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+        StartOnline();
+        SignInFromTopBar(providerButton, "PictureRider");
+        Top<LoginFlowAttach>().SendMessage("OnClickDone");
+        Assert.True(Until(() => Top<PlayerProfilePopup>() != null && PrivateProfile.instance.hasChosenAvatar));
+        var profile = Top<PlayerProfilePopup>();
+        var flag = profile.countryFlag.GetComponent<UITexture>();
+        Assert.True(Until(() => flag.enabled && flag.mainTexture != null));
+        Assert.True(Until(() => profile.picture.mainTexture != null && profile.picture.mainTexture != AvatarManager.defaultAvatar));
+    }
+
     // A new Google Play player, signed in from the top bar, opens the jam from its main menu card
     // (the profile popup the top bar opens after the sign-in closed).
     JamCard SignInAndOpenJam()

@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Net;
 using System.Text;
 using UnityEngine;
 
@@ -57,7 +58,7 @@ namespace Prime31
 
         // The plugin's answer to a request about the signed-in local player itself (its
         // credentials, its user record, the accounts it follows): made from that player, who has
-        // the default picture, no followers and follows nobody. Other requests go to the Twitter API.
+        // a blank picture on this machine, no followers and follows nobody. Other requests go to the Twitter API.
         static Dictionary<string, object> AboutLocalPlayer(string path)
         {
             int q = path.IndexOf('?');
@@ -74,9 +75,27 @@ namespace Prime31
             return new Dictionary<string, object>
             {
                 { "id_str", id }, { "screen_name", LocalPlayer.name },
-                { "profile_image_url", "http://abs.twimg.com/sticky/default_profile_images/default_profile_normal.png" }, { "followers_count", 0L },
+                { "profile_image_url", PictureUrl() + "/profile_images/" + id + "/picture_normal.png" }, { "followers_count", 0L },
             };
         }
+
+        // The local player's picture, served on this machine: a blank placeholder, 48 pixels in
+        // the "_normal" size and 400 in the full one (as Twitter gives them); other paths: 404.
+        static string PictureUrl()
+        {
+            if (s_PictureUrl == null) s_PictureUrl = Loopback.Start("TwitterPictures", (HttpListenerRequest request, out int code, out string type) =>
+            {
+                string prefix = "/profile_images/" + LocalPlayer.NumericId("twitter") + "/picture";
+                string path = request.Url.AbsolutePath;
+                bool normal = path == prefix + "_normal.png";
+                code = normal || path == prefix + ".png" ? 200 : 404;
+                type = code == 200 ? "image/png" : "text/plain; charset=utf-8";
+                return code == 200 ? Loopback.BlankPicture(normal ? 48 : 400, normal ? 48 : 400) : Encoding.UTF8.GetBytes("Not found: " + path);
+            });
+            return s_PictureUrl;
+        }
+
+        static string s_PictureUrl;
 
         static IEnumerator Request(string methodType, string path, Dictionary<string, string> parameters)
         {
