@@ -59,11 +59,14 @@ public abstract class GameTest : IDisposable
 // A test against the server stand-in in this process (loopback), as the player's --local-server.
 public abstract class OnlineTest : GameTest
 {
-    protected readonly LocalServer.GameServer server = new LocalServer.GameServer();
+    protected readonly LocalServer.GameServer server;
+    protected readonly string serverStateFile; // what the server keeps, saved as it goes
     readonly string shippedUrl = Drasania.Net.TNRequestHandler.turbonetUrl;
 
     protected OnlineTest()
     {
+        serverStateFile = Path.Combine(dataRoot, "server.json");
+        server = new LocalServer.GameServer(0, serverStateFile);
         server.Start();
     }
 

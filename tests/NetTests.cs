@@ -143,6 +143,14 @@ public class NetTests : OnlineTest
         Assert.True(Until(() => profile.picture.mainTexture != null && profile.picture.mainTexture != AvatarManager.defaultAvatar));
     }
 
+    [Fact]
+    public void TheCrashScreensReportReachesTheServerWhichKeepsItsText()
+    {
+        StartOnline();
+        Bailout.Bail(new InvalidOperationException("a fault to report"));
+        Assert.True(Until(() => File.Exists(serverStateFile) && File.ReadAllText(serverStateFile).Contains("a fault to report")));
+    }
+
     // A new Google Play player, signed in from the top bar, opens the jam from its main menu card
     // (the profile popup the top bar opens after the sign-in closed).
     JamCard SignInAndOpenJam()

@@ -52,7 +52,8 @@ namespace LocalServer
         public Dictionary<string, Dictionary<string, List<long>>> jamAttempts = new Dictionary<string, Dictionary<string, List<long>>>();
         public List<string> registeredEmails = new List<string>();
         public List<string> powerUsers = new List<string>();
-        public long bugReports;
+        // Each bug report as sent (its JSON data).
+        public List<string> bugReports = new List<string>();
         public long nextId = 1;
 
         static readonly JsonSerializerOptions options = new JsonSerializerOptions { IncludeFields = true, WriteIndented = true };

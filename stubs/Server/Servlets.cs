@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 namespace LocalServer
 {
@@ -70,7 +71,7 @@ namespace LocalServer
                 ["validatestorereceipt"] = r => throw new ServletError("FAILED", "Receipt is not valid (store: " + Str(r.data, "store") + ")"),
                 ["getbetapermission"] = r => new JsonObject { ["task"] = Str(r.data, "task"), ["timeleft"] = 0 },
                 ["poweruserconnected"] = r => { state.powerUsers.Add(Str(r.data, "twitterId") + " " + Str(r.data, "twitterHandle") + " " + Long(r.data, "numFollowers")); return null; },
-                ["sendbugreport"] = r => { state.bugReports++; return null; },
+                ["sendbugreport"] = r => { state.bugReports.Add(r.data.ToJsonString()); return null; },
                 ["pvp/getlevels"] = r => new JsonObject { ["levels"] = new JsonArray() },
                 ["pvp/getchallengeusersettings"] = r => new JsonObject { ["isTauntEnabled"] = r.Me.tauntEnabled },
                 ["pvp/setchallengeusersettings"] = r => { r.Me.tauntEnabled = Bool(r.data, "isTauntEnabled", r.Me.tauntEnabled); return null; },
@@ -100,8 +101,9 @@ namespace LocalServer
             };
         }
 
-        // GET: the server config, the event files of the content folder and the tracks (Tracks.cs).
-        // Nothing else is stored, so other files (flags) are not found.
+        // GET: the server config, the event files of the content folder, the tracks (Tracks.cs),
+        // avatars, and flags: no flag art is had, so each nation's flag is a blank placeholder of the
+        // folder's width (png250px: 250 by 150).
         Reply Get(string path)
         {
             if (path.StartsWith("app/") && path.EndsWith("/config.json"))
@@ -121,8 +123,12 @@ namespace LocalServer
                 var a = Find(size < 0 ? id : id.Substring(0, size));
                 return a != null && a.avatar != null ? Reply.Bytes(a.avatar, "image/png") : Reply.NotFound(path);
             }
+            if (Regex.IsMatch(path, @"^flags/png250px/[^/]+\.png$"))
+                return Reply.Bytes(blankFlag, "image/png");
             return Reply.NotFound(path);
         }
+
+        static readonly byte[] blankFlag = new UnityEngine.Texture2D(250, 150, UnityEngine.TextureFormat.RGBA32, false).EncodeToPNG();
 
         #region Accounts
 
