@@ -52,8 +52,8 @@ namespace LocalServer
         public Dictionary<string, Dictionary<string, List<long>>> jamAttempts = new Dictionary<string, Dictionary<string, List<long>>>();
         public List<string> registeredEmails = new List<string>();
         public List<string> powerUsers = new List<string>();
-        // Each bug report as sent (its JSON data).
-        public List<string> bugReports = new List<string>();
+        // Each bug report as sent (its JSON data); named anew, as older files counted them as bugReports.
+        public List<string> sentBugReports = new List<string>();
         public long nextId = 1;
 
         static readonly JsonSerializerOptions options = new JsonSerializerOptions { IncludeFields = true, WriteIndented = true };

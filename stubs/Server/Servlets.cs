@@ -71,7 +71,7 @@ namespace LocalServer
                 ["validatestorereceipt"] = r => throw new ServletError("FAILED", "Receipt is not valid (store: " + Str(r.data, "store") + ")"),
                 ["getbetapermission"] = r => new JsonObject { ["task"] = Str(r.data, "task"), ["timeleft"] = 0 },
                 ["poweruserconnected"] = r => { state.powerUsers.Add(Str(r.data, "twitterId") + " " + Str(r.data, "twitterHandle") + " " + Long(r.data, "numFollowers")); return null; },
-                ["sendbugreport"] = r => { state.bugReports.Add(r.data.ToJsonString()); return null; },
+                ["sendbugreport"] = r => { state.sentBugReports.Add(r.data.ToJsonString()); return null; },
                 ["pvp/getlevels"] = r => new JsonObject { ["levels"] = new JsonArray() },
                 ["pvp/getchallengeusersettings"] = r => new JsonObject { ["isTauntEnabled"] = r.Me.tauntEnabled },
                 ["pvp/setchallengeusersettings"] = r => { r.Me.tauntEnabled = Bool(r.data, "isTauntEnabled", r.Me.tauntEnabled); return null; },

@@ -42,19 +42,19 @@ public static class Gesture
     public static event TouchHandler onTouchE { add { GestureDetector.Run(); s_Touch += value; } remove { s_Touch -= value; } }
     public static event TouchUpHandler onTouchUpE { add { GestureDetector.Run(); s_TouchUp += value; } remove { s_TouchUp -= value; } }
 
-    internal static void DraggingStart(DragInfo info) { Raise(s_DraggingStart, info); }
-    internal static void Dragging(DragInfo info) { Raise(s_Dragging, info); }
-    internal static void DraggingEnd(DragInfo info) { Raise(s_DraggingEnd, info); }
-    internal static void Pinch(PinchInfo info) { Raise(s_Pinch, info); }
-    internal static void TouchDown(Vector2 pos) { Raise(s_TouchDown, pos); }
-    internal static void Touch(Vector2 pos) { Raise(s_Touch, pos); }
-    internal static void TouchUp(Vector2 pos) { Raise(s_TouchUp, pos); }
+    internal static void DraggingStart(DragInfo info) { Raise(s_DraggingStart, h => ((DraggingStartHandler)h)(info)); }
+    internal static void Dragging(DragInfo info) { Raise(s_Dragging, h => ((DraggingHandler)h)(info)); }
+    internal static void DraggingEnd(DragInfo info) { Raise(s_DraggingEnd, h => ((DraggingEndHandler)h)(info)); }
+    internal static void Pinch(PinchInfo info) { Raise(s_Pinch, h => ((PinchHandler)h)(info)); }
+    internal static void TouchDown(Vector2 pos) { Raise(s_TouchDown, h => ((TouchDownHandler)h)(pos)); }
+    internal static void Touch(Vector2 pos) { Raise(s_Touch, h => ((TouchHandler)h)(pos)); }
+    internal static void TouchUp(Vector2 pos) { Raise(s_TouchUp, h => ((TouchUpHandler)h)(pos)); }
 
-    static void Raise(Delegate handlers, object argument)
+    static void Raise(Delegate handlers, Action<Delegate> call)
     {
         if (handlers == null) return;
         foreach (var listener in handlers.GetInvocationList())
-            if (!(listener.Target is UnityEngine.Object owner) || owner) listener.DynamicInvoke(argument);
+            if (!(listener.Target is UnityEngine.Object owner) || owner) call(listener);
     }
 }
 
