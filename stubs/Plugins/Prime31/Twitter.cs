@@ -57,8 +57,9 @@ namespace Prime31
         }
 
         // The plugin's answer to a request about the signed-in local player itself (its
-        // credentials, its user record, the accounts it follows): made from that player, who has
-        // a blank picture on this machine, no followers and follows nobody. Other requests go to the Twitter API.
+        // credentials, its user record, the accounts it follows): made from that player, who has a
+        // blank picture on this machine, no followers and follows nobody. Other requests go to the
+        // Twitter API.
         static Dictionary<string, object> AboutLocalPlayer(string path)
         {
             int q = path.IndexOf('?');
