@@ -58,14 +58,23 @@ public class DataTests : OnlineTest
     }
 
     [Fact]
-    public void ABossRaceIsRacedOnItsTrackFromTheServer()
+    public void ABossRaceOnItsTrackFromTheServerEndsWithItsGhostOverTheFinishAtTheTimeShown()
     {
         StartToMainMenu(unlockAll: true);
         var boss = (BossItem)MainMenuItemList.instance.GetItem("boss1");
         ((BossCard)boss.card).OnClickPlay();
         RideToTheEndScreen();
 
-        Assert.Equal(boss.trackDesc.boardId.id, GameSystem.instance.currentTrackDescriptor.boardId.id);
+        var game = GameSystem.instance;
+        Assert.Equal(boss.trackDesc.boardId.id, game.currentTrackDescriptor.boardId.id);
+        var ghost = game.replayBikes[0];
+        var rows = MenuSystem.instance.Peek().GetComponentsInChildren<TurboLabel>(true).Select(l => l.text);
+        Assert.Contains(RaceTimeUtil.FormatTime(ghost.finishTime), rows); // the ghost's row
+        float finish = game.level.track.finishLinePosition;
+        ghost.LoadFrame(ghost.finishTime - 0.02f);
+        Assert.True(ghost.bikePosition.x < finish);
+        ghost.LoadFrame(ghost.finishTime);
+        Assert.Equal(finish, ghost.bikePosition.x, 1);
     }
 
     [Fact]

@@ -141,7 +141,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void GetGoldListsTheStoresPacks()
+    public void GetGoldListsTheStoresPacksAtTheirPrices()
     {
         EconomyTests.OpenStore();
         TopBar.instance.ShowGetGold();
@@ -150,6 +150,8 @@ public class MenuTests : GameTest
         var texts = popup.GetComponentsInChildren<TurboLabel>(true).Select(l => l.text).ToArray();
         Assert.Contains(Money.GetGoldString(RealMoneyItems.smallGoldPack.goldAmount), texts);
         Assert.Contains(Money.GetGoldString(RealMoneyItems.largeGoldPack.goldAmount), texts);
+        foreach (var pack in new[] { RealMoneyItems.smallGoldPack, RealMoneyItems.mediumGoldPack, RealMoneyItems.largeGoldPack })
+            Assert.Contains("$" + pack.priceInUSD.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), texts);
     }
 
     [Fact]
