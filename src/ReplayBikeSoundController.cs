@@ -221,7 +221,7 @@ public class ReplayBikeSoundController : MonoBehaviour
 
         float timeStep = Time.fixedDeltaTime;
 
-        TrackMesh track = GameSystem.instance.level.track;
+        TrackMesh track = replayBike.track;
         Vector3 position = replayBike.bikeNode.ragdollBike.ragFrame.position;
 
         // Wheels -----
