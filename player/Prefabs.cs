@@ -83,12 +83,15 @@ public static class Prefabs
             detector.localPosition = new Vector3(0.3f, 7.2f, 0);
             detector.gameObject.AddComponent<Rigidbody>().isKinematic = true;
             detector.gameObject.AddComponent<SphereCollider>().isTrigger = true;
-        });
-        // The bike's animated parts that its ragdoll follows.
-        PrefabContent.Describe<RagdollBike>(r =>
-        {
-            r.frontWheel = child(r, "frontWheel");
-            r.rearWheel = child(r, "rearWheel");
+            // The bike's wheels sit on the bike object (placed at the bike's pivot, a wheel radius below the hubs), a
+            // wheelbase apart; the ragdoll bike poses its wheel bodies from them and moves them while it lies.
+            foreach (var (wheel, x) in new[] { (n.frontWheel, 2f), (n.rearWheel, -2f) })
+            {
+                wheel.parent = n.bikeObject.transform;
+                wheel.localPosition = new Vector3(x, 1.185f, 0);
+            }
+            n.ragdollBike.frontWheel = n.frontWheel;
+            n.ragdollBike.rearWheel = n.rearWheel;
         });
 
         // ---- menus, shops and popups
