@@ -204,6 +204,8 @@ public static class Prefabs
 
         PrefabContent.Describe<TimeAttackMenu>(menu => Rows<TimeAttack.ScrollItem>(menu, new Vector2(1000, 120)));
         PrefabContent.Describe<AchievementsMenu>(menu => Rows<Achievements.ScrollItem>(menu, new Vector2(1000, 160)));
+        // A leaderboard's row template is a LeaderboardItem row.
+        PrefabContent.Describe<LeaderboardPanel>(panel => MenuPart(panel, "itemTemplate").AddComponent<LeaderboardItem>());
 
         // The main menu lays its cards out on a grid of DynamicGridItems.
         PrefabContent.Describe<MainMenuCard>(card => card.gameObject.AddComponent<DynamicGridItem>());

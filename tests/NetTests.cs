@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Threading;
 using Drasania.Net;
 using UnityEngine;
@@ -231,13 +232,14 @@ public class NetTests : OnlineTest
         Assert.True(Until(() => shown.target.activeSelf && !hidden.target.activeSelf));
     }
 
-    // Signs in the local Google Play player with the login the game's silent re-login uses.
-    static User SignIn()
+    // Signs in the local Google Play player (or the Google Play player of that id and name) with the login
+    // the game's silent re-login uses.
+    static User SignIn(string id = null, string name = null)
     {
         GameService.Binding.AuthenticateLocalPlayerSilently();
         Assert.True(Until(() => GameService.Binding.isPlayerAuthenticated));
         var turboNet = TurboNet.instance;
-        var credentials = new GooglePlayCredentials(GameService.Binding.playerIdentifier, GameService.Binding.playerAlias);
+        var credentials = new GooglePlayCredentials(id ?? GameService.Binding.playerIdentifier, name ?? GameService.Binding.playerAlias);
         User user = null;
         var login = new IdProviderLogin<GooglePlayCredentials>("login/googleplay", turboNet.game, turboNet.gameVersion, turboNet.platform,
             credentials, signedIn => user = signedIn, (status, message) => { });
@@ -246,19 +248,25 @@ public class NetTests : OnlineTest
         return user;
     }
 
-    [Fact]
-    public void ANewBestTimeIsSubmittedWithItsReplayAndReadBackFromTheWorldLeaderboard()
+    // The signed-in player's new best time on the track's world board, uploaded with a replay of bytes 7, 1, 2.
+    static void AddScore(BoardId track, float time)
     {
-        User me = SignIn();
-        var track = new BoardId("track-7");
         var ranked = new RankedBoards(rankAllBoards: false);
         ranked.SetBoardRanked(track.id, true);
         string replay = Path.Combine(Application.temporaryCachePath, "run.replay");
         File.WriteAllBytes(replay, new byte[] { 7, 1, 2 });
 
-        var task = TurboNet.instance.AddScore(track.GetBoardIdList(null, null), track.GetBoardNameList("Track 7", null, null),
-            ranked, replay, RaceTimeUtil.TimeToScore(41.25f).Value);
+        var task = TurboNet.instance.AddScore(track.GetBoardIdList(null, null), track.GetBoardNameList("Track", null, null),
+            ranked, replay, RaceTimeUtil.TimeToScore(time).Value);
         Assert.True(Until(() => task.uploaded));
+    }
+
+    [Fact]
+    public void ANewBestTimeIsSubmittedWithItsReplayAndReadBackFromTheWorldLeaderboard()
+    {
+        User me = SignIn();
+        var track = new BoardId("track-7");
+        AddScore(track, 41.25f);
 
         Leaderboard board = null;
         byte[] blob = null;
@@ -269,6 +277,24 @@ public class NetTests : OnlineTest
         Assert.Equal(41.25f, RaceTimeUtil.ScoreToTime(board.GetScore(me.userId).score));
         Assert.Equal(1, board.getBestRank(me.userId));
         Assert.Equal(new byte[] { 7, 1, 2 }, blob);
+    }
+
+    [Fact]
+    public void ATracksLeaderboardListsARowForEachPlayersTime()
+    {
+        StartOnline();
+        Assert.NotNull(TurboNet.instance);
+        FrameLoop.Run(2); // the game's client starts before the players sign in
+        // Three players' times, each better than the one before (the device keeps only an improvement).
+        var track = Divisions.tutorial.tracks[0];
+        var players = new[] { "Ann", "Bob", "Cid" }.Select((name, i) => { var user = SignIn(name, name); AddScore(track.boardId, 42 - i); return user.userId; }).Reverse().ToArray();
+
+        // As a Time Attack row's leaderboard button opens it.
+        var popup = PopupSystem.instance.CreatePopup<LeaderboardPopup>();
+        popup.Init(track, false, true);
+        PopupSystem.instance.Push(popup);
+        Assert.True(Until(() => popup.GetComponentsInChildren<LeaderboardItem>().Length == 3));
+        Assert.Equal(players, popup.GetComponentsInChildren<LeaderboardItem>().Select(row => row.userId));
     }
 
     [Fact]
