@@ -15,6 +15,7 @@ public static class SceneContent
         // the achievement banner shows unlocks made in the menus and at a race's end.
         { Scenes.menuScene, new[] { typeof(Startup), typeof(AchievementNotification) } },
         { Scenes.gameScene, new[] { typeof(GameSystem), typeof(AchievementNotification) } },
+        // The editor's replay bikes keep their rigs only beside a GameSystem (BikeNode.Awake, DustTrail.Awake).
         { Scenes.trackEditor, new[] { typeof(GameSystem), typeof(TrackEditor) } },
         { Scenes.trackPreview, new[] { typeof(TrackPreview) } },
         { Scenes.bailoutScene, new[] { typeof(Bailout) } },

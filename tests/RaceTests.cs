@@ -59,9 +59,9 @@ public class RaceTests : GameTest, IDisposable
     }
 
     // From the main menu: the tutorial race, nose-diving off its first jump (Space with Up and Right
-    // held); once crashed, Space is pressed until the bike is back. Returns where the rider fell and
-    // the race time when the ragdoll lay still.
-    internal static (Vector3 fell, float restTime) RideIntoANoseDive()
+    // held); once crashed, Space is pressed until the bike is back. Returns where the rider fell, the
+    // race time when the ragdoll lay still and where the bike lay then.
+    internal static (Vector3 fell, float restTime, Vector3 bikeLay) RideIntoANoseDive()
     {
         RideCareerRace(() => GameSystem.instance.playerBike.hasCrashed || LogicSystem.instance.raceClock > 1f && SetKeys(true, KeyCode.UpArrow, KeyCode.RightArrow));
         Assert.True(GameSystem.instance.playerBike.hasCrashed);
@@ -69,11 +69,12 @@ public class RaceTests : GameTest, IDisposable
         var bike = GameSystem.instance.playerBike;
         FrameLoop.Run(60); // the ragdoll falls and lies still
         var fell = bike.riderPosition;
+        var bikeLay = bike.bikePosition;
         float rest = LogicSystem.instance.replayTime - Time.fixedDeltaTime;
         Assert.True(FrameLoop.RunUntil(() => SetKeys(FrameLoop.frame % 20 < 10, KeyCode.Space) || !bike.hasCrashed, 600));
         SetKeys(false, KeyCode.Space);
         FrameLoop.Run(2);
-        return (fell, rest);
+        return (fell, rest, bikeLay);
     }
 
     static bool SetKeys(bool down, params KeyCode[] keys)
@@ -86,13 +87,14 @@ public class RaceTests : GameTest, IDisposable
     public void NoseDiveCrashesAndTheBikeRespawnsNearTheCrash()
     {
         StartToMainMenu();
-        var (fell, _) = RideIntoANoseDive();
+        var (fell, _, bikeLay) = RideIntoANoseDive();
 
         var bike = GameSystem.instance.playerBike;
         var logic = LogicSystem.instance;
         Assert.Equal(1, logic.numCrashes);
         Assert.InRange(fell.x - logic.crashPosition.x, 0f, 15f); // the ragdoll went on from the crash
         Assert.InRange(fell.y - GameSystem.instance.level.track.GetInterpolatedHeightAt(fell.x), 0f, 1.5f); // and lies on the ground
+        Assert.InRange(Vector2.Distance(bikeLay, logic.crashPosition), 0f, 8f); // the bike lies where it crashed
         Assert.InRange(bike.bikePosition.x, fell.x, fell.x + 12); // back on the bike just ahead of it
         Assert.InRange(bike.riderPosition.y - bike.bikePosition.y, 3f, 6f); // the rider's body on the bike again
         Assert.Empty(exceptions);

@@ -214,7 +214,7 @@ public class TrackAndReplayTests : GameTest, IDisposable
     public void GhostTakesTheRecordedCrashPose()
     {
         RaceTests.StartToMainMenu();
-        var (fell, restTime) = RaceTests.RideIntoANoseDive(); // lying still a second after the crash
+        var (fell, restTime, _) = RaceTests.RideIntoANoseDive(); // lying still a second after the crash
         RaceTests.RideCareerRace(); // on to the finish
         var ghost = GameSystem.instance.replayBikes.Last(); // the run played again behind the end screen
 
@@ -238,25 +238,36 @@ public class TrackAndReplayTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void EditorTrackTestRiddenTwiceHasItsFirstRunAsAGhost()
+    public void EditorShowsItsTestRidesAndRacesThemAsGhosts()
     {
-        var editor = OpenEditor();
-        editor.menu.title.text = "ride"; // what typing the name into the title box shows
-        float firstRun = 0;
-        for (int run = 0; run < 2; run++)
+        var faults = new List<string>();
+        Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) faults.Add(text + trace); };
+        Application.logMessageReceived += log;
+        try
         {
-            editor.menu.OnClickPlay();
-            Assert.True(FrameLoop.RunUntil(() => GameSystem.hasInstance && GameSystem.instance.isLevelLoaded && !SceneLoader.isLoading, 1000));
-            Assert.Equal(run, GameSystem.instance.replayBikes.Count);
-            if (run == 1) Assert.Equal(firstRun, GameSystem.instance.replayBikes[0].replay.finishTime, 4);
+            var editor = OpenEditor();
+            editor.menu.title.text = "ride"; // what typing the name into the title box shows
+            float firstRun = 0;
+            for (int run = 0; run < 3; run++)
+            {
+                editor.menu.OnClickPlay();
+                Assert.True(FrameLoop.RunUntil(() => GameSystem.hasInstance && GameSystem.instance.isLevelLoaded && !SceneLoader.isLoading, 1000));
+                Assert.Equal(run, GameSystem.instance.replayBikes.Count); // the rides before race as ghosts
+                if (run == 1) Assert.Equal(firstRun, GameSystem.instance.replayBikes[0].replay.finishTime, 4);
 
-            Input.SetKey(KeyCode.Space, true);
-            Assert.True(FrameLoop.RunUntil(() => LogicSystem.instance.isLevelFinished, 3000));
-            Input.SetKey(KeyCode.Space, false);
-            firstRun = LogicSystem.instance.playerTime.Value;
-            TrackEditor.EditTrack(); // back to the editor, as its button in the race does
-            Assert.True(FrameLoop.RunUntil(() => !SceneLoader.isLoading, 500));
-            editor = UnityEngine.Object.FindObjectOfType<TrackEditor>();
+                Input.SetKey(KeyCode.Space, true);
+                Assert.True(FrameLoop.RunUntil(() => LogicSystem.instance.isLevelFinished, 3000));
+                Input.SetKey(KeyCode.Space, false);
+                firstRun = LogicSystem.instance.playerTime.Value;
+                TrackEditor.EditTrack(); // back to the editor, as its button in the race does
+                Assert.True(FrameLoop.RunUntil(() => !SceneLoader.isLoading, 500));
+                FrameLoop.Run(30);
+                editor = UnityEngine.Object.FindObjectOfType<TrackEditor>();
+                // The editor shows each ride's replay and the last ride's autosave, each a bike on its rig.
+                Assert.Equal(run + 2, UnityEngine.Object.FindObjectsOfType<ReplayBike>().Count(b => b.bikeNode != null));
+            }
         }
+        finally { Application.logMessageReceived -= log; }
+        Assert.Empty(faults);
     }
 }
