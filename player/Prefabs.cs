@@ -83,12 +83,15 @@ public static class Prefabs
             detector.localPosition = new Vector3(0.3f, 7.2f, 0);
             detector.gameObject.AddComponent<Rigidbody>().isKinematic = true;
             detector.gameObject.AddComponent<SphereCollider>().isTrigger = true;
-        });
-        // The bike's animated parts that its ragdoll follows.
-        PrefabContent.Describe<RagdollBike>(r =>
-        {
-            r.frontWheel = child(r, "frontWheel");
-            r.rearWheel = child(r, "rearWheel");
+            // The bike's wheels sit on the bike object (placed at the bike's pivot, a wheel radius below the hubs), a
+            // wheelbase apart; the ragdoll bike poses its wheel bodies from them and moves them while it lies.
+            foreach (var (wheel, x) in new[] { (n.frontWheel, 2f), (n.rearWheel, -2f) })
+            {
+                wheel.parent = n.bikeObject.transform;
+                wheel.localPosition = new Vector3(x, 1.185f, 0);
+            }
+            n.ragdollBike.frontWheel = n.frontWheel;
+            n.ragdollBike.rearWheel = n.rearWheel;
         });
 
         // ---- menus, shops and popups
@@ -201,6 +204,8 @@ public static class Prefabs
 
         PrefabContent.Describe<TimeAttackMenu>(menu => Rows<TimeAttack.ScrollItem>(menu, new Vector2(1000, 120)));
         PrefabContent.Describe<AchievementsMenu>(menu => Rows<Achievements.ScrollItem>(menu, new Vector2(1000, 160)));
+        // A leaderboard's row template is a LeaderboardItem row.
+        PrefabContent.Describe<LeaderboardPanel>(panel => MenuPart(panel, "itemTemplate").AddComponent<LeaderboardItem>());
 
         // The main menu lays its cards out on a grid of DynamicGridItems.
         PrefabContent.Describe<MainMenuCard>(card => card.gameObject.AddComponent<DynamicGridItem>());

@@ -78,13 +78,14 @@ public abstract class OnlineTest : GameTest
         base.Dispose();
     }
 
-    // Signs in the local Google Play player with the login the game's silent re-login uses.
-    protected static Drasania.Net.User SignIn()
+    // Signs in the local Google Play player (or the Google Play player of that id and name) with the
+    // login the game's silent re-login uses.
+    protected static Drasania.Net.User SignIn(string id = null, string name = null)
     {
         GameService.Binding.AuthenticateLocalPlayerSilently();
         Xunit.Assert.True(Until(() => GameService.Binding.isPlayerAuthenticated));
         var turboNet = TurboNet.instance;
-        var credentials = new Drasania.Net.GooglePlayCredentials(GameService.Binding.playerIdentifier, GameService.Binding.playerAlias);
+        var credentials = new Drasania.Net.GooglePlayCredentials(id ?? GameService.Binding.playerIdentifier, name ?? GameService.Binding.playerAlias);
         Drasania.Net.User user = null;
         var login = new Drasania.Net.IdProviderLogin<Drasania.Net.GooglePlayCredentials>("login/googleplay", turboNet.game, turboNet.gameVersion,
             turboNet.platform, credentials, signedIn => user = signedIn, (status, message) => { });
