@@ -46,8 +46,19 @@ public static class Prefabs
             UnityEngine.Object.DestroyImmediate(b.soundController.gameObject);
             b.soundController = null;
         });
-        // The end screen's share and replay panel holds a button.
-        PrefabContent.Describe<EndScreenMenu>(m => ((GameObject)Field(m, "shareReplay").GetValue(m)).AddComponent<MenuButton>());
+        // The end screen's share and replay panel holds a button; Continue and Retry press "OnClickNext" and "OnClickRetry";
+        // its animator sits on the menu: the intro gives the rewards, then the XP (which brings the buttons), and ends.
+        // It sets its own navigation button (to the main menu), so it has no back button.
+        PrefabContent.Describe<EndScreenMenu>(m =>
+        {
+            ((GameObject)Field(m, "shareReplay").GetValue(m)).AddComponent<MenuButton>();
+            ((UIButton)Field(m, "continueButton").GetValue(m)).gameObject.AddComponent<MenuButton>().functionName = "Next";
+            ((UIButton)Field(m, "retryButton").GetValue(m)).gameObject.AddComponent<MenuButton>().functionName = "Retry";
+            var animator = m.gameObject.AddComponent<Animator>();
+            Field(m, "transitionAnimator").SetValue(m, animator);
+            PrefabContent.Raises(animator, "", "GiveReward", "GiveXP", "OnAnimationComplete");
+            m.addBackButton = false;
+        });
         // The end screen's result badges are buttons.
         PrefabContent.Describe<ParticipantBadge>(b => b.gameObject.AddComponent<MenuButton>());
         // The track is ground: on the track's layer, its mesh a collider.
@@ -160,9 +171,11 @@ public static class Prefabs
             skins.AddComponent<BikeShopCustomizeGrid>();
         });
 
-        // The top bar's extra buttons: each is pressed as "OnClickExtraButton" with its 1-based slot.
+        // The top bar's extra buttons: each is pressed as "OnClickExtraButton" with its 1-based slot; its navigation
+        // button as "OnClickNavigationButton".
         PrefabContent.Describe<TopBar>(bar =>
         {
+            MenuPart(bar, "navigationButton").AddComponent<MenuButton>().functionName = "NavigationButton";
             var slots = Field(bar, "extraButtons");
             var type = slots.FieldType.GetElementType();
             var buttons = System.Array.CreateInstance(type, 4);
@@ -202,6 +215,25 @@ public static class Prefabs
         PrefabContent.Describe<TimeAttackMenu>(menu => Rows<TimeAttack.ScrollItem>(menu, new Vector2(1000, 120)));
         PrefabContent.Describe<AchievementsMenu>(menu => Rows<Achievements.ScrollItem>(menu, new Vector2(1000, 160)));
 
+        // The main menu has nothing to go back to: no back button.
+        PrefabContent.Describe<MainMenu>(m => m.addBackButton = false);
+        // An alert's buttons are clones of its template, each pressed as "OnClickButton" with its action.
+        PrefabContent.Describe<MessagePopup>(p => ((MenuButton)Field(p, "buttonTemplate").GetValue(p)).functionName = "Button");
+        // The mini shop's offer pages are MiniShopPages (all of them listed); Continue presses "OnClickContinue"; the
+        // tutorial's "After" takes its page away and brings Continue in. It sets its own navigation button (hidden in its
+        // tutorial), so it has no back button.
+        PrefabContent.Describe<MiniShop>(shop =>
+        {
+            var pages = (System.Collections.Generic.List<MiniShopPage>)Field(shop, "allPages").GetValue(shop);
+            foreach (var name in new[] { "nextBikePage", "premiumBikePage", "bikeSkinPage", "riderSkinPage", "rocketsPage", "premiumPage", "shopPage", "starterPackPage", "fullyUpgradePage" })
+                pages.Add(MenuPart(shop, name).AddComponent<MiniShopPage>());
+            var next = ((UIButton)Field(shop, "continueButton").GetValue(shop)).gameObject;
+            next.AddComponent<MenuButton>().functionName = "Continue";
+            var tutorial = (Animator)Field(shop, "tutorialAnimator").GetValue(shop);
+            PrefabContent.Sets(tutorial, "After", MenuPart(shop, "tutorialPage"), false);
+            PrefabContent.Sets(tutorial, "After", next, true);
+            shop.addBackButton = false;
+        });
         // The main menu lays its cards out on a grid of DynamicGridItems.
         PrefabContent.Describe<MainMenuCard>(card => card.gameObject.AddComponent<DynamicGridItem>());
 

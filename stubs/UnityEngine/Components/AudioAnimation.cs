@@ -47,10 +47,12 @@ namespace UnityEngine
     }
 
     // Animation events (PrefabContent.Raises): an animation played raises its events on the next frame,
-    // each a message to the animation's object.
+    // each a message to the animation's object. Objects its clip turns on or off (PrefabContent.Sets)
+    // are set then too, before the events.
     internal static class AnimationEvents
     {
         static readonly List<KeyValuePair<GameObject, string>> s_Due = new List<KeyValuePair<GameObject, string>>();
+        static readonly List<KeyValuePair<GameObject, KeyValuePair<GameObject, bool>>> s_Sets = new List<KeyValuePair<GameObject, KeyValuePair<GameObject, bool>>>();
 
         internal static void Played(Component animation, Dictionary<string, string[]> events, string name)
         {
@@ -59,15 +61,28 @@ namespace UnityEngine
             foreach (var e in raised) s_Due.Add(new KeyValuePair<GameObject, string>(animation.gameObject, e));
         }
 
+        internal static void Played(Animator animator, string name)
+        {
+            Played(animator, animator.m_Events, name);
+            if (animator.m_SetStates == null) return;
+            for (int i = 0; i < animator.m_SetStates.Count; i++)
+                if (animator.m_SetStates[i] == name)
+                    s_Sets.Add(new KeyValuePair<GameObject, KeyValuePair<GameObject, bool>>(animator.gameObject, new KeyValuePair<GameObject, bool>(animator.m_SetObjects[i], animator.m_SetValues[i])));
+        }
+
         internal static void Raise()
         {
+            var sets = s_Sets.ToArray();
+            s_Sets.Clear();
+            foreach (var s in sets)
+                if (s.Key != null && s.Key.activeInHierarchy && s.Value.Key != null) s.Value.Key.SetActive(s.Value.Value);
             var due = s_Due.ToArray();
             s_Due.Clear();
             foreach (var e in due)
                 if (e.Key != null && e.Key.activeInHierarchy) e.Key.SendMessage(e.Value, SendMessageOptions.DontRequireReceiver);
         }
 
-        internal static void Clear() { s_Due.Clear(); }
+        internal static void Clear() { s_Due.Clear(); s_Sets.Clear(); }
     }
 
     // Legacy animation: clips and states are kept, Play marks states as playing; nothing advances.
@@ -157,6 +172,9 @@ namespace UnityEngine
     public sealed class Animator : Behaviour
     {
         internal Dictionary<string, string[]> m_Events;
+        internal List<string> m_SetStates;          // per entry: a state or trigger, the object its clip sets, on or off
+        internal List<GameObject> m_SetObjects;     // (a list, so a copy of the prefab sets its own objects)
+        internal List<bool> m_SetValues;
         Dictionary<int, object> m_Params;
         int m_ParamsOwner;
         Dictionary<int, AnimatorStateInfo> m_States;
@@ -187,8 +205,8 @@ namespace UnityEngine
         public void SetFloat(string name, float value) { Params[StringToHash(name)] = value; }
         public float GetFloat(string name) { return Get<float>(StringToHash(name)); }
         public float GetFloat(int id) { return Get<float>(id); }
-        public void SetTrigger(string name) { Params[StringToHash(name)] = true; AnimationEvents.Played(this, m_Events, name); }
-        internal void Enabled() { AnimationEvents.Played(this, m_Events, ""); }
+        public void SetTrigger(string name) { Params[StringToHash(name)] = true; AnimationEvents.Played(this, name); }
+        internal void Enabled() { AnimationEvents.Played(this, ""); }
 
         public void Play(string stateName) { Play(stateName, -1, float.NegativeInfinity); }
         public void Play(string stateName, int layer) { Play(stateName, layer, float.NegativeInfinity); }
@@ -199,7 +217,7 @@ namespace UnityEngine
             int dot = name.LastIndexOf('.');
             if (name.StartsWith("Base Layer.", StringComparison.Ordinal)) name = name.Substring(dot + 1);
             States[layer] = new AnimatorStateInfo { m_Name = name, m_Layer = layer, m_Time = float.IsInfinity(normalizedTime) || float.IsNaN(normalizedTime) ? 1f : normalizedTime };
-            AnimationEvents.Played(this, m_Events, name);
+            AnimationEvents.Played(this, name);
         }
         public void Play(int stateNameHash) { Play(stateNameHash, -1, float.NegativeInfinity); }
         public void Play(int stateNameHash, int layer, float normalizedTime)

@@ -51,6 +51,14 @@ namespace UnityEngine
             (animator.m_Events ?? (animator.m_Events = new Dictionary<string, string[]>()))[name] = events;
         }
 
+        // An animation the game plays turns an object of its prefab on or off (its clip's active curve), with its events.
+        public static void Sets(Animator animator, string name, GameObject target, bool active)
+        {
+            (animator.m_SetStates ?? (animator.m_SetStates = new List<string>())).Add(name);
+            (animator.m_SetObjects ?? (animator.m_SetObjects = new List<GameObject>())).Add(target);
+            (animator.m_SetValues ?? (animator.m_SetValues = new List<bool>())).Add(active);
+        }
+
         internal static Type ClassOf(string prefabName)
         {
             Type t;
