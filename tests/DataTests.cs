@@ -13,6 +13,8 @@ public class DataTests : OnlineTest
 
     public DataTests()
     {
+        Wallet.walletPath = null; // kept per process: found anew in this test's folder
+        PublicProfile.GetMe().Wipe(); // kept per process too (the bike an earlier test bought): a new player's
         Application.logMessageReceived += OnLog;
     }
 
@@ -91,6 +93,50 @@ public class DataTests : OnlineTest
 
         Assert.Equal(GameSystem.GameMode.ReplayAttack, GameSystem.instance.gameMode);
         Assert.Equal(week.trackInfo.trackDesc.boardId.id, GameSystem.instance.currentTrackDescriptor.boardId.id);
+    }
+
+    // The tutorial's five tracks and division 1's first two, each gone on from by the end screen's Continue (shown once
+    // its intro has given the XP), a follow-up's and the mini shop's Continue; in the mini shop's tutorial Continue comes
+    // only once the highlighted upgrade is bought.
+    [Fact]
+    public void TheTutorialAndDivisionOnesFirstTracksGoOnByTheEndScreenAndTheMiniShop()
+    {
+        StartToMainMenu();
+        var tracks = new List<string>();
+        for (int race = 0; race < 7; race++)
+        {
+            if (IsMainMenuUp)   // first, and after the tutorial (its card goes)
+            {
+                FrameLoop.Run(200);
+                UnityEngine.Object.FindObjectsOfType<DivisionCard>().Single(c => c.divisionItem.division == Divisions.instance.currentDivision).OnClickPlay();
+            }
+            RideToTheEndScreen();
+            tracks.Add(GameSystem.instance.currentTrackDescriptor.name);
+            var logic = LogicSystem.instance;
+            var next = RaceTests.Part<UIButton>(MenuSystem.instance.Peek(), "continueButton");
+            Assert.True(FrameLoop.RunUntil(() => next.gameObject.activeInHierarchy && !MenuSystem.instance.IsTransitioning(), 1200));
+            RaceTests.Press(next);
+            FrameLoop.Run(120);
+            if (MenuSystem.instance.Peek() is FollowUpMenu) { RaceTests.Press(RaceTests.Part<MenuButton>(MenuSystem.instance.Peek(), "continueButton")); FrameLoop.Run(120); }
+            if (MenuSystem.instance.Peek() is MiniShop shop)
+            {
+                next = RaceTests.Part<UIButton>(shop, "continueButton");
+                Assert.Equal(race == 2, !next.gameObject.activeSelf);   // the tutorial's: Continue comes once it is done
+                if (race == 2)
+                {
+                    Assert.Equal(90, Wallet.instance.GetBalance(Currency.Cash));
+                    RaceTests.Press(RaceTests.Part<BikeShopItem>(shop, "currentBike").pedal.upgradeButton);
+                    FrameLoop.Run(2);
+                    Assert.Equal(40, Wallet.instance.GetBalance(Currency.Cash));
+                    Assert.True(next.gameObject.activeSelf);
+                }
+                RaceTests.Press(next);
+            }
+            Assert.True(Until(() => (logic == null || !logic.isLevelFinished) && !SceneLoader.isLoading, 30));   // on to the next track, or the menu
+        }
+        Assert.Equal(new[] { "Tutorial 1", "Tutorial 2", "Tutorial 3", "Tutorial 4", "Tutorial 5", "Track 1-1", "Track 1-2" }, tracks);
+        Assert.True(GameProgress.instance.progress.tutorial.hasCompletedMiniShopTutorial);
+        Assert.Empty(exceptions);
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -76,6 +77,20 @@ public class RaceTests : GameTest, IDisposable
         return (fell, rest);
     }
 
+    // A button pressed as NGUI does: the press, then the click (a MenuButton takes one click per press).
+    internal static void Press(Component button)
+    {
+        UICamera.Notify(button.gameObject, "OnPress", true);
+        UICamera.Notify(button.gameObject, "OnClick", null);
+    }
+
+    // A part of a menu's prefab, by its field.
+    internal static T Part<T>(object menu, string field)
+    {
+        for (var t = menu.GetType(); ; t = t.BaseType)
+            if (t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) is FieldInfo f) return (T)f.GetValue(menu);
+    }
+
     static bool SetKeys(bool down, params KeyCode[] keys)
     {
         foreach (var k in keys) Input.SetKey(k, down);
@@ -131,6 +146,50 @@ public class RaceTests : GameTest, IDisposable
         TopBar.instance.OnClickResetPlayback(); // the playback bar's restart
         FrameLoop.Run(1);
         Assert.InRange(logic.replayTime, 0f, 0.05f);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void TheEndScreensTopBarButtonGoesToTheMainMenuWhichHasNone()
+    {
+        StartToMainMenu();
+        RideCareerRace();
+        FrameLoop.Run(60);
+        var navigation = Part<GameObject>(TopBar.instance, "navigationButton");
+        Assert.True(navigation.activeInHierarchy);
+        Press(navigation.transform);
+        Assert.True(FrameLoop.RunUntil(() => IsMainMenuUp && !SceneLoader.isLoading, 1000));
+        FrameLoop.Run(60);
+        Assert.False(GameSystem.hasInstance);
+        Assert.False(Part<GameObject>(TopBar.instance, "navigationButton").activeSelf);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void LeavingARaceAsksFirstNoStaysAndYesLeaves()
+    {
+        StartToMainMenu();
+        RideCareerRace(() => LogicSystem.instance.raceClock > 1f);
+        foreach (var answer in new[] { "No", "Yes" })
+        {
+            SetKeys(true, KeyCode.P);
+            FrameLoop.Step();
+            SetKeys(false, KeyCode.P);
+            Assert.True(FrameLoop.RunUntil(() => MenuSystem.instance.Peek() is PauseMenu && !MenuSystem.instance.IsTransitioning(), 120));
+            Press(Part<MenuButton>(MenuSystem.instance.Peek(), "exitButton"));
+            FrameLoop.Run(60);
+            var alert = Assert.IsType<MessagePopup>(PopupSystem.instance.Peek());
+            Press(alert.GetComponentsInChildren<MessagePopupButton>().Single(b => b.label.text == answer));
+            FrameLoop.Run(60);
+            Assert.True(PopupSystem.instance.IsEmpty());
+            if (answer == "Yes") break;
+            Assert.IsType<PauseMenu>(MenuSystem.instance.Peek());   // still in the race
+            Press(Part<MenuButton>(MenuSystem.instance.Peek(), "resumeButton"));
+            FrameLoop.Run(60);
+            Assert.False(GameSystem.instance.isPaused);
+        }
+        Assert.True(FrameLoop.RunUntil(() => IsMainMenuUp && !SceneLoader.isLoading, 1000));
+        Assert.False(GameSystem.hasInstance);
         Assert.Empty(exceptions);
     }
 }
