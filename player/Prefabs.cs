@@ -219,9 +219,9 @@ public static class Prefabs
         PrefabContent.Describe<MainMenu>(m => m.addBackButton = false);
         // An alert's buttons are clones of its template, each pressed as "OnClickButton" with its action.
         PrefabContent.Describe<MessagePopup>(p => ((MenuButton)Field(p, "buttonTemplate").GetValue(p)).functionName = "Button");
-        // The mini shop's offer pages are MiniShopPages (all of them listed); Continue presses "OnClickContinue"; the
-        // tutorial's "After" takes its page away and brings Continue in. It sets its own navigation button (hidden in its
-        // tutorial), so it has no back button.
+        // The mini shop's offer pages are MiniShopPages (all of them listed); Continue and the rockets' Buy press
+        // "OnClickContinue" and "OnClickBuyRockets"; the tutorial's "After" takes its page away and brings Continue in.
+        // It sets its own navigation button (hidden in its tutorial), so it has no back button.
         PrefabContent.Describe<MiniShop>(shop =>
         {
             var pages = (System.Collections.Generic.List<MiniShopPage>)Field(shop, "allPages").GetValue(shop);
@@ -229,6 +229,7 @@ public static class Prefabs
                 pages.Add(MenuPart(shop, name).AddComponent<MiniShopPage>());
             var next = ((UIButton)Field(shop, "continueButton").GetValue(shop)).gameObject;
             next.AddComponent<MenuButton>().functionName = "Continue";
+            ((UIButton)Field(shop, "buyRocketsButton").GetValue(shop)).gameObject.AddComponent<MenuButton>().functionName = "BuyRockets";
             var tutorial = (Animator)Field(shop, "tutorialAnimator").GetValue(shop);
             PrefabContent.Sets(tutorial, "After", MenuPart(shop, "tutorialPage"), false);
             PrefabContent.Sets(tutorial, "After", next, true);
