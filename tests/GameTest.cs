@@ -59,11 +59,14 @@ public abstract class GameTest : IDisposable
 // A test against the server stand-in in this process (loopback), as the player's --local-server.
 public abstract class OnlineTest : GameTest
 {
-    protected readonly LocalServer.GameServer server = new LocalServer.GameServer();
+    protected readonly LocalServer.GameServer server;
+    protected readonly string serverStateFile; // what the server keeps, saved as it goes
     readonly string shippedUrl = Drasania.Net.TNRequestHandler.turbonetUrl;
 
     protected OnlineTest()
     {
+        serverStateFile = Path.Combine(dataRoot, "server.json");
+        server = new LocalServer.GameServer(0, serverStateFile);
         server.Start();
     }
 
@@ -73,6 +76,21 @@ public abstract class OnlineTest : GameTest
         LocalHosts.Map("graph.facebook.com", null);
         Drasania.Net.TNRequestHandler.turbonetUrl = shippedUrl;
         base.Dispose();
+    }
+
+    // Signs in the local Google Play player with the login the game's silent re-login uses.
+    protected static Drasania.Net.User SignIn()
+    {
+        GameService.Binding.AuthenticateLocalPlayerSilently();
+        Xunit.Assert.True(Until(() => GameService.Binding.isPlayerAuthenticated));
+        var turboNet = TurboNet.instance;
+        var credentials = new Drasania.Net.GooglePlayCredentials(GameService.Binding.playerIdentifier, GameService.Binding.playerAlias);
+        Drasania.Net.User user = null;
+        var login = new Drasania.Net.IdProviderLogin<Drasania.Net.GooglePlayCredentials>("login/googleplay", turboNet.game, turboNet.gameVersion,
+            turboNet.platform, credentials, signedIn => user = signedIn, (status, message) => { });
+        Xunit.Assert.True(Until(() => { login.Poll(); return user != null; }));
+        turboNet.ConnectUser(user);
+        return user;
     }
 
     // Runs frames until the condition holds (the replies come in on the server's own threads).
