@@ -2,10 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
-// A career race from the main menu to the end screen (J5-J8, J11), as a new player rides it.
+// A career race from the main menu to the end screen, as a new player rides it.
 public class RaceTests : GameTest, IDisposable
 {
     readonly List<string> exceptions = new List<string>();
@@ -59,9 +60,9 @@ public class RaceTests : GameTest, IDisposable
     }
 
     // From the main menu: the tutorial race, nose-diving off its first jump (Space with Up and Right
-    // held); once crashed, Space is pressed until the bike is back. Returns where the rider fell and
-    // the race time when the ragdoll lay still.
-    internal static (Vector3 fell, float restTime) RideIntoANoseDive()
+    // held); once crashed, Space is pressed until the bike is back. Returns where the rider fell, the
+    // race time when the ragdoll lay still and where the bike lay then.
+    internal static (Vector3 fell, float restTime, Vector3 bikeLay) RideIntoANoseDive()
     {
         RideCareerRace(() => GameSystem.instance.playerBike.hasCrashed || LogicSystem.instance.raceClock > 1f && SetKeys(true, KeyCode.UpArrow, KeyCode.RightArrow));
         Assert.True(GameSystem.instance.playerBike.hasCrashed);
@@ -69,11 +70,26 @@ public class RaceTests : GameTest, IDisposable
         var bike = GameSystem.instance.playerBike;
         FrameLoop.Run(60); // the ragdoll falls and lies still
         var fell = bike.riderPosition;
+        var bikeLay = bike.bikePosition;
         float rest = LogicSystem.instance.replayTime - Time.fixedDeltaTime;
         Assert.True(FrameLoop.RunUntil(() => SetKeys(FrameLoop.frame % 20 < 10, KeyCode.Space) || !bike.hasCrashed, 600));
         SetKeys(false, KeyCode.Space);
         FrameLoop.Run(2);
-        return (fell, rest);
+        return (fell, rest, bikeLay);
+    }
+
+    // A button pressed as NGUI does: the press, then the click (a MenuButton takes one click per press).
+    internal static void Press(Component button)
+    {
+        UICamera.Notify(button.gameObject, "OnPress", true);
+        UICamera.Notify(button.gameObject, "OnClick", null);
+    }
+
+    // A part of a menu's prefab, by its field.
+    internal static T Part<T>(object menu, string field)
+    {
+        for (var t = menu.GetType(); ; t = t.BaseType)
+            if (t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) is FieldInfo f) return (T)f.GetValue(menu);
     }
 
     static bool SetKeys(bool down, params KeyCode[] keys)
@@ -86,13 +102,14 @@ public class RaceTests : GameTest, IDisposable
     public void NoseDiveCrashesAndTheBikeRespawnsNearTheCrash()
     {
         StartToMainMenu();
-        var (fell, _) = RideIntoANoseDive();
+        var (fell, _, bikeLay) = RideIntoANoseDive();
 
         var bike = GameSystem.instance.playerBike;
         var logic = LogicSystem.instance;
         Assert.Equal(1, logic.numCrashes);
         Assert.InRange(fell.x - logic.crashPosition.x, 0f, 15f); // the ragdoll went on from the crash
         Assert.InRange(fell.y - GameSystem.instance.level.track.GetInterpolatedHeightAt(fell.x), 0f, 1.5f); // and lies on the ground
+        Assert.InRange(Vector2.Distance(bikeLay, logic.crashPosition), 0f, 8f); // the bike lies where it crashed
         Assert.InRange(bike.bikePosition.x, fell.x, fell.x + 12); // back on the bike just ahead of it
         Assert.InRange(bike.riderPosition.y - bike.bikePosition.y, 3f, 6f); // the rider's body on the bike again
         Assert.Empty(exceptions);
@@ -103,7 +120,7 @@ public class RaceTests : GameTest, IDisposable
     {
         StartToMainMenu();
         long cash = Wallet.instance.GetBalance(Currency.Cash), xp = PublicProfile.GetMe().progression.experience;
-        var path = RideCareerRace();
+        RideCareerRace();
 
         Assert.Empty(exceptions);
         var logic = LogicSystem.instance;
@@ -113,16 +130,8 @@ public class RaceTests : GameTest, IDisposable
         Assert.Equal(cash + 30, Wallet.instance.GetBalance(Currency.Cash));
         Assert.Equal(xp + 200, PublicProfile.GetMe().progression.experience);
 
-        var saved = Directory.GetFiles(Paths.UserReplaysPath, "*.replay").Single();
-        var replay = new Replay();
-        replay.LoadFromStream(GameSystem.ReadReplayBlobFile(saved));
-        Assert.Equal(logic.playerTime.Value, replay.finishTime, 3);
-
-        // Behind the end screen the run plays again from its start, as it was ridden.
+        // Behind the end screen the run plays again (its frames: TrackAndReplayTests).
         Assert.True(GameSystem.instance.isReplayingRace);
-        FrameLoop.Run(120);
-        var ghost = GameSystem.instance.replayBikes.Last();
-        Assert.Equal(path[logic.replayTime - Time.fixedDeltaTime].x, ghost.bikePosition.x, 2);
 
         MenuSystem.instance.Peek().SendMessage("OnClickShowPlayback");
         FrameLoop.Run(10);
@@ -131,6 +140,50 @@ public class RaceTests : GameTest, IDisposable
         TopBar.instance.OnClickResetPlayback(); // the playback bar's restart
         FrameLoop.Run(1);
         Assert.InRange(logic.replayTime, 0f, 0.05f);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void TheEndScreensTopBarButtonGoesToTheMainMenuWhichHasNone()
+    {
+        StartToMainMenu();
+        RideCareerRace();
+        FrameLoop.Run(60);
+        var navigation = Part<GameObject>(TopBar.instance, "navigationButton");
+        Assert.True(navigation.activeInHierarchy);
+        Press(navigation.transform);
+        Assert.True(FrameLoop.RunUntil(() => IsMainMenuUp && !SceneLoader.isLoading, 1000));
+        FrameLoop.Run(60);
+        Assert.False(GameSystem.hasInstance);
+        Assert.False(Part<GameObject>(TopBar.instance, "navigationButton").activeSelf);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void LeavingARaceAsksFirstNoStaysAndYesLeaves()
+    {
+        StartToMainMenu();
+        RideCareerRace(() => LogicSystem.instance.raceClock > 1f);
+        foreach (var answer in new[] { "No", "Yes" })
+        {
+            SetKeys(true, KeyCode.P);
+            FrameLoop.Step();
+            SetKeys(false, KeyCode.P);
+            Assert.True(FrameLoop.RunUntil(() => MenuSystem.instance.Peek() is PauseMenu && !MenuSystem.instance.IsTransitioning(), 120));
+            Press(Part<MenuButton>(MenuSystem.instance.Peek(), "exitButton"));
+            FrameLoop.Run(60);
+            var alert = Assert.IsType<MessagePopup>(PopupSystem.instance.Peek());
+            Press(alert.GetComponentsInChildren<MessagePopupButton>().Single(b => b.label.text == answer));
+            FrameLoop.Run(60);
+            Assert.True(PopupSystem.instance.IsEmpty());
+            if (answer == "Yes") break;
+            Assert.IsType<PauseMenu>(MenuSystem.instance.Peek());   // still in the race
+            Press(Part<MenuButton>(MenuSystem.instance.Peek(), "resumeButton"));
+            FrameLoop.Run(60);
+            Assert.False(GameSystem.instance.isPaused);
+        }
+        Assert.True(FrameLoop.RunUntil(() => IsMainMenuUp && !SceneLoader.isLoading, 1000));
+        Assert.False(GameSystem.hasInstance);
         Assert.Empty(exceptions);
     }
 }

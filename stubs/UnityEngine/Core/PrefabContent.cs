@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine): plain replacement so the game's code runs; not Unity's code.
-// The hook for the host's one description of prefab content (PLAN point 3): what a prefab would hold
+// The hook for the host's one description of prefab content: what a prefab would hold
 // beyond blank content and the game's code reads. The host (player/) fills it; the engine applies it.
 using System;
 using System.Collections.Generic;
@@ -49,6 +49,14 @@ namespace UnityEngine
         public static void Raises(Animator animator, string name, params string[] events)
         {
             (animator.m_Events ?? (animator.m_Events = new Dictionary<string, string[]>()))[name] = events;
+        }
+
+        // An animation the game plays turns an object of its prefab on or off (its clip's active curve), with its events.
+        public static void Sets(Animator animator, string name, GameObject target, bool active)
+        {
+            (animator.m_SetStates ?? (animator.m_SetStates = new List<string>())).Add(name);
+            (animator.m_SetObjects ?? (animator.m_SetObjects = new List<GameObject>())).Add(target);
+            (animator.m_SetValues ?? (animator.m_SetValues = new List<bool>())).Add(active);
         }
 
         internal static Type ClassOf(string prefabName)
