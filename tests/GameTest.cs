@@ -50,6 +50,12 @@ public abstract class GameTest : IDisposable
         typeof(PublicProfile).GetField("myself", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
         Wallet.walletPath = null;
         typeof(Startup).GetProperty("initialized").SetValue(null, false);
+        typeof(TimeUtil).GetField("isSyncedThisSession", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+        foreach (var kept in new[] { "cache", "cacheKeys" }) // the pictures, by user id
+        {
+            var pictures = typeof(AvatarManager).GetField(kept, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            pictures.GetType().GetMethod("Clear").Invoke(pictures, null);
+        }
     }
 
     protected static bool IsMainMenuUp

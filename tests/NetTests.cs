@@ -133,12 +133,7 @@ public class NetTests : OnlineTest
     [InlineData("OnClickTwitter")]
     public void ASocialSignInsPictureIsCopiedToTheServerAndTheProfileShowsItAndTheFlag(string providerButton)
     {
-        // Pictures are kept per process by user id, which each test's server gives anew: an earlier test's go.
-        foreach (var kept in new[] { "cache", "cacheKeys" })
-        {
-            var pictures = typeof(AvatarManager).GetField(kept, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-            pictures.GetType().GetMethod("Clear").Invoke(pictures, null);
-        }
+        AsANewProcess(); // pictures are kept by user id, which each test's server gives anew
         StartOnline();
         SignInFromTopBar(providerButton, "PictureRider");
         Top<LoginFlowAttach>().SendMessage("OnClickDone");
@@ -442,10 +437,9 @@ public class NetTests : OnlineTest
     [Fact]
     public void StarterPackPremiumAndRestoreComeBackUnpaidFromTheStore()
     {
-        typeof(TimeUtil).GetField("isSyncedThisSession", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false); // a new run
+        AsANewProcess();
         StartOnline();
-        Assert.True(Until(() => TimeUtil.serverTimeAccurate != null));
-        EconomyTests.OpenStore(); // as Startup does once a process
+        Assert.True(Until(() => TimeUtil.serverTimeAccurate != null && Purchases.instance.isInitialized));
 
         StarterPackPopup.Show(RealMoneyItems.starterPackRegular).SendMessage("OnClickBuy", new MenuButton.ClickEvent(new System.Collections.Generic.List<string>()));
         Assert.Equal(Language.GetTranslatedText("PURCHASES_ERROR_TITLE"), Top<MessagePopup>().message);
