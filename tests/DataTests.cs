@@ -118,6 +118,7 @@ public class DataTests : OnlineTest
             }
             RideToTheEndScreen();
             tracks.Add(GameSystem.instance.currentTrackDescriptor.name);
+            Assert.NotNull(TurboNet.instance.GetLocalScores().GetScore(GameSystem.instance.currentTrackDescriptor.boardId.id)); // kept as a best time
             var logic = LogicSystem.instance;
             var next = RaceTests.Part<UIButton>(MenuSystem.instance.Peek(), "continueButton");
             Assert.True(FrameLoop.RunUntil(() => next.gameObject.activeInHierarchy && !MenuSystem.instance.IsTransitioning(), 1200));

@@ -10,8 +10,9 @@ namespace LocalServer
 {
     public partial class GameServer
     {
-        // One lap of a placeholder: a flat height map at the scale the track editor gives new tracks.
-        const int placeholderColumns = 150;
+        // One lap of a placeholder: a flat height map at the scale the track editor gives new tracks, long enough that a
+        // run on the career's fastest bike (all its pedal upgrades) takes over the 6 s under which the game keeps no time.
+        const int placeholderColumns = 300;
         static readonly UnityEngine.Vector2 placeholderScale = new UnityEngine.Vector2(1.33f, 0.0375f / 2f);
 
         // The career ghost of a placeholder rides the flat track at a steady pace from the start
