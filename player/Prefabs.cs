@@ -46,6 +46,27 @@ public static class Prefabs
             UnityEngine.Object.DestroyImmediate(b.soundController.gameObject);
             b.soundController = null;
         });
+        // The race's touch buttons: under the HUD's race-buttons root, in its touch controller, each a TouchControllerButton
+        // of its kind; the HUD's own pedal, restart, up and down (both layouts), backflip and rocket buttons, then one for each other kind.
+        PrefabContent.Describe<HUD>(hud =>
+        {
+            var root = MenuPart(hud, "raceButtonsRoot").transform;
+            root.SetParent(hud.touchController.transform, false);
+            var buttons = new System.Collections.Generic.List<TouchControllerButton>();
+            void Add(GameObject button, TouchController.Button kind)
+            {
+                button.transform.SetParent(root, false);
+                buttons.Add(button.AddComponent<TouchControllerButton>());
+                buttons[buttons.Count - 1].button = kind;
+            }
+            foreach (var (name, kind) in new[] { ("pedalButton", TouchController.Button.Throttle), ("restartButton", TouchController.Button.Restart),
+                ("upButtonVertical", TouchController.Button.Up), ("upButtonDiagonal", TouchController.Button.Up), ("downButtonVertical", TouchController.Button.Down),
+                ("downButtonDiagonal", TouchController.Button.Down), ("backflipButton", TouchController.Button.Left), ("rocketButton", TouchController.Button.Rocket) })
+                Add(MenuPart(hud, name), kind);
+            foreach (TouchController.Button kind in Enum.GetValues(typeof(TouchController.Button)))
+                if (!buttons.Any(b => b.button == kind)) Add(new GameObject(kind + "Button"), kind);
+            hud.touchController.buttons = buttons.ToArray();
+        });
         // The end screen's share and replay panel holds a button; Continue and Retry press "OnClickNext" and "OnClickRetry";
         // its animator sits on the menu: the intro gives the rewards, then the XP (which brings the buttons), and ends.
         // It sets its own navigation button (to the main menu), so it has no back button.
@@ -134,6 +155,17 @@ public static class Prefabs
             Field(scroll, "arrangement").SetValue(scroll, UIGrid.Arrangement.Vertical);
             MenuPart(scroll, "itemTemplate").AddComponent<T>();
         }
+
+        // The menu system's camera sits on its own object, the menus' UI root, which the menu stack turns off while it is empty
+        // (off from the start, as the stack's Awake leaves it) and on at a push: IsActive is whether a menu is up.
+        PrefabContent.Describe<MenuSystem>(m =>
+        {
+            m.gameObject.AddComponent<UIRoot>();
+            var stack = m.GetComponent<MenuStack>();
+            UnityEngine.Object.DestroyImmediate(stack.menuCamera.gameObject);
+            stack.menuCamera = m.gameObject.AddComponent<UICamera>();
+            m.gameObject.SetActive(false);
+        });
 
         PrefabContent.Carries("BikeShop", typeof(BikeShopMenu));
         PrefabContent.Carries("RiderShop", typeof(RiderShopMenu));
@@ -286,6 +318,8 @@ public static class Prefabs
             var atlases = new UIAtlas[7];   // one per bike, bike1 to bike7
             for (int i = 0; i < atlases.Length; i++) atlases[i] = NGUITools.AddChild<UIAtlas>(popup.gameObject);
             Field(popup, "bikeAtlases").SetValue(popup, atlases);
+            // The reward's title counts a premium player's cash up to the total when played.
+            ((TurboLabel)Field(popup, "rocketOrMoneyTitleLabel").GetValue(popup)).gameObject.AddComponent<TweenAmountLabel>().enabled = false;
             foreach (var name in new[] { "bikeSkinGrid", "riderSkinGrid" })   // three skin buttons each
             {
                 var grid = Field(popup, name).GetValue(popup);

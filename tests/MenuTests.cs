@@ -185,6 +185,18 @@ public class MenuTests : GameTest
         Assert.True(PopupSystem.instance.IsEmpty());
     }
 
+    // A premium player's level-up pays the level's cash and half again: the reward's title counts up to the total.
+    [Fact]
+    public void APremiumPlayersLevelUpCountsItsCashUpToTheTotal()
+    {
+        DateTime now = TimeUtil.serverTimeIfAvailable;
+        Wallet.instance.GiveSubscription("premium", now.AddDays(-1), now.AddDays(6), "special offer");
+        var popup = LevelUpPopup.Show();
+        popup.Init(2);
+        FrameLoop.Run(120);
+        Assert.Contains(Language.GetTranslatedText("POPUP_LEVELUP_CASHREWARDTITLE", LevelRewards.Get(2).totalCash), Texts(popup));
+    }
+
     // The main menu jumps to each card it removes or unlocks; a card it could not find on its grid
     // left it animating for good, and no card answered.
     [Fact]

@@ -186,4 +186,37 @@ public class RaceTests : GameTest, IDisposable
         Assert.False(GameSystem.hasInstance);
         Assert.Empty(exceptions);
     }
+
+    // A phone player's race: holding the HUD's pedal button rides as Space does; its pause button, and the back key,
+    // pause the race with the pause menu.
+    [Fact]
+    public void TheHudsPedalRidesAndItsPauseButtonAndTheBackKeyPauseTheRace()
+    {
+        StartToMainMenu();
+        RideCareerRace(() => true);
+        var game = GameSystem.instance;
+        var logic = LogicSystem.instance;
+        GameObject Button(TouchController.Button kind) => game.hud.touchController.buttons.First(b => b.button == kind).gameObject;
+        float start = game.playerBike.bikePosition.x;
+        UICamera.Notify(Button(TouchController.Button.Throttle), "OnPress", true);
+        Assert.True(FrameLoop.RunUntil(() => logic.raceClock > 2f, 600));
+        UICamera.Notify(Button(TouchController.Button.Throttle), "OnPress", false);
+        Assert.InRange(game.playerBike.bikePosition.x - start, 20f, 100f);
+        foreach (var pause in new Action[]
+        {
+            () => { UICamera.Notify(Button(TouchController.Button.Pause), "OnPress", true); UICamera.Notify(Button(TouchController.Button.Pause), "OnPress", false); },
+            () => { SetKeys(true, KeyCode.Escape); FrameLoop.Step(); SetKeys(false, KeyCode.Escape); },
+        })
+        {
+            pause();
+            Assert.True(FrameLoop.RunUntil(() => MenuSystem.instance.Peek() is PauseMenu && !MenuSystem.instance.IsTransitioning(), 120));
+            float clock = logic.raceClock;
+            FrameLoop.Run(30);
+            Assert.Equal(clock, logic.raceClock);
+            Press(Part<MenuButton>(MenuSystem.instance.Peek(), "resumeButton"));
+            FrameLoop.Run(60);
+            Assert.False(game.isPaused);
+        }
+        Assert.Empty(exceptions);
+    }
 }

@@ -285,4 +285,20 @@ public class TrackAndReplayTests : GameTest, IDisposable
         finally { Application.logMessageReceived -= log; }
         Assert.Empty(faults);
     }
+
+    // The back key in a test ride goes back to the editor.
+    [Fact]
+    public void TheBackKeyInATestRideGoesBackToTheEditor()
+    {
+        var editor = OpenEditor();
+        editor.menu.title.text = "ride";
+        editor.menu.OnClickPlay();
+        Assert.True(FrameLoop.RunUntil(() => GameSystem.hasInstance && GameSystem.instance.isLevelLoaded && !SceneLoader.isLoading, 1000));
+        FrameLoop.Run(30);
+        Input.SetKey(KeyCode.Escape, true);
+        FrameLoop.Step();
+        Input.SetKey(KeyCode.Escape, false);
+        Assert.True(FrameLoop.RunUntil(() => !SceneLoader.isLoading && UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == Scenes.trackEditor, 500));
+        Assert.IsType<TrackEditorMenu>(MenuSystem.instance.Peek());
+    }
 }
