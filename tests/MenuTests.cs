@@ -116,6 +116,20 @@ public class MenuTests : GameTest
         Assert.NotEmpty(achievements.GetComponentsInChildren<Achievements.ScrollItem>());
     }
 
+    // Fault: restored from the stash (after a scene load), the achievements menu listed each achievement twice.
+    [Fact]
+    public void TheAchievementsMenuListsEachAchievementOnceAfterItIsRestoredFromTheStash()
+    {
+        StartGame();
+        Assert.True(FrameLoop.RunUntil(() => IsMainMenuUp, 2000));
+        var menu = MenuSystem.instance.CreateMenu<AchievementsMenu>();
+        MenuSystem.instance.Push(menu);
+        FrameLoop.Run(60);
+        menu.StashSave();
+        menu.StashRestore();
+        Assert.Equal(AchievementSystem.instance.allAchievements.Count, RaceTests.Part<InfiniteScroll>(menu, "infiniteScroll").totalNumberOfItems);
+    }
+
     [Fact]
     public void TheShopsBuyAndEquipABikeAndARider()
     {

@@ -83,6 +83,7 @@ public class AchievementsMenu : Menu
 	private void InitAchievements()
 	{
 		Dictionary<string, AchievementSystem.Achievement>.ValueCollection values = MonoSingleton<AchievementSystem>.instance.allAchievements.Values;
+		allItems.Clear();
 		allItems.AddRange(values);
 	}
 
