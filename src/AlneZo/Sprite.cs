@@ -41,9 +41,11 @@ namespace AlneZo
 		{
 			set
 			{
+				vertices = null;
 				if (value == null)
 				{
 					customMesh = false;
+					gameObject.GetComponent<MeshFilter>().sharedMesh = null;
 					ReMesh();
 				}
 				else
@@ -194,7 +196,7 @@ namespace AlneZo
 		/// </summary>
 		virtual protected void SetSizeFromTexture()
 		{
-			Texture texture = GetComponent<Renderer>().material.mainTexture;
+			Texture texture = GetComponent<Renderer>().sharedMaterial.mainTexture;
 			if (nguiSprite != null)
 			{
 				size = new Vector2(Platform.GetOriginalTextureSize(nguiSprite.width), Platform.GetOriginalTextureSize(nguiSprite.height));
@@ -348,6 +350,10 @@ namespace AlneZo
 				m_mesh.vertices = vertices;
 				m_mesh.uv = uv;
 				m_mesh.triangles = tri;
+			}
+			else
+			{
+				vertices = m_mesh.vertices;
 			}
 		}
 
