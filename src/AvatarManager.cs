@@ -941,6 +941,11 @@ public class AvatarManager : Pollable
             if (listener.isAvatar)
             {
                 var avatar = listener.avatar;
+                if (!cache.ContainsValue(avatar))
+                {
+                    // entries dropped from the cache are no longer polled by the loop above
+                    avatar.Poll();
+                }
                 if (avatar.state == AvatarDownload.State.Idle)
                 {
                     // download went succesfully
@@ -952,11 +957,11 @@ public class AvatarManager : Pollable
                 else if (avatar.state == AvatarDownload.State.Error)
                 {
                     // download went wrong
-                    listener.callback(new Avatar());
-                    // While retrying is on, the listener stays and its callback runs again on each
-                    // Poll while the state is Error, until the download succeeds.
+                    // While retrying is on, the listener stays without a callback until the
+                    // download succeeds.
                     if (!isRetryEnabled)
                     {
+                        listener.callback(new Avatar());
                         listeners.RemoveAt(i--);
                     }
                 }
@@ -1041,10 +1046,10 @@ public class AvatarManager : Pollable
         };
 
         // check whether user hasn't chosen avatar
-        GetAvatar(publicProfile, (avatar) =>
+        Action<Avatar> checkChosenAvatar = (avatar) =>
         {
-            // Copies a social picture only if the game server reports no chosen avatar; the
-            // callback can run twice if GetAvatar also downloads.
+            // Copies a social picture only if the game server reports no chosen avatar; only
+            // the final answer from GetAvatar is acted on.
             if (!avatar.hasChosenAvatar)
             {
                 User user = TurboNet.instance.user;
@@ -1078,7 +1083,18 @@ public class AvatarManager : Pollable
             {
                 onFinish();
             }
-        });
+        };
+
+        // when GetAvatar also downloads, its first answer is only the currently known avatar
+        int listenerCount = listeners.Count;
+        Avatar firstAvatar = default(Avatar);
+        Action<Avatar> onAnswer = (avatar) => firstAvatar = avatar;
+        GetAvatar(publicProfile, (avatar) => onAnswer(avatar));
+        onAnswer = checkChosenAvatar;
+        if (listeners.Count == listenerCount)
+        {
+            checkChosenAvatar(firstAvatar);
+        }
     }
 
     /// <summary>
