@@ -183,8 +183,8 @@ public class BikeShopCustomizePanel : MonoBehaviour
 			// Adjust the Buy Button to be inside the scroll view
 			BikeShopCustomizeButton button = itemScroll.highlightedButton;
 
-			// Convert the button's world position into the push position's local space
-			float buttonY = (buyButtonPushPosition.worldToLocalMatrix * button.transform.position).y;
+			// Convert the button's world position into the push position's parent space
+			float buttonY = buyButtonPushPosition.parent.InverseTransformPoint(button.transform.position).y;
 			float pos = buyButtonPushPosition.localPosition.y;
 			if (pos > buttonY)
 			{
