@@ -23,10 +23,10 @@ public class BikeTrail : MonoBehaviour {
     List<int> indices;
 
     void Start() {
-        // trackMesh is never assigned before this check, so Start returns at this point.
+        trackMesh = FindObjectOfType<Level>().GetComponentInChildren<TrackMesh>();
+        // Start returns at this point if no track mesh was found.
         if (trackMesh == null) return;
 
-        trackMesh = FindObjectOfType<Level>().GetComponentInChildren<TrackMesh>();
         float hWheelWidth = wheelWidth * 0.5f;
 
         // Two vertices per height sample, across the wheel width. Each one is raised 0.1 above the
@@ -76,7 +76,7 @@ public class BikeTrail : MonoBehaviour {
         // of 0.5 and x at 10.2, this gives 20 - 1 = 19. The index is computed even when nothing
         // was hit.
         int i = Mathf.RoundToInt(hit.point.x / trackMesh.scale.x) - 1;
-        if (isColliding && !isQuadCreated[i]) {
+        if (isColliding && i >= 0 && i < isQuadCreated.Length - 1 && !isQuadCreated[i]) {
             // Two triangles join sample i to sample i+1, so the last sample cannot start a quad.
             int firstVertex = i * 2;
             indices.Add(firstVertex);
