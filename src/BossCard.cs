@@ -63,9 +63,9 @@ public class BossCard : MainMenuCard
 			var virtualItemRewards = bossItem.rewards.rewardList.OfType<VirtualItemReward>();
 			if (virtualItemRewards.Count() > 0)
 			{
-				// First throws if no pro bike reward exists, since any other item reward makes the
+				// The lookup yields null if no pro bike reward exists, since any other item reward makes the
 				// count check above pass.
-				VirtualItemReward virtualItemReward = virtualItemRewards.First((VirtualItemReward reward) => reward.item is VirtualProBikeItem);
+				VirtualItemReward virtualItemReward = virtualItemRewards.FirstOrDefault((VirtualItemReward reward) => reward.item is VirtualProBikeItem);
 				if (virtualItemReward != null)
 				{
 					virtualProBikeItem = (virtualItemReward.item as VirtualProBikeItem);
