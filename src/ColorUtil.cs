@@ -25,9 +25,11 @@ public static class ColorUtil
             // (not premultiplied) colour. For example base alpha 255 and overlay alpha 128 give
             // 255*127 + 128*255 = 65025, which gives alpha 255.
             int tA = baseData[i].a * (255 - oA) + oA * 255;
-            baseData[i].r = (byte)( ( baseData[i].r * (255 - oA) + overlay[i].r * oA ) / tA );
-            baseData[i].g = (byte)( ( baseData[i].g * (255 - oA) + overlay[i].g * oA ) / tA );
-            baseData[i].b = (byte)( ( baseData[i].b * (255 - oA) + overlay[i].b * oA ) / tA );
+            if (tA == 0)
+                continue;
+            baseData[i].r = (byte)( ( baseData[i].r * baseData[i].a * (255 - oA) + overlay[i].r * oA * 255 ) / tA );
+            baseData[i].g = (byte)( ( baseData[i].g * baseData[i].a * (255 - oA) + overlay[i].g * oA * 255 ) / tA );
+            baseData[i].b = (byte)( ( baseData[i].b * baseData[i].a * (255 - oA) + overlay[i].b * oA * 255 ) / tA );
             baseData[i].a = (byte)( tA / 255 );
         }
     }
