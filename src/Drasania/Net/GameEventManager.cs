@@ -127,11 +127,11 @@ namespace Drasania.Net {
                     GameEvents gameEvents = cachedGameEvents.Get();
 
                     foreach (var eventPair in eventDataDict) {
-                        // Events no longer in the new list lose their loaded atlases and their
-                        // folder on disk. Events still present keep their files, so those files
-                        // are not downloaded again.
+                        // Every event loses its loaded atlases. Events no longer in the new list
+                        // also lose their folder on disk. Events still present keep their files,
+                        // so those files are not downloaded again.
+                        DiscardTextures(eventPair.Value);
                         if (!gameEvents.events.Any(ge => ge.Equals(eventPair.Value.gameEvent))) {
-                            DiscardTextures(eventPair.Value);
                             string eventDir = GetEventDirectory(eventPair.Value.category);
                             Paths.DeleteFilesInFolder(eventDir);
                             Directory.Delete(eventDir, true);
@@ -141,6 +141,10 @@ namespace Drasania.Net {
                     // All events are dropped, including those still present. UpdateEvent below
                     // adds every current event again with a new download list.
                     eventDataDict.Clear();
+                    if (www != null) {
+                        www.Dispose();
+                    }
+                    www = null;
                     downloadQueue.Clear();
                     failedDownloadsQueue.Clear();
             
