@@ -203,7 +203,7 @@ namespace Drasania.Net
 		private static string AppendQueryString(string url, IDictionary<string, object> dict)
 		{
 			// Only the base URL is escaped here. Keys and values are escaped on their own below,
-			// and null values throw.
+			// and null values are left out.
 			url = Uri.EscapeUriString(url);
 
 			// No query string attachments to append
@@ -237,6 +237,12 @@ namespace Drasania.Net
 				if (kvPair.Value is Byte[])
 				{
 					throw new ArgumentException("Cannot send binary data in GET request");
+				}
+
+				if (kvPair.Value == null)
+				{
+					index++;
+					continue;
 				}
 
 				if (isLastKey)
