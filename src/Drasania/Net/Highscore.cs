@@ -49,10 +49,14 @@ namespace Drasania.Net {
 		}
 		
 		/// <summary>
-		/// Shared by all callers and keyed by board id, so each board keeps only its latest
-		/// highscore.
+		/// Shared by all callers and keyed by user and board id, so each board keeps only its
+		/// latest highscore per user.
 		/// </summary>
 		static Dictionary<string, Highscore> cachedHighscores = new Dictionary<string, Highscore>();
+		
+		private static string CacheKey(string boardId, string userId) {
+			return userId == null ? boardId : userId + "\0" + boardId;
+		}
 		
 		public static List<Highscore> GetHighscores(AuthenticatedClient client, List<string> boardIds, Action<List<Highscore>> onSuccess) {
 			return GetHighscores(client, boardIds, onSuccess, null);
@@ -89,7 +93,7 @@ namespace Drasania.Net {
 						};
 						// The cache is updated before onSuccess, so a call made from the callback
 						// already sees the new values.
-						cachedHighscores[highscore.boardId] = highscore;
+						cachedHighscores[CacheKey(highscore.boardId, userId)] = highscore;
 						highscoreList.Add(highscore);
 					}
 					onSuccess(highscoreList);
@@ -100,8 +104,8 @@ namespace Drasania.Net {
 			// Boards not fetched yet are left out, so the list may be shorter than boardIds, or
 			// empty.
 			foreach (string boardId in boardIds) {
-				if (cachedHighscores.ContainsKey(boardId)) {
-					returnHighscoreList.Add(cachedHighscores[boardId]);
+				if (cachedHighscores.ContainsKey(CacheKey(boardId, userId))) {
+					returnHighscoreList.Add(cachedHighscores[CacheKey(boardId, userId)]);
 				}
 			}
 			return returnHighscoreList;
