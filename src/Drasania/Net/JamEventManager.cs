@@ -231,6 +231,11 @@ namespace Drasania.Net
 
             eventData.atlas = null;
             eventData.textures.Clear ();
+            if (www != null && downloadQueue.Count > 0 && eventData.downloads.Contains (downloadQueue.Peek ())) {
+                www = null;
+            }
+            downloadQueue = new Queue<FileDownload> (downloadQueue.Where (d => !eventData.downloads.Contains (d)));
+            failedDownloadsQueue = new Queue<FileDownload> (failedDownloadsQueue.Where (d => !eventData.downloads.Contains (d)));
             eventData.downloads.Clear ();
 
             if (eventId == null && cachedEvent == cachedCurrentEvent) {
