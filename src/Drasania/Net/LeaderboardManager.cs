@@ -91,7 +91,6 @@ namespace Drasania.Net
 
 		public LeaderboardManager (string game, string gameVersion, string platform, string protocolVersion, User user, LocalScores localScores = null)
 		{
-			this.localScores = localScores != null ? localScores : new LocalScores ();
 			// Set a year back so the first poll is never throttled by the request spacing.
 			timeOfLastRequest = DateTime.UtcNow.AddYears (-1);
 			lastUploadedScoreTime = DateTime.MinValue;
@@ -100,6 +99,7 @@ namespace Drasania.Net
 			this.platform = platform;
 			this.protocolVersion = protocolVersion;
 			this.user = user;
+			this.localScores = localScores != null ? localScores : new LocalScores ();
 		}
 
 		#region Last requested time
@@ -121,6 +121,11 @@ namespace Drasania.Net
 		AuthenticatedClient uploadScoreClient { get {
 			if (m_uploadScoreClient == null && TurboNet.instance.IsAuthenticated()) {
 				m_uploadScoreClient = TurboNet.instance.InstantiateAuthenticatedClient ();
+				m_uploadScoreClient.facebookFriendManager = m_facebookFriendManager;
+				m_uploadScoreClient.twitterFriendManager = m_twitterFriendManager;
+				m_uploadScoreClient.gameCenterFriendManager = m_gameCenterFriendManager;
+				m_uploadScoreClient.googlePlayFriendManager = m_googlePlayFriendManager;
+				m_uploadScoreClient.followManager = m_followManager;
 			}
 			return m_uploadScoreClient;
 		}}
