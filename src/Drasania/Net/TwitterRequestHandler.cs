@@ -36,6 +36,9 @@ namespace Drasania.Net {
 			}
 
 			public void Poll() {
+				if (request == null) {
+					return;
+				}
 				switch (request.status) {
 				case TwitterSDKRequest.Status.Successful:
 					OnSuccess();
