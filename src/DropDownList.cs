@@ -123,9 +123,9 @@ public class DropDownList : MonoBehaviour
 
     private void Show(int at)
     {
-        // Keeps the target at least two rows from the start and three from the end. This goes
-        // wrong for fewer than five options.
-        at = Mathf.Min(Mathf.Max(at, 2), options.Count - 3);
+        // Keeps the target at least two rows from the start and three from the end.
+        // With fewer than five options the end limit wins, but never below the first row.
+        at = Mathf.Max(0, Mathf.Min(Mathf.Max(at, 2), options.Count - 3));
         draggablePanel.MoveRelative(Vector3.up * (-draggablePanel.transform.localPosition.y + (at - loadedMin - (int)(height / heightPerItem / 2)) * heightPerItem));
     }
 
@@ -151,17 +151,17 @@ public class DropDownList : MonoBehaviour
 
             if (itemTopInside < 1 && itemTopGlobal > 0)
             {
-                currentIndex = itemTopGlobal + 3;
-                Load(currentIndex);
-                Show(currentIndex);
+                int topTarget = itemTopGlobal + 3;
+                Load(topTarget);
+                Show(topTarget);
                 waitDuration = 0.1f;
             }
 
             if (itemBottomInside >= cachedEntryCount - 2 && itemBottomGlobal < options.Count - 1)
             {
-                currentIndex = itemBottomGlobal - 2;
-                Load(currentIndex);
-                Show(currentIndex);
+                int bottomTarget = itemBottomGlobal - 2;
+                Load(bottomTarget);
+                Show(bottomTarget);
                 waitDuration = 0.1f;
             }
         }
