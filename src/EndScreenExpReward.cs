@@ -99,6 +99,7 @@ public class EndScreenExpReward : MonoBehaviour
                 if (curXP < 1f)
                 {
                     curXP += Time.deltaTime * speed;
+                    earnedXpBar.fillAmount = XPBarValue(curXP);
                 }
                 else
                 {
