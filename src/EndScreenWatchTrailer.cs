@@ -105,8 +105,11 @@ public class EndScreenWatchTrailer : ClickTarget
 		PublicProfile me = PublicProfile.GetMe();
 		Progression.ProgressionResult progressionResult = me.progression.AddExperience(xpReward, true);
 		me.Save();
-        TopBarProgression progression = TopBar.instance.topBarProgression;
-        progression.AnimateProgression(progressionResult, null);
+        if (TopBar.hasInstance)
+        {
+            TopBarProgression progression = TopBar.instance.topBarProgression;
+            progression.AnimateProgression(progressionResult, null);
+        }
 
 
         if (Wallet.instance.GiveCurrencies("Watched rewarded video", new Money(cashReward)))
