@@ -296,11 +296,11 @@ public class FacebookLoginFlow : MonoBehaviour {
 					Alert.Type.YesNo,
 					(popup, action) => {
 						// Yes asks the server to move the Facebook link from the other account to
-						// this one. No ends the flow without any callback.
+						// this one. No ends the flow as a cancel.
 						if (action == "Yes")
 							MoveCredentials();
 						else
-							AbortLogin();
+							LoginCanceled("User didn't want to move Facebook from the other account.");
 					});
 				break;
 			case ResponseStatus.USER_MESSAGE:
