@@ -245,7 +245,7 @@ public class FollowManager : Pollable {
 		}
 		else if (lastRequestFailed) {
 			// Retries only once RetrySeconds have passed since the failed send.
-			if (TimeUtil.IsUpToDate(DateTime.UtcNow, lastUpdateTime, RetrySeconds)) {
+			if (!TimeUtil.IsUpToDate(DateTime.UtcNow, lastUpdateTime, RetrySeconds)) {
 				UpdateFollowingNow();
 			}
 		}
