@@ -108,16 +108,21 @@ public static class GameAchievements
     /// </summary>
     public static void NewLevel()
     {
+        BeginNewRace();
+        RecordRaceInfo();
+        AddAttempt();
+    }
+
+    private static void RecordRaceInfo()
+    {
         TurboVariables turboVariables = TurboVariables.instance;
         GameSystem gameSystem = GameSystem.instance;
         bool isWatchingReplay = gameSystem.isWatchingReplay;
-        BeginNewRace();
         turboVariables.SetTempVariable("track_name", GameSystem.instance.currentTrackDescriptor.nameKey);
         turboVariables.SetTempVariable("game_mode", GameSystem.instance.gameMode.ToString().ToUpper());
         turboVariables.SetTempVariable("playing_country", !isWatchingReplay && gameSystem.settings.isPlayingNationOrRegion);
         turboVariables.SetTempVariable("playing_social", !isWatchingReplay && gameSystem.opponents.Any() && gameSystem.opponents.First().profile.isFriend);
         turboVariables.SetTempVariable("playing_jam", !isWatchingReplay && (gameSystem.gameMode == GameSystem.GameMode.Jam || gameSystem.gameMode == GameSystem.GameMode.GumblerJam));
-        AddAttempt();
     }
 
     private static void BeginNewRace()
@@ -382,6 +387,7 @@ public static class GameAchievements
     public static void Restarted()
     {
         BeginNewRace();
+        RecordRaceInfo();
         // A restart counts as an attempt only after the finish line was crossed or five seconds of
         // race clock had run, so an instant restart adds nothing.
         if (LogicSystem.instance.hasCrossedFinishLine || LogicSystem.instance.raceClock >= 5f)
