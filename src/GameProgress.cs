@@ -427,8 +427,8 @@ public class GameProgress : MonoSingleton<GameProgress>, Synchronizable
 
 	public Dictionary<string, object> AsDictionary () {
 		// A one-shot flag: the next serialization returns null instead of the real progress and
-		// clears the flag, so only one empty payload is produced. Save also writes this null to
-		// disk when the flag is set.
+		// clears the flag, so only one empty payload is produced. Save writes the real progress to
+		// disk and leaves the flag alone.
 		if (uploadEmptyProgress) {
 			uploadEmptyProgress = false;
 			return null;
@@ -464,7 +464,7 @@ public class GameProgress : MonoSingleton<GameProgress>, Synchronizable
 
 			var progressPath = this.saveFilePath;
 
-			var progressDict = this.AsDictionary ();
+			var progressDict = ObjectMapper.MapToDictionary (progress);
 
 			ZipUtil.SaveJSONEncrypted (progressDict, progressPath);
 		} catch (System.Exception e) {
