@@ -285,9 +285,10 @@ public class GameSoundManager : MonoSingleton<GameSoundManager>
 	public void LoadAmbientSound(string ambientSoundFile)
 	{
 		if (ambientId.name != ambientSoundFile) {
+			Sound previousAmbientId = ambientId;
 			LoadAudioClip("Ambient/" + ambientSoundFile, ref ambientId, true, true);
 			
-			if (ambientId.clip != null) {
+			if (ambientId != previousAmbientId && ambientId.clip != null) {
 				// The name is set only after a successful load, because LoadAudioClip leaves it
 				// empty. If the load fails, the old name stays, and the next call tries the load
 				// again.
