@@ -488,6 +488,9 @@ public class GameSystem : MonoSingleton<GameSystem>
 		if( MonoSingleton<TurboNet>.hasInstance ) {
 			MonoSingleton<TurboNet>.instance.useLowResources = false;
 		}
+		if( MonoSingleton<MenuSystem>.hasInstance ) {
+			MonoSingleton<MenuSystem>.instance.onBecomeEmptyDelegate -= EndRaceMenusDisappeared;
+		}
 	}
 
 	private bool isTouchingScreen
@@ -1830,10 +1833,14 @@ public class GameSystem : MonoSingleton<GameSystem>
 		}
 
 		MenuSystem menuSystem = MonoSingleton<MenuSystem>.instance;
-		menuSystem.onBecomeEmptyDelegate += delegate() {
-			PreloadEndScreenMenu(currentTrackDescriptor);
-			hud.ShowHUD(true);
-		};
+		menuSystem.onBecomeEmptyDelegate -= EndRaceMenusDisappeared;
+		menuSystem.onBecomeEmptyDelegate += EndRaceMenusDisappeared;
+	}
+
+	private void EndRaceMenusDisappeared() {
+		MonoSingleton<MenuSystem>.instance.onBecomeEmptyDelegate -= EndRaceMenusDisappeared;
+		PreloadEndScreenMenu(currentTrackDescriptor);
+		hud.ShowHUD(true);
 	}
 
 	void PreloadPauseMenu( TrackDescriptor track ) {
