@@ -170,6 +170,8 @@ public class GetCashPopup : Popup
                     Alert.Show(Language.GetTranslatedText("ALERT_WATCH_ENTIRE_VIDEO"), Alert.Type.YesNo, (popup, action) => {
                         if (action == "Yes")
                             this.OnClickWatchVideo(click);
+                        else
+                            this.SetVideoCashButtonEnabled(true);
                     });
                 }
             });
