@@ -325,6 +325,8 @@ public class HumanOpponentDownloader {
 
         // LoadReplayHighscore returns null when the profile file is missing or unreadable.
         HighscoreAtRank highscoreAtRank = LoadReplayHighscore(track, ace);
+        if (highscoreAtRank == null)
+            return null;
         Profile profile = highscoreAtRank.user.ToProfile();
         return profile;
     }
