@@ -34,7 +34,11 @@ public class ActivityPopup : ClickTarget
 			go.name = "ActivityPopup";
 		}
 
-		current = go.GetComponent<ActivityPopup>() ?? go.AddComponent<ActivityPopup>();
+		current = go.GetComponent<ActivityPopup>();
+		if (current == null)
+		{
+			current = go.AddComponent<ActivityPopup>();
+		}
 		return current;
 	}
 

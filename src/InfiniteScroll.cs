@@ -131,7 +131,10 @@ public class InfiniteScroll : MonoBehaviour {
 
 	void Awake() {
 		panel = GetComponent<UIPanel>();
-		scrollView = gameObject.GetComponent<UIScrollView>() ?? gameObject.AddComponent<UIScrollView>();
+		scrollView = gameObject.GetComponent<UIScrollView>();
+		if (scrollView == null) {
+			scrollView = gameObject.AddComponent<UIScrollView>();
+		}
 		scrollView.scrollWheelFactor = scrollWheelFactor;
 
 		grid = NGUITools.AddChild<UIGrid>(gameObject);
@@ -241,6 +244,8 @@ public class InfiniteScroll : MonoBehaviour {
 
 		if (arrangement == UIGrid.Arrangement.Vertical) {
 			distanceToTop = panel.clipOffset.y;
+		} else {
+			distanceToTop = -panel.clipOffset.x;
 		}
 
 		AdjustScrollPosition(distanceToTop);
@@ -415,7 +420,7 @@ public class InfiniteScroll : MonoBehaviour {
 
 				// Moving forward recycles the first page as the new last page and fills it from
 				// lastIndex. The loop stops after 50 moves per frame.
-				for (consecutiveMovements = 0; lastIndex < totalNumberOfItems && newPage > currentPage &&
+				for (consecutiveMovements = 0; (isInfinite || lastIndex < totalNumberOfItems) && newPage > currentPage &&
 					verticalMomentum > 0 && consecutiveMovements < 50; consecutiveMovements++) {
 					var page = pages.First();
 					var populated = populateItems(lastIndex, itemsPerPage, page);
@@ -488,9 +493,12 @@ public class InfiniteScroll : MonoBehaviour {
 
 	void UpdateScrollBar() {
 		if (scrollBar != null) {
-			var scrollAbsolutePos = totalNumberOfItems * cellSize.y - panel.height;
-			// The scroll bar math uses cellSize.y only.
-			var currentAbsolutePos = firstIndex * cellSize.y - panel.clipOffset.y;
+			var isVertical = arrangement == UIGrid.Arrangement.Vertical;
+			var scrollAbsolutePos = isVertical ? totalNumberOfItems * cellSize.y - panel.height :
+				totalNumberOfItems * cellSize.x - panel.width;
+			// The scroll bar math uses the cell size along the scroll axis.
+			var currentAbsolutePos = isVertical ? firstIndex * cellSize.y - panel.clipOffset.y :
+				firstIndex * cellSize.x + panel.clipOffset.x;
 
 			scrollBar.alpha = 1;
 			scrollBar.value = currentAbsolutePos / scrollAbsolutePos;
@@ -502,7 +510,10 @@ public class InfiniteScroll : MonoBehaviour {
 
 		GameObjectTools.AddChild(grid.transform, item.transform);
 
-		var dragScroll = item.GetComponent<UIDragScrollView>() ?? item.AddComponent<UIDragScrollView>();
+		var dragScroll = item.GetComponent<UIDragScrollView>();
+		if (dragScroll == null) {
+			dragScroll = item.AddComponent<UIDragScrollView>();
+		}
 		dragScroll.scrollView = scrollView;
 		item.SetActive(false);
 

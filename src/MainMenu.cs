@@ -405,7 +405,10 @@ public class MainMenu : Menu {
 			if (child == gridItem) {
 				encounteredCurrentCard = true;
 			} else if (encounteredCurrentCard) {
-				var tween = child.gameObject.GetComponent<TweenPosition>() ?? child.gameObject.AddComponent<TweenPosition>();
+				var tween = child.gameObject.GetComponent<TweenPosition>();
+				if (tween == null) {
+					tween = child.gameObject.AddComponent<TweenPosition>();
+				}
 
 				tween.from = child.transform.localPosition;
 				tween.to = new Vector3(tween.from.x - gridItem.width, tween.from.y, tween.from.z);

@@ -23,7 +23,11 @@ public class RequirementGrid : MonoBehaviour
 	{
 		this.panel = base.GetComponent<UIPanel>();
 		// An existing scroll view is reused, so this can run on a panel that already has one.
-		this.scrollView = (base.gameObject.GetComponent<UIScrollView>() ?? base.gameObject.AddComponent<UIScrollView>());
+		this.scrollView = base.gameObject.GetComponent<UIScrollView>();
+		if (this.scrollView == null)
+		{
+			this.scrollView = base.gameObject.AddComponent<UIScrollView>();
+		}
 		this.scrollView.movement = UIScrollView.Movement.Vertical;
 		this.scrollView.onDragStarted = new UIScrollView.OnDragNotification(this.OnDragStarted);
 		// A new grid child is added per call; Start only reads the grid, so Populate must run
@@ -50,7 +54,11 @@ public class RequirementGrid : MonoBehaviour
 	private void AddRequirement(GameObject requirementGameObject)
 	{
 		GameObjectTools.AddChild(this.grid.transform, requirementGameObject.transform);
-		UIDragScrollView uidragScrollView = requirementGameObject.GetComponent<UIDragScrollView>() ?? requirementGameObject.AddComponent<UIDragScrollView>();
+		UIDragScrollView uidragScrollView = requirementGameObject.GetComponent<UIDragScrollView>();
+		if (uidragScrollView == null)
+		{
+			uidragScrollView = requirementGameObject.AddComponent<UIDragScrollView>();
+		}
 		uidragScrollView.scrollView = this.scrollView;
 		this.UpdateGrid();
 		this.scrollView.ResetPosition();
