@@ -169,6 +169,11 @@ public class InstallAssets : MonoBehaviour {
 
           if (!string.IsNullOrEmpty(www.error)) {
             Debug.LogError("Error installing asset: " + www.error);
+            dotifyString = false;
+            label.text = Language.GetTranslatedText("INSTALL_ASSETS_FAILED_TO_INSTALL");
+            errorLabel.text = string.Empty + www.error;
+            progressBar.fillAmount = 0f;
+            yield break;
           }
 
           // A write failure stops the install and leaves the error on screen; the version file is
