@@ -370,7 +370,7 @@ public class JamEndScreen : MonoBehaviour, IEndscreen
 		foreach (var entry in highscore)
 		{
 			// A higher score means a slower time, so these entries are behind the player.
-			if (entry.score > score.Value && entry.userId != player.userId)
+			if (score.HasValue && entry.score > score.Value && entry.userId != player.userId)
 			{
 				var user = followings.GetUser(entry.userId);
 				if (user != null)
