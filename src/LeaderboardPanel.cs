@@ -343,8 +343,8 @@ public class LeaderboardPanel : MonoBehaviour {
 		}
 
 		// Without a reset, the window reopens at the first block that was loaded before. If
-		// nothing was loaded it is -1, and the loop would index from -1.
-		if(resetView) {
+		// nothing was loaded it is -1, and the window starts from block 0 instead.
+		if(resetView || firstLoadedBlock == -1) {
 			firstLoadedBlock	= 0;
 		}
 		// At most blocksActiveAtOnce blocks (15 rows) are instantiated at a time. The rest exist
