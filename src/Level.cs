@@ -71,7 +71,7 @@ public class Level : MonoBehaviour {
 		// Destroy is deferred until the end of the frame, so the old track still exists while the
 		// new one is being built.
 		if (track != null) {
-			GameObject.Destroy(track);
+			GameObject.Destroy(track.gameObject);
 		}
 
 		track = Instantiate(trackPrefab);
