@@ -144,7 +144,7 @@ public class LocalNotificationManager : MonoSingleton<LocalNotificationManager>
 			int num = (int)(jamRound.roundNumber + 1);
 			// Each round is announced once. lastNotifiedJamRound is updated even when nothing is
 			// scheduled. MinValue is never later than now, so it schedules nothing.
-			if (num > GamePrefs.lastNotifiedJamRound)
+			if (num >= GamePrefs.lastNotifiedJamRound)
 			{
 				result = jamRound.closeTime.ToLocalTime();
 				// Keeps the reminder out of the night. A close at 23:00 adds 9 hours, moving it to
