@@ -53,8 +53,8 @@ public class LoginFlowAttach : Popup {
     /// </summary>
     private void ShowOrHideSocialLikeButtons() {
         var user = TurboNet.instance.user;
-        facebookLikeButton.gameObject.SetActive(!GamePrefs.isFacebookLiked && user.IsLoggedIn<FacebookCredentials>());
-        twitterFollowButton.gameObject.SetActive(!GamePrefs.isTwitterFollowed && user.IsLoggedIn<TwitterCredentials>());
+        facebookLikeButton.gameObject.SetActive(!GamePrefs.isFacebookLiked && user != null && user.IsLoggedIn<FacebookCredentials>());
+        twitterFollowButton.gameObject.SetActive(!GamePrefs.isTwitterFollowed && user != null && user.IsLoggedIn<TwitterCredentials>());
     }
 
     public void Init(string openedFromMenu) {
