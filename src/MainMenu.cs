@@ -519,6 +519,7 @@ public class MainMenu : Menu {
 
 		// Any key press while cards are animating skips to the final layout.
 		if (isAnimatingProgress && Input.anyKeyDown) {
+			CancelInvoke("AnimateCardStates");
 			scrollProgress = 1f;
 			SetCardStates();
 		}
