@@ -181,6 +181,11 @@ public class MenuAnimation : MonoBehaviour
         }
 
         AddClip(clip);
+        if (clip == null)
+        {
+            animLength = 0f;
+            return null;
+        }
 
         AnimationOrTween.Direction direction = (reverse ? AnimationOrTween.Direction.Reverse : AnimationOrTween.Direction.Forward);
         float totalDelay = startDelay + animDelay;
