@@ -438,8 +438,10 @@ public class MenuStack : MonoBehaviour
 
     private void OnFinishedTransition(Menu menu)
     {
-        // This assumes a handler is assigned; a null delegate would throw here.
-        onFinishedTransition();
+        // The handler is optional and is only invoked when assigned.
+        if (onFinishedTransition != null) {
+            onFinishedTransition();
+        }
 
         // The camera is turned off only after the transition that emptied the stack, and only if
         // nothing has been pushed since. The empty handler runs once and is then cleared.
