@@ -86,9 +86,14 @@ public class PlateRenderManager : MonoSingleton<PlateRenderManager>
         plateText += ScaleToString(scale);
         if (!string.IsNullOrEmpty(plateText) && blobs.ContainsKey(plateText))
         {
-            // The entry is dropped when the count reaches zero; its texture is not destroyed here.
+            // The entry is dropped when the count reaches zero, together with its render object or texture.
             if (blobs[plateText].DecreaseCount() <= 0)
             {
+                var blob = blobs[plateText];
+                if (blob.plate != null)
+                    Destroy(blob.plate.gameObject);
+                if (blob.texture != null)
+                    Destroy(blob.texture);
                 blobs.Remove(plateText);
             }
         }
