@@ -106,6 +106,7 @@ public sealed class PlayerBike : Bike
     bool isDoingCombo;
 
     bool hasRagdollStopped;
+    bool hasCountedCrash;
 
     public bool isPaused
     {
@@ -171,6 +172,7 @@ public sealed class PlayerBike : Bike
             {
                 isDoingTrick = false;
                 hasRagdollStopped = false;
+                hasCountedCrash = false;
                 ragdollLayingStillTimer = 0;
 
                 bikeNode.bikeCrashDetection.SetCrashDetectionMode(PlayerCrashDetection.Mode.Disabled);
@@ -595,8 +597,12 @@ public sealed class PlayerBike : Bike
                 {
                     shouldRespawn = true;
 
-                    int crashCount = MonoSingleton<TurboVariables>.instance.GetTempVariable("crash_count", 0);
-                    MonoSingleton<TurboVariables>.instance.SetTempVariable("crash_count", crashCount + 1);
+                    if (!hasCountedCrash)
+                    {
+                        hasCountedCrash = true;
+                        int crashCount = MonoSingleton<TurboVariables>.instance.GetTempVariable("crash_count", 0);
+                        MonoSingleton<TurboVariables>.instance.SetTempVariable("crash_count", crashCount + 1);
+                    }
                 }
             }
 
@@ -875,7 +881,8 @@ public sealed class PlayerBike : Bike
         useRocket = true;
         bikeNode.PlayRocketVisuals();
 
-        replayRecorder.Rocket();
+        if (replayRecorder != null)
+            replayRecorder.Rocket();
 
         if (onUseRocket != null)
             onUseRocket(1f, 0.0f);
@@ -1033,12 +1040,14 @@ public sealed class PlayerBike : Bike
                         if (canPowerslide)
                         {
                             animator.SetTrigger("Race Over");
-                            replayRecorder.Powerslide();
+                            if (replayRecorder != null)
+                                replayRecorder.Powerslide();
                         }
                         else
                         {
                             animator.SetBool("Standing", true);
-                            replayRecorder.Stand();
+                            if (replayRecorder != null)
+                                replayRecorder.Stand();
                         }
 
                         endAnimationState = EndAnimationState.Stopping;
