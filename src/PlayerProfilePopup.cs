@@ -176,10 +176,8 @@ public class PlayerProfilePopup : Popup
 
 	static void DownloadData(PlayerProfilePopup popup, AuthenticatedClient client, string userId, SharedSendToServerPopup activityPopup)
 	{
-		// The count is reset before each round so retries do not pile onto counts left by earlier
-		// requests.
-		popup.activeDownloads = 0;
-
+		// The count is not reset: each request decrements it once, so replies from an earlier
+		// round still balance it.
 		DownloadPublicProfile(popup, client, userId, activityPopup);
 
 		if (client != null)
