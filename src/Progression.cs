@@ -220,14 +220,16 @@ public class Progression {
 		public void MergeWith(ProgressionResult other) {
 			// The merge keeps the earliest old values and the latest new values, and adds the
 			// awarded totals together.
+			bool otherIsEarlier = other.oldLevel < oldLevel || (other.oldLevel == oldLevel && other.oldExperience < oldExperience);
+			bool otherIsLater = other.newLevel > newLevel || (other.newLevel == newLevel && other.newExperience > newExperience);
 			oldLevel = System.Math.Min(other.oldLevel, oldLevel);
 			newLevel = System.Math.Max(other.newLevel, newLevel);
 			oldParagon = System.Math.Min(other.oldParagon, oldParagon);
 			newParagon = System.Math.Max(other.newParagon, newParagon);
-			oldLevelProgress = Mathf.Min(other.oldLevelProgress, oldLevelProgress);
-			newLevelProgress = Mathf.Max(other.newLevelProgress, newLevelProgress);
-			oldExperience = System.Math.Min(other.oldExperience, oldExperience);
-			newExperience = System.Math.Max(other.newExperience, newExperience);
+			oldLevelProgress = otherIsEarlier ? other.oldLevelProgress : oldLevelProgress;
+			newLevelProgress = otherIsLater ? other.newLevelProgress : newLevelProgress;
+			oldExperience = otherIsEarlier ? other.oldExperience : oldExperience;
+			newExperience = otherIsLater ? other.newExperience : newExperience;
 			totalExperience += other.totalExperience;
 		}
 	}

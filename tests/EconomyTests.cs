@@ -106,6 +106,25 @@ public class EconomyTests : GameTest
         Assert.Equal(3, wallet.GetItemAmount("rocket"));       // level 3
     }
 
+    // Fault: merging a level-crossing reward with the next one took the lower old experience,
+    // so the end screen's XP bar started from the wrong point.
+    [Fact]
+    public void MergedRewardsKeepTheFirstRewardsOldExperience()
+    {
+        var progression = StartAtLevelOne();
+        progression.experience = 2000;
+        var first = new Rewards.ExperienceReward(500);      // level 2, 175 XP
+        first.OnReward("race", false);
+        var second = new Rewards.ExperienceReward(100);     // level 2, 275 XP
+        second.OnReward("race", false);
+
+        first.result.MergeWith(second.result);
+
+        Assert.Equal(1, first.result.oldLevel);
+        Assert.Equal(2000, first.result.oldExperience);
+        Assert.Equal(275, first.result.newExperience);
+    }
+
     [Fact]
     public void WinningEveryTutorialTrackCompletesTheDivisionPaysItsRewardsAndIsSaved()
     {
