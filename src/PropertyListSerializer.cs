@@ -134,11 +134,12 @@ public class PropertyListSerializer : MonoBehaviour {
 
         } else if(node.Name == "integer") {
         
-            x = int.Parse(node.InnerText);
+            long parsed = long.Parse(node.InnerText, System.Globalization.CultureInfo.InvariantCulture);
+            x = (parsed >= int.MinValue && parsed <= int.MaxValue) ? (object)(int)parsed : parsed;
 
         } else if(node.Name == "real") {
 
-            x = float.Parse(node.InnerText);
+            x = float.Parse(node.InnerText, System.Globalization.CultureInfo.InvariantCulture);
 
         } else if(node.Name == "date") {
 
@@ -424,7 +425,7 @@ public class PropertyListSerializer : MonoBehaviour {
             
         }
         
-        valueNode.InnerText = value_.ToString();
+        valueNode.InnerText = Convert.ToString(value_, System.Globalization.CultureInfo.InvariantCulture);
         node.AppendChild(valueNode);
 
 	}
