@@ -17,7 +17,7 @@ public class RadicalRoutine{
 		this.cancel = true;
 	}
 	public static IEnumerator Run(IEnumerator extendedCoRoutine) {
-		return own.Execute(extendedCoRoutine);
+		return new RadicalRoutine().Execute(extendedCoRoutine);
 	}
 	public static RadicalRoutine Create(IEnumerator extendedCoRoutine) {
 		RadicalRoutine own = new RadicalRoutine();
@@ -61,5 +61,4 @@ public class RadicalRoutine{
 		if (this.Finished != null)
 			this.Finished();
 	}
-	static private RadicalRoutine own = new RadicalRoutine();
 }
