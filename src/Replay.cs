@@ -202,6 +202,7 @@ public class Replay {
         if (frames > probeLimitToHours)
             throw new Exception("Replay has too many frames (" + frames + ")");
         loadBuffer = new BikeReplayFrame[frames];
+        events.Clear();
 
         for (int i = 0; i < loadBuffer.Length; i++) {
             // Each frame record is preceded by the events logged for that step.
