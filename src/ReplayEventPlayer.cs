@@ -154,14 +154,15 @@ public class ReplayEventPlayer
         previousCrashFrame.Copy(nextCrashFrame);
         previousCrashFrameTime = nextCrashFrameTime;
 
-        ReadNextCrashKeyFrame(events, index + (reverse ? -1 : 1));
+        int step = reverse ? -1 : 1;
+        ReadNextCrashKeyFrame(events, index + step, step);
     }
 
-    private void ReadNextCrashKeyFrame(List<ReplayEvent> events, int index)
+    private void ReadNextCrashKeyFrame(List<ReplayEvent> events, int index, int step)
     {
-        // The scan only goes upward even when called for reverse playback; it stops at the first
+        // The scan goes in the play direction, upward or downward; it stops at the first
         // keyframe or at a crash boundary, and leaves the next frame unchanged if there is none.
-        for (int i = index; i < events.Count; ++i)
+        for (int i = index; i >= 0 && i < events.Count; i += step)
         {
             var replayEvent = events[i];
             if (replayEvent.type == ReplayEventType.CrashKeyFrame)
