@@ -174,9 +174,9 @@ public class RiderShopCustomizePanel : MonoBehaviour {
 		this.UpdateCustomizations();
 
 		if (isButtonShowing) {
-			// Button position in the push marker's local space, compared with the marker's own
+			// Button position in the push marker's parent space, compared with the marker's own
 			// local y. Example: marker at 40, button at 10 pushes the scroll up by 30.
-			var coord = this.buyButtonPushPosition.worldToLocalMatrix * button.transform.position;
+			var coord = this.buyButtonPushPosition.parent.InverseTransformPoint(button.transform.position);
 			var myY = coord.y;
 			var otherY = this.buyButtonPushPosition.localPosition.y;
 			if (otherY > myY) {
