@@ -192,8 +192,11 @@ public class RiderShopMenu : Menu
     public void OnClickBuyRider(MenuButton.ClickEvent e)
     {
         var player = MonoSingleton<GameProgress>.instance;
-        // Unlike the customize path, progress is not null-checked here.
-        player.progress.tutorial.hasCompletedMiniShopTutorial = true;
+        // As in the customize path, the tutorial flag is set only when progress exists.
+        if (player.progress != null)
+        {
+            player.progress.tutorial.hasCompletedMiniShopTutorial = true;
+        }
 
         string itemKey = e.arguments[0];
         var gameData = MonoSingleton<VirtualItemList>.instance;
