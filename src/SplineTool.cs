@@ -338,6 +338,7 @@ public class SplineTool : EditTool
                 for (int i = 0; i < heightTriangleRenderers.Length; i++) {
                     heightTriangleRenderers[i].active = true;
                 }
+                EndEdit ();
             }
             else if (isEndHolding) {
                 controlLineRenderer.active = true;
