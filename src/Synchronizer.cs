@@ -588,6 +588,15 @@ public class Synchronizer : MonoSingleton<Synchronizer> {
 				else {
 					var errorMessage = responseData.GetValue<string>("errorMessage","MISSING ERROR MESSAGE!");
 					DebugLog.Log(debugGroup,DebugLog.Level.Warning,errorMessage);
+					for (int i = 0; i < uploadedKeys.Count; i += 1) {
+						Synchronizable synchronizable;
+						if (synchronizables.TryGetValue(uploadedKeys[i],out synchronizable)) {
+							synchronizable.needsUpload = true;
+						}
+					}
+					if (input.ContainsKey("wallet")) {
+						Wallet.instance.needsUpload = true;
+					}
 				}
 			}
 		);

@@ -396,6 +396,19 @@ public class NetTests : OnlineTest
     }
 
     [Fact]
+    public void AChangeWhoseUploadFailsIsLeftToUploadAgain()
+    {
+        SignIn();
+        var variables = TurboVariables.instance;
+        variables.SetPersistentVariable("bestTrick", 7);
+        variables.SaveIfDirty();
+        server.Stop();
+        Synchronizer.instance.SynchronizeNow();
+        Assert.False(variables.needsUpload);
+        Assert.True(Until(() => variables.needsUpload));
+    }
+
+    [Fact]
     public void AFailedRequestIsRetriedWhileTheGooglePlaySessionLastsElseTheAccountLogsInAgain()
     {
         User me = SignIn();
