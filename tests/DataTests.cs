@@ -101,6 +101,26 @@ public class DataTests : OnlineTest
         Assert.Equal(week.trackInfo.trackDesc.boardId.id, GameSystem.instance.currentTrackDescriptor.boardId.id);
     }
 
+    // Fault: turning rockets on while a premium week's track is still downloading threw on its missing descriptor.
+    [Fact]
+    public void RocketsCanBeTurnedOnWhileAPremiumWeekIsStillDownloading()
+    {
+        StartToMainMenu();
+        DateTime now = TimeUtil.serverTimeIfAvailable;
+        Wallet.instance.GiveSubscription("premium", now.AddDays(-1), now.AddDays(6), "special offer");
+        PremiumTracksManager.instance.UnlockWeeksFromPremiumSubscription();
+        var menu = MenuSystem.instance.CreateMenu<TimeAttackMenu>("TimeAttackMenu");
+        menu.Init(true);
+        MenuSystem.instance.Push(menu);
+        FrameLoop.Run(1);
+        var week = UnityEngine.Object.FindObjectsOfType<TimeAttack.TrackItem>().First(r => r.trackInfo != null && r.trackInfo.isPremiumTack);
+        Assert.Null(week.trackInfo.trackDesc);
+        UIToggle.current = new GameObject().AddComponent<UIToggle>();
+        UIToggle.current.value = true;
+        menu.OnToggleRockets();
+        Assert.True(week.trackInfo.useRockets);
+    }
+
     // The tutorial's five tracks and division 1's first two, each gone on from by the end screen's Continue (shown once
     // its intro has given the XP), a follow-up's and the mini shop's Continue; in the mini shop's tutorial Continue comes
     // only once the highlighted upgrade is bought.

@@ -180,10 +180,13 @@ namespace TimeAttack
 		public void UpdateUseRockets(bool useRockets)
 		{
 			this.trackInfo.useRockets = useRockets;
-			this.GetScore(useRockets, score =>
+			if (this.trackInfo.trackDesc != null)
 			{
-				this.trackTimeLabel.text = RaceTimeUtil.FormatScore(score, "N/A");
-			});
+				this.GetScore(useRockets, score =>
+				{
+					this.trackTimeLabel.text = RaceTimeUtil.FormatScore(score, "N/A");
+				});
+			}
 			
 			// Switching the rocket mode closes the stats panel, because the ranks shown belong to
 			// the other board.
@@ -423,10 +426,10 @@ namespace TimeAttack
 				this.friendLeaderboardUpdater.Poll();
 			}
 			
-			if(trackInfo.cachedBoardRankss.ContainsKey(boardId.id))
+			if(trackInfo.cachedBoardRankss.ContainsKey(boardId.id) && cachedBoardRanksListeners.ContainsKey(boardId.id))
 			{
-				// Update expects a listener for every board that has cached ranks, since
-				// InitWorldRank always adds both entries together.
+				// Update polls only boards that have both cached ranks and a listener on this
+				// item, since the cached ranks may have been added by another item.
 				trackInfo.cachedBoardRankss[boardId.id].Refresh(cachedBoardRanksListeners[boardId.id]);
 				cachedBoardRanksListeners[boardId.id].Poll();
 			}
