@@ -273,10 +273,10 @@ public class TopBar : ClickTarget
 
             // Make it smash at us with graphics
             TweenScale.Begin(navigationButton, 0.1f, Vector3.one * 0.8f).delay = 0.0f;
-            // The origin is re-read from the current position before moving up by 200, so a hide
-            // during a show tween takes the mid-tween position as the new origin.
-            navigationButtonOrigin = navigationButton.transform.localPosition;
-            TweenPosition tween = TweenPosition.Begin(navigationButton, 0.25f, navigationButtonOrigin + new Vector3(0, 200));
+            // The button moves up by 200 from the origin captured in Awake, so a hide during a
+            // show tween does not change where later shows land.
+            Vector3 hiddenPosition = navigationButtonOrigin + new Vector3(0, 200);
+            TweenPosition tween = TweenPosition.Begin(navigationButton, 0.25f, hiddenPosition);
             tween.delay = 0.1f;
 
             // Any earlier pending disable is cancelled so only this one fires, 0.4s later, after
@@ -530,6 +530,11 @@ public class TopBar : ClickTarget
 
     void DeferredShowNavigationButton()
     {
+        if (willHideNavigationButton)
+        {
+            return;
+        }
+
         ShowNavigationButton(navigationButtonIconImage, navigationButtonAction);
     }
 
