@@ -765,7 +765,7 @@ public class TrackEditorMenu : Menu
             string filePath = Paths.Combine(trackDir, title.text + ".track");
             // Only asks before replacing when the track did not come from this same file, so
             // re-saving a loaded track does not prompt.
-            if (!isLevelLoadedFromDisk && File.Exists(filePath))
+            if (!(isLevelLoadedFromDisk && filePath == savePath) && File.Exists(filePath))
             {
                 Alert.Show("Save track", "Track with that name already exists, are you sure that you want to replace it?", Alert.Type.YesNo, (popup, action) =>
                 {
@@ -1003,9 +1003,9 @@ public class TrackEditorMenu : Menu
         if (prefabButtonOffset + index >= prefabs.Count)
             return;
 
-        // The deletion is not written to the prefab file here, so it holds only until the next
-        // prefab is added.
+        // The deletion is written to the prefab file at once.
         prefabs.RemoveAt(prefabButtonOffset + index);
+        SavePrefabs();
 
         UpdatePrefabButtons();
     }

@@ -26,6 +26,21 @@ public class EditorMenuTests : GameTest
     }
 
     [Fact]
+    public void SavingASavedTrackUnderAnotherTracksNameLeavesThatTrackAlone()
+    {
+        var menu = OpenEditor();
+        var other = Path.Combine(TrackEditorMenu.trackDir, "Other.track");
+        File.WriteAllText(other, "other");
+        File.Delete(Path.Combine(TrackEditorMenu.trackDir, "Mine.track"));
+        menu.titleInput.value = "Mine";
+        menu.OnClickSave();
+        menu.titleInput.value = "Other";
+        menu.OnClickSave();
+        FrameLoop.Run(30);
+        Assert.Equal("other", File.ReadAllText(other));
+    }
+
+    [Fact]
     public void ThePalettesPickATriggerAndAnItem()
     {
         var menu = OpenEditor();
