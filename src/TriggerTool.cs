@@ -158,7 +158,7 @@ public class TriggerTool : EditTool
         for (int i = 0; i < triggerIndicies.Count; i++)
         {
             int index = triggerIndicies[i];
-            TriggerItem trigger = triggers[index];
+            TriggerItem trigger = itemsOfTypeTrigger.ElementAt(i);
             // Back to mesh indices for the mesh point lookups.
             index += trackMesh.startExtent;
             
