@@ -323,7 +323,7 @@ public class TwitterLoginFlow : MonoBehaviour
 		{
 			case ResponseStatus.BELONGS_TO_OTHER_USER:
 				// Yes moves the Twitter account from its other owner to this one; No ends the flow
-				// without the failure callback.
+				// as a cancel.
 				Alert.Show(Language.GetTranslatedText("TWITTERLOGINFLOW_TWITTERISREGISTEREDTOANOTHERUSER", GetMyAtTwitterHandle(), MonoSingleton<TurboNet>.instance.user.username),
 					Alert.Type.YesNo,
 					(popup, action) => {
@@ -333,7 +333,7 @@ public class TwitterLoginFlow : MonoBehaviour
 						}
 						else // No
 						{
-							AbortLogin();
+							LoginCanceled("User didn't want to move Twitter to this account.");
 						}
 					});
 				break;
