@@ -102,8 +102,8 @@ public static class UIScrollViewExt
 
 	public static void SetScrollPosition(this UIScrollView self, Vector2 scrollPosition)
 	{
-		// A (0,0) request does nothing at all, so a jump to offset zero has no effect here.
-		if(scrollPosition.x == 0f && scrollPosition.y == 0f)
+		// A (0,0) request does nothing unless the view is vertical, where it returns to the head.
+		if(scrollPosition.x == 0f && scrollPosition.y == 0f && self.movement != UIScrollView.Movement.Vertical)
 		{
 			return;
 		}
