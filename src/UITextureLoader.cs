@@ -18,7 +18,7 @@ public class UITextureLoader : MonoBehaviour {
 	}
 
 	public void LoadTexture(bool isRestoring = false) {
-		if (hasLoadedTexture) {
+		if (hasLoadedTexture && !isRestoring) {
 			return;
 		}
 
@@ -36,7 +36,7 @@ public class UITextureLoader : MonoBehaviour {
 	}
 
 	/// <summary>
-	/// Clears the texture but keeps hasLoadedTexture, so LoadTexture will not reload it afterwards.
+	/// Clears the texture but keeps hasLoadedTexture, so only LoadTexture with isRestoring will reload it afterwards.
 	/// </summary>
 	public void NullTexture() {
 		UITexture uiTexture = gameObject.GetComponent<UITexture>();
