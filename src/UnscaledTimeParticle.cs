@@ -17,5 +17,9 @@ public class UnscaledTimeParticle : MonoBehaviour
         {
         particleSystem.Simulate(Time.unscaledDeltaTime, true, false);
         }
+        else if (particleSystem != null && particleSystem.isPaused)
+        {
+        particleSystem.Play(true);
+        }
         }
 }

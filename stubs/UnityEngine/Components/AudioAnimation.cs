@@ -256,6 +256,7 @@ namespace UnityEngine
 
         public EmissionModule emission { get { return new EmissionModule(this); } }
         public int particleCount { get { return 0; } }
+        public bool isPaused { get { return m_Paused; } }
         public float time { get; set; }
 
         IEnumerable<ParticleSystem> Systems(bool withChildren)
