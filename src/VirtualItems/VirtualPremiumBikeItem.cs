@@ -24,6 +24,7 @@ namespace VirtualItems
 
             this.menuItemRequirements = menuItemRequirements;
             this.ownedItemRequirements = ownedItemRequirements;
+            this.levelRequirement = levelRequirement;
 
             number = bike.number;
 
