@@ -232,13 +232,13 @@ namespace VirtualItems
 	        {
 		        maxProLevel++; // Increment the pro level as well
 		
-		        // Keyed by the new level; maxLevel here is the regular max unless the pro bike is
+		        // Keyed by the new regular level, whether or not the pro bike is
 		        // already unlocked.
-		        cashPrices.Add(maxLevel, cashPrice);
+		        cashPrices.Add(m_maxLevel, cashPrice);
 	        }
 	        else
 	        {
-		        goldPrices.Add(maxLevel, goldPrice);
+		        goldPrices.Add(m_maxLevel, goldPrice);
 	        }		
 	
             return this;
