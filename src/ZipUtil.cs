@@ -27,7 +27,7 @@ public static class ZipUtil
     {
         using (FileStream inputFile = File.OpenRead(inputFilePath))
 		{
-            using (FileStream outputFile = File.Open(outputFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
+            using (FileStream outputFile = File.Open(outputFilePath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
 			{
                 PackFile(Path.GetFileName(inputFilePath), inputFile, outputFile);
 			}
@@ -54,12 +54,14 @@ public static class ZipUtil
 
 	public static bool AppendZip(string fileName, Stream input, string zipPath)
 	{
+		string tempFileName = null;
+		bool decrypted = false;
 		try
 		{
 			byte[] buffer = new byte[4096];
 			
 			// Write to a different file to avoid read/write file contention
-			string tempFileName = Paths.CreateTempFile();
+			tempFileName = Paths.CreateTempFile();
 			// This writes to a temp file because the source zip is still being read.
 			using (ZipOutputStream zipOut = new ZipOutputStream(File.OpenWrite(tempFileName)))
 			{
@@ -71,9 +73,10 @@ public static class ZipUtil
 				if (File.Exists(zipPath))
 				{
 					// The archive on disk is decrypted in place before reading; it is encrypted
-					// again only after the move, so an exception in between leaves it in plain
-					// form.
+					// again after the move, or in the catch block if an exception occurs in
+					// between.
 					SecurityUtil.FastDecrypt(zipPath);
+					decrypted = true;
 					using (FileStream zipStream = File.OpenRead(zipPath))
 					{
 						ZipFile zipFile = new ZipFile(zipStream);
@@ -119,18 +122,24 @@ public static class ZipUtil
 		catch (Exception e)
 		{
 			Debug.LogException(e);
+			if (decrypted && File.Exists(zipPath))
+				SecurityUtil.FastEncrypt(zipPath);
+			if (tempFileName != null && File.Exists(tempFileName))
+				File.Delete(tempFileName);
 			return false;
 		}
 	}
 
 	public static bool DeleteZipEntry(string fileName, string zipPath)
 	{
+		string tempFileName = null;
+		bool decrypted = false;
 		try
 		{
 			byte[] buffer = new byte[4096];
 			
 			// Write to a different file to avoid read/write file contention
-			string tempFileName = Paths.CreateTempFile();
+			tempFileName = Paths.CreateTempFile();
 			using (ZipOutputStream zipOut = new ZipOutputStream(File.OpenWrite(tempFileName)))
 			{
 				zipOut.SetLevel(9); // 0 = store only, 9 = max compression, no easy way to specify -1
@@ -140,6 +149,7 @@ public static class ZipUtil
 				if (File.Exists(zipPath))
 				{
 					SecurityUtil.FastDecrypt(zipPath);
+					decrypted = true;
 					using (FileStream zipStream = File.OpenRead(zipPath))
 					{
 						ZipFile zipFile = new ZipFile(zipStream);
@@ -173,6 +183,10 @@ public static class ZipUtil
 		catch (Exception e)
 		{
 			Debug.LogException(e);
+			if (decrypted && File.Exists(zipPath))
+				SecurityUtil.FastEncrypt(zipPath);
+			if (tempFileName != null && File.Exists(tempFileName))
+				File.Delete(tempFileName);
 			return false;
 		}
 	}
@@ -181,7 +195,7 @@ public static class ZipUtil
 	{
 		using (FileStream inputFile = File.OpenRead(inputFilePath))
 		{
-			using (FileStream outputFile = File.OpenWrite(outputFilePath))
+			using (FileStream outputFile = File.Create(outputFilePath))
 			{
                 UnpackFile(packedFileName, inputFile, outputFile, true);
 			}
@@ -282,7 +296,7 @@ public static class ZipUtil
 					if (entry != null) 
 					{
 						// Check if the file on disk is the same
-						if (entry.DateTime > fileWriteTime)
+						if (entry.DateTime.ToUniversalTime() > fileWriteTime)
 						{
 							doUpdate = false; // Nothing new to write
 						}
@@ -319,7 +333,7 @@ public static class ZipUtil
 			memoryStreamTmp.Position = 0;
 			if(needsSaving)
 			{
-				using (var streamOutput = File.Open(zipFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
+				using (var streamOutput = File.Open(zipFile, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
 				{
 					// Encrypt the file and save it
 					SecurityUtil.FastEncrypt(memoryStreamTmp, streamOutput);
