@@ -13,41 +13,39 @@ public class RewardScreen : MonoBehaviour
 		TopBar topBar = TopBar.instance;
 		this.MergeRewards(rewards, out this.moneyReward, out this.xpReward);
 		Progression.ProgressionResult result = this.xpReward.result;
-		bool flag = false;
 		if (result != null)
 		{
 			// Level rewards are loaded only on a level-up; otherwise levelReward keeps its
 			// default, and the subtractions below rely on it.
-			flag = (result.levelsGained > 0L);
-			if (flag)
+			if (result.levelsGained > 0L)
 			{
 				this.levelReward = LevelRewards.Get(result.newLevel);
 			}
 			topBar.topBarProgression.ShowProgression(result.oldLevel, result.oldLevelProgress);
 		}
-		bool flag2 = this.moneyReward.goldAmount > 0;
-		bool flag3 = this.moneyReward.cashAmount > 0;
-		bool flag4 = this.xpReward.baseAmount > 0;
-		this.goldRoot.SetActive(flag2);
-		this.cashRoot.SetActive(flag3);
+		bool hasGold = this.moneyReward.goldAmount > 0;
+		bool hasCash = this.moneyReward.cashAmount > 0;
+		bool hasXp = this.xpReward.baseAmount > 0;
+		this.goldRoot.SetActive(hasGold);
+		this.cashRoot.SetActive(hasCash);
 		this.xpRoot.SetActive(false);
 		// The small XP line appears only next to gold or cash; XP alone uses the large xpRoot.
-		this.smallXpRoot.SetActive(flag4 && (flag2 || flag3));
+		this.smallXpRoot.SetActive(hasXp && (hasGold || hasCash));
 		// The premium row needs cash or XP, since its label shows only those bonuses.
-		this.premiumRoot.SetActive(Premium.hasPremium && (flag3 || flag4));
-		if (flag2)
+		this.premiumRoot.SetActive(Premium.hasPremium && (hasCash || hasXp));
+		if (hasGold)
 		{
 			this.goldRewardLabel.text = "+" + this.moneyReward.goldAmount.ToString();
-			if (flag4)
+			if (hasXp)
 			{
 				this.smallXpLabel.text = string.Format("+{0} XP", this.xpReward.baseAmount);
 				this.premiumBonusRewardLabel.text = string.Format("+{0} XP", this.xpReward.premiumBonus);
 			}
 		}
-		else if (flag3)
+		else if (hasCash)
 		{
 			this.cashRewardLabel.text = "+" + this.moneyReward.cashAmount.ToString();
-			if (flag4)
+			if (hasXp)
 			{
 				this.smallXpLabel.text = string.Format("+{0} XP", this.xpReward.baseAmount);
 				this.premiumBonusRewardLabel.text = string.Format("+{0}<sprite name=cash>\n+{1} XP", this.moneyReward.premiumCashBonus, this.xpReward.premiumBonus);
@@ -57,7 +55,7 @@ public class RewardScreen : MonoBehaviour
 				this.premiumBonusRewardLabel.text = string.Format("+{0}<sprite name=cash>", this.moneyReward.premiumCashBonus);
 			}
 		}
-		else if (result == null || !flag4)
+		else if (result == null || !hasXp)
 		{
 			base.gameObject.SetActive(false);
 			return;
@@ -165,9 +163,9 @@ public class RewardScreen : MonoBehaviour
 	/// </summary>
 	private void MergeRewards(List<Rewards.Reward> rewards, out Rewards.MoneyReward moneyReward, out Rewards.ExperienceReward experienceReward)
 	{
-		int num = 0;
-		int num2 = 0;
-		int num3 = 0;
+		int goldAmount = 0;
+		int cashAmount = 0;
+		int xpAmount = 0;
 		Progression.ProgressionResult progressionResult = null;
 		for (int i = 0; i < rewards.Count; i++)
 		{
@@ -175,28 +173,27 @@ public class RewardScreen : MonoBehaviour
 			if (reward is Rewards.MoneyReward)
 			{
 				Rewards.MoneyReward moneyReward2 = reward as Rewards.MoneyReward;
-				num += moneyReward2.goldAmount;
-				num2 += moneyReward2.cashAmount;
+				goldAmount += moneyReward2.goldAmount;
+				cashAmount += moneyReward2.cashAmount;
 			}
 			else if (reward is Rewards.ExperienceReward)
 			{
 				Rewards.ExperienceReward experienceReward2 = reward as Rewards.ExperienceReward;
-				num3 += experienceReward2.baseAmount;
+				xpAmount += experienceReward2.baseAmount;
 				if (progressionResult == null)
 				{
 					progressionResult = experienceReward2.result;
 				}
 				else
 				{
-					Progression.ProgressionResult result = experienceReward2.result;
 					// MergeWith runs on the first reward's own result object, so that reward sees
 					// the merged values too.
-					progressionResult.MergeWith(result);
+					progressionResult.MergeWith(experienceReward2.result);
 				}
 			}
 		}
-		moneyReward = new Rewards.MoneyReward(num, num2);
-		experienceReward = new Rewards.ExperienceReward(num3);
+		moneyReward = new Rewards.MoneyReward(goldAmount, cashAmount);
+		experienceReward = new Rewards.ExperienceReward(xpAmount);
 		experienceReward.result = progressionResult;
 	}
 
