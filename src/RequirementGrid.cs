@@ -8,14 +8,14 @@ public class RequirementGrid : MonoBehaviour
 {
 	private void Start()
 	{
-		int num = 0;
+		int index = 0;
 		this.currentScrollPosition = Vector2.zero;
 		foreach (MissionTemplate mission in this.grid.GetComponentsInChildren<MissionTemplate>())
 		{
 			// Items are checked one by one: item n, counting from zero, is scheduled at (n + 1) *
 			// completedCheckInterval seconds.
-			base.StartCoroutine(this.ScrollToItem((float)(num + 1) * this.completedCheckInterval, num, mission));
-			num++;
+			base.StartCoroutine(this.ScrollToItem((index + 1) * this.completedCheckInterval, index, mission));
+			index++;
 		}
 	}
 
@@ -67,11 +67,11 @@ public class RequirementGrid : MonoBehaviour
 	private void UpdateGrid()
 	{
 		int count = this.grid.GetChildList().Count;
-		float num = (float)count * this.cellSize.y;
+		float height = count * this.cellSize.y;
 		this.grid.cellHeight = this.cellSize.y;
 		// Rows that overflow the panel are pinned to the top and scroll; otherwise they are
 		// centred and never scroll.
-		if (num > this.panel.height)
+		if (height > this.panel.height)
 		{
 			this.grid.pivot = UIWidget.Pivot.Top;
 			this.canScroll = true;
@@ -105,11 +105,11 @@ public class RequirementGrid : MonoBehaviour
 		{
 			this.t += Time.deltaTime;
 			Vector2 b = Vector2.zero;
-			// num reaches 1 at scrollDuration; the end step sets the exact target, so overshoot is
+			// progress reaches 1 at scrollDuration; the end step sets the exact target, so overshoot is
 			// harmless.
-			float num = this.t / this.scrollDuration;
-			b.x = Mathf.Lerp(this.currentScrollPosition.x, this.targetScrollPosition.x, num);
-			b.y = Mathf.Lerp(this.currentScrollPosition.y, this.targetScrollPosition.y, num);
+			float progress = this.t / this.scrollDuration;
+			b.x = Mathf.Lerp(this.currentScrollPosition.x, this.targetScrollPosition.x, progress);
+			b.y = Mathf.Lerp(this.currentScrollPosition.y, this.targetScrollPosition.y, progress);
 			if (this.t >= this.scrollDuration)
 			{
 				if (this.canScroll)
