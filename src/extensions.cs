@@ -87,14 +87,14 @@ public static class Extensions
 		// The buffer is capped at 8192 bytes. A seekable source with 100 bytes left gets a
 		// 100-byte buffer; with none left it gets a zero-length one, whose first read returns 0
 		// and ends the loop.
-		int num = src.CanSeek ? Math.Min((int)(src.Length - src.Position), 8192) : 8192;
-		byte[] array = new byte[num];
+		int bufferSize = src.CanSeek ? Math.Min((int)(src.Length - src.Position), 8192) : 8192;
+		byte[] buffer = new byte[bufferSize];
 		int count;
 		do
 		{
-			count = src.Read(array, 0, array.Length);
+			count = src.Read(buffer, 0, buffer.Length);
 			// The final Write has count 0, which writes nothing.
-			dest.Write(array, 0, count);
+			dest.Write(buffer, 0, count);
 		}
 		while (count != 0);
 	}
@@ -112,12 +112,12 @@ public static class Extensions
 		{
 			// Grows dest to fit the remaining source bytes, then reads straight into its buffer
 			// from dest's current position. A source that returns 0 early would loop forever here.
-			int num = (int)dest.Position;
-			int num2 = (int)(src.Length - src.Position) + num;
-			dest.SetLength(num2);
-			while (num < num2)
+			int position = (int)dest.Position;
+			int end = (int)(src.Length - src.Position) + position;
+			dest.SetLength(end);
+			while (position < end)
 			{
-				num += src.Read(dest.GetBuffer(), num, num2 - num);
+				position += src.Read(dest.GetBuffer(), position, end - position);
 			}
 			return;
 		}
