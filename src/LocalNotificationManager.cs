@@ -76,75 +76,70 @@ public class LocalNotificationManager : MonoSingleton<LocalNotificationManager>
 				ClaimReturnRewardIfEligible();
 			}
 		};
-		Notification notification2 = new Notification();
-		notification2.id = "jam-round-end";
-		notification2.ShouldSchedule = delegate
+		Notification jamRoundEndNotification = new Notification();
+		jamRoundEndNotification.id = "jam-round-end";
+		jamRoundEndNotification.ShouldSchedule = delegate
 		{
 			return MonoSingleton<TurboNet>.hasInstance && MonoSingleton<TurboNet>.instance.user != null && MonoSingleton<TurboNet>.instance.jamManager != null && MonoSingleton<TurboNet>.instance.jamManager.jamRound != null && MonoSingleton<TurboNet>.instance.jamManager.jamDivision != null;
 		};
-		notification2.GetText = delegate
+		jamRoundEndNotification.GetText = delegate
 		{
 			JamManager jamManager = MonoSingleton<TurboNet>.instance.jamManager;
 			JamRound jamRound = jamManager.jamRound;
 			JamDivision jamDivision = jamManager.jamDivision;
 			// Clamped to 1..10 so the rank thresholds below stay between 0 and 1.
-			int num = Mathf.Clamp(jamDivision.division, 1, 10);
+			int division = Mathf.Clamp(jamDivision.division, 1, 10);
 			BoardId boardId = jamRound.boardId;
 			BoardRankList boardRankList = jamManager.GetCachedBoardRanks(boardId.id).Get();
 			if (boardRankList != null)
 			{
 				BoardRank rankByBoardId = boardRankList.GetRankByBoardId(boardId.id);
-				float? num2 = rankByBoardId.CalcNormalizedRank();
-				if (num2.HasValue)
+				float? normalizedRank = rankByBoardId.CalcNormalizedRank();
+				if (normalizedRank.HasValue)
 				{
-					float num3 = num2.Value;
-					// For division 3, the thresholds are 0.3 (num4) and 0.2 (num5). A normalized
-					// rank of 0.15 gives the improve text for division 2, 0.25 gives the stay text
-					// for 3, and 0.4 gives the fall text for 4.
-					float num4 = (float)num / 10f;
-					float num5 = (float)(num - 1) / 10f;
-					if (num3 <= num5)
+					float rank = normalizedRank.Value;
+					// For division 3, the thresholds are 0.3 (stayThreshold) and 0.2 (improveThreshold).
+					// A normalized rank of 0.15 gives the improve text for division 2, 0.25 gives the
+					// stay text for 3, and 0.4 gives the fall text for 4.
+					float stayThreshold = division / 10f;
+					float improveThreshold = (division - 1) / 10f;
+					if (rank <= improveThreshold)
 					{
-						int num6 = num - 1;
-						return Language.GetTranslatedText("LOCAL_NOTIFICATION_JAM_END_IMPROVE", num6);
+						return Language.GetTranslatedText("LOCAL_NOTIFICATION_JAM_END_IMPROVE", division - 1);
 					}
-					if (num3 <= num4)
+					if (rank <= stayThreshold)
 					{
-						int num7 = num;
-						return Language.GetTranslatedText("LOCAL_NOTIFICATION_JAM_END_STAY", num, num7);
+						return Language.GetTranslatedText("LOCAL_NOTIFICATION_JAM_END_STAY", division, division);
 					}
-					int num8 = num + 1;
-					return Language.GetTranslatedText("LOCAL_NOTIFICATION_JAM_END_FALL", num8);
+					return Language.GetTranslatedText("LOCAL_NOTIFICATION_JAM_END_FALL", division + 1);
 				}
 			}
 			// A null text makes ScheduleNotification skip this notification.
 			return null;
 		};
-		notification2.GetSchedulingTime = delegate
+		jamRoundEndNotification.GetSchedulingTime = delegate
 		{
 			JamManager jamManager = MonoSingleton<TurboNet>.instance.jamManager;
 			JamRound jamRound = jamManager.jamRound;
 			// Fires at 17:00 local time on the day before the round closes.
 			DateTime date = jamRound.closeTime.ToLocalTime().Date;
-			int second = 17;
-			return date.AddDays(-1.0).AddHours(second);
+			return date.AddDays(-1.0).AddHours(17);
 		};
-		notification2.doAfterFiring = OpenJam;
-		Notification notification3 = notification2;
-		notification2 = new Notification();
-		notification2.id = "jam-round-started";
-		notification2.ShouldSchedule = delegate
+		jamRoundEndNotification.doAfterFiring = OpenJam;
+		Notification jamRoundStartedNotification = new Notification();
+		jamRoundStartedNotification.id = "jam-round-started";
+		jamRoundStartedNotification.ShouldSchedule = delegate
 		{
 			return MonoSingleton<TurboNet>.hasInstance && MonoSingleton<TurboNet>.instance.user != null && MonoSingleton<TurboNet>.instance.jamManager != null && MonoSingleton<TurboNet>.instance.jamManager.jamRound != null;
 		};
-		notification2.GetSchedulingTime = delegate
+		jamRoundStartedNotification.GetSchedulingTime = delegate
 		{
 			DateTime result = DateTime.MinValue;
 			JamRound jamRound = MonoSingleton<TurboNet>.instance.jamManager.jamRound;
-			int num = (int)(jamRound.roundNumber + 1);
+			int roundNumber = (int)(jamRound.roundNumber + 1);
 			// Each round is announced once. lastNotifiedJamRound is updated even when nothing is
 			// scheduled. MinValue is never later than now, so it schedules nothing.
-			if (num >= GamePrefs.lastNotifiedJamRound)
+			if (roundNumber >= GamePrefs.lastNotifiedJamRound)
 			{
 				result = jamRound.closeTime.ToLocalTime();
 				// Keeps the reminder out of the night. A close at 23:00 adds 9 hours, moving it to
@@ -159,11 +154,11 @@ public class LocalNotificationManager : MonoSingleton<LocalNotificationManager>
 					result = result.AddHours(8 - result.Hour);
 				}
 			}
-			GamePrefs.lastNotifiedJamRound = num;
+			GamePrefs.lastNotifiedJamRound = roundNumber;
 			GamePrefs.Save();
 			return result;
 		};
-		notification2.GetText = delegate
+		jamRoundStartedNotification.GetText = delegate
 		{
 			JamRound jamRound = MonoSingleton<TurboNet>.instance.jamManager.jamRound;
 			int roundNumber = (int)(jamRound.roundNumber + 1);
@@ -171,20 +166,19 @@ public class LocalNotificationManager : MonoSingleton<LocalNotificationManager>
 			string key = "LOCAL_NOTIFICATION_JAM_START_" + Random.Range(1, 4);
 			return Language.GetTranslatedText(key, roundNumber);
 		};
-		notification2.doAfterFiring = OpenJam;
-		Notification notification4 = notification2;
-		Notification notification5 = new Notification
+		jamRoundStartedNotification.doAfterFiring = OpenJam;
+		Notification bossTauntNotification = new Notification
 		{
 			id = "boss-taunt",
 			ShouldSchedule = delegate(DateTime lastFiredTime)
 			{
 				BossItem currentBoss = MonoSingleton<GameProgress>.instance.currentBoss;
-				bool flag = currentBoss != null && currentBoss.isUnlocked;
-				long num = TimeUtil.DateTimeToServerMillis(lastFiredTime);
+				bool isBossUnlocked = currentBoss != null && currentBoss.isUnlocked;
+				long lastFiredMillis = TimeUtil.DateTimeToServerMillis(lastFiredTime);
 				// Schedules only if the taunt has not fired since the last boss unlock. An id that
 				// has never fired reads its fire time as 0.
-				bool num2 = num > notificationData.lastBossUnlockedTime;
-				return flag && !num2;
+				bool hasFiredSince = lastFiredMillis > notificationData.lastBossUnlockedTime;
+				return isBossUnlocked && !hasFiredSince;
 			},
 			GetText = () => Language.GetTranslatedText(MonoSingleton<GameProgress>.instance.currentBoss.boss.notificationTaunt.text),
 			GetSchedulingTime = delegate
@@ -194,7 +188,7 @@ public class LocalNotificationManager : MonoSingleton<LocalNotificationManager>
 				return result;
 			}
 		};
-		Notification notification6 = new Notification
+		Notification starterPackNotification = new Notification
 		{
 			id = "starter-pack",
 			ShouldSchedule = delegate
@@ -209,21 +203,21 @@ public class LocalNotificationManager : MonoSingleton<LocalNotificationManager>
 			GetSchedulingTime = () => MonoSingleton<PrivateProfile>.instance.firstInstallDate.AddHours(24.0).AddHours(-1.0),
 			GetText = () => Language.GetTranslatedText("LOCAL_NOTIFICATION_STARTER_PACK")
 		};
-		Notification notification7 = new Notification
+		Notification bikeUnlockedNotification = new Notification
 		{
 			id = "bike-unlocked",
 			ShouldSchedule = delegate(DateTime lastFiredTime)
 			{
 				VirtualBikeItem nextBikePurchase = MonoSingleton<VirtualItemList>.instance.nextBikePurchase;
-				bool flag = nextBikePurchase != null && nextBikePurchase.isUnlocked;
-				long num = TimeUtil.DateTimeToServerMillis(lastFiredTime);
-				bool num2 = num > notificationData.lastBikePurchaseTime;
-				return flag && !num2;
+				bool isNextBikeUnlocked = nextBikePurchase != null && nextBikePurchase.isUnlocked;
+				long lastFiredMillis = TimeUtil.DateTimeToServerMillis(lastFiredTime);
+				bool hasFiredSince = lastFiredMillis > notificationData.lastBikePurchaseTime;
+				return isNextBikeUnlocked && !hasFiredSince;
 			},
 			GetSchedulingTime = () => DateTime.Now.AddDays(1.0),
 			GetText = () => Language.GetTranslatedText("LOCAL_NOTIFICATION_NEW_BIKE", MonoSingleton<VirtualItemList>.instance.nextBikePurchase.number)
 		};
-		Notification notification8 = new Notification
+		Notification unlockedGearNotification = new Notification
 		{
 			id = "unlocked-gear",
 			GetText = () => Language.GetTranslatedText("LOCAL_NOTIFICATION_NEW_GEAR"),
@@ -231,21 +225,21 @@ public class LocalNotificationManager : MonoSingleton<LocalNotificationManager>
 			{
 				// Gear that was unlocked after the last rider shop visit, and not yet announced
 				// since that unlock.
-				bool flag = notificationData.lastGearUnlockTime > notificationData.lastRiderShopVisit;
-				long num = TimeUtil.DateTimeToServerMillis(lastFiredTime);
-				bool num2 = num > notificationData.lastGearUnlockTime;
-				return flag && !num2;
+				bool hasNewGear = notificationData.lastGearUnlockTime > notificationData.lastRiderShopVisit;
+				long lastFiredMillis = TimeUtil.DateTimeToServerMillis(lastFiredTime);
+				bool hasFiredSince = lastFiredMillis > notificationData.lastGearUnlockTime;
+				return hasNewGear && !hasFiredSince;
 			},
 			GetSchedulingTime = () => TimeUtil.serverLocalTimeIfAvailable.AddDays(1.0)
 		};
 		// Ids are dictionary keys, so adding the same id again replaces the earlier entry.
 		AddNotification(notification);
-		AddNotification(notification3);
-		AddNotification(notification4);
-		AddNotification(notification5);
-		AddNotification(notification6);
-		AddNotification(notification7);
-		AddNotification(notification8);
+		AddNotification(jamRoundEndNotification);
+		AddNotification(jamRoundStartedNotification);
+		AddNotification(bossTauntNotification);
+		AddNotification(starterPackNotification);
+		AddNotification(bikeUnlockedNotification);
+		AddNotification(unlockedGearNotification);
 		// Subscribe before checkForNotifications so that a notification the app was opened from
 		// reaches OnNotificationFired.
 		EtceteraAndroidManager.notificationReceivedEvent += OnNotificationFired;
@@ -482,11 +476,11 @@ public class LocalNotificationManager : MonoSingleton<LocalNotificationManager>
 			{
 				// The plugin takes a delay in seconds with a floor of 15. For example, 5 seconds
 				// remaining still schedules 15 seconds out.
-				int num = Mathf.Max((int)(when - DateTime.Now).TotalSeconds, 15);
+				int delaySeconds = Mathf.Max((int)(when - DateTime.Now).TotalSeconds, 15);
 				ScheduledNotification scheduledNotification = default(ScheduledNotification);
 				scheduledNotification.when = when;
 				scheduledNotification.text = text;
-				scheduledNotification.androidHandle = EtceteraAndroid.scheduleNotification(num, "Mad Skills BMX 2", text, text, notificationId);
+				scheduledNotification.androidHandle = EtceteraAndroid.scheduleNotification(delaySeconds, "Mad Skills BMX 2", text, text, notificationId);
 				// The new handle already exists at this point. Cancelling by id only drops the old
 				// entry and its handle, and the assignment below stores the new one.
 				if (notificationData.scheduledNotifications.ContainsKey(notificationId))
