@@ -37,18 +37,18 @@ public class AchievementsMenu : Menu
 		// many rows were filled, which is fewer near the end of the list.
 		infiniteScroll.populateItems = delegate(int offset, int numberOfItems, List<GameObject> itemList)
 		{
-			int num = 0;
-			int num2 = Mathf.Max(offset, 0);
-			while (num < numberOfItems && num2 < allItems.Count)
+			int filled = 0;
+			int itemIndex = Mathf.Max(offset, 0);
+			while (filled < numberOfItems && itemIndex < allItems.Count)
 			{
-				itemList[num].SetActive(true);
-				AchievementSystem.Achievement achievement = allItems[num2];
-				Achievements.ScrollItem componentInChildren = itemList[num].GetComponentInChildren<Achievements.ScrollItem>();
+				itemList[filled].SetActive(true);
+				AchievementSystem.Achievement achievement = allItems[itemIndex];
+				Achievements.ScrollItem componentInChildren = itemList[filled].GetComponentInChildren<Achievements.ScrollItem>();
 				componentInChildren.Init(achievement);
-				num++;
-				num2++;
+				filled++;
+				itemIndex++;
 			}
-			return num;
+			return filled;
 		};
 		infiniteScroll.Init();
 		InfiniteScroll.ScrollPosition? scrollPosition = LoadScrollPosition();
