@@ -382,8 +382,8 @@ public class TurboNetLoginFlow : Pollable
         jamManager = new JamManager(turboNet.game, turboNet.platform, "0.7", user);
         downloadedJamDivision = jamManager.jamDivision;
 
-        // This registration is undone in AbortLogin. A retry of SynchronizeProgress adds a new
-        // division without removing the previous one.
+        // This registration is undone in AbortLogin. A retry of SynchronizeProgress replaces the
+        // previous division, which has the same identifier.
         synchronizer.AddSynchronizeable(downloadedJamDivision);
         synchronizer.DownloadUserData(client, delegate { FinishLoginFlow(); }, 
             delegate(ResponseStatus status, string error)
