@@ -157,8 +157,8 @@ public class LocalScoresNation_Test : TestCase
 
 		TurboNet.UpdateLocalScoresWithNation(localScores, nation, region);
 
-		// Clearing both nation and region strips the national and regional boards, leaving two per
-		// score.
+		// Clearing both nation and region strips the national and regional boards, leaving the two base
+		// boards per score.
 		AssertScores(localScores, nation, region, 2);
 	}
 
@@ -190,8 +190,9 @@ public class LocalScoresNation_Test : TestCase
 
 	private void AssertScores(LocalScores localScores, Nation nation, Region region, int numBoardsPerScore) {
 
-		// The counts come from the board-id builders: the base board, plus one national board when
-		// a nation is given, plus one regional board when a region is also given.
+		// The counts come from the board-id builders: the base boards (a board and its all-time
+		// board from GetBoardIdList), plus one national board when a nation is given, plus one
+		// regional board when a region is also given.
 		foreach (LocalScores.Score score in localScores) {
 
 			// One extra for each nation and region
