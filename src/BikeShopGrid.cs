@@ -194,9 +194,9 @@ public class BikeShopGrid : MonoBehaviour
 		// Page under the panel centre: clip offset plus half a cell, divided by cell width.
 		// Example: offset 150, width 100 gives 2.0, page 2.
 		float offset = (scrollView.panel.clipOffset.x + cellSize.x * 0.5f) / cellSize.x;
-		int num = (int)offset;
-		num = Mathf.Clamp(num, 0, childList.Count - 1);
-		Transform page = childList[num];
+		int pageIndex = (int)offset;
+		pageIndex = Mathf.Clamp(pageIndex, 0, childList.Count - 1);
+		Transform page = childList[pageIndex];
 		BikeShopPage bikeShopPage = page.GetComponent<BikeShopPage>();
 		if (bikeShopPage != null)
 		{
@@ -205,14 +205,14 @@ public class BikeShopGrid : MonoBehaviour
 		}
 
 		// The swipe sound plays on page changes, but not on the first index set.
-		if (num != currentItemIndex)
+		if (pageIndex != currentItemIndex)
 		{
 			if (currentItemIndex != -1)
 			{
 				// page changed:
 				MonoSingleton<GameSoundManager>.instance.PlayBikeShopSwipe();
 			}
-			currentItemIndex = num;
+			currentItemIndex = pageIndex;
 		}
 
 		bool isTransitioning = MonoSingleton<MenuSystem>.instance.IsTransitioning();
@@ -224,7 +224,7 @@ public class BikeShopGrid : MonoBehaviour
 			int[] preloads = new int[]{ 0 };
 			for(int i = 0; i < preloads.Length; i++)
 			{
-				int index = num + preloads[i];
+				int index = pageIndex + preloads[i];
 				if(index < 0)
 					continue;
 				if(index >= childList.Count)
@@ -249,7 +249,7 @@ public class BikeShopGrid : MonoBehaviour
 			Transform currentPage = childList[i];
 			BikeShopPage bikeShopPage2 = currentPage.GetComponent<BikeShopPage>();
 			// Pages one either side of the current one count as visible.
-			bool visible = i.IsWithin(num - 1, num + 1); //-1 is to load the last bike model
+			bool visible = i.IsWithin(pageIndex - 1, pageIndex + 1); //-1 is to load the last bike model
 
 			// Visible placeholders become pages only close to centre, or once the current page has
 			// loaded and the grid is still. None are created during transitions.

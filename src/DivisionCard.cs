@@ -35,14 +35,14 @@ public class DivisionCard : MainMenuCard
 		base.Setup(item);
 		divisionItem = item as DivisionItem;
 		Division division = divisionItem.division;
-		int num = division.CountCompletedTracks();
+		int completedTracks = division.CountCompletedTracks();
 		description.text = division.currentTrack.name;
 		progressBar.gameObject.SetActive(divisionItem.isUnlocked);
 		// Fraction of tracks done, e.g. 3 of 8 gives 0.375; a division with no tracks would divide
 		// by zero.
-		float value = (float)num / (float)division.tracks.Count;
+		float value = (float)completedTracks / division.tracks.Count;
 		progressBar.value = value;
-		progressLabel.text = string.Format("{0}/{1}", num, division.tracks.Count);
+		progressLabel.text = string.Format("{0}/{1}", completedTracks, division.tracks.Count);
 		cardCoinReward.ShowRewards(divisionItem.rewards);
 		SetIcon();
 	}

@@ -57,11 +57,11 @@ public class DivisionItem : MainMenuItem
 		int currentTrackIndex = division.currentTrackIndex;
 		// The reward index is the current track on a win or the next track on a loss, capped at
 		// the last track; e.g. a loss on track 2 of 5 gives index 3, and on track 4 gives 4.
-		int num = Mathf.Min(division.tracks.Count - 1, currentTrackIndex + (won ? 0 : 1));
+		int trackIndex = Mathf.Min(division.tracks.Count - 1, currentTrackIndex + (won ? 0 : 1));
 		RewardSet value;
 		if (won)
 		{
-			trackWinReward.TryGetValue(num, out value);
+			trackWinReward.TryGetValue(trackIndex, out value);
 			// A win uses that track's own reward if one was set, else the shared win reward.
 			value = (value ?? rewardsPerTrackWin);
 		}
@@ -71,7 +71,7 @@ public class DivisionItem : MainMenuItem
 		}
 		if (value != null)
 		{
-			string description = " - " + string.Format(value.description, division.tracks[num].filename);
+			string description = " - " + string.Format(value.description, division.tracks[trackIndex].filename);
 			foreach (Reward reward in value.rewardList)
 			{
 				reward.OnReward(GetFullRewardDescription(description), false);

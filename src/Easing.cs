@@ -43,8 +43,7 @@ public static class Easing
 
 	public static float BackOut(float strength, float t)
 	{
-		float num = strength;
 		t -= 1f;
-		return t * t * ((num + 1f) * t + num) + 1f;
+		return t * t * ((strength + 1f) * t + strength) + 1f;
 	}
 }

@@ -962,10 +962,10 @@ public class GameSoundManager : MonoSingleton<GameSoundManager>
 		}
 		// The integer Range excludes its upper bound, so every index is valid. The float Range
 		// used for pitch and volume includes both ends.
-		int num = UnityEngine.Random.Range(0, soundSetId.Count);
+		int index = UnityEngine.Random.Range(0, soundSetId.Count);
 		float pitch = UnityEngine.Random.Range(pitchMin, pitchMax);
 		float volume = UnityEngine.Random.Range(volumeMin, volumeMax);
-		PlayEffect(soundSource, soundSetId[num], pitch, pan, volume, delay);
+		PlayEffect(soundSource, soundSetId[index], pitch, pan, volume, delay);
 	}
 
 	public void PlayEffect(AudioSource source, Sound sound, float pitch, float pan, float gain, float delay = 0)

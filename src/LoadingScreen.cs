@@ -424,13 +424,13 @@ public class LoadingScreen : MonoBehaviour
 		Replay replayData = new Replay();
 		// Level comes from the replay only outside Career and Mission, and also not in Quickplay
 		// when the replay is in a zip.
-		bool flag = arguments.gameMode != GameSystem.GameMode.Career && arguments.gameMode != GameSystem.GameMode.Mission;
+		bool useReplayLevel = arguments.gameMode != GameSystem.GameMode.Career && arguments.gameMode != GameSystem.GameMode.Mission;
 		if (!string.IsNullOrEmpty(details.replayFilename))
 		{
 			if (!string.IsNullOrEmpty(details.replayZipFile))
 			{
 				replayData.LoadFromZipFile(details.replayZipFile, details.replayFilename);
-				flag &= arguments.gameMode != GameSystem.GameMode.Quickplay;
+				useReplayLevel &= arguments.gameMode != GameSystem.GameMode.Quickplay;
 			}
 			else
 			{
@@ -474,7 +474,7 @@ public class LoadingScreen : MonoBehaviour
 			{
 				profile.bike = replayData.playerInformation.bike;
 			}
-			if (flag)
+			if (useReplayLevel)
 			{
 				profile.level = replayData.playerInformation.level;
 			}
