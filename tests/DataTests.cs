@@ -81,13 +81,18 @@ public class DataTests : OnlineTest
         Assert.Equal(finish, ghost.bikePosition.x, 1);
     }
 
-    [Fact]
-    public void AnUnlockedPremiumWeekDownloadsItsTrackAndIsRacedFromThePremiumTracksList()
+    void StartWithAPremiumWeek()
     {
         StartToMainMenu();
         DateTime now = TimeUtil.serverTimeIfAvailable;
         Wallet.instance.GiveSubscription("premium", now.AddDays(-1), now.AddDays(6), "special offer");
         PremiumTracksManager.instance.UnlockWeeksFromPremiumSubscription();
+    }
+
+    [Fact]
+    public void AnUnlockedPremiumWeekDownloadsItsTrackAndIsRacedFromThePremiumTracksList()
+    {
+        StartWithAPremiumWeek();
         MainMenuItemList.instance.Reset(); // the menu's items as the next start makes them, with premium
         ((MainMenu)MenuSystem.instance.Peek()).RefreshMenu();
 
@@ -101,14 +106,11 @@ public class DataTests : OnlineTest
         Assert.Equal(week.trackInfo.trackDesc.boardId.id, GameSystem.instance.currentTrackDescriptor.boardId.id);
     }
 
-    // Fault: turning rockets on while a premium week's track is still downloading threw on its missing descriptor.
+    // Rockets can be turned on while a premium week's track is still downloading (no descriptor yet).
     [Fact]
     public void RocketsCanBeTurnedOnWhileAPremiumWeekIsStillDownloading()
     {
-        StartToMainMenu();
-        DateTime now = TimeUtil.serverTimeIfAvailable;
-        Wallet.instance.GiveSubscription("premium", now.AddDays(-1), now.AddDays(6), "special offer");
-        PremiumTracksManager.instance.UnlockWeeksFromPremiumSubscription();
+        StartWithAPremiumWeek();
         var menu = MenuSystem.instance.CreateMenu<TimeAttackMenu>("TimeAttackMenu");
         menu.Init(true);
         MenuSystem.instance.Push(menu);

@@ -106,8 +106,8 @@ public class EconomyTests : GameTest
         Assert.Equal(3, wallet.GetItemAmount("rocket"));       // level 3
     }
 
-    // Fault: merging a level-crossing reward with the next one took the lower old experience,
-    // so the end screen's XP bar started from the wrong point.
+    // Merged rewards start from the first one's experience and end at the last one's, across a level-up,
+    // so the end screen's XP bar starts from the right point.
     [Fact]
     public void MergedRewardsKeepTheFirstRewardsOldExperience()
     {

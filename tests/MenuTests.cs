@@ -116,7 +116,7 @@ public class MenuTests : GameTest
         Assert.NotEmpty(achievements.GetComponentsInChildren<Achievements.ScrollItem>());
     }
 
-    // Fault: restored from the stash (after a scene load), the achievements menu listed each achievement twice.
+    // Restored from the stash (after a scene load), the achievements menu lists each achievement once.
     [Fact]
     public void TheAchievementsMenuListsEachAchievementOnceAfterItIsRestoredFromTheStash()
     {
