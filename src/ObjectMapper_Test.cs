@@ -77,6 +77,20 @@ public class ObjectMapper_Test : TestCase
 		public int required; // not in dictionary
 	}
 
+	enum ETestColor { Red, Blue }
+
+	class CTestOtherTypes
+	{
+		public object myObject;
+		public IComparable myComparable;
+		public decimal myDecimal;
+		public TimeSpan myTimeSpan;
+		public List<ETestColor> myEnumList;
+		public ETestColor[] myEnumArray;
+		public List<DateTime> myDateList;
+		public DateTime[] myDateArray;
+	}
+
 	public ObjectMapper_Test() {}
 
 	// a MiniJSON gotcha; since it only has arrays, an empty container will always become a list
@@ -413,5 +427,39 @@ public class ObjectMapper_Test : TestCase
 		catch( Exception ex ) {
 			Debug.LogException( ex );
 		}
+	}
+
+	[UnitTest]
+	public void TestOtherTypes() {
+
+		DateTime exp_date = DateTime.UtcNow;
+		var exp_ = new CTestOtherTypes {
+			myObject = new List<object> { 1, "a" },
+			myComparable = 7,
+			myDecimal = 1.5m,
+			myTimeSpan = TimeSpan.FromSeconds( 90 ),
+			myEnumList = new List<ETestColor> { ETestColor.Blue },
+			myEnumArray = new[] { ETestColor.Blue },
+			myDateList = new List<DateTime> { exp_date },
+			myDateArray = new[] { exp_date }
+		};
+
+		// Read back through JSON text, as a saved file is.
+		var dict = MiniJSON.Json.Deserialize( ObjectMapper.MapToJSON( exp_ ) ) as Dictionary<string, object>;
+		// A decimal is written as a number and a TimeSpan as its text, not as empty objects.
+		Assert.Equal( 1.5, (double) dict["myDecimal"] );
+		Assert.Equal( "00:01:30", (string) dict["myTimeSpan"] );
+		dict.Remove( "myTimeSpan" );
+
+		var aas = ObjectMapper.MapFromDictionary<CTestOtherTypes>( dict );
+		// A member declared as object or as an interface takes the value as it is.
+		Assert.Equal( 2, ( aas.myObject as List<object> ).Count );
+		Assert.Equal( (IComparable) 7L, aas.myComparable );
+		Assert.Equal( exp_.myDecimal, aas.myDecimal );
+		// Enums and dates in lists and arrays come back from the names and ticks they are written as.
+		Assert.Equal( ETestColor.Blue, aas.myEnumList[0] );
+		Assert.Equal( ETestColor.Blue, aas.myEnumArray[0] );
+		Assert.Equal( exp_date, aas.myDateList[0] );
+		Assert.Equal( exp_date, aas.myDateArray[0] );
 	}
 }

@@ -179,9 +179,9 @@ namespace Drasania.Net.OM {
                     } else {
                         // we need to check if we need to do any type conversions such as List to Array
                         dictObj = TryConvert(info.Name, dictObj, memberType, customRules);
-                        // ChangeType needs IConvertible; arrays and lists built by TryConvert pass
-                        // through only when the value already has the target type.
-                        try {
+                        // ChangeType needs IConvertible, so a value that already fits the member (an
+                        // object or interface member, or a list built by TryConvert) is left as it is.
+                        if (!memberType.IsAssignableFrom(dictObj.GetType())) try {
                             // Attempt type conversion.
                             dictObj = Convert.ChangeType(dictObj, memberType);
                         } catch (InvalidCastException) {
@@ -237,7 +237,7 @@ namespace Drasania.Net.OM {
                                     convertedElement = MapFromDictionary(destElementType, element as IDictionary<string, object>, customRules);
                                 }
                                 else {
-                                    convertedElement = System.Convert.ChangeType(convertedElement, destElementType);
+                                    convertedElement = System.Convert.ChangeType(TryConvert(memberName, element, destElementType, customRules), destElementType);
                                 }
                             } catch (InvalidCastException) {
                                 // Falls back to object mapping when ChangeType cannot cast the
@@ -282,7 +282,7 @@ namespace Drasania.Net.OM {
                             outElement = MapFromDictionary(innerType, element as IDictionary<string, object>, customRules);
                         }
                         else {
-                            outElement = System.Convert.ChangeType(element, innerType);
+                            outElement = System.Convert.ChangeType(TryConvert(memberName, element, innerType, customRules), innerType);
                         }
 
                         if (outElement == null)
@@ -421,8 +421,10 @@ namespace Drasania.Net.OM {
             }
             type = Nullable.GetUnderlyingType(type) ?? type;
 
-            if (type.IsPrimitive || type == typeof(string)) {
+            if (type.IsPrimitive || type == typeof(string) || type == typeof(decimal)) {
                 return obj;
+            } else if (type == typeof(Guid) || type == typeof(TimeSpan)) {
+                return obj.ToString();
             } else if (type == typeof(DateTime)) {
                 DateTime? converted = obj as DateTime?;
                 if (converted != null) {
