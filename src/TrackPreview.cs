@@ -160,9 +160,8 @@ public class TrackPreview : MonoBehaviour {
         var magicNumber = 0.15f;
         level.SetCameraViewSize (camera);
 		
-        // The scroll axis is scaled by 0.001, so only large wheel deltas pass the 0.01 threshold
-        // below.
-        var scrollwheel = (Input.GetAxis("Mouse ScrollWheel") * 0.001f); 
+        // A wheel notch gives about 0.1 on the scroll axis, well past the 0.01 threshold below.
+        var scrollwheel = Input.GetAxis("Mouse ScrollWheel"); 
         if (Mathf.Abs(scrollwheel) > 0.01f) {
             // Divided here because it is multiplied by zoomSpeedModifier again below, so the field
             // of view moves by -scrollwheel.
