@@ -181,9 +181,10 @@ namespace Drasania.Net.OM {
                         dictObj = TryConvert(info.Name, dictObj, memberType, customRules);
                         // ChangeType needs IConvertible, so a value that already fits the member (an
                         // object or interface member, or a list built by TryConvert) is left as it is.
-                        if (!memberType.IsAssignableFrom(dictObj.GetType())) try {
+                        try {
                             // Attempt type conversion.
-                            dictObj = Convert.ChangeType(dictObj, memberType);
+                            if (!memberType.IsAssignableFrom(dictObj.GetType()))
+                                dictObj = Convert.ChangeType(dictObj, memberType);
                         } catch (InvalidCastException) {
                             throw new Exception("Unable to convert type " + objType.Name + " to " + memberType.Name + " for " + info.Name);
                         }
